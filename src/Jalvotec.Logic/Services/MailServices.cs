@@ -1,0 +1,9 @@
+namespace Jalvotec.Logic.Services
+{
+    class MailServices
+    {
+        public MailServices()
+        {
+        }
+    }
+}
