@@ -1,0 +1,45 @@
+using AgricolaData.Entities;
+using AgricolaData.ViewModel;
+using Jalvotec.Logic;
+using Jalvotec.Logic.Productos;
+using Jalvotec.Models;
+using System;
+using System.Configuration;
+using System.IO;
+using System.Security.Claims;
+using System.Web;
+
+namespace Jalvotec.Example
+{
+    // Plays the web application's part: a new database with one company, its user signed in on HttpContext.Current,
+    // and the controllers' calls to the clients.
+    internal static class Program
+    {
+        private static void Main()
+        {
+            const long idUsuario = 1;
+            File.Delete(ConfigurationManager.AppSettings["BaseDatos"]);
+            using (var context = new ApoloData.Context())
+            {
+                var empresa = context.Empresas.Add(new Empresa { Activo = true, IdUsuario = idUsuario, Ruc = "1790000000001", RazonSocial = "COMERCIAL EJEMPLO S.A.", NombreComercial = "Ejemplo", Direccion = "Quito", NumDecimales = 2, FechaCreacion = DateTime.Now });
+                context.SaveChanges();
+                context.UsuariosxEmpresas.Add(new UsuariosxEmpresa { Activo = true, IdUsuario = idUsuario, IdEmpresa = empresa.IdEmpresa, TodosEstablecimientos = true, FechaCreacion = DateTime.Now });
+                context.SaveChanges();
+            }
+            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(TextWriter.Null));
+            HttpContext.Current.User = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(ClaimTypes.NameIdentifier, idUsuario.ToString()), new Claim(ClaimTypes.Name, "usuario@ejemplo.ec") }, "Forms"));
+
+            var cliente = new PersonasClient().CrearPersona(new ItemPersonaViewModel { IdTipoTipoPersona = 1, IdTipoIdentificacion = 2, Ruc = "1712345678", RazonSocial = "JUAN PEREZ", NombreComercial = "JP", Direccion = "Av. Amazonas 123", Correo = "juan@correo.ec", EsCliente = true });
+            Console.WriteLine("CrearPersona: " + (cliente.Exitoso ? "registrada" : cliente.Mensaje));
+            var producto = new ProductosClient().CrearProducto(new ItemProductoViewModel { Codigo = "P001", Nombre = "Servicio de asesoría", Precio = 100m, IdTipoArticulo = 2, IdUnidadMedida = 1, IdCategoria = 1, IdImpuesto = 6, ProductoIva = true });
+            Console.WriteLine("CrearProducto: " + (producto.Exitoso ? "registrado" : producto.Mensaje));
+
+            foreach (var persona in new PersonasClient().GetPersonas(idUsuario))
+                Console.WriteLine($"Cliente {persona.IdPersona}: {persona.Ruc} {persona.RazonSocial} ({persona.NombreTipoIdentificacion})");
+            foreach (var item in new ProductosClient().ListarProductos(null).Productos)
+                Console.WriteLine($"Producto {item.IdProducto}: {item.Codigo} {item.Nombre} {item.Precio} {item.NombreImpuesto}");
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+
+namespace AgricolaData.Entities
+{
+    public class ActividadEconomica
+    {
+        [Key]
+        public long IdActividadEconomica { get; set; }
+        public bool Activo { get; set; }
+    }
+}

@@ -1,0 +1,58 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+
+namespace AgricolaData.Entities
+{
+    public class DocumentoGuiaRemisionCabecera
+    {
+        [Key]
+        public long IdDocumentoGuiaRemisionCabecera { get; set; }
+        public bool Activo { get; set; }
+        public string ClaveAccesoComprobanteRelacionado { get; set; }
+        public string ClaveAccesoXML { get; set; }
+        public string Descripcion { get; set; }
+        public string DireccionMatriz { get; set; }
+        public string DireccionSucursal { get; set; }
+        public bool DocAnulado { get; set; }
+        public bool DocAutorizado { get; set; }
+        public bool DocEnviar { get; set; }
+        public bool DocFirmado { get; set; }
+        public bool DocRecibido { get; set; }
+        public bool DocRide { get; set; }
+        public bool DocXmlGenerado { get; set; }
+        public DateTime? FechaAnulacion { get; set; }
+        public DateTime FechaCreacion { get; set; }
+        public DateTime? FechaEmision { get; set; }
+        public DateTime? FechaEmisionComprobanteRelacionado { get; set; }
+        public DateTime? FechaFinTransporte { get; set; }
+        public DateTime? FechaInicioTransporte { get; set; }
+        public DateTime? FechaModificacion { get; set; }
+        public long? IdDocumentoaGuiRemisionCabecera { get; set; }
+        public long IdEmpresa { get; set; }
+        public long? IdEstablecimiento { get; set; }
+        public long? IdEstablecimientoDestino { get; set; }
+        public long? IdPersona { get; set; }
+        public long? IdPuntoVenta { get; set; }
+        public long? IdTipoDocumento { get; set; }
+        public long? IdTransportista { get; set; }
+        public string Info1Direccion { get; set; }
+        public string Info2Email { get; set; }
+        public string MensajeErrorCorreoEnviado { get; set; }
+        public string MensajeErrorDocAutorizado { get; set; }
+        public string MensajeErrorDocRecibido { get; set; }
+        public string MensajeErrorDocRide { get; set; }
+        public string MensajeErrorDocXmlGenerado { get; set; }
+        public string MensajeErrorocFirmado { get; set; }
+        public string MotivoTranslado { get; set; }
+        public string NumDocumento { get; set; }
+        public string Placa { get; set; }
+        public string PuntoLlegada { get; set; }
+        public string PuntoPartida { get; set; }
+        public string Ruta { get; set; }
+        public string Secuencial { get; set; }
+        public string SecuencialComprobanteRelacionado { get; set; }
+        public virtual TipoDocumento TipoDocumento { get; set; }
+        public string UsuarioCreacion { get; set; }
+        public string UsuarioModificacion { get; set; }
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+
+namespace AgricolaData.Entities
+{
+    public class Establecimiento
+    {
+        [Key]
+        public long IdEstablecimiento { get; set; }
+        public bool Activo { get; set; }
+        public string Codigo { get; set; }
+        public string Direccion { get; set; }
+        public DateTime FechaCreacion { get; set; }
+        public long IdEmpresa { get; set; }
+        public long IdUsuario { get; set; }
+        public string Nombre { get; set; }
+        public string RutaLogo { get; set; }
+        public string RutaWebLogo { get; set; }
+        public string UsuarioCreacion { get; set; }
+    }
+}

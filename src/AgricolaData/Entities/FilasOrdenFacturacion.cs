@@ -1,0 +1,13 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+
+namespace AgricolaData.Entities
+{
+    public class FilasOrdenFacturacion
+    {
+        [Key]
+        public long IdFilasOrdenFacturacion { get; set; }
+        public long? IdDocumentoGenerado { get; set; }
+        public string OrdenFacturacion { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+
+namespace AgricolaData.Entities
+{
+    public class PorcentajeCodigoRetencion
+    {
+        [Key]
+        public long IdPorcentajeCodigoRetencion { get; set; }
+        public bool Activo { get; set; }
+        public long? IdCodigoRetencion { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+
+namespace AgricolaData.Entities
+{
+    public class Tbdatosfacturacionelectronica
+    {
+        [Key]
+        public long IdTbdatosfacturacionelectronica { get; set; }
+        public bool Activo { get; set; }
+        public long IdUsuario { get; set; }
+    }
+}

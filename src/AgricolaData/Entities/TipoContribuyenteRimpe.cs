@@ -1,0 +1,12 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+
+namespace AgricolaData.Entities
+{
+    public class TipoContribuyenteRimpe
+    {
+        [Key]
+        public long IdTipoContribuyenteRimpe { get; set; }
+        public bool Activo { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+
+namespace AgricolaData.Entities
+{
+    public class TipoEmision
+    {
+        [Key]
+        public long IdTipoEmision { get; set; }
+        public bool Activo { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+
+namespace AgricolaData.Entities
+{
+    public class TipoPlan
+    {
+        [Key]
+        public long IdTipoPlan { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+using System.Collections.Generic;
+
+namespace AgricolaData.ViewModel
+{
+    public class AutorizacionDto
+    {
+        public string Id { get; set; }
+    }
+}

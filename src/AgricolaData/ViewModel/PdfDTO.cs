@@ -1,0 +1,11 @@
+using System;
+using System.Collections.Generic;
+
+namespace AgricolaData.ViewModel
+{
+    public class PdfDTO
+    {
+        public string Id { get; set; }
+        public string RucEmpresa { get; set; }
+    }
+}

@@ -1,0 +1,28 @@
+using System;
+using System.Collections.Generic;
+
+namespace AgricolaData.ViewModel
+{
+    public class RegistrarPersonaModel
+    {
+        public string Correo { get; set; }
+        public string Correo2 { get; set; }
+        public string Direccion { get; set; }
+        public bool? EsAgenteRetencion { get; set; }
+        public bool? EsContribuyenteEspecial { get; set; }
+        public bool Exitoso { get; set; }
+        public bool Extranjero { get; set; }
+        public long? IdEmpresa { get; set; }
+        public long? IdPersona { get; set; }
+        public long? IdRegimen { get; set; }
+        public long? IdTipoIdentificacion { get; set; }
+        public long IdTipoTipoPersona { get; set; }
+        public long? IdUsuario { get; set; }
+        public string Mensaje { get; set; }
+        public string NombreComercial { get; set; }
+        public string NombreTipoIdentificacion { get; set; }
+        public string RazonSocial { get; set; }
+        public string Ruc { get; set; }
+        public string Telefono { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+
+namespace AgricolaData.ViewModel
+{
+    public class TipoExportadorModel
+    {
+        public string Codigo { get; set; }
+        public long? IdTipoExportador { get; set; }
+        public string Nombre { get; set; }
+    }
+}

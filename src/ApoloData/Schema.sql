@@ -1,0 +1,925 @@
+-- Esquema de la base de datos (SQLite): una tabla por entidad, y los catálogos que el código lee.
+
+CREATE TABLE ActividadEconomica (
+    IdActividadEconomica INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER
+);
+
+CREATE TABLE CabeceraCamposInformacionAdicional (
+    IdCabeceraCamposInformacionAdicional INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    ContenidoInformacionAdicional_1 TEXT,
+    ContenidoInformacionAdicional_10 TEXT,
+    ContenidoInformacionAdicional_2 TEXT,
+    ContenidoInformacionAdicional_3 TEXT,
+    ContenidoInformacionAdicional_4 TEXT,
+    ContenidoInformacionAdicional_5 TEXT,
+    ContenidoInformacionAdicional_6 TEXT,
+    ContenidoInformacionAdicional_7 TEXT,
+    ContenidoInformacionAdicional_8 TEXT,
+    ContenidoInformacionAdicional_9 TEXT,
+    FechaCreacion DATETIME,
+    IdCabecera INTEGER,
+    IdCamposInformacionAdicional INTEGER,
+    IdTipoDocumento INTEGER,
+    UsuarioCreacion TEXT
+);
+
+CREATE TABLE CamposInformacionAdicional (
+    IdCamposInformacionAdicional INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    FechaEliminacion DATETIME,
+    FechaModificacion DATETIME,
+    IdEmpresa INTEGER,
+    IdTipoDocumento INTEGER,
+    NombreInformacionAdicional_1 TEXT,
+    NombreInformacionAdicional_10 TEXT,
+    NombreInformacionAdicional_2 TEXT,
+    NombreInformacionAdicional_3 TEXT,
+    NombreInformacionAdicional_4 TEXT,
+    NombreInformacionAdicional_5 TEXT,
+    NombreInformacionAdicional_6 TEXT,
+    NombreInformacionAdicional_7 TEXT,
+    NombreInformacionAdicional_8 TEXT,
+    NombreInformacionAdicional_9 TEXT,
+    UsuarioEliminacion TEXT,
+    UsuarioModificacion TEXT
+);
+
+CREATE TABLE CodigoRetencion (
+    IdCodigoRetencion INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    DescripcionRetencion TEXT,
+    FechaCreacion DATETIME,
+    IdTipoRetencion INTEGER
+);
+
+CREATE TABLE DocumentoCabecera (
+    IdDocumentoCabecera INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    ClaveAccesoXML TEXT,
+    CodVendedor TEXT,
+    ComprobantevDescuentoTotal DECIMAL,
+    ComprobantevIvatotal DECIMAL,
+    ComprobantevIvatotalIva5 DECIMAL,
+    ComprobantevIvatotalIva8 DECIMAL,
+    ComprobantevSubSinImpuesto DECIMAL,
+    ComprobantevSubtotal DECIMAL,
+    ComprobantevSubtotal0 DECIMAL,
+    ComprobantevSubtotal12 DECIMAL,
+    ComprobantevSubtotal5 DECIMAL,
+    ComprobantevSubtotalIva8 DECIMAL,
+    ComprobantevSubtotalNoIva DECIMAL,
+    ComprobantevTotal DECIMAL,
+    Descripcion TEXT,
+    DiasCredito INTEGER,
+    DireccionMatriz TEXT,
+    DireccionSucursal TEXT,
+    DocAnulado INTEGER,
+    DocAutorizado INTEGER,
+    DocCobrado INTEGER,
+    DocEnviar INTEGER,
+    DocFirmado INTEGER,
+    DocRecibido INTEGER,
+    DocRide INTEGER,
+    DocXmlGenerado INTEGER,
+    EsOrdenFacturacionCargada INTEGER,
+    FechaAnulacion DATETIME,
+    FechaCobrado DATETIME,
+    FechaCreacion DATETIME,
+    FechaEmision DATETIME,
+    FechaModificacion DATETIME,
+    FechaVencimiento DATETIME,
+    IdEmpresa INTEGER,
+    IdEmpresaReceptora INTEGER,
+    IdEstablecimiento INTEGER,
+    IdFormaPago INTEGER,
+    IdPersona INTEGER,
+    IdPuntoVenta INTEGER,
+    IdRegimen INTEGER,
+    IdTipoDocumento INTEGER,
+    Info1Direccion TEXT,
+    Info2Email TEXT,
+    MensajeErrorCorreoEnviado TEXT,
+    MensajeErrorDocAutorizado TEXT,
+    MensajeErrorDocRecibido TEXT,
+    MensajeErrorDocRide TEXT,
+    MensajeErrorDocXmlGenerado TEXT,
+    MensajeErrorocFirmado TEXT,
+    NumDocumento TEXT,
+    PorcentajeDescuento DECIMAL,
+    Secuencial TEXT,
+    UsuarioCreacion TEXT,
+    UsuarioModificacion TEXT,
+    pathDocAutorizado TEXT
+);
+
+CREATE TABLE DocumentoCabeceraLiquidacion (
+    IdDocumentoCabeceraLiquidacion INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    ClaveAccesoXML TEXT,
+    CodVendedor TEXT,
+    ComprobantevDescuentoTotal DECIMAL,
+    ComprobantevIvatotal DECIMAL,
+    ComprobantevSubSinImpuesto DECIMAL,
+    ComprobantevSubtotal DECIMAL,
+    ComprobantevSubtotal0 DECIMAL,
+    ComprobantevSubtotal12 DECIMAL,
+    ComprobantevSubtotalNoIva DECIMAL,
+    ComprobantevTotal DECIMAL,
+    Descripcion TEXT,
+    DiasCredito INTEGER,
+    DireccionMatriz TEXT,
+    DireccionSucursal TEXT,
+    DocAnulado INTEGER,
+    DocAutorizado INTEGER,
+    DocCobrado INTEGER,
+    DocEnviar INTEGER,
+    DocFirmado INTEGER,
+    DocRecibido INTEGER,
+    DocRide INTEGER,
+    DocXmlGenerado INTEGER,
+    FechaAnulacion DATETIME,
+    FechaCobrado DATETIME,
+    FechaCreacion DATETIME,
+    FechaEmision DATETIME,
+    FechaModificacion DATETIME,
+    FechaVencimiento DATETIME,
+    IdEmpresa INTEGER,
+    IdEstablecimiento INTEGER,
+    IdFormaPago INTEGER,
+    IdPersona INTEGER,
+    IdPuntoVenta INTEGER,
+    IdTipoDocumento INTEGER,
+    Info1Direccion TEXT,
+    Info2Email TEXT,
+    MensajeErrorCorreoEnviado TEXT,
+    MensajeErrorDocAutorizado TEXT,
+    MensajeErrorDocRecibido TEXT,
+    MensajeErrorDocRide TEXT,
+    MensajeErrorDocXmlGenerado TEXT,
+    MensajeErrorocFirmado TEXT,
+    NumDocumento TEXT,
+    PorcentajeDescuento DECIMAL,
+    Secuencial TEXT,
+    UsuarioCreacion TEXT,
+    UsuarioModificacion TEXT
+);
+
+CREATE TABLE DocumentoCabeceraRetencion (
+    IdDocumentoCabeceraRetencion INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    ClaveAccesoXML TEXT,
+    CodVendedor TEXT,
+    Descripcion TEXT,
+    DiasCredito INTEGER,
+    DireccionMatriz TEXT,
+    DireccionSucursal TEXT,
+    DocAnulado INTEGER,
+    DocAutorizado INTEGER,
+    DocEnviar INTEGER,
+    DocFirmado INTEGER,
+    DocRecibido INTEGER,
+    DocRide INTEGER,
+    DocXmlGenerado INTEGER,
+    FechaCreacion DATETIME,
+    FechaEmision DATETIME,
+    FechaEmisionDocumentoObjetoRetencio DATETIME,
+    FechaModificacion DATETIME,
+    FechaVencimiento DATETIME,
+    IdEmpresa INTEGER,
+    IdEstablecimiento INTEGER,
+    IdPersona INTEGER,
+    IdPuntoVenta INTEGER,
+    IdTipoDocumento INTEGER,
+    IdTipoDocumentoModificado INTEGER,
+    IdTipoDocumentoObjetoRetencion INTEGER,
+    IdTiposEmision INTEGER,
+    Info1Direccion TEXT,
+    Info2Email TEXT,
+    MensajeErrorCorreoEnviado TEXT,
+    MensajeErrorDocAutorizado TEXT,
+    MensajeErrorDocRecibido TEXT,
+    MensajeErrorDocRide TEXT,
+    MensajeErrorDocXmlGenerado TEXT,
+    MensajeErrorocFirmado TEXT,
+    NumAutorizacionDocumentoObjetoRetencion TEXT,
+    NumDocumento TEXT,
+    NumSecuencialDocObjetoRetencion TEXT,
+    PeriodoFiscal TEXT,
+    Secuencial TEXT,
+    TotalValorRetenido DECIMAL,
+    UsuarioCreacion TEXT,
+    UsuarioModificacion TEXT
+);
+
+CREATE TABLE DocumentoDetalle (
+    IdDocumentoDetalle INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    Cantidad DECIMAL,
+    Descuento DECIMAL,
+    DetalleDocumento TEXT,
+    FechaCreacion DATETIME,
+    FechaEliminacion DATETIME,
+    FechaModificacion DATETIME,
+    IdDocumentoCabecera INTEGER,
+    IdProducto INTEGER,
+    IdUnidadMedida INTEGER,
+    Precio DECIMAL,
+    SubTotal DECIMAL,
+    Total DECIMAL,
+    UsuarioCreacion TEXT,
+    UsuarioEliminacion TEXT,
+    UsuarioModificacion TEXT,
+    ValorDescuento DECIMAL
+);
+
+CREATE TABLE DocumentoDetalleLiquidacion (
+    IdDocumentoDetalleLiquidacion INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    Cantidad DECIMAL,
+    Descuento DECIMAL,
+    DetalleDocumento TEXT,
+    FechaCreacion DATETIME,
+    FechaModificacion DATETIME,
+    IdDocumentoCabeceraLiquidacion INTEGER,
+    IdProducto INTEGER,
+    IdUnidadMedida INTEGER,
+    Precio DECIMAL,
+    SubTotal DECIMAL,
+    Total DECIMAL,
+    UsuarioCreacion TEXT,
+    UsuarioModificacion TEXT,
+    ValorDescuento DECIMAL
+);
+
+CREATE TABLE DocumentoDetalleRetencion (
+    IdDocumentoDetalleRetencion INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    BaseImponible DECIMAL,
+    DetalleDocumento TEXT,
+    FechaCreacion DATETIME,
+    FechaModificacion DATETIME,
+    IdCodigoRetencion INTEGER,
+    IdDocumentoCabeceraRetencion INTEGER,
+    IdUnidadMedida INTEGER,
+    PorcentajeRetencionIngresado DECIMAL,
+    TotalRetencion DECIMAL,
+    UsuarioCreacion TEXT,
+    UsuarioModificacion TEXT
+);
+
+CREATE TABLE DocumentoFacturaReembolsoCabecera (
+    IdDocumentoFacturaReembolsoCabecera INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    ClaveAccesoXML TEXT,
+    CodVendedor TEXT,
+    ComprobantevDescuentoTotal DECIMAL,
+    ComprobantevIvatotal DECIMAL,
+    ComprobantevIvatotalIva5 DECIMAL,
+    ComprobantevIvatotalIva8 DECIMAL,
+    ComprobantevSubSinImpuesto DECIMAL,
+    ComprobantevSubtotal DECIMAL,
+    ComprobantevSubtotal0 DECIMAL,
+    ComprobantevSubtotal12 DECIMAL,
+    ComprobantevSubtotal5 DECIMAL,
+    ComprobantevSubtotalExcento DECIMAL,
+    ComprobantevSubtotalIva8 DECIMAL,
+    ComprobantevSubtotalNoIva DECIMAL,
+    ComprobantevTotal DECIMAL,
+    Descripcion TEXT,
+    DiasCredito INTEGER,
+    DireccionMatriz TEXT,
+    DireccionSucursal TEXT,
+    DocAutorizado INTEGER,
+    DocEnviar INTEGER,
+    DocFirmado INTEGER,
+    DocXmlGenerado INTEGER,
+    EsOrdenFacturacionCargada INTEGER,
+    EstablecimientoReembolso TEXT,
+    FechaAutorizacion DATETIME,
+    FechaCreacion DATETIME,
+    FechaEmision DATETIME,
+    FechaEmisionDocumentoObjetoRetencio DATETIME,
+    FechaVencimiento DATETIME,
+    IdEmpresa INTEGER,
+    IdEmpresaReceptora INTEGER,
+    IdEstablecimiento INTEGER,
+    IdFormaPago INTEGER,
+    IdPersona INTEGER,
+    IdPuntoVenta INTEGER,
+    IdRegimen INTEGER,
+    IdTipoDocumento INTEGER,
+    IdTipoDocumentoObjetoRetencion INTEGER,
+    IdTipoIdentificacion INTEGER,
+    IdTipoTipoPersona INTEGER,
+    Info1Direccion TEXT,
+    Info2Email TEXT,
+    NumAutorizacionDOcumentoObjetoRetencion TEXT,
+    NumDocumento TEXT,
+    PorcentajeDescuento DECIMAL,
+    ProvReembolso TEXT,
+    PuntoEmision TEXT,
+    Secuencial TEXT,
+    SecuencialNumAutorizacionDOcumentoObjetoRetencion TEXT,
+    UsuarioCreacion TEXT
+);
+
+CREATE TABLE DocumentoFacturaReembolsoDetalle (
+    IdDocumentoFacturaReembolsoDetalle INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    Cantidad DECIMAL,
+    Descuento DECIMAL,
+    DetalleDocumento TEXT,
+    FechaCreacion DATETIME,
+    FechaModificacion DATETIME,
+    IdDocumentoFacturaReembolsoCabecera INTEGER,
+    IdDocumentoFacturaReembolsoCabeceraDetalle INTEGER,
+    IdProducto INTEGER,
+    IdUnidadMedida INTEGER,
+    Precio DECIMAL,
+    SubTotal DECIMAL,
+    Total DECIMAL,
+    UsuarioCreacion TEXT,
+    UsuarioModificacion TEXT,
+    ValorDescuento DECIMAL
+);
+
+CREATE TABLE DocumentoFacturaReembolsoDetalleComprobante (
+    IdDocumentoFacturaReembolsoDetalleComprobante INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    BaseImponible DECIMAL,
+    Comprobante TEXT,
+    DetalleDocumento TEXT,
+    FechaCreacion DATETIME,
+    FechaModificacion DATETIME,
+    IdDocumentoFacturaReembolsoCabecera INTEGER,
+    IdImpuesto INTEGER,
+    TotalImpuestoReembolso DECIMAL,
+    UsuarioCreacion TEXT,
+    UsuarioModificacion TEXT
+);
+
+CREATE TABLE DocumentoGuiaRemisionCabecera (
+    IdDocumentoGuiaRemisionCabecera INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    ClaveAccesoComprobanteRelacionado TEXT,
+    ClaveAccesoXML TEXT,
+    Descripcion TEXT,
+    DireccionMatriz TEXT,
+    DireccionSucursal TEXT,
+    DocAnulado INTEGER,
+    DocAutorizado INTEGER,
+    DocEnviar INTEGER,
+    DocFirmado INTEGER,
+    DocRecibido INTEGER,
+    DocRide INTEGER,
+    DocXmlGenerado INTEGER,
+    FechaAnulacion DATETIME,
+    FechaCreacion DATETIME,
+    FechaEmision DATETIME,
+    FechaEmisionComprobanteRelacionado DATETIME,
+    FechaFinTransporte DATETIME,
+    FechaInicioTransporte DATETIME,
+    FechaModificacion DATETIME,
+    IdDocumentoaGuiRemisionCabecera INTEGER,
+    IdEmpresa INTEGER,
+    IdEstablecimiento INTEGER,
+    IdEstablecimientoDestino INTEGER,
+    IdPersona INTEGER,
+    IdPuntoVenta INTEGER,
+    IdTipoDocumento INTEGER,
+    IdTransportista INTEGER,
+    Info1Direccion TEXT,
+    Info2Email TEXT,
+    MensajeErrorCorreoEnviado TEXT,
+    MensajeErrorDocAutorizado TEXT,
+    MensajeErrorDocRecibido TEXT,
+    MensajeErrorDocRide TEXT,
+    MensajeErrorDocXmlGenerado TEXT,
+    MensajeErrorocFirmado TEXT,
+    MotivoTranslado TEXT,
+    NumDocumento TEXT,
+    Placa TEXT,
+    PuntoLlegada TEXT,
+    PuntoPartida TEXT,
+    Ruta TEXT,
+    Secuencial TEXT,
+    SecuencialComprobanteRelacionado TEXT,
+    UsuarioCreacion TEXT,
+    UsuarioModificacion TEXT
+);
+
+CREATE TABLE DocumentoGuiaRemisionDetalle (
+    IdDocumentoGuiaRemisionDetalle INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    Cantidad DECIMAL,
+    FechaCreacion DATETIME,
+    FechaModificacion DATETIME,
+    IdDocumentoGuiaRemisionCabecera INTEGER,
+    IdProducto INTEGER,
+    IdUnidadMedida INTEGER,
+    UsuarioCreacion TEXT,
+    UsuarioModificacion TEXT
+);
+
+CREATE TABLE Empresa (
+    IdEmpresa INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    Ciudad TEXT,
+    Correo TEXT,
+    Direccion TEXT,
+    EsAgenteRetencion INTEGER,
+    EsContribuyenteEspecial INTEGER,
+    FechaCreacion DATETIME,
+    IdActividadEconomica INTEGER,
+    IdRegimen INTEGER,
+    IdTipoContribuyenteRimpe INTEGER,
+    IdTipoExportador INTEGER,
+    IdUsuario INTEGER,
+    ImpresionPos INTEGER,
+    Movil TEXT,
+    NombreActividadEconomica TEXT,
+    NombreComercial TEXT,
+    NumDecimales INTEGER,
+    NumeroResolucion TEXT,
+    ObligadoLlevarContabilidad INTEGER,
+    RazonSocial TEXT,
+    ResolucionContribuyenteEspecial TEXT,
+    Ruc TEXT,
+    RutaImagen TEXT,
+    Telefono TEXT,
+    UsuarioCreacion TEXT,
+    leyendaestablecimientos TEXT,
+    leyendapuntoemision TEXT
+);
+
+CREATE TABLE Establecimiento (
+    IdEstablecimiento INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    Codigo TEXT,
+    Direccion TEXT,
+    FechaCreacion DATETIME,
+    IdEmpresa INTEGER,
+    IdUsuario INTEGER,
+    Nombre TEXT,
+    RutaLogo TEXT,
+    RutaWebLogo TEXT,
+    UsuarioCreacion TEXT
+);
+
+CREATE TABLE FilasOrdenFacturacion (
+    IdFilasOrdenFacturacion INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdDocumentoGenerado INTEGER,
+    OrdenFacturacion TEXT
+);
+
+CREATE TABLE FormaPago (
+    IdFormaPago INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER
+);
+
+CREATE TABLE Impuesto (
+    IdImpuesto INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    Nombre TEXT,
+    Tarifa DECIMAL,
+    Codigo TEXT
+);
+
+CREATE TABLE ImpuestoByDate (
+    IdImpuestoByDate INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    FechaFin DATETIME,
+    FechaInicio DATETIME,
+    FechaRegistro DATETIME,
+    IdImpuesto INTEGER,
+    IdProducto INTEGER,
+    UsuarioRegistro TEXT,
+    FechaEliminacion DATETIME,
+    UsuarioEliminacion TEXT
+);
+
+CREATE TABLE NotaCreditoCabecera (
+    IdNotaCreditoCabecera INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    ClaveAccesoXML TEXT,
+    CodVendedor TEXT,
+    ComprobantevDescuentoTotal DECIMAL,
+    ComprobantevIvatotal DECIMAL,
+    ComprobantevSubSinImpuesto DECIMAL,
+    ComprobantevSubtotal DECIMAL,
+    ComprobantevSubtotal0 DECIMAL,
+    ComprobantevSubtotal12 DECIMAL,
+    ComprobantevSubtotalNoIva DECIMAL,
+    ComprobantevTotal DECIMAL,
+    Descripcion TEXT,
+    DiasVencimiento INTEGER,
+    DireccionMatriz TEXT,
+    DireccionSucursal TEXT,
+    DocAnulado INTEGER,
+    DocAutorizado INTEGER,
+    DocEnviar INTEGER,
+    DocFirmado INTEGER,
+    DocRecibido INTEGER,
+    DocRide INTEGER,
+    DocXmlGenerado INTEGER,
+    FechaCobrado DATETIME,
+    FechaCreacion DATETIME,
+    FechaEmision DATETIME,
+    FechaModificacion DATETIME,
+    FechaVencimiento DATETIME,
+    IdEmpresa INTEGER,
+    IdEstablecimiento INTEGER,
+    IdFormaPago INTEGER,
+    IdPersona INTEGER,
+    IdPuntoVenta INTEGER,
+    IdTipoDocumento INTEGER,
+    IdTipoDocumentoModificado INTEGER,
+    Info1Direccion TEXT,
+    Info2Email TEXT,
+    MensajeErrorCorreoEnviado TEXT,
+    MensajeErrorDocAutorizado TEXT,
+    MensajeErrorDocRecibido TEXT,
+    MensajeErrorDocRide TEXT,
+    MensajeErrorDocXmlGenerado TEXT,
+    MensajeErrorocFirmado TEXT,
+    NumDocModificado TEXT,
+    PorcentajeDescuento DECIMAL,
+    RazonModificacion TEXT,
+    Secuencial TEXT,
+    UsuarioCreacion TEXT,
+    UsuarioModificacion TEXT
+);
+
+CREATE TABLE NotaCreditoDetalle (
+    IdNotaCreditoDetalle INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    Cantidad DECIMAL,
+    Descuento DECIMAL,
+    DetalleDocumento TEXT,
+    FechaCreacion DATETIME,
+    FechaModificacion DATETIME,
+    IdNotaCreditoCabecera INTEGER,
+    IdProducto INTEGER,
+    IdUnidadMedida INTEGER,
+    Precio DECIMAL,
+    SubTotal DECIMAL,
+    Total DECIMAL,
+    UsuarioCreacion TEXT,
+    UsuarioModificacion TEXT,
+    ValorDescuento DECIMAL
+);
+
+CREATE TABLE NotaDebitoCabecera (
+    IdNotaDebitoCabecera INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    ClaveAccesoXML TEXT,
+    ComprobantevDescuentoTotal DECIMAL,
+    ComprobantevIvatotal DECIMAL,
+    ComprobantevSubSinImpuesto DECIMAL,
+    ComprobantevSubtotal DECIMAL,
+    ComprobantevSubtotal0 DECIMAL,
+    ComprobantevSubtotal12 DECIMAL,
+    ComprobantevSubtotalNoIva DECIMAL,
+    ComprobantevTotal DECIMAL,
+    Descripcion TEXT,
+    DireccionMatriz TEXT,
+    DireccionSucursal TEXT,
+    DocAnulado INTEGER,
+    DocAutorizado INTEGER,
+    DocCobrado INTEGER,
+    DocEnviar INTEGER,
+    DocFirmado INTEGER,
+    DocRecibido INTEGER,
+    DocRide INTEGER,
+    DocXmlGenerado INTEGER,
+    DocumentoModificaClaveAccesoXML TEXT,
+    DocumentoModificaRazonModificacion TEXT,
+    DocumentoModificaSecuencial TEXT,
+    DocumentoModificaValorModificacion DECIMAL,
+    FechaAnulacion DATETIME,
+    FechaCobrado DATETIME,
+    FechaCreacion DATETIME,
+    FechaEmision DATETIME,
+    FechaModificacion DATETIME,
+    FechaVencimiento DATETIME,
+    IdEmpresa INTEGER,
+    IdEstablecimiento INTEGER,
+    IdImpuesto INTEGER,
+    IdPersona INTEGER,
+    IdPuntoVenta INTEGER,
+    IdTipoDocumento INTEGER,
+    Info1Direccion TEXT,
+    Info2Email TEXT,
+    MensajeErrorCorreoEnviado TEXT,
+    MensajeErrorDocAutorizado TEXT,
+    MensajeErrorDocRecibido TEXT,
+    MensajeErrorDocRide TEXT,
+    MensajeErrorDocXmlGenerado TEXT,
+    MensajeErrorocFirmado TEXT,
+    NumDocumento TEXT,
+    PorcentajeDescuento DECIMAL,
+    Secuencial TEXT,
+    UsuarioCreacion TEXT,
+    UsuarioModificacion TEXT
+);
+
+CREATE TABLE NotaDebitoDetalle (
+    IdNotaDebitoDetalle INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    Cantidad DECIMAL,
+    Descuento DECIMAL,
+    DetalleDocumento TEXT,
+    FechaCreacion DATETIME,
+    IdNotaDebitoCabecera INTEGER,
+    IdProducto INTEGER,
+    IdUnidadMedida INTEGER,
+    Precio DECIMAL,
+    SubTotal DECIMAL,
+    Total DECIMAL,
+    UsuarioCreacion TEXT,
+    ValorDescuento DECIMAL
+);
+
+CREATE TABLE Persona (
+    IdPersona INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    Ciudad TEXT,
+    Correo TEXT,
+    Correo2 TEXT,
+    Direccion TEXT,
+    EsAgenteRetencion INTEGER,
+    EsCliente INTEGER,
+    EsContribuyenteEspecial INTEGER,
+    EsProveedor INTEGER,
+    Extranjero INTEGER,
+    FechaCreacion DATETIME,
+    FechaEliminacion DATETIME,
+    IdEmpresa INTEGER,
+    IdRegimen INTEGER,
+    IdTipoIdentificacion INTEGER,
+    IdTipoTipoPersona INTEGER,
+    IdUsuario INTEGER,
+    Identificacion TEXT,
+    Movil TEXT,
+    NombreComercial TEXT,
+    NumIdentificacion TEXT,
+    NumeroResolucion TEXT,
+    ObligadoLlevarContabilidad INTEGER,
+    RazonSocial TEXT,
+    Ruc TEXT,
+    Telefono TEXT,
+    UsuarioCreacion TEXT,
+    UsuarioEliminacion TEXT,
+    FechaModificacion DATETIME,
+    UsuarioModificacion TEXT
+);
+
+CREATE TABLE PlanesxUsuarios (
+    IdPlanesxUsuarios INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    CantidadDocumentosEmitidos INTEGER,
+    FechaCreacion DATETIME,
+    FechaFinalPlan DATETIME,
+    FechaInicialPlan DATETIME,
+    IdEmpresa INTEGER,
+    IdTipoPlan INTEGER,
+    IdUsuario INTEGER,
+    UsuarioCreacion TEXT,
+    Valor DECIMAL,
+    VigenciaPlan INTEGER
+);
+
+CREATE TABLE PorcentajeCodigoRetencion (
+    IdPorcentajeCodigoRetencion INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    IdCodigoRetencion INTEGER
+);
+
+CREATE TABLE Producto (
+    IdProducto INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    Codigo TEXT,
+    CodigoAuxiliar TEXT,
+    Descripcion TEXT,
+    FechaCreacion DATETIME,
+    FechaModificacion DATETIME,
+    IdCategoria INTEGER,
+    IdEmpresa INTEGER,
+    IdEstablecimiento INTEGER,
+    IdImpuesto INTEGER,
+    IdTipoArticulo INTEGER,
+    IdUnidadMedida INTEGER,
+    Nombre TEXT,
+    Precio DECIMAL,
+    PrecioManual INTEGER,
+    ProductoIva INTEGER,
+    UsuarioCreacion TEXT,
+    UsuarioModificacion TEXT,
+    FechaEliminacion DATETIME,
+    UsuarioEliminacion TEXT
+);
+
+CREATE TABLE ProformaCabecera (
+    IdProformaCabecera INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    CodVendedor TEXT,
+    ComprobantevDescuentoTotal DECIMAL,
+    ComprobantevIvatotal DECIMAL,
+    ComprobantevIvatotal5 DECIMAL,
+    ComprobantevIvatotal8 DECIMAL,
+    ComprobantevSubSinImpuesto DECIMAL,
+    ComprobantevSubtotal DECIMAL,
+    ComprobantevSubtotal0 DECIMAL,
+    ComprobantevSubtotal12 DECIMAL,
+    ComprobantevSubtotal5 DECIMAL,
+    ComprobantevSubtotal8 DECIMAL,
+    ComprobantevSubtotalNoIva DECIMAL,
+    ComprobantevTotal DECIMAL,
+    Descripcion TEXT,
+    DiasCredito INTEGER,
+    DireccionMatriz TEXT,
+    DireccionSucursal TEXT,
+    FechaCreacion DATETIME,
+    FechaEmision DATETIME,
+    FechaModificacion DATETIME,
+    FechaVencimiento DATETIME,
+    IdEmpresa INTEGER,
+    IdEstablecimiento INTEGER,
+    IdFormaPago INTEGER,
+    IdPersona INTEGER,
+    IdPuntoVenta INTEGER,
+    IdTipoDocumento INTEGER,
+    Info1Direccion TEXT,
+    Info2Email TEXT,
+    NumDocumento TEXT,
+    PorcentajeDescuento DECIMAL,
+    Secuencial TEXT,
+    UsuarioCreacion TEXT,
+    UsuarioModificacion TEXT
+);
+
+CREATE TABLE ProformaDetalle (
+    IdProformaDetalle INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    Cantidad DECIMAL,
+    Descuento DECIMAL,
+    DetalleDocumento TEXT,
+    FechaCreacion DATETIME,
+    FechaModificacion DATETIME,
+    IdProducto INTEGER,
+    IdProformaCabecera INTEGER,
+    IdUnidadMedida INTEGER,
+    Precio DECIMAL,
+    SubTotal DECIMAL,
+    Total DECIMAL,
+    UsuarioCreacion TEXT,
+    UsuarioModificacion TEXT,
+    ValorDescuento DECIMAL
+);
+
+CREATE TABLE PuntoVenta (
+    IdPuntoVenta INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    Codigo TEXT,
+    FechaCreacion DATETIME,
+    IdEmpresa INTEGER,
+    IdEstablecimiento INTEGER,
+    IdUsuario INTEGER,
+    Nombre TEXT,
+    UsuarioCreacion TEXT
+);
+
+CREATE TABLE Regimen (
+    IdRegimen INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    Descripcion TEXT
+);
+
+CREATE TABLE SecuenciaDocumentos (
+    IdSecuenciaDocumento INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    IdEmpresa INTEGER,
+    IdEstablecimiento INTEGER,
+    IdPuntoVenta INTEGER,
+    IdTipoDocumento INTEGER,
+    SecuenciaDocumento INTEGER
+);
+
+CREATE TABLE Tbdatosfacturacionelectronica (
+    IdTbdatosfacturacionelectronica INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    IdUsuario INTEGER
+);
+
+CREATE TABLE TbrutasXml (
+    IdTbrutasXml INTEGER PRIMARY KEY AUTOINCREMENT,
+    FkComprobanteVenta TEXT
+);
+
+CREATE TABLE TipoArticulo (
+    IdTipoArticulo INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    CodigoArticulo TEXT,
+    Nombre TEXT
+);
+
+CREATE TABLE TipoContribuyenteRimpe (
+    IdTipoContribuyenteRimpe INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER
+);
+
+CREATE TABLE TipoDocumento (
+    IdTipoDocumento INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    Codigo TEXT,
+    DocumentoSri INTEGER,
+    FechaCreacion DATETIME,
+    IdEmpresa INTEGER,
+    Nombre TEXT,
+    SecuenciaDocumento INTEGER,
+    UsuarioCreacion TEXT
+);
+
+CREATE TABLE TipoEmision (
+    IdTipoEmision INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER
+);
+
+CREATE TABLE TipoExportador (
+    IdTipoExportador INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER
+);
+
+CREATE TABLE TipoIdentificacion (
+    IdTipoIdentificacion INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    Descripcion TEXT
+);
+
+CREATE TABLE TipoPersona (
+    IdTipoPersona INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    Nombre TEXT
+);
+
+CREATE TABLE TipoPlan (
+    IdTipoPlan INTEGER PRIMARY KEY AUTOINCREMENT
+);
+
+CREATE TABLE TipoRetencion (
+    IdTipoRetencion INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER
+);
+
+CREATE TABLE Transportista (
+    IdTransportista INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    Correo TEXT,
+    FechaCreacion DATETIME,
+    FechaEliminacion DATETIME,
+    FechaModificacion DATETIME,
+    IdEmpresa INTEGER,
+    IdTipoIdentificacion INTEGER,
+    Identificacion TEXT,
+    Matricula TEXT,
+    RazonSocial TEXT,
+    Telefono TEXT,
+    UsuarioCreacion TEXT,
+    UsuarioEliminacion TEXT,
+    UsuarioModificacion TEXT
+);
+
+CREATE TABLE UnidadMedida (
+    IdUnidadMedida INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    Nombre TEXT,
+    Codigo TEXT,
+    IdEmpresa INTEGER
+);
+
+CREATE TABLE UsuariosxEmpresa (
+    IdUsuariosxEmpresa INTEGER PRIMARY KEY AUTOINCREMENT,
+    Activo INTEGER,
+    FechaCreacion DATETIME,
+    IdEmpresa INTEGER,
+    IdEstablecimiento INTEGER,
+    IdUsuario INTEGER,
+    UsuarioCreacion TEXT,
+    TodosEstablecimientos INTEGER
+);
+
+-- Catálogos
+INSERT INTO Impuesto (IdImpuesto, Activo, Nombre, Tarifa, Codigo) VALUES
+    (1, 1, 'IVA 12%', 12, '2'),
+    (2, 1, 'IVA 0%', 0, '0'),
+    (3, 1, 'NO OBJETO DE IVA', 0, '6'),
+    (4, 1, 'IVA 14%', 14, '3'),
+    (5, 1, 'IVA 8%', 8, '8'),
+    (6, 1, 'IVA 15%', 15, '4'),
+    (7, 1, 'IVA 5%', 5, '5');
+INSERT INTO UnidadMedida (IdUnidadMedida, Activo, Nombre, Codigo) VALUES (1, 1, 'Unidad', 'UND');
+INSERT INTO TipoArticulo (IdTipoArticulo, Activo, Nombre, CodigoArticulo) VALUES (1, 1, 'Bien', 'B'), (2, 1, 'Servicio', 'S');
+INSERT INTO TipoIdentificacion (IdTipoIdentificacion, Activo, Descripcion) VALUES
+    (1, 1, 'Ruc'), (2, 1, 'Cedula'), (3, 1, 'Pasaporte'), (4, 1, 'Venta a consumidor final');

@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Generic;
+
+namespace Jalvotec.Models
+{
+    public class DocumentoRetencionModel
+    {
+        public string ClaveAccesoXML { get; set; }
+        public string CodVendedor { get; set; }
+        public string Descripcion { get; set; }
+        public int DiasCredito { get; set; }
+        public string DireccionMatriz { get; set; }
+        public string DireccionSucursal { get; set; }
+        public bool DocAnulado { get; set; }
+        public bool? DocAutorizado { get; set; }
+        public bool DocCobrado { get; set; }
+        public bool? DocEnviar { get; set; }
+        public bool? DocFirmado { get; set; }
+        public bool? DocRecibido { get; set; }
+        public bool? DocRide { get; set; }
+        public bool? DocXmlGenerado { get; set; }
+        public string ErroresDocumentos { get; set; }
+        public bool Exitoso { get; set; }
+        public DateTime FechaAnulacion { get; set; }
+        public DateTime? FechaEmision { get; set; }
+        public DateTime FechaEmisionDocumentoObjetoRetencio { get; set; }
+        public DateTime FechaRegistro { get; set; }
+        public long IdDocumentoCabeceraRetencion { get; set; }
+        public long? IdEmpresa { get; set; }
+        public long? IdEstablecimiento { get; set; }
+        public long? IdPersona { get; set; }
+        public long? IdPuntoVenta { get; set; }
+        public long? IdTipoDocumento { get; set; }
+        public long? IdTipoDocumentoModificado { get; set; }
+        public long? IdTipoDocumentoObjetoRetencion { get; set; }
+        public long IdTiposEmision { get; set; }
+        public string Info1Direccion { get; set; }
+        public string Info2Email { get; set; }
+        public string Items { get; set; }
+        public string Mensaje { get; set; }
+        public string MensajeErrorCorreoEnviado { get; set; }
+        public string MensajeErrorDocAutorizado { get; set; }
+        public string MensajeErrorDocRecibido { get; set; }
+        public string MensajeErrorDocRide { get; set; }
+        public string MensajeErrorDocXmlGenerado { get; set; }
+        public string MensajeErrorocFirmado { get; set; }
+        public string NombrePersona { get; set; }
+        public string NumAnio { get; set; }
+        public string NumAutorizacionDOcumentoObjetoRetencion { get; set; }
+        public string NumDocumento { get; set; }
+        public string NumMes { get; set; }
+        public string NumSecuencialDocObjetoRetencion { get; set; }
+        public string PeriodoFiscal { get; set; }
+        public string Secuencial { get; set; }
+        public decimal? TotalValorRetenido { get; set; }
+    }
+}

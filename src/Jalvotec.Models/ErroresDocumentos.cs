@@ -1,0 +1,11 @@
+using System;
+using System.Collections.Generic;
+
+namespace Jalvotec.Models
+{
+    public class ErroresDocumentos
+    {
+        public string Error { get; set; }
+        public string TipoError { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+
+namespace Jalvotec.Models
+{
+    public class FiltrosDocumentosElectronicosModel
+    {
+        public string Codigo { get; set; }
+        public string Desde { get; set; }
+        public string Hasta { get; set; }
+        public long? IdPersona { get; set; }
+        public long? IdTipoDocumento { get; set; }
+        public string TipoSeleccion { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+using System.Collections.Generic;
+
+namespace Jalvotec.Models.General
+{
+    public class DocumentosRelacionados
+    {
+        public long IdDocumentoCabeceraRelacionado { get; set; }
+        public string Secuencial { get; set; }
+    }
+}

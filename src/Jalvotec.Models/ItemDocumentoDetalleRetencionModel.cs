@@ -1,0 +1,21 @@
+using System;
+using System.Collections.Generic;
+
+namespace Jalvotec.Models
+{
+    public class ItemDocumentoDetalleRetencionModel
+    {
+        public decimal BaseImponible { get; set; }
+        public string CodigoRetencion { get; set; }
+        public string Codigos { get; set; }
+        public string DescripcionCodigo { get; set; }
+        public long IdCodigoRetencion { get; set; }
+        public long IdDocumentoRetencion { get; set; }
+        public long IdTipoRetencion { get; set; }
+        public string NombreProducto { get; set; }
+        public string NombreTipoRetencion { get; set; }
+        public decimal PorcentajeSeleccionado { get; set; }
+        public string TipoSeleccion { get; set; }
+        public decimal TotalRetenido { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+using System.Collections.Generic;
+
+namespace Jalvotec.Models
+{
+    public class RegistroPersonaRespuestaModel
+    {
+        public bool Exitoso { get; set; }
+        public long? IdPersona { get; set; }
+        public string Mensaje { get; set; }
+        public string NombrePersona { get; set; }
+    }
+}
