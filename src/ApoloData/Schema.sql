@@ -51,7 +51,8 @@ CREATE TABLE CodigoRetencion (
     Activo INTEGER,
     DescripcionRetencion TEXT,
     FechaCreacion DATETIME,
-    IdTipoRetencion INTEGER
+    IdTipoRetencion INTEGER,
+    Codigo TEXT
 );
 
 CREATE TABLE DocumentoCabecera (
@@ -476,7 +477,9 @@ CREATE TABLE FilasOrdenFacturacion (
 
 CREATE TABLE FormaPago (
     IdFormaPago INTEGER PRIMARY KEY AUTOINCREMENT,
-    Activo INTEGER
+    Activo INTEGER,
+    Codigo TEXT,
+    Nombre TEXT
 );
 
 CREATE TABLE Impuesto (
@@ -694,7 +697,9 @@ CREATE TABLE PlanesxUsuarios (
 CREATE TABLE PorcentajeCodigoRetencion (
     IdPorcentajeCodigoRetencion INTEGER PRIMARY KEY AUTOINCREMENT,
     Activo INTEGER,
-    IdCodigoRetencion INTEGER
+    IdCodigoRetencion INTEGER,
+    EsValorMaximo INTEGER,
+    Porcentaje DECIMAL
 );
 
 CREATE TABLE Producto (
@@ -844,7 +849,8 @@ CREATE TABLE TipoDocumento (
 
 CREATE TABLE TipoEmision (
     IdTipoEmision INTEGER PRIMARY KEY AUTOINCREMENT,
-    Activo INTEGER
+    Activo INTEGER,
+    Tipo TEXT
 );
 
 CREATE TABLE TipoExportador (
@@ -870,7 +876,8 @@ CREATE TABLE TipoPlan (
 
 CREATE TABLE TipoRetencion (
     IdTipoRetencion INTEGER PRIMARY KEY AUTOINCREMENT,
-    Activo INTEGER
+    Activo INTEGER,
+    Tipo TEXT
 );
 
 CREATE TABLE Transportista (

@@ -13,6 +13,7 @@ namespace AgricolaData.Entities
         public DateTime FechaCreacion { get; set; }
         public virtual ICollection<PorcentajeCodigoRetencion> PorcentajesCodigoRetencion { get; set; }
         public virtual TipoRetencion TipoRetencion { get; set; }
-        public long? IdTipoRetencion { get; set; }
+        public long IdTipoRetencion { get; set; }
+        public string Codigo { get; set; }
     }
 }

@@ -37,7 +37,7 @@ namespace AgricolaData.Entities
         public bool EsOrdenFacturacionCargada { get; set; }
         public DateTime? FechaAnulacion { get; set; }
         public DateTime? FechaCobrado { get; set; }
-        public DateTime FechaCreacion { get; set; }
+        public DateTime? FechaCreacion { get; set; }
         public DateTime? FechaEmision { get; set; }
         public DateTime? FechaModificacion { get; set; }
         public DateTime? FechaVencimiento { get; set; }

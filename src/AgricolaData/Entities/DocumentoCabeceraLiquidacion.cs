@@ -33,7 +33,7 @@ namespace AgricolaData.Entities
         public virtual Empresa Empresa { get; set; }
         public DateTime? FechaAnulacion { get; set; }
         public DateTime? FechaCobrado { get; set; }
-        public DateTime FechaCreacion { get; set; }
+        public DateTime? FechaCreacion { get; set; }
         public DateTime? FechaEmision { get; set; }
         public DateTime? FechaModificacion { get; set; }
         public DateTime? FechaVencimiento { get; set; }

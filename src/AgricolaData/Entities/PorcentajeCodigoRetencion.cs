@@ -8,6 +8,8 @@ namespace AgricolaData.Entities
         [Key]
         public long IdPorcentajeCodigoRetencion { get; set; }
         public bool Activo { get; set; }
-        public long? IdCodigoRetencion { get; set; }
+        public long IdCodigoRetencion { get; set; }
+        public bool EsValorMaximo { get; set; }
+        public decimal Porcentaje { get; set; }
     }
 }

@@ -8,5 +8,6 @@ namespace AgricolaData.Entities
         [Key]
         public long IdTipoRetencion { get; set; }
         public bool Activo { get; set; }
+        public string Tipo { get; set; }
     }
 }

@@ -1,6 +1,4 @@
 using AgricolaData.Entities;
-using AgricolaData.Repository.Implements;
-using AgricolaData.Repository.Interfaces;
 using NLog;
 using Jalvotec.Models.General;
 using System;

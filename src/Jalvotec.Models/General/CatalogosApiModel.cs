@@ -5,19 +5,19 @@ namespace Jalvotec.Models.General
 {
     public class CatalogosApiModel
     {
-        public string CodigosRetencion { get; set; }
-        public string DocumentosFacturaRelacionados { get; set; }
-        public string DocumentosLiquidacionesRelacionados { get; set; }
-        public string Establecimientos { get; set; }
-        public string EstablecimientosDestino { get; set; }
-        public string FormasPago { get; set; }
-        public string Impuestos { get; set; }
-        public string Personas { get; set; }
-        public string Productos { get; set; }
-        public string PuntosVenta { get; set; }
-        public string TiposDocumentoObjeto { get; set; }
-        public string TiposEmision { get; set; }
-        public string TiposRetencion { get; set; }
-        public string Transportistas { get; set; }
+        public List<CodigoRetencionModel> CodigosRetencion { get; set; }
+        public List<Jalvotec.Models.NotaCredito.DocumentosRelacionados> DocumentosFacturaRelacionados { get; set; }
+        public List<Jalvotec.Models.NotaCredito.DocumentosRelacionados> DocumentosLiquidacionesRelacionados { get; set; }
+        public List<EstablecimientoModel> Establecimientos { get; set; }
+        public List<EstablecimientoModel> EstablecimientosDestino { get; set; }
+        public List<FormaPagoModel> FormasPago { get; set; }
+        public List<ImpuestoModel> Impuestos { get; set; }
+        public List<PersonaModel> Personas { get; set; }
+        public List<AgricolaData.Entities.ProductoModel> Productos { get; set; }
+        public List<PuntoVentaModel> PuntosVenta { get; set; }
+        public List<TipoDocumentoObjetoModel> TiposDocumentoObjeto { get; set; }
+        public List<TipoEmisionModel> TiposEmision { get; set; }
+        public List<TipoRetencionModel> TiposRetencion { get; set; }
+        public List<TransportistaModel> Transportistas { get; set; }
     }
 }

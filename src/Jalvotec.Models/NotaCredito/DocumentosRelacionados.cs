@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Jalvotec.Models.General
+namespace Jalvotec.Models.NotaCredito
 {
     public class DocumentosRelacionados
     {
