@@ -361,7 +361,7 @@ CREATE TABLE DocumentoFacturaReembolsoDetalleComprobante (
 );
 
 CREATE TABLE DocumentoGuiaRemisionCabecera (
-    IdDocumentoGuiaRemisionCabecera INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdDocumentoaGuiRemisionCabecera INTEGER PRIMARY KEY AUTOINCREMENT,
     Activo INTEGER,
     ClaveAccesoComprobanteRelacionado TEXT,
     ClaveAccesoXML TEXT,
@@ -382,7 +382,6 @@ CREATE TABLE DocumentoGuiaRemisionCabecera (
     FechaFinTransporte DATETIME,
     FechaInicioTransporte DATETIME,
     FechaModificacion DATETIME,
-    IdDocumentoaGuiRemisionCabecera INTEGER,
     IdEmpresa INTEGER,
     IdEstablecimiento INTEGER,
     IdEstablecimientoDestino INTEGER,
@@ -399,7 +398,7 @@ CREATE TABLE DocumentoGuiaRemisionCabecera (
     MensajeErrorDocXmlGenerado TEXT,
     MensajeErrorocFirmado TEXT,
     MotivoTranslado TEXT,
-    NumDocumento TEXT,
+    NumDocumento INTEGER,
     Placa TEXT,
     PuntoLlegada TEXT,
     PuntoPartida TEXT,
@@ -407,7 +406,16 @@ CREATE TABLE DocumentoGuiaRemisionCabecera (
     Secuencial TEXT,
     SecuencialComprobanteRelacionado TEXT,
     UsuarioCreacion TEXT,
-    UsuarioModificacion TEXT
+    UsuarioModificacion TEXT,
+    DocCobrado INTEGER,
+    FechaAutorizacion DATETIME,
+    FechaEntrega DATETIME,
+    IdTipoDocumentoDocumentoRelacionado INTEGER,
+    Destino TEXT,
+    DestinatarioIdentificacion TEXT,
+    DestinatarioRazonSocial TEXT,
+    DocumentoAduanero TEXT,
+    DestinatarioCodigoEstablecimiento TEXT
 );
 
 CREATE TABLE DocumentoGuiaRemisionDetalle (
@@ -420,7 +428,10 @@ CREATE TABLE DocumentoGuiaRemisionDetalle (
     IdProducto INTEGER,
     IdUnidadMedida INTEGER,
     UsuarioCreacion TEXT,
-    UsuarioModificacion TEXT
+    UsuarioModificacion TEXT,
+    Descripcion TEXT,
+    FechaEliminacion DATETIME,
+    UsuarioEliminacion TEXT
 );
 
 CREATE TABLE Empresa (
@@ -923,3 +934,5 @@ INSERT INTO UnidadMedida (IdUnidadMedida, Activo, Nombre, Codigo) VALUES (1, 1, 
 INSERT INTO TipoArticulo (IdTipoArticulo, Activo, Nombre, CodigoArticulo) VALUES (1, 1, 'Bien', 'B'), (2, 1, 'Servicio', 'S');
 INSERT INTO TipoIdentificacion (IdTipoIdentificacion, Activo, Descripcion) VALUES
     (1, 1, 'Ruc'), (2, 1, 'Cedula'), (3, 1, 'Pasaporte'), (4, 1, 'Venta a consumidor final');
+INSERT INTO TipoDocumento (IdTipoDocumento, Activo, Codigo, DocumentoSri, FechaCreacion, IdEmpresa, Nombre, SecuenciaDocumento, UsuarioCreacion) VALUES
+    (6, 1, '06', 1, '2024-01-01 00:00:00', 0, 'Guía de remisión', 1, 'SYSTEM');

@@ -6,7 +6,7 @@ namespace AgricolaData.Entities
     public class DocumentoGuiaRemisionCabecera
     {
         [Key]
-        public long IdDocumentoGuiaRemisionCabecera { get; set; }
+        public long IdDocumentoaGuiRemisionCabecera { get; set; }
         public bool Activo { get; set; }
         public string ClaveAccesoComprobanteRelacionado { get; set; }
         public string ClaveAccesoXML { get; set; }
@@ -21,13 +21,12 @@ namespace AgricolaData.Entities
         public bool DocRide { get; set; }
         public bool DocXmlGenerado { get; set; }
         public DateTime? FechaAnulacion { get; set; }
-        public DateTime FechaCreacion { get; set; }
-        public DateTime? FechaEmision { get; set; }
+        public DateTime? FechaCreacion { get; set; }
+        public DateTime FechaEmision { get; set; }
         public DateTime? FechaEmisionComprobanteRelacionado { get; set; }
         public DateTime? FechaFinTransporte { get; set; }
         public DateTime? FechaInicioTransporte { get; set; }
         public DateTime? FechaModificacion { get; set; }
-        public long? IdDocumentoaGuiRemisionCabecera { get; set; }
         public long IdEmpresa { get; set; }
         public long? IdEstablecimiento { get; set; }
         public long? IdEstablecimientoDestino { get; set; }
@@ -44,7 +43,7 @@ namespace AgricolaData.Entities
         public string MensajeErrorDocXmlGenerado { get; set; }
         public string MensajeErrorocFirmado { get; set; }
         public string MotivoTranslado { get; set; }
-        public string NumDocumento { get; set; }
+        public int? NumDocumento { get; set; }
         public string Placa { get; set; }
         public string PuntoLlegada { get; set; }
         public string PuntoPartida { get; set; }
@@ -54,5 +53,17 @@ namespace AgricolaData.Entities
         public virtual TipoDocumento TipoDocumento { get; set; }
         public string UsuarioCreacion { get; set; }
         public string UsuarioModificacion { get; set; }
+        public bool DocCobrado { get; set; }
+        public DateTime? FechaAutorizacion { get; set; }
+        public DateTime? FechaEntrega { get; set; }
+        public long? IdTipoDocumentoDocumentoRelacionado { get; set; }
+        public string Destino { get; set; }
+        public string DestinatarioIdentificacion { get; set; }
+        public string DestinatarioRazonSocial { get; set; }
+        public string DocumentoAduanero { get; set; }
+        public string DestinatarioCodigoEstablecimiento { get; set; }
+        public virtual Empresa Empresa { get; set; }
+        public virtual Persona Persona { get; set; }
+        public virtual Transportista Transportista { get; set; }
     }
 }

@@ -2,12 +2,9 @@ using AgricolaData;
 using AgricolaData.Entities;
 using AgricolaData.ViewModel;
 using Jalvotec.Logic.General;
-using Jalvotec.Logic.Sri;
 using Jalvotec.Models;
 using Jalvotec.Models.DocumentosElectronicosGuia;
-using Jalvotec.Recursos;
 using Microsoft.AspNet.Identity;
-using Microsoft.Reporting.WebForms;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -16,7 +13,6 @@ using System.Data.Entity;
 using System.Linq;
 using System.Security.Principal;
 using System.Web;
-using System.Web.Mvc;
 
 namespace Jalvotec.Logic.GuiaRemision
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace AgricolaData.ViewModel
+namespace Jalvotec.Models.DocumentosElectronicosGuia
 {
     public class GuiaRemisionModel
     {
@@ -23,28 +23,28 @@ namespace AgricolaData.ViewModel
         public bool? DocRide { get; set; }
         public bool? DocXmlGenerado { get; set; }
         public string DocumentoAduanero { get; set; }
-        public string ErroresDocumentos { get; set; }
+        public List<ErroresDocumentosGuiaRemision> ErroresDocumentos { get; set; } = new List<ErroresDocumentosGuiaRemision>();
         public bool Exitoso { get; set; }
-        public DateTime FechaAnulacion { get; set; }
+        public DateTime? FechaAnulacion { get; set; }
         public DateTime? FechaAutorizacion { get; set; }
-        public DateTime? FechaEmision { get; set; }
+        public DateTime FechaEmision { get; set; }
         public DateTime? FechaEmisionComprobanteRelacionado { get; set; }
-        public DateTime FechaEntrega { get; set; }
-        public DateTime FechaFinTransporte { get; set; }
-        public DateTime FechaInicioTransporte { get; set; }
+        public DateTime? FechaEntrega { get; set; }
+        public DateTime? FechaFinTransporte { get; set; }
+        public DateTime? FechaInicioTransporte { get; set; }
         public DateTime FechaRegistro { get; set; }
         public long IdDocumentoaGuiRemisionCabecera { get; set; }
         public long? IdEmpresa { get; set; }
         public long? IdEstablecimiento { get; set; }
-        public long IdEstablecimientoDestino { get; set; }
+        public long? IdEstablecimientoDestino { get; set; }
         public long? IdPersona { get; set; }
         public long? IdPuntoVenta { get; set; }
         public long? IdTipoDocumento { get; set; }
-        public long IdTipoDocumentoDocumentoRelacionado { get; set; }
-        public long IdTransportista { get; set; }
+        public long? IdTipoDocumentoDocumentoRelacionado { get; set; }
+        public long? IdTransportista { get; set; }
         public string Info1Direccion { get; set; }
         public string Info2Email { get; set; }
-        public string Items { get; set; }
+        public List<ItemGuiaRemisionModel> Items { get; set; } = new List<ItemGuiaRemisionModel>();
         public string Mensaje { get; set; }
         public string MensajeErrorCorreoEnviado { get; set; }
         public string MensajeErrorDocAutorizado { get; set; }
@@ -56,7 +56,7 @@ namespace AgricolaData.ViewModel
         public string NombrePersona { get; set; }
         public string NombreTipoDocumento { get; set; }
         public string NombreTransportista { get; set; }
-        public string NumDocumento { get; set; }
+        public int? NumDocumento { get; set; }
         public int NumeroDecimales { get; set; }
         public string Placa { get; set; }
         public decimal? PorcentajeDescuento { get; set; }
