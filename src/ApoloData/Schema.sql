@@ -211,7 +211,9 @@ CREATE TABLE DocumentoCabeceraRetencion (
     Secuencial TEXT,
     TotalValorRetenido DECIMAL,
     UsuarioCreacion TEXT,
-    UsuarioModificacion TEXT
+    UsuarioModificacion TEXT,
+    FechaAnulacion DATETIME,
+    DocCobrado INTEGER
 );
 
 CREATE TABLE DocumentoDetalle (
@@ -267,7 +269,9 @@ CREATE TABLE DocumentoDetalleRetencion (
     PorcentajeRetencionIngresado DECIMAL,
     TotalRetencion DECIMAL,
     UsuarioCreacion TEXT,
-    UsuarioModificacion TEXT
+    UsuarioModificacion TEXT,
+    FechaEliminacion DATETIME,
+    UsuarioEliminacion TEXT
 );
 
 CREATE TABLE DocumentoFacturaReembolsoCabecera (
@@ -699,7 +703,9 @@ CREATE TABLE PorcentajeCodigoRetencion (
     Activo INTEGER,
     IdCodigoRetencion INTEGER,
     EsValorMaximo INTEGER,
-    Porcentaje DECIMAL
+    Porcentaje DECIMAL,
+    AplicaDesde DATETIME,
+    AplicaHasta DATETIME
 );
 
 CREATE TABLE Producto (
@@ -930,3 +936,29 @@ INSERT INTO UnidadMedida (IdUnidadMedida, Activo, Nombre, Codigo) VALUES (1, 1, 
 INSERT INTO TipoArticulo (IdTipoArticulo, Activo, Nombre, CodigoArticulo) VALUES (1, 1, 'Bien', 'B'), (2, 1, 'Servicio', 'S');
 INSERT INTO TipoIdentificacion (IdTipoIdentificacion, Activo, Descripcion) VALUES
     (1, 1, 'Ruc'), (2, 1, 'Cedula'), (3, 1, 'Pasaporte'), (4, 1, 'Venta a consumidor final');
+INSERT INTO TipoDocumento (IdTipoDocumento, Activo, Codigo, DocumentoSri, FechaCreacion, IdEmpresa, Nombre, SecuenciaDocumento, UsuarioCreacion) VALUES
+    (6, 1, '07', 1, '2024-01-01 00:00:00', 0, 'Comprobante de retención', 1, 'SYSTEM');
+INSERT INTO TipoRetencion (IdTipoRetencion, Activo, Tipo) VALUES (1, 1, 'Impuesto a la Renta'), (2, 1, 'IVA');
+INSERT INTO CodigoRetencion (IdCodigoRetencion, Activo, DescripcionRetencion, FechaCreacion, IdTipoRetencion, Codigo) VALUES
+    (1, 1, 'Honorarios profesionales y demás pagos por servicios relacionados con el título profesional', '2015-01-01 00:00:00', 1, '303'),
+    (2, 1, 'Servicios predomina el intelecto no relacionados con el título profesional', '2015-01-01 00:00:00', 1, '304'),
+    (3, 1, 'Transferencia de bienes muebles de naturaleza corporal', '2015-01-01 00:00:00', 1, '312'),
+    (4, 1, 'Dividendos distribuidos a personas naturales residentes', '2015-01-01 00:00:00', 1, '327'),
+    (5, 1, 'Otras compras de bienes y servicios no sujetas a retención', '2015-01-01 00:00:00', 1, '332'),
+    (6, 1, 'Retención del 10% del IVA', '2015-01-01 00:00:00', 2, '9'),
+    (7, 1, 'Retención del 20% del IVA', '2015-01-01 00:00:00', 2, '10'),
+    (8, 1, 'Retención del 30% del IVA', '2015-01-01 00:00:00', 2, '1'),
+    (9, 1, 'Retención del 70% del IVA', '2015-01-01 00:00:00', 2, '2'),
+    (10, 1, 'Retención del 100% del IVA', '2015-01-01 00:00:00', 2, '3');
+INSERT INTO PorcentajeCodigoRetencion (IdPorcentajeCodigoRetencion, Activo, IdCodigoRetencion, EsValorMaximo, Porcentaje, AplicaDesde, AplicaHasta) VALUES
+    (1, 1, 1, 0, 0.10, '2015-01-01 00:00:00', NULL),
+    (2, 1, 2, 0, 0.08, '2015-01-01 00:00:00', NULL),
+    (3, 1, 3, 0, 0.01, '2015-01-01 00:00:00', '2022-12-31 00:00:00'),
+    (4, 1, 3, 0, 0.0175, '2023-01-01 00:00:00', NULL),
+    (5, 1, 4, 1, 0.25, '2015-01-01 00:00:00', NULL),
+    (6, 1, 5, 0, 0, '2015-01-01 00:00:00', NULL),
+    (7, 1, 6, 0, 0.10, '2015-01-01 00:00:00', NULL),
+    (8, 1, 7, 0, 0.20, '2015-01-01 00:00:00', NULL),
+    (9, 1, 8, 0, 0.30, '2015-01-01 00:00:00', NULL),
+    (10, 1, 9, 0, 0.70, '2015-01-01 00:00:00', NULL),
+    (11, 1, 10, 0, 1, '2015-01-01 00:00:00', NULL);

@@ -8,7 +8,7 @@ namespace Jalvotec.Models
         public string ClaveAccesoXML { get; set; }
         public string CodVendedor { get; set; }
         public string Descripcion { get; set; }
-        public int DiasCredito { get; set; }
+        public int? DiasCredito { get; set; }
         public string DireccionMatriz { get; set; }
         public string DireccionSucursal { get; set; }
         public bool DocAnulado { get; set; }
@@ -19,11 +19,11 @@ namespace Jalvotec.Models
         public bool? DocRecibido { get; set; }
         public bool? DocRide { get; set; }
         public bool? DocXmlGenerado { get; set; }
-        public string ErroresDocumentos { get; set; }
+        public List<ErroresDocumentosRetenciones> ErroresDocumentos { get; set; } = new List<ErroresDocumentosRetenciones>();
         public bool Exitoso { get; set; }
-        public DateTime FechaAnulacion { get; set; }
+        public DateTime? FechaAnulacion { get; set; }
         public DateTime? FechaEmision { get; set; }
-        public DateTime FechaEmisionDocumentoObjetoRetencio { get; set; }
+        public DateTime? FechaEmisionDocumentoObjetoRetencio { get; set; }
         public DateTime FechaRegistro { get; set; }
         public long IdDocumentoCabeceraRetencion { get; set; }
         public long? IdEmpresa { get; set; }
@@ -33,10 +33,10 @@ namespace Jalvotec.Models
         public long? IdTipoDocumento { get; set; }
         public long? IdTipoDocumentoModificado { get; set; }
         public long? IdTipoDocumentoObjetoRetencion { get; set; }
-        public long IdTiposEmision { get; set; }
+        public long? IdTiposEmision { get; set; }
         public string Info1Direccion { get; set; }
         public string Info2Email { get; set; }
-        public string Items { get; set; }
+        public List<ItemDocumentoDetalleRetencionModel> Items { get; set; } = new List<ItemDocumentoDetalleRetencionModel>();
         public string Mensaje { get; set; }
         public string MensajeErrorCorreoEnviado { get; set; }
         public string MensajeErrorDocAutorizado { get; set; }
@@ -45,10 +45,10 @@ namespace Jalvotec.Models
         public string MensajeErrorDocXmlGenerado { get; set; }
         public string MensajeErrorocFirmado { get; set; }
         public string NombrePersona { get; set; }
-        public string NumAnio { get; set; }
+        public int NumAnio { get; set; }
         public string NumAutorizacionDOcumentoObjetoRetencion { get; set; }
         public string NumDocumento { get; set; }
-        public string NumMes { get; set; }
+        public int NumMes { get; set; }
         public string NumSecuencialDocObjetoRetencion { get; set; }
         public string PeriodoFiscal { get; set; }
         public string Secuencial { get; set; }

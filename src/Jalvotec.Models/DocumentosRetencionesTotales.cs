@@ -1,12 +1,11 @@
 using System;
 using System.Collections.Generic;
+using Jalvotec.Logic.General;
 
 namespace Jalvotec.Models
 {
-    public class DocumentosRetencionesTotales
+    public class DocumentosRetencionesTotales : ModeloBaseRespuesta
     {
-        public bool Exitoso { get; set; }
-        public string Mensaje { get; set; }
         public decimal TotalRetenido { get; set; }
     }
 }

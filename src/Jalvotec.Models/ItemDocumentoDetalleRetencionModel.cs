@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Jalvotec.Models.General;
 
 namespace Jalvotec.Models
 {
@@ -7,7 +8,7 @@ namespace Jalvotec.Models
     {
         public decimal BaseImponible { get; set; }
         public string CodigoRetencion { get; set; }
-        public string Codigos { get; set; }
+        public List<CodigoRetencionModel> Codigos { get; set; }
         public string DescripcionCodigo { get; set; }
         public long IdCodigoRetencion { get; set; }
         public long IdDocumentoRetencion { get; set; }
@@ -17,5 +18,7 @@ namespace Jalvotec.Models
         public decimal PorcentajeSeleccionado { get; set; }
         public string TipoSeleccion { get; set; }
         public decimal TotalRetenido { get; set; }
+        public string Descripcion { get; set; }
+        public long IdDocumentoDetalleRetencion { get; set; }
     }
 }

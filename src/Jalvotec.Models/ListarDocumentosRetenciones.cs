@@ -5,6 +5,6 @@ namespace Jalvotec.Models
 {
     public class ListarDocumentosRetenciones
     {
-        public string Retenciones { get; set; }
+        public List<DocumentoRetencionModel> Retenciones { get; set; }
     }
 }

@@ -1,13 +1,12 @@
 using System;
 using System.Collections.Generic;
+using Jalvotec.Logic.General;
 
 namespace Jalvotec.Models
 {
-    public class PeticionPorcentajeCodigoModel
+    public class PeticionPorcentajeCodigoModel : ModeloBaseRespuesta
     {
-        public bool CalculoSiHayBase { get; set; }
-        public bool Exitoso { get; set; }
-        public string Mensaje { get; set; }
+        public string CalculoSiHayBase { get; set; }
         public decimal Porcentaje { get; set; }
     }
 }

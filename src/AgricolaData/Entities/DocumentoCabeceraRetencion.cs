@@ -11,7 +11,7 @@ namespace AgricolaData.Entities
         public string ClaveAccesoXML { get; set; }
         public string CodVendedor { get; set; }
         public string Descripcion { get; set; }
-        public int DiasCredito { get; set; }
+        public int? DiasCredito { get; set; }
         public string DireccionMatriz { get; set; }
         public string DireccionSucursal { get; set; }
         public bool DocAnulado { get; set; }
@@ -21,7 +21,7 @@ namespace AgricolaData.Entities
         public bool DocRecibido { get; set; }
         public bool DocRide { get; set; }
         public bool DocXmlGenerado { get; set; }
-        public DateTime FechaCreacion { get; set; }
+        public DateTime? FechaCreacion { get; set; }
         public DateTime? FechaEmision { get; set; }
         public DateTime? FechaEmisionDocumentoObjetoRetencio { get; set; }
         public DateTime? FechaModificacion { get; set; }
@@ -47,8 +47,12 @@ namespace AgricolaData.Entities
         public string NumSecuencialDocObjetoRetencion { get; set; }
         public string PeriodoFiscal { get; set; }
         public string Secuencial { get; set; }
-        public decimal TotalValorRetenido { get; set; }
+        public decimal? TotalValorRetenido { get; set; }
         public string UsuarioCreacion { get; set; }
         public string UsuarioModificacion { get; set; }
+        public DateTime? FechaAnulacion { get; set; }
+        public bool DocCobrado { get; set; }
+        public virtual Empresa Empresa { get; set; }
+        public virtual Persona Persona { get; set; }
     }
 }

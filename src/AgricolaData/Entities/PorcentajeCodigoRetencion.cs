@@ -11,5 +11,7 @@ namespace AgricolaData.Entities
         public long IdCodigoRetencion { get; set; }
         public bool EsValorMaximo { get; set; }
         public decimal Porcentaje { get; set; }
+        public DateTime? AplicaDesde { get; set; }
+        public DateTime? AplicaHasta { get; set; }
     }
 }

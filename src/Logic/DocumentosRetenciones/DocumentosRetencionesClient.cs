@@ -1133,7 +1133,7 @@ namespace Jalvotec.Logic.DocumentosRetenciones
             var registrationTransaction = _context.Database.BeginTransaction();
             try
             {
-                var registro = _context.DocumentoGuiaRemisionCabeceras.Find(id);
+                var registro = _context.DocumentoCabeceraRetenciones.Find(id);
                 registro.DocAnulado = true;
                 registro.FechaAnulacion = DateTime.Now;
                 registro.UsuarioModificacion = this._currentUser.Identity.Name;
