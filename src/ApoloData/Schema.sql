@@ -948,7 +948,7 @@ INSERT INTO TipoArticulo (IdTipoArticulo, Activo, Nombre, CodigoArticulo) VALUES
 INSERT INTO TipoIdentificacion (IdTipoIdentificacion, Activo, Descripcion) VALUES
     (1, 1, 'Ruc'), (2, 1, 'Cedula'), (3, 1, 'Pasaporte'), (4, 1, 'Venta a consumidor final');
 INSERT INTO TipoDocumento (IdTipoDocumento, Activo, Codigo, DocumentoSri, FechaCreacion, IdEmpresa, Nombre, SecuenciaDocumento, UsuarioCreacion) VALUES
-    (6, 1, '06', 1, '2024-01-01 00:00:00', 0, 'Guía de remisión', 1, 'SYSTEM');
+    (7, 1, '06', 1, '2024-01-01 00:00:00', 0, 'Guía de remisión', 1, 'SYSTEM'),
     (6, 1, '07', 1, '2024-01-01 00:00:00', 0, 'Comprobante de retención', 1, 'SYSTEM');
 INSERT INTO TipoRetencion (IdTipoRetencion, Activo, Tipo) VALUES (1, 1, 'Impuesto a la Renta'), (2, 1, 'IVA');
 INSERT INTO CodigoRetencion (IdCodigoRetencion, Activo, DescripcionRetencion, FechaCreacion, IdTipoRetencion, Codigo) VALUES
