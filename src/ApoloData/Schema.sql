@@ -160,7 +160,7 @@ CREATE TABLE DocumentoCabeceraLiquidacion (
     MensajeErrorDocRide TEXT,
     MensajeErrorDocXmlGenerado TEXT,
     MensajeErrorocFirmado TEXT,
-    NumDocumento TEXT,
+    NumDocumento INTEGER,
     PorcentajeDescuento DECIMAL,
     Secuencial TEXT,
     UsuarioCreacion TEXT,
@@ -251,7 +251,9 @@ CREATE TABLE DocumentoDetalleLiquidacion (
     Total DECIMAL,
     UsuarioCreacion TEXT,
     UsuarioModificacion TEXT,
-    ValorDescuento DECIMAL
+    ValorDescuento DECIMAL,
+    FechaEliminacion DATETIME,
+    UsuarioEliminacion TEXT
 );
 
 CREATE TABLE DocumentoDetalleRetencion (
@@ -930,3 +932,5 @@ INSERT INTO UnidadMedida (IdUnidadMedida, Activo, Nombre, Codigo) VALUES (1, 1, 
 INSERT INTO TipoArticulo (IdTipoArticulo, Activo, Nombre, CodigoArticulo) VALUES (1, 1, 'Bien', 'B'), (2, 1, 'Servicio', 'S');
 INSERT INTO TipoIdentificacion (IdTipoIdentificacion, Activo, Descripcion) VALUES
     (1, 1, 'Ruc'), (2, 1, 'Cedula'), (3, 1, 'Pasaporte'), (4, 1, 'Venta a consumidor final');
+INSERT INTO TipoDocumento (IdTipoDocumento, Activo, Codigo, DocumentoSri, FechaCreacion, IdEmpresa, Nombre, SecuenciaDocumento, UsuarioCreacion) VALUES
+    (3, 1, '03', 1, '2024-01-01 00:00:00', 0, 'Liquidación de compra de bienes o servicios', 1, 'SYSTEM');

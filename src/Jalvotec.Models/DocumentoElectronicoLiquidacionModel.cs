@@ -8,14 +8,14 @@ namespace Jalvotec.Models
         public string ClaveAccesoXML { get; set; }
         public string CodVendedor { get; set; }
         public decimal ComprobantevIvatotal { get; set; }
-        public decimal? ComprobantevSubSinImpuesto { get; set; }
+        public decimal ComprobantevSubSinImpuesto { get; set; }
         public decimal ComprobantevSubtotal { get; set; }
         public decimal ComprobantevSubtotal0 { get; set; }
-        public decimal? ComprobantevSubtotal12 { get; set; }
+        public decimal ComprobantevSubtotal12 { get; set; }
         public decimal? ComprobantevSubtotalNoIva { get; set; }
         public decimal ComprobantevTotal { get; set; }
         public string Descripcion { get; set; }
-        public int DiasCredito { get; set; }
+        public int? DiasCredito { get; set; }
         public string DireccionMatriz { get; set; }
         public string DireccionSucursal { get; set; }
         public bool DocAnulado { get; set; }
@@ -26,11 +26,11 @@ namespace Jalvotec.Models
         public bool? DocRecibido { get; set; }
         public bool? DocRide { get; set; }
         public bool? DocXmlGenerado { get; set; }
-        public string ErroresDocumentos { get; set; }
+        public List<ErroresDocumentosLiquidacion> ErroresDocumentos { get; set; } = new List<ErroresDocumentosLiquidacion>();
         public bool Exitoso { get; set; }
-        public DateTime FechaAnulacion { get; set; }
-        public DateTime FechaCobro { get; set; }
-        public DateTime? FechaEmision { get; set; }
+        public DateTime? FechaAnulacion { get; set; }
+        public DateTime? FechaCobro { get; set; }
+        public DateTime FechaEmision { get; set; }
         public DateTime FechaRegistro { get; set; }
         public long IdDocumentoCabeceraLiquidacion { get; set; }
         public long? IdEmpresa { get; set; }
@@ -41,7 +41,7 @@ namespace Jalvotec.Models
         public long? IdTipoDocumento { get; set; }
         public string Info1Direccion { get; set; }
         public string Info2Email { get; set; }
-        public string Items { get; set; }
+        public List<ItemDocumentoCabeceraLiquidacionModel> Items { get; set; } = new List<ItemDocumentoCabeceraLiquidacionModel>();
         public string Mensaje { get; set; }
         public string MensajeErrorCorreoEnviado { get; set; }
         public string MensajeErrorDocAutorizado { get; set; }
@@ -51,10 +51,10 @@ namespace Jalvotec.Models
         public string MensajeErrorocFirmado { get; set; }
         public string NombrePersona { get; set; }
         public string NombreTipoDocumento { get; set; }
-        public string NumDocumento { get; set; }
+        public int? NumDocumento { get; set; }
         public int NumeroDecimales { get; set; }
         public decimal? PorcentajeDescuento { get; set; }
-        public decimal PorcentajeIVA { get; set; }
+        public string PorcentajeIVA { get; set; }
         public string Secuencial { get; set; }
         public string TipoDocumento { get; set; }
         public decimal TotalDescuento { get; set; }

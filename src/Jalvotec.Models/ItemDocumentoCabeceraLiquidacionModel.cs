@@ -9,14 +9,15 @@ namespace Jalvotec.Models
         public decimal Descuento { get; set; }
         public DateTime Fecha { get; set; }
         public long IdDocumentoCabeceraLiquidacion { get; set; }
-        public long IdDocumentoDetalleLiquidacion { get; set; }
+        public long? IdDocumentoDetalleLiquidacion { get; set; }
         public long? IdProducto { get; set; }
         public string NombreProducto { get; set; }
         public decimal Precio { get; set; }
-        public bool? PrecioManual { get; set; }
+        public decimal? PrecioManual { get; set; }
         public decimal Subtotal { get; set; }
         public bool TienePrecioManual { get; set; }
         public decimal Total { get; set; }
         public decimal? ValorDescuento { get; set; }
+        public string Descripcion { get; set; }
     }
 }

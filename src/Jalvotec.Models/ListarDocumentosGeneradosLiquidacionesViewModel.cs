@@ -5,6 +5,6 @@ namespace Jalvotec.Models
 {
     public class ListarDocumentosGeneradosLiquidacionesViewModel
     {
-        public string Documentos { get; set; }
+        public List<DocumentoElectronicoLiquidacionModel> Documentos { get; set; }
     }
 }

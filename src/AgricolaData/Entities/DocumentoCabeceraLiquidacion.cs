@@ -12,18 +12,18 @@ namespace AgricolaData.Entities
         public string CodVendedor { get; set; }
         public decimal ComprobantevDescuentoTotal { get; set; }
         public decimal ComprobantevIvatotal { get; set; }
-        public decimal ComprobantevSubSinImpuesto { get; set; }
+        public decimal? ComprobantevSubSinImpuesto { get; set; }
         public decimal ComprobantevSubtotal { get; set; }
         public decimal ComprobantevSubtotal0 { get; set; }
-        public decimal ComprobantevSubtotal12 { get; set; }
+        public decimal? ComprobantevSubtotal12 { get; set; }
         public decimal ComprobantevSubtotalNoIva { get; set; }
         public decimal ComprobantevTotal { get; set; }
         public string Descripcion { get; set; }
-        public int DiasCredito { get; set; }
+        public int? DiasCredito { get; set; }
         public string DireccionMatriz { get; set; }
         public string DireccionSucursal { get; set; }
         public bool DocAnulado { get; set; }
-        public bool DocAutorizado { get; set; }
+        public bool? DocAutorizado { get; set; }
         public bool DocCobrado { get; set; }
         public bool DocEnviar { get; set; }
         public bool DocFirmado { get; set; }
@@ -34,7 +34,7 @@ namespace AgricolaData.Entities
         public DateTime? FechaAnulacion { get; set; }
         public DateTime? FechaCobrado { get; set; }
         public DateTime? FechaCreacion { get; set; }
-        public DateTime? FechaEmision { get; set; }
+        public DateTime FechaEmision { get; set; }
         public DateTime? FechaModificacion { get; set; }
         public DateTime? FechaVencimiento { get; set; }
         public long IdEmpresa { get; set; }
@@ -51,9 +51,9 @@ namespace AgricolaData.Entities
         public string MensajeErrorDocRide { get; set; }
         public string MensajeErrorDocXmlGenerado { get; set; }
         public string MensajeErrorocFirmado { get; set; }
-        public string NumDocumento { get; set; }
+        public int? NumDocumento { get; set; }
         public virtual Persona Persona { get; set; }
-        public decimal PorcentajeDescuento { get; set; }
+        public decimal? PorcentajeDescuento { get; set; }
         public string Secuencial { get; set; }
         public virtual TipoDocumento TipoDocumento { get; set; }
         public string UsuarioCreacion { get; set; }

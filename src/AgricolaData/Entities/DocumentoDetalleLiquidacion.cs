@@ -13,7 +13,7 @@ namespace AgricolaData.Entities
         public string DetalleDocumento { get; set; }
         public DateTime FechaCreacion { get; set; }
         public DateTime? FechaModificacion { get; set; }
-        public long? IdDocumentoCabeceraLiquidacion { get; set; }
+        public long IdDocumentoCabeceraLiquidacion { get; set; }
         public long? IdProducto { get; set; }
         public long? IdUnidadMedida { get; set; }
         public decimal Precio { get; set; }
@@ -22,6 +22,8 @@ namespace AgricolaData.Entities
         public decimal Total { get; set; }
         public string UsuarioCreacion { get; set; }
         public string UsuarioModificacion { get; set; }
-        public decimal ValorDescuento { get; set; }
+        public decimal? ValorDescuento { get; set; }
+        public DateTime? FechaEliminacion { get; set; }
+        public string UsuarioEliminacion { get; set; }
     }
 }

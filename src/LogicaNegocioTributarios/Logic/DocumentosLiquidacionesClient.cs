@@ -7,12 +7,9 @@ using System.Net.Mail;
 using System.Net.Mime;
 using System.Security.Principal;
 using System.Web;
-using System.Web.Mvc;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using Jalvotec.Logic.Catalogos;
 using AgricolaData.Entities;
-using AgricolaData.Util;
 using Jalvotec.Logic.General;
 using Jalvotec.Logic.Services;
 using Jalvotec.Models;
@@ -20,9 +17,7 @@ using Microsoft.AspNet.Identity;
 using NLog;
 using Formatting = System.Xml.Formatting;
 
-using static AgricolaData.Util.Util;
 
-using XadesNetClient = Jalvotec.Logic.Utils.XadesNetClient;
 
 
 namespace Jalvotec.Logic
@@ -1360,7 +1355,7 @@ namespace Jalvotec.Logic
             }
         }
 
-        public RegistroPersonaRespuestaModel CrearPersona(AgricolaData.ViewModel.ItemPersonaViewModel modelo)
+        public RegistroPersonaRespuestaModel CrearPersona(ItemPersonaViewModel modelo)
         {
             try
             {
