@@ -160,7 +160,7 @@ CREATE TABLE DocumentoCabeceraLiquidacion (
     MensajeErrorDocRide TEXT,
     MensajeErrorDocXmlGenerado TEXT,
     MensajeErrorocFirmado TEXT,
-    NumDocumento TEXT,
+    NumDocumento INTEGER,
     PorcentajeDescuento DECIMAL,
     Secuencial TEXT,
     UsuarioCreacion TEXT,
@@ -253,7 +253,9 @@ CREATE TABLE DocumentoDetalleLiquidacion (
     Total DECIMAL,
     UsuarioCreacion TEXT,
     UsuarioModificacion TEXT,
-    ValorDescuento DECIMAL
+    ValorDescuento DECIMAL,
+    FechaEliminacion DATETIME,
+    UsuarioEliminacion TEXT
 );
 
 CREATE TABLE DocumentoDetalleRetencion (
@@ -974,3 +976,4 @@ INSERT INTO PorcentajeCodigoRetencion (IdPorcentajeCodigoRetencion, Activo, IdCo
     (9, 1, 8, 0, 0.30, '2015-01-01 00:00:00', NULL),
     (10, 1, 9, 0, 0.70, '2015-01-01 00:00:00', NULL),
     (11, 1, 10, 0, 1, '2015-01-01 00:00:00', NULL);
+    (3, 1, '03', 1, '2024-01-01 00:00:00', 0, 'Liquidación de compra de bienes o servicios', 1, 'SYSTEM');
