@@ -781,7 +781,9 @@ CREATE TABLE ProformaDetalle (
     Total DECIMAL,
     UsuarioCreacion TEXT,
     UsuarioModificacion TEXT,
-    ValorDescuento DECIMAL
+    ValorDescuento DECIMAL,
+    FechaEliminacion DATETIME,
+    UsuarioEliminacion TEXT
 );
 
 CREATE TABLE PuntoVenta (
@@ -930,3 +932,5 @@ INSERT INTO UnidadMedida (IdUnidadMedida, Activo, Nombre, Codigo) VALUES (1, 1, 
 INSERT INTO TipoArticulo (IdTipoArticulo, Activo, Nombre, CodigoArticulo) VALUES (1, 1, 'Bien', 'B'), (2, 1, 'Servicio', 'S');
 INSERT INTO TipoIdentificacion (IdTipoIdentificacion, Activo, Descripcion) VALUES
     (1, 1, 'Ruc'), (2, 1, 'Cedula'), (3, 1, 'Pasaporte'), (4, 1, 'Venta a consumidor final');
+INSERT INTO TipoDocumento (IdTipoDocumento, Activo, Codigo, DocumentoSri, FechaCreacion, IdEmpresa, Nombre, SecuenciaDocumento, UsuarioCreacion) VALUES
+    (20, 1, 'PRO', 1, '2024-01-01 00:00:00', 0, 'Proforma', 1, 'SYSTEM');

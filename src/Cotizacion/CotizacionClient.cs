@@ -1,7 +1,6 @@
 using AgricolaData;
 using AgricolaData.Entities;
 using Microsoft.AspNet.Identity;
-using Jalvotec.Logic.Catalogos;
 using Jalvotec.Logic.General;
 using Jalvotec.Models;
 using Jalvotec.Models.General;
@@ -14,11 +13,8 @@ using System.Linq;
 using System.Security.Principal;
 using System.Web;
 using System.Web.Configuration;
-using static Jalvotec.Models.Constantes;
-using static Jalvotec.Logic.General.DocumentosXMLClient;
 using System.Data.SqlClient;
 using NLog;
-using Jalvotec.Models.Contabilidad;
 
 namespace Jalvotec.Logic.Cotizacion
 {

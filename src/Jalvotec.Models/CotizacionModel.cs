@@ -30,13 +30,16 @@ namespace Jalvotec.Models
         public long? IdTipoDocumento { get; set; }
         public string Info1Direccion { get; set; }
         public string Info2Email { get; set; }
-        public string Items { get; set; }
+        public List<ItemCotizacionCabeceraModel> Items { get; set; }
         public string Mensaje { get; set; }
         public string NombrePersona { get; set; }
         public string NumDocumento { get; set; }
-        public decimal? PorcentajeDescuento { get; set; }
+        public decimal PorcentajeDescuento { get; set; }
         public string Secuencial { get; set; }
         public string TipoDocumento { get; set; }
         public decimal TotalDescuento { get; set; }
+        public bool? DocAutorizado { get; set; }
+        public bool DocAnulado { get; set; }
+        public bool DocCobrado { get; set; }
     }
 }

@@ -5,6 +5,6 @@ namespace Jalvotec.Models
 {
     public class ListarCotizacionesGeneradasViewModel
     {
-        public string Cotizaciones { get; set; }
+        public List<CotizacionModel> Cotizaciones { get; set; }
     }
 }

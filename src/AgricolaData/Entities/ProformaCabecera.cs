@@ -16,16 +16,16 @@ namespace AgricolaData.Entities
         public decimal ComprobantevSubSinImpuesto { get; set; }
         public decimal ComprobantevSubtotal { get; set; }
         public decimal ComprobantevSubtotal0 { get; set; }
-        public decimal ComprobantevSubtotal12 { get; set; }
-        public decimal ComprobantevSubtotal5 { get; set; }
-        public decimal ComprobantevSubtotal8 { get; set; }
+        public decimal? ComprobantevSubtotal12 { get; set; }
+        public decimal? ComprobantevSubtotal5 { get; set; }
+        public decimal? ComprobantevSubtotal8 { get; set; }
         public decimal ComprobantevSubtotalNoIva { get; set; }
         public decimal ComprobantevTotal { get; set; }
         public string Descripcion { get; set; }
-        public int DiasCredito { get; set; }
+        public int? DiasCredito { get; set; }
         public string DireccionMatriz { get; set; }
         public string DireccionSucursal { get; set; }
-        public DateTime FechaCreacion { get; set; }
+        public DateTime? FechaCreacion { get; set; }
         public DateTime? FechaEmision { get; set; }
         public DateTime? FechaModificacion { get; set; }
         public DateTime? FechaVencimiento { get; set; }
@@ -42,5 +42,8 @@ namespace AgricolaData.Entities
         public string Secuencial { get; set; }
         public string UsuarioCreacion { get; set; }
         public string UsuarioModificacion { get; set; }
+        public virtual Empresa Empresa { get; set; }
+        public virtual Persona Persona { get; set; }
+        public virtual TipoDocumento TipoDocumento { get; set; }
     }
 }

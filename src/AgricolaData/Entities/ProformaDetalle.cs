@@ -14,7 +14,7 @@ namespace AgricolaData.Entities
         public DateTime FechaCreacion { get; set; }
         public DateTime? FechaModificacion { get; set; }
         public long? IdProducto { get; set; }
-        public long? IdProformaCabecera { get; set; }
+        public long IdProformaCabecera { get; set; }
         public long? IdUnidadMedida { get; set; }
         public decimal Precio { get; set; }
         public decimal SubTotal { get; set; }
@@ -22,5 +22,8 @@ namespace AgricolaData.Entities
         public string UsuarioCreacion { get; set; }
         public string UsuarioModificacion { get; set; }
         public decimal ValorDescuento { get; set; }
+        public virtual Producto Producto { get; set; }
+        public DateTime? FechaEliminacion { get; set; }
+        public string UsuarioEliminacion { get; set; }
     }
 }
