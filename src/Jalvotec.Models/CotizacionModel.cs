@@ -30,7 +30,7 @@ namespace Jalvotec.Models
         public long? IdTipoDocumento { get; set; }
         public string Info1Direccion { get; set; }
         public string Info2Email { get; set; }
-        public List<ItemCotizacionCabeceraModel> Items { get; set; }
+        public List<ItemCotizacionCabeceraModel> Items { get; set; } = new List<ItemCotizacionCabeceraModel>();
         public string Mensaje { get; set; }
         public string NombrePersona { get; set; }
         public string NumDocumento { get; set; }
