@@ -800,7 +800,9 @@ CREATE TABLE ProformaDetalle (
     Total DECIMAL,
     UsuarioCreacion TEXT,
     UsuarioModificacion TEXT,
-    ValorDescuento DECIMAL
+    ValorDescuento DECIMAL,
+    FechaEliminacion DATETIME,
+    UsuarioEliminacion TEXT
 );
 
 CREATE TABLE PuntoVenta (
@@ -977,3 +979,4 @@ INSERT INTO PorcentajeCodigoRetencion (IdPorcentajeCodigoRetencion, Activo, IdCo
     (10, 1, 9, 0, 0.70, '2015-01-01 00:00:00', NULL),
     (11, 1, 10, 0, 1, '2015-01-01 00:00:00', NULL);
     (3, 1, '03', 1, '2024-01-01 00:00:00', 0, 'Liquidación de compra de bienes o servicios', 1, 'SYSTEM');
+    (20, 1, 'PRO', 1, '2024-01-01 00:00:00', 0, 'Proforma', 1, 'SYSTEM');
