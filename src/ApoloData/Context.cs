@@ -30,7 +30,7 @@ namespace ApoloData
         {
             string archivo = ConfigurationManager.AppSettings["BaseDatos"] ?? "Jalvotec.db";
             bool nueva = !File.Exists(archivo);
-            var conexion = new SQLiteConnection("Data Source=" + archivo + ";BinaryGUID=False");
+            var conexion = new SQLiteConnection("Data Source=" + archivo + ";BinaryGUID=False;Journal Mode=Wal;Default IsolationLevel=ReadCommitted");
             if (nueva)
             {
                 using (var schema = new StreamReader(typeof(Context).Assembly.GetManifestResourceStream("ApoloData.Schema.sql")))

@@ -17,6 +17,10 @@ namespace Jalvotec.Logic.Tests
 
         protected BaseDatosPrueba()
         {
+            // Clients of the previous test may still hold their connection (the web application never disposes them):
+            // close them before the file goes, so none of them removes the new database's write-ahead log when it closes.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             File.Delete(ConfigurationManager.AppSettings["BaseDatos"]);
             using (var context = new ApoloData.Context())
             {

@@ -10,7 +10,7 @@ namespace AgricolaData.ViewModel
         public string Direccion { get; set; }
         public bool? EsAgenteRetencion { get; set; }
         public bool? EsContribuyenteEspecial { get; set; }
-        public bool Exitoso { get; set; }
+        public bool Exitoso { get; set; } = true;
         public bool Extranjero { get; set; }
         public long? IdEmpresa { get; set; }
         public long? IdPersona { get; set; }

@@ -8,7 +8,7 @@ namespace AgricolaData.ViewModel
         public string Codigo { get; set; }
         public string CodigoAuxiliar { get; set; }
         public string Descripcion { get; set; }
-        public bool Exitoso { get; set; }
+        public bool Exitoso { get; set; } = true;
         public long? IdCategoria { get; set; }
         public long? IdEmpresa { get; set; }
         public long IdImpuesto { get; set; }
