@@ -32,7 +32,7 @@ namespace Jalvotec.Logic
         {
             var IdUsuario = IdTransportista;
             var Empresa = _context.Empresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
-            return _context.Transportistas.Where(x => x.Activo && x.IdTransportista == Empresa.IdEmpresa && x.IdTransportista == IdUsuario).Select(c => new RegistrarTransportistaModel
+            return _context.Transportistas.Where(x => x.Activo && x.IdEmpresa == Empresa.IdEmpresa).Select(c => new RegistrarTransportistaModel
             {
                 IdTransportista = c.IdTransportista,
                 RazonSocial = c.RazonSocial,
