@@ -10,10 +10,6 @@ namespace Jalvotec.Models
         public string Mensaje { get; set; }
         public decimal SubtotalItem { get; set; }
         public decimal SubtotalItemIva { get; set; }
-        public string SubtotalItemIva5 { get; set; }
-        public string SubtotalItemIva8 { get; set; }
-        public string SubtotalIva5 { get; set; }
-        public string SubtotalIva8 { get; set; }
         public decimal SubtotalItemIva5 { get; set; }
         public decimal SubtotalItemIva8 { get; set; }
         public decimal SubtotalIva5 { get; set; }

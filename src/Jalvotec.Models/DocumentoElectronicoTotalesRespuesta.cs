@@ -11,14 +11,9 @@ namespace Jalvotec.Models
         public string SubtotalIVA { get; set; }
         public decimal SubtotalItemsCeroIva { get; set; }
         public decimal SubtotalItemsIva { get; set; }
-        public string SubtotalItemsIva5 { get; set; }
-        public string SubtotalItemsIva8 { get; set; }
         public decimal SubtotalItemsMasIva { get; set; }
-        public string SubtotalItemsMasIva5 { get; set; }
-        public string SubtotalItemsMasIva8 { get; set; }
         public decimal SubtotalItemsIva5 { get; set; }
         public decimal SubtotalItemsIva8 { get; set; }
-        public decimal SubtotalItemsMasIva { get; set; }
         public decimal SubtotalItemsMasIva5 { get; set; }
         public decimal SubtotalItemsMasIva8 { get; set; }
         public decimal SubtotalItemsNoGrabaIva { get; set; }
