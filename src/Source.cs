@@ -1,10 +1,6 @@
 using AgricolaData.Entities;
-using AgricolaData.Servicios;
 using Jalvotec.Models;
 using ApoloData;
-using FirmaEC.Util;
-using iTextSharp.text;
-using iTextSharp.text.pdf;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -14,21 +10,15 @@ using System.Net.Mail;
 using System.Net.Mime;
 using System.Web;
 using Jalvotec.Logic.General;
-using Jalvotec.Models.ComercioElectronico;
 using NLog;
 using Jalvotec.Models.General;
 using Newtonsoft.Json;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml.Serialization;
-using RestSharp;
-using Jalvotec.Models.Compras;
 using System.Security.Principal;
 using System.Xml.Schema;
-using BarcodeStandard;
-using Type = BarcodeStandard.Type;
 using System.Drawing.Imaging;
-using System.Web.Mvc;
 
 namespace Jalvotec.Logic
 {

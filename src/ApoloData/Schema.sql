@@ -112,7 +112,9 @@ CREATE TABLE DocumentoCabecera (
     Secuencial TEXT,
     UsuarioCreacion TEXT,
     UsuarioModificacion TEXT,
-    pathDocAutorizado TEXT
+    pathDocAutorizado TEXT,
+    ComprobantevSubtotalExcento DECIMAL,
+    FechaAutorizacion DATETIME
 );
 
 CREATE TABLE DocumentoCabeceraLiquidacion (
@@ -358,7 +360,9 @@ CREATE TABLE DocumentoFacturaReembolsoDetalleComprobante (
     IdImpuesto INTEGER,
     TotalImpuestoReembolso DECIMAL,
     UsuarioCreacion TEXT,
-    UsuarioModificacion TEXT
+    UsuarioModificacion TEXT,
+    FechaEliminacion DATETIME,
+    UsuarioEliminacion TEXT
 );
 
 CREATE TABLE DocumentoGuiaRemisionCabecera (
@@ -832,7 +836,8 @@ CREATE TABLE TipoArticulo (
 
 CREATE TABLE TipoContribuyenteRimpe (
     IdTipoContribuyenteRimpe INTEGER PRIMARY KEY AUTOINCREMENT,
-    Activo INTEGER
+    Activo INTEGER,
+    Descripcion TEXT
 );
 
 CREATE TABLE TipoDocumento (

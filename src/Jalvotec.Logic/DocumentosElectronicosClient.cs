@@ -1,14 +1,9 @@
 using AgricolaData.Entities;
 using ApoloData;
-using Jalvotec.Logic.DocumentosElectronicos;
 using Jalvotec.Logic.General;
-using Jalvotec.Logic.Security;
 using Jalvotec.Logic.Services;
 using Jalvotec.Models;
-using Microsoft.SqlServer.Server;
-using Newtonsoft.Json;
 using NLog;
-using RestSharp;
 using System;
 using System.ComponentModel.Design;
 using System.Data.Entity;

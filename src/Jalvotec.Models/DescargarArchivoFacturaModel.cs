@@ -5,7 +5,7 @@ namespace Jalvotec.Models
 {
     public class DescargarArchivoFacturaModel
     {
-        public string Datos { get; set; }
+        public byte[] Datos { get; set; }
         public string Ruta { get; set; }
     }
 }

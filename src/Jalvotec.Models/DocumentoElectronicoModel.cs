@@ -15,7 +15,7 @@ namespace Jalvotec.Models
         public decimal ComprobantevTotal { get; set; }
         public string CorreoReceptor { get; set; }
         public string Descripcion { get; set; }
-        public int DiasCredito { get; set; }
+        public long DiasCredito { get; set; }
         public string DireccionMatriz { get; set; }
         public string DireccionSucursal { get; set; }
         public bool DocAnulado { get; set; }
@@ -26,13 +26,13 @@ namespace Jalvotec.Models
         public bool? DocRecibido { get; set; }
         public bool? DocRide { get; set; }
         public bool? DocXmlGenerado { get; set; }
-        public string ErroresDocumentos { get; set; }
+        public List<ErroresDocumentos> ErroresDocumentos { get; set; } = new List<ErroresDocumentos>();
         public bool Exitoso { get; set; }
-        public DateTime FechaAnulacion { get; set; }
-        public DateTime FechaCobro { get; set; }
-        public DateTime? FechaEmision { get; set; }
+        public DateTime? FechaAnulacion { get; set; }
+        public DateTime? FechaCobro { get; set; }
+        public DateTime FechaEmision { get; set; }
         public DateTime FechaRegistro { get; set; }
-        public DateTime FechaVencimiento { get; set; }
+        public DateTime? FechaVencimiento { get; set; }
         public long IdDocumentoCabecera { get; set; }
         public long? IdEmpresa { get; set; }
         public long? IdEstablecimiento { get; set; }
@@ -52,7 +52,7 @@ namespace Jalvotec.Models
         public string InformacionAdicional_7 { get; set; }
         public string InformacionAdicional_8 { get; set; }
         public string InformacionAdicional_9 { get; set; }
-        public string Items { get; set; }
+        public List<ItemDocumentCabeceraModel> Items { get; set; } = new List<ItemDocumentCabeceraModel>();
         public string Mensaje { get; set; }
         public string MensajeErrorCorreoEnviado { get; set; }
         public string MensajeErrorDocAutorizado { get; set; }

@@ -11,7 +11,7 @@ namespace Jalvotec.Models
         public long? IdProducto { get; set; }
         public decimal? PorcentajeDescuento { get; set; }
         public decimal Precio { get; set; }
-        public bool? PrecioManual { get; set; }
+        public decimal? PrecioManual { get; set; }
         public bool TienePrecioManual { get; set; }
         public decimal? ValorDescuento { get; set; }
     }

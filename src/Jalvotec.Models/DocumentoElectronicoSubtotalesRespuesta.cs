@@ -5,18 +5,18 @@ namespace Jalvotec.Models
 {
     public class DocumentoElectronicoSubtotalesRespuesta
     {
-        public bool Exitoso { get; set; }
+        public bool Exitoso { get; set; } = true;
         public string ImpuestoAplica { get; set; }
         public string Mensaje { get; set; }
-        public string SubtotalItem { get; set; }
-        public string SubtotalItemIva { get; set; }
-        public string SubtotalItemIva5 { get; set; }
-        public string SubtotalItemIva8 { get; set; }
-        public string SubtotalIva5 { get; set; }
-        public string SubtotalIva8 { get; set; }
-        public string SubtotalNoObjetoIva { get; set; }
-        public string SubtotalSinIva { get; set; }
+        public decimal SubtotalItem { get; set; }
+        public decimal SubtotalItemIva { get; set; }
+        public decimal SubtotalItemIva5 { get; set; }
+        public decimal SubtotalItemIva8 { get; set; }
+        public decimal SubtotalIva5 { get; set; }
+        public decimal SubtotalIva8 { get; set; }
+        public decimal SubtotalNoObjetoIva { get; set; }
+        public decimal SubtotalSinIva { get; set; }
         public string TipoImpuesto { get; set; }
-        public string TotalDescuentoItem { get; set; }
+        public decimal TotalDescuentoItem { get; set; }
     }
 }

@@ -5,19 +5,19 @@ namespace Jalvotec.Models
 {
     public class DocumentoElectronicoTotalesRespuesta
     {
-        public bool Exitoso { get; set; }
+        public bool Exitoso { get; set; } = true;
         public string Mensaje { get; set; }
         public string SimboloIVA { get; set; }
         public string SubtotalIVA { get; set; }
-        public string SubtotalItemsCeroIva { get; set; }
-        public string SubtotalItemsIva { get; set; }
-        public string SubtotalItemsIva5 { get; set; }
-        public string SubtotalItemsIva8 { get; set; }
-        public string SubtotalItemsMasIva { get; set; }
-        public string SubtotalItemsMasIva5 { get; set; }
-        public string SubtotalItemsMasIva8 { get; set; }
-        public string SubtotalItemsNoGrabaIva { get; set; }
+        public decimal SubtotalItemsCeroIva { get; set; }
+        public decimal SubtotalItemsIva { get; set; }
+        public decimal SubtotalItemsIva5 { get; set; }
+        public decimal SubtotalItemsIva8 { get; set; }
+        public decimal SubtotalItemsMasIva { get; set; }
+        public decimal SubtotalItemsMasIva5 { get; set; }
+        public decimal SubtotalItemsMasIva8 { get; set; }
+        public decimal SubtotalItemsNoGrabaIva { get; set; }
         public decimal TotalDescuento { get; set; }
-        public string TotalDocumentoElectronico { get; set; }
+        public decimal TotalDocumentoElectronico { get; set; }
     }
 }

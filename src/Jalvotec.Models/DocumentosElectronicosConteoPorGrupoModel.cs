@@ -5,11 +5,11 @@ namespace Jalvotec.Models
 {
     public class DocumentosElectronicosConteoPorGrupoModel
     {
-        public string NumDocsAnulados { get; set; }
-        public string NumDocsCobrados { get; set; }
-        public string NumDocsEmitidos { get; set; }
-        public string NumDocsErrores { get; set; }
-        public string NumDocsNoEnviados { get; set; }
-        public string NumOrdenesCaducadas { get; set; }
+        public int NumDocsAnulados { get; set; }
+        public int NumDocsCobrados { get; set; }
+        public int NumDocsEmitidos { get; set; }
+        public int NumDocsErrores { get; set; }
+        public int NumDocsNoEnviados { get; set; }
+        public int NumOrdenesCaducadas { get; set; }
     }
 }

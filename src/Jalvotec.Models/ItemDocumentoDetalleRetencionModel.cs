@@ -17,5 +17,7 @@ namespace Jalvotec.Models
         public decimal PorcentajeSeleccionado { get; set; }
         public string TipoSeleccion { get; set; }
         public decimal TotalRetenido { get; set; }
+        public long? IdDocumentoDetalleRetencion { get; set; }
+        public string Comprobante { get; set; }
     }
 }

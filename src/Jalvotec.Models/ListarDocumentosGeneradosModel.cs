@@ -5,6 +5,6 @@ namespace Jalvotec.Models
 {
     public class ListarDocumentosGeneradosModel
     {
-        public string Documentos { get; set; }
+        public List<DocumentoElectronicoModel> Documentos { get; set; } = new List<DocumentoElectronicoModel>();
     }
 }

@@ -6,8 +6,8 @@ namespace Jalvotec.Models
     public class ReporteDocumentoElectronico
     {
         public string ClaveAccesoXML { get; set; }
-        public string DetalleDocumentoElectronico { get; set; }
-        public bool? ImpresionPos { get; set; }
+        public List<ReporteDocumentoElectronicoDetalle> DetalleDocumentoElectronico { get; set; } = new List<ReporteDocumentoElectronicoDetalle>();
+        public bool ImpresionPos { get; set; }
         public string Par_AgenteRetencion { get; set; }
         public string Par_ContenidoInfo1 { get; set; }
         public string Par_ContenidoInfo2 { get; set; }

@@ -5,15 +5,15 @@ namespace Jalvotec.Models
 {
     public class ReporteDocumentoElectronicoDetalle
     {
-        public decimal Cantidad { get; set; }
+        public string Cantidad { get; set; }
         public string CodAuxiliar { get; set; }
         public string CodPrincipal { get; set; }
         public string Descripcion { get; set; }
-        public decimal Descuento { get; set; }
-        public decimal? PorcentajeDescuento { get; set; }
-        public decimal PrecioUnitario { get; set; }
-        public decimal Total { get; set; }
-        public decimal ValorIva0 { get; set; }
-        public decimal ValorIva12 { get; set; }
+        public string Descuento { get; set; }
+        public string PorcentajeDescuento { get; set; }
+        public string PrecioUnitario { get; set; }
+        public string Total { get; set; }
+        public string ValorIva0 { get; set; }
+        public string ValorIva12 { get; set; }
     }
 }

@@ -6,9 +6,9 @@ namespace Jalvotec.Models
     public class ReporteFacturadorDocumentoElectronico
     {
         public string ClaveAccesoXML { get; set; }
-        public string Comprobantes { get; set; }
-        public string DetalleDocumentoElectronico { get; set; }
-        public bool? ImpresionPos { get; set; }
+        public List<ReporteDocumentoElectronicoDetalleComprobantes> Comprobantes { get; set; } = new List<ReporteDocumentoElectronicoDetalleComprobantes>();
+        public List<ReporteDocumentoElectronicoDetalle> DetalleDocumentoElectronico { get; set; } = new List<ReporteDocumentoElectronicoDetalle>();
+        public bool ImpresionPos { get; set; }
         public string Par_AgenteRetencion { get; set; }
         public string Par_ContenidoInfo1 { get; set; }
         public string Par_ContenidoInfo2 { get; set; }

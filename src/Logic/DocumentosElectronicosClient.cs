@@ -1,4 +1,3 @@
-using MelroraData;
 using AgricolaData.Entities;
 using Jalvotec.Models;
 using System;

@@ -12,18 +12,18 @@ namespace AgricolaData.Entities
         public string CodVendedor { get; set; }
         public decimal ComprobantevDescuentoTotal { get; set; }
         public decimal ComprobantevIvatotal { get; set; }
-        public decimal ComprobantevIvatotalIva5 { get; set; }
-        public decimal ComprobantevIvatotalIva8 { get; set; }
-        public decimal ComprobantevSubSinImpuesto { get; set; }
+        public decimal? ComprobantevIvatotalIva5 { get; set; }
+        public decimal? ComprobantevIvatotalIva8 { get; set; }
+        public decimal? ComprobantevSubSinImpuesto { get; set; }
         public decimal ComprobantevSubtotal { get; set; }
         public decimal ComprobantevSubtotal0 { get; set; }
-        public decimal ComprobantevSubtotal12 { get; set; }
-        public decimal ComprobantevSubtotal5 { get; set; }
-        public decimal ComprobantevSubtotalIva8 { get; set; }
-        public decimal ComprobantevSubtotalNoIva { get; set; }
+        public decimal? ComprobantevSubtotal12 { get; set; }
+        public decimal? ComprobantevSubtotal5 { get; set; }
+        public decimal? ComprobantevSubtotalIva8 { get; set; }
+        public decimal? ComprobantevSubtotalNoIva { get; set; }
         public decimal ComprobantevTotal { get; set; }
         public string Descripcion { get; set; }
-        public int DiasCredito { get; set; }
+        public long? DiasCredito { get; set; }
         public string DireccionMatriz { get; set; }
         public string DireccionSucursal { get; set; }
         public bool DocAnulado { get; set; }
@@ -38,10 +38,10 @@ namespace AgricolaData.Entities
         public DateTime? FechaAnulacion { get; set; }
         public DateTime? FechaCobrado { get; set; }
         public DateTime? FechaCreacion { get; set; }
-        public DateTime? FechaEmision { get; set; }
+        public DateTime FechaEmision { get; set; }
         public DateTime? FechaModificacion { get; set; }
         public DateTime? FechaVencimiento { get; set; }
-        public long IdEmpresa { get; set; }
+        public long? IdEmpresa { get; set; }
         public long? IdEmpresaReceptora { get; set; }
         public long? IdEstablecimiento { get; set; }
         public long? IdFormaPago { get; set; }
@@ -58,10 +58,17 @@ namespace AgricolaData.Entities
         public string MensajeErrorDocXmlGenerado { get; set; }
         public string MensajeErrorocFirmado { get; set; }
         public string NumDocumento { get; set; }
-        public decimal PorcentajeDescuento { get; set; }
+        public decimal? PorcentajeDescuento { get; set; }
         public string Secuencial { get; set; }
         public string UsuarioCreacion { get; set; }
         public string UsuarioModificacion { get; set; }
         public string pathDocAutorizado { get; set; }
+        public decimal? ComprobantevSubtotalExcento { get; set; }
+        public DateTime? FechaAutorizacion { get; set; }
+        public virtual Empresa Empresa { get; set; }
+        public virtual Persona Persona { get; set; }
+        public virtual TipoDocumento TipoDocumento { get; set; }
+        public virtual Establecimiento Establecimiento { get; set; }
+        public virtual FormaPago FormaPago { get; set; }
     }
 }

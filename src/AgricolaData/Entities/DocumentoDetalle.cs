@@ -24,6 +24,7 @@ namespace AgricolaData.Entities
         public string UsuarioCreacion { get; set; }
         public string UsuarioEliminacion { get; set; }
         public string UsuarioModificacion { get; set; }
-        public decimal ValorDescuento { get; set; }
+        public decimal? ValorDescuento { get; set; }
+        public virtual DocumentoCabecera DocumentoCabecera { get; set; }
     }
 }

@@ -12,19 +12,19 @@ namespace AgricolaData.Entities
         public string CodVendedor { get; set; }
         public decimal ComprobantevDescuentoTotal { get; set; }
         public decimal ComprobantevIvatotal { get; set; }
-        public decimal ComprobantevIvatotalIva5 { get; set; }
-        public decimal ComprobantevIvatotalIva8 { get; set; }
-        public decimal ComprobantevSubSinImpuesto { get; set; }
+        public decimal? ComprobantevIvatotalIva5 { get; set; }
+        public decimal? ComprobantevIvatotalIva8 { get; set; }
+        public decimal? ComprobantevSubSinImpuesto { get; set; }
         public decimal ComprobantevSubtotal { get; set; }
         public decimal ComprobantevSubtotal0 { get; set; }
-        public decimal ComprobantevSubtotal12 { get; set; }
-        public decimal ComprobantevSubtotal5 { get; set; }
-        public decimal ComprobantevSubtotalExcento { get; set; }
-        public decimal ComprobantevSubtotalIva8 { get; set; }
-        public decimal ComprobantevSubtotalNoIva { get; set; }
+        public decimal? ComprobantevSubtotal12 { get; set; }
+        public decimal? ComprobantevSubtotal5 { get; set; }
+        public decimal? ComprobantevSubtotalExcento { get; set; }
+        public decimal? ComprobantevSubtotalIva8 { get; set; }
+        public decimal? ComprobantevSubtotalNoIva { get; set; }
         public decimal ComprobantevTotal { get; set; }
         public string Descripcion { get; set; }
-        public int DiasCredito { get; set; }
+        public long? DiasCredito { get; set; }
         public string DireccionMatriz { get; set; }
         public string DireccionSucursal { get; set; }
         public bool DocAutorizado { get; set; }
@@ -37,7 +37,7 @@ namespace AgricolaData.Entities
         public string EstablecimientoReembolso { get; set; }
         public DateTime? FechaAutorizacion { get; set; }
         public DateTime FechaCreacion { get; set; }
-        public DateTime? FechaEmision { get; set; }
+        public DateTime FechaEmision { get; set; }
         public DateTime? FechaEmisionDocumentoObjetoRetencio { get; set; }
         public DateTime? FechaVencimiento { get; set; }
         public virtual FormaPago FormaPago { get; set; }
@@ -57,7 +57,7 @@ namespace AgricolaData.Entities
         public string NumAutorizacionDOcumentoObjetoRetencion { get; set; }
         public string NumDocumento { get; set; }
         public virtual Persona Persona { get; set; }
-        public decimal PorcentajeDescuento { get; set; }
+        public decimal? PorcentajeDescuento { get; set; }
         public string ProvReembolso { get; set; }
         public string PuntoEmision { get; set; }
         public string Secuencial { get; set; }

@@ -23,6 +23,6 @@ namespace AgricolaData.Entities
         public decimal Total { get; set; }
         public string UsuarioCreacion { get; set; }
         public string UsuarioModificacion { get; set; }
-        public decimal ValorDescuento { get; set; }
+        public decimal? ValorDescuento { get; set; }
     }
 }

@@ -19,5 +19,7 @@ namespace AgricolaData.Entities
         public decimal TotalImpuestoReembolso { get; set; }
         public string UsuarioCreacion { get; set; }
         public string UsuarioModificacion { get; set; }
+        public DateTime? FechaEliminacion { get; set; }
+        public string UsuarioEliminacion { get; set; }
     }
 }

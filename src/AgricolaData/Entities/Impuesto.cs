@@ -9,7 +9,7 @@ namespace AgricolaData.Entities
         public long IdImpuesto { get; set; }
         public bool Activo { get; set; }
         public string Nombre { get; set; }
-        public decimal Tarifa { get; set; }
+        public decimal? Tarifa { get; set; }
         public string Codigo { get; set; }
     }
 }

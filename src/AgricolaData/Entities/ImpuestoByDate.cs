@@ -16,5 +16,6 @@ namespace AgricolaData.Entities
         public string UsuarioRegistro { get; set; }
         public DateTime? FechaEliminacion { get; set; }
         public string UsuarioEliminacion { get; set; }
+        public virtual Impuesto Impuesto { get; set; }
     }
 }

@@ -14,7 +14,7 @@ namespace AgricolaData.Entities
         public decimal ComprobantevSubSinImpuesto { get; set; }
         public decimal ComprobantevSubtotal { get; set; }
         public decimal ComprobantevSubtotal0 { get; set; }
-        public decimal ComprobantevSubtotal12 { get; set; }
+        public decimal? ComprobantevSubtotal12 { get; set; }
         public decimal ComprobantevSubtotalNoIva { get; set; }
         public decimal ComprobantevTotal { get; set; }
         public string Descripcion { get; set; }

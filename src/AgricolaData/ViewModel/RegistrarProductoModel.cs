@@ -21,6 +21,6 @@ namespace AgricolaData.ViewModel
         public decimal Precio { get; set; }
         public bool? PrecioManual { get; set; }
         public bool ProductoIva { get; set; }
-        public decimal ValorImpuesto { get; set; }
+        public decimal? ValorImpuesto { get; set; }
     }
 }

@@ -3,32 +3,22 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 
-using Base.Infraestructure.Data;
 using AgricolaData.Entities;
 using System.Data.Entity;
 using Jalvotec.Models;
-using AgricolaData.RequestDTO;
 using System.Net.Mime;
 using System.IO;
-using System.Web.UI.WebControls;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 using System.Net.Http;
-using Newtonsoft.Json;
-using RestSharp;
 using System.Net.NetworkInformation;
 using System.Security;
 using AgricolaData.ViewModel;
 using Microsoft.AspNet.Identity;
 using System.Security.Principal;
-using Microsoft.Reporting.WebForms;
-using AgricolaData.Utilitarios;
 using NLog;
-using Newtonsoft.Json.Linq;
-using AgricolaData.JsonModels;
 using String = System.String;
 using System.Data.Common;
-using AgricolaData.ViewModel.Inventario;
 using System.Data;
 
 namespace Jalvotec.Logic

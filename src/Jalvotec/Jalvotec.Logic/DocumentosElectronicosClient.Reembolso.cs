@@ -1,6 +1,4 @@
-using AgricolaData;
 using AgricolaData.Entities;
-using AgricolaData.Logic;
 using Jalvotec.Models;
 using Microsoft.AspNet.Identity;
 using System;

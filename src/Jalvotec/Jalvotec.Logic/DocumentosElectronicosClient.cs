@@ -1,7 +1,4 @@
 using AgricolaData.Entities;
-using Base.Infraestructure.Data;
-using Base.Infraestructure.Exceptions.Account;
-using Base.Infraestructure.Exceptions.Data;
 using Jalvotec.Logic.Services;
 using Jalvotec.Models;
 using Microsoft.AspNet.Identity;

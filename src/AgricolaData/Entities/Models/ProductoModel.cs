@@ -17,6 +17,6 @@ namespace AgricolaData.Entities
         public decimal Precio { get; set; }
         public bool? PrecioManual { get; set; }
         public bool ProductoIva { get; set; }
-        public decimal ValorTarifa { get; set; }
+        public decimal? ValorTarifa { get; set; }
     }
 }

@@ -1,12 +1,8 @@
 using AgricolaData.Entities;
 using Jalvotec.Logic.General;
-using Jalvotec.Logic.Infoibcestraccion;
 using Jalvotec.Logic.Services;
 using Jalvotec.Models;
-using Jalvotec.Models.NotaCreditoDIN;
 using Microsoft.AspNet.Identity;
-using Microsoft.Reporting.WebForms;
-using RestSharp;
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.Data;
@@ -17,14 +13,10 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
 using System.Xml.Serialization;
-using verifactu.Logic;
 using ApoloData;
 using NLog;
-using ApoloData.Extensions;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Web.Mvc;
-using BarcodeStandard;
 using System.Web;
 
 namespace Jalvotec.Logic

@@ -1,16 +1,8 @@
 using System;
 using System.Linq;
-using AgricolaData;
 using AgricolaData.Entities;
-using AgricolaData.Utils.Util;
-using MITyCLibAPI;
-using MITyCLibCert;
-using MITyCLibXADES;
 using Jalvotec.Models;
-using Portafolio.Models;
-using WgardenMovil.Web.Helpers;
 using System.Data.Entity.SqlServer;
-using IdentityUser = AgricolaData.Entities.IdentityUser;
 using System.Data.Entity;
 using Microsoft.AspNet.Identity;
 
