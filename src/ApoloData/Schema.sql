@@ -329,7 +329,7 @@ CREATE TABLE DocumentoFacturaReembolsoCabecera (
 );
 
 CREATE TABLE DocumentoFacturaReembolsoDetalle (
-    IdDocumentoFacturaReembolsoDetalle INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdDocumentoFacturaReembolsoCabeceraDetalle INTEGER PRIMARY KEY AUTOINCREMENT,
     Activo INTEGER,
     Cantidad DECIMAL,
     Descuento DECIMAL,
@@ -337,7 +337,6 @@ CREATE TABLE DocumentoFacturaReembolsoDetalle (
     FechaCreacion DATETIME,
     FechaModificacion DATETIME,
     IdDocumentoFacturaReembolsoCabecera INTEGER,
-    IdDocumentoFacturaReembolsoCabeceraDetalle INTEGER,
     IdProducto INTEGER,
     IdUnidadMedida INTEGER,
     Precio DECIMAL,
@@ -935,3 +934,5 @@ INSERT INTO UnidadMedida (IdUnidadMedida, Activo, Nombre, Codigo) VALUES (1, 1, 
 INSERT INTO TipoArticulo (IdTipoArticulo, Activo, Nombre, CodigoArticulo) VALUES (1, 1, 'Bien', 'B'), (2, 1, 'Servicio', 'S');
 INSERT INTO TipoIdentificacion (IdTipoIdentificacion, Activo, Descripcion) VALUES
     (1, 1, 'Ruc'), (2, 1, 'Cedula'), (3, 1, 'Pasaporte'), (4, 1, 'Venta a consumidor final');
+INSERT INTO TipoDocumento (IdTipoDocumento, Activo, Codigo, DocumentoSri, FechaCreacion, IdEmpresa, Nombre, SecuenciaDocumento) VALUES
+    (1, 1, '01', 1, '2024-01-01 00:00:00', 0, 'Factura', 1);

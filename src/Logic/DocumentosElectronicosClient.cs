@@ -42,7 +42,7 @@ namespace Jalvotec.Logic
                 Secuencial = x.Secuencial,
                 DocAutorizado = x.DocAutorizado,
                 DocAnulado = x.DocAnulado,
-                DocCobrado = true
+                DocCobrado = false
             }
             ).OrderByDescending(x => x.Secuencial).ToList().Where(x => x.DocAutorizado != null && x.DocAutorizado == true && x.DocAnulado == false && !x.DocCobrado).ToList();
            
@@ -82,7 +82,7 @@ namespace Jalvotec.Logic
                 Secuencial = x.Secuencial,
                 DocAutorizado = x.DocAutorizado,
                 DocAnulado = x.DocAnulado,
-                DocCobrado = true
+                DocCobrado = x.DocCobrado
             }
             ).OrderByDescending(x => x.Secuencial).ToList().Where(x => x.DocAutorizado != null && x.DocAutorizado == true && x.DocAnulado == false && !x.DocCobrado).ToList();
 

@@ -6,7 +6,7 @@ namespace AgricolaData.Entities
     public class DocumentoFacturaReembolsoDetalle
     {
         [Key]
-        public long IdDocumentoFacturaReembolsoDetalle { get; set; }
+        public long IdDocumentoFacturaReembolsoCabeceraDetalle { get; set; }
         public bool Activo { get; set; }
         public decimal Cantidad { get; set; }
         public decimal Descuento { get; set; }
@@ -14,7 +14,6 @@ namespace AgricolaData.Entities
         public DateTime FechaCreacion { get; set; }
         public DateTime? FechaModificacion { get; set; }
         public long? IdDocumentoFacturaReembolsoCabecera { get; set; }
-        public long? IdDocumentoFacturaReembolsoCabeceraDetalle { get; set; }
         public long? IdProducto { get; set; }
         public long? IdUnidadMedida { get; set; }
         public decimal Precio { get; set; }
