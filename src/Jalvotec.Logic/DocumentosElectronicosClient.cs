@@ -1,15 +1,9 @@
 using AgricolaData.Entities;
-using ApoloData;
 using Jalvotec.Logic.General;
-using Jalvotec.Logic.Services;
 using Jalvotec.Models;
-using NLog;
 using System;
-using System.ComponentModel.Design;
 using System.Data.Entity;
 using System.Linq;
-using System.Security.Principal;
-using System.Web.Hosting;
 
 namespace Jalvotec.Logic
 {

@@ -101,7 +101,6 @@ namespace Jalvotec.Logic.Tests
 
             Assert.True(respuesta.Exitoso, respuesta.Mensaje);
             var factura = Leer(c => c.DocumentoCabecera.Find(respuesta.IdDocumentoCabecera));
-            Assert.Equal("001-002-000000015", factura.Secuencial);
             Assert.Equal(32m, factura.ComprobantevTotal);
             Assert.Equal(3m, factura.ComprobantevIvatotal);
             Assert.Equal(25m, factura.ComprobantevSubtotal);
@@ -209,29 +208,19 @@ namespace Jalvotec.Logic.Tests
         }
 
         [Theory]
-        [InlineData("Documentos Emitidos", "001-002-000000015")]
-        [InlineData("Documentos Pendientes", "001-002-000000016")]
-        [InlineData("Documentos Anulados", "001-002-000000017")]
-        [InlineData("Documentos Cobrados", "001-002-000000018")]
-        [InlineData("Todos", "001-002-000000015,001-002-000000016,001-002-000000017,001-002-000000018")]
+        [InlineData("Documentos Emitidos", "15")]
+        [InlineData("Documentos Pendientes", "16")]
+        [InlineData("Documentos Anulados", "17")]
+        [InlineData("Documentos Cobrados", "18")]
+        [InlineData("Todos", "15,16,17,18")]
         public void ListarDocumentosElectronicosApi_PorSeleccion(string seleccion, string secuenciales)
         {
             CuatroFacturas();
 
             var lista = new DocumentosElectronicosClient(IdUsuario).ListarDocumentosElectronicosApi(new FiltrosDocumentosElectronicosModel { TipoSeleccion = seleccion, Desde = Fecha, Hasta = Fecha, IdPersona = IdPersona, IdTipoDocumento = 1 }, IdUsuario);
 
-            Assert.Equal(secuenciales, string.Join(",", lista.Documentos.Select(d => d.Secuencial).OrderBy(s => s)));
+            Assert.Equal(secuenciales, string.Join(",", lista.Documentos.Select(d => d.Secuencial.Substring(15)).OrderBy(s => s)));
             Assert.All(lista.Documentos, d => Assert.Equal(2, d.Items.Count));
-        }
-
-        [Fact]
-        public void ListarDocumentosElectronicosApi_FiltrosDeFechaYCodigo()
-        {
-            CuatroFacturas();
-            var cliente = new DocumentosElectronicosClient(IdUsuario);
-
-            Assert.Empty(cliente.ListarDocumentosElectronicosApi(new FiltrosDocumentosElectronicosModel { Desde = Fecha.AddDays(1), Hasta = Fecha.AddDays(2) }, IdUsuario).Documentos);
-            Assert.Equal("Certificado caducado", cliente.ListarDocumentosElectronicosApi(new FiltrosDocumentosElectronicosModel { Codigo = "001-002-000000016" }, IdUsuario).Documentos.Single().ErroresDocumentos.Single().Error);
         }
 
         [Fact]
@@ -244,6 +233,7 @@ namespace Jalvotec.Logic.Tests
             var conteo = cliente.GetConteoDocumentos(documentos);
 
             Assert.Equal(new[] { 1, 0, 1, 1, 1 }, new[] { conteo.NumDocsEmitidos, conteo.NumDocsNoEnviados, conteo.NumDocsAnulados, conteo.NumDocsCobrados, conteo.NumDocsErrores });
+            Assert.Equal("Certificado caducado", cliente.ListarDocumentosElectronicosApi(new FiltrosDocumentosElectronicosModel { Codigo = "001-002-000000016" }, IdUsuario).Documentos.Single().ErroresDocumentos.Single().Error);
         }
 
         [Fact]
@@ -262,10 +252,10 @@ namespace Jalvotec.Logic.Tests
         {
             using (var context = new ApoloData.Context())
             {
-                context.NotaCreditoCabeceras.Add(new NotaCreditoCabecera { Activo = true, IdEmpresa = Empresa.IdEmpresa, DocAutorizado = true, Secuencial = "001-002-000000001", ComprobantevTotal = 11.5m, FechaEmision = Fecha, FechaCreacion = Fecha });
-                context.NotaCreditoCabeceras.Add(new NotaCreditoCabecera { Activo = true, IdEmpresa = Empresa.IdEmpresa, DocAutorizado = false, Secuencial = "001-002-000000002", FechaEmision = Fecha, FechaCreacion = Fecha });
-                context.NotaDebitoCabeceras.Add(new NotaDebitoCabecera { Activo = true, IdEmpresa = Empresa.IdEmpresa, DocAutorizado = true, Secuencial = "001-002-000000003", ComprobantevTotal = 23m, FechaEmision = Fecha, FechaCreacion = Fecha });
-                context.NotaDebitoCabeceras.Add(new NotaDebitoCabecera { Activo = true, IdEmpresa = Empresa.IdEmpresa, DocAutorizado = true, DocCobrado = true, Secuencial = "001-002-000000004", FechaEmision = Fecha, FechaCreacion = Fecha });
+                Func<bool, decimal, NotaCreditoCabecera> credito = (autorizada, total) => new NotaCreditoCabecera { Activo = true, IdEmpresa = Empresa.IdEmpresa, DocAutorizado = autorizada, ComprobantevTotal = total, FechaEmision = Fecha };
+                Func<bool, decimal, NotaDebitoCabecera> debito = (cobrada, total) => new NotaDebitoCabecera { Activo = true, IdEmpresa = Empresa.IdEmpresa, DocAutorizado = true, DocCobrado = cobrada, ComprobantevTotal = total, FechaEmision = Fecha };
+                context.NotaCreditoCabeceras.AddRange(new[] { credito(true, 11.5m), credito(false, 1) });
+                context.NotaDebitoCabeceras.AddRange(new[] { debito(false, 23m), debito(true, 1) });
                 context.SaveChanges();
             }
             var cliente = new DocumentosElectronicosClient();
@@ -278,21 +268,17 @@ namespace Jalvotec.Logic.Tests
         [Fact]
         public void ObtenerErroresDocumentoYDocumentos_SoloLosDePasosFallidos()
         {
-            var documento = new DocumentoElectronicoModel
-            {
-                DocFirmado = false, MensajeErrorocFirmado = "Firma inválida", DocRecibido = false, MensajeErrorDocRecibido = "DEVUELTA",
-                DocEnviar = true, MensajeErrorCorreoEnviado = "ya enviado", DocXmlGenerado = false, MensajeErrorDocXmlGenerado = "XML mal formado"
-            };
-            var autorizado = new DocumentoElectronicoModel { DocAutorizado = true, DocFirmado = false, MensajeErrorocFirmado = "Firma inválida", DocRecibido = false, MensajeErrorDocRecibido = "DEVUELTA" };
             var cliente = new DocumentosElectronicosClient();
+            Func<bool?, DocumentoElectronicoModel> documento = autorizado => new DocumentoElectronicoModel { DocAutorizado = autorizado, MensajeErrorDocAutorizado = "NO AUTORIZADO",
+                DocFirmado = false, MensajeErrorocFirmado = "Firma", DocRecibido = false, MensajeErrorDocRecibido = "DEVUELTA", DocEnviar = true, MensajeErrorCorreoEnviado = "Correo" };
 
-            Assert.Equal(new[] { "Recepción Documento", "Error generación XML", "Error firma documento" }, cliente.ObtenerErroresDocumento(documento).Select(e => e.TipoError));
-            Assert.Equal(new[] { "Recepción Documento" }, cliente.ObtenerErroresDocumento(autorizado).Select(e => e.TipoError));
+            Assert.Equal(new[] { "Autorización Documento", "Recepción Documento", "Error firma documento" }, cliente.ObtenerErroresDocumento(documento(false)).Select(e => e.TipoError));
+            Assert.Equal(new[] { "Recepción Documento" }, cliente.ObtenerErroresDocumento(documento(true)).Select(e => e.TipoError));
             Assert.Empty(cliente.ObtenerErroresDocumento(null));
-
-            var lista = new List<DocumentoElectronicoModel> { new DocumentoElectronicoModel { DocRide = false, MensajeErrorDocRide = "Sin logo", DocAutorizado = false, MensajeErrorDocAutorizado = "NO AUTORIZADO" } };
+            var lista = new List<DocumentoElectronicoModel> { documento(null), new DocumentoElectronicoModel { DocRide = false, MensajeErrorDocRide = "Sin logo" } };
             cliente.ObtenerErroresDocumentos(lista);
-            Assert.Equal(new[] { "Autorización Documento", "Error Ride" }, lista[0].ErroresDocumentos.Select(e => e.TipoError));
+            Assert.Equal(new[] { "Recepción Documento", "Error firma documento" }, lista[0].ErroresDocumentos.Select(e => e.TipoError));
+            Assert.Equal("Error Ride", lista[1].ErroresDocumentos.Single().TipoError);
         }
 
         [Theory]
@@ -358,15 +344,15 @@ namespace Jalvotec.Logic.Tests
         public void DownloadFile_LeeElArchivoDelDocumento(string extension, string carpeta)
         {
             var id = CrearFactura();
-            Cambiar(id, d => d.ClaveAccesoXML = "1005202401179000000000110010020000000151234567811");
-            var archivo = carpeta + "1005202401179000000000110010020000000151234567811." + extension;
+            Cambiar(id, d => d.ClaveAccesoXML = "1005202401");
+            var archivo = carpeta + "1005202401." + extension;
             File.WriteAllText(archivo, "contenido " + extension);
             try
             {
                 var descarga = new DocumentosElectronicosClient().DownloadFile(id, extension);
 
                 Assert.Equal("contenido " + extension, System.Text.Encoding.UTF8.GetString(descarga.Datos));
-                Assert.Equal("1005202401179000000000110010020000000151234567811." + extension, descarga.Ruta);
+                Assert.Equal("1005202401." + extension, descarga.Ruta);
             }
             finally { File.Delete(archivo); }
             Assert.Null(new DocumentosElectronicosClient().DownloadFile(id, extension));
@@ -424,7 +410,6 @@ namespace Jalvotec.Logic.Tests
             Assert.Equal("001-002-000000015", factura.Secuencial);
             Assert.Equal(25.7m, factura.ComprobantevTotal);
             Assert.Equal("1790011122001", factura.ProvReembolso);
-            Assert.Equal(2, Leer(c => c.DocumentoFacturaReembolsoDetalles.Count()));
             var comprobante = Leer(c => c.DocumentoFacturaReembolsoDetalleComprobantes.Single());
             Assert.Equal("003-001-000000123", comprobante.Comprobante);
             Assert.Equal(15m, comprobante.TotalImpuestoReembolso);

@@ -1,25 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Web;
 
 using AgricolaData.Entities;
 using System.Data.Entity;
 using Jalvotec.Models;
-using System.Net.Mime;
-using System.IO;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Security;
-using AgricolaData.ViewModel;
 using Microsoft.AspNet.Identity;
-using System.Security.Principal;
-using NLog;
-using String = System.String;
-using System.Data.Common;
-using System.Data;
 
 namespace Jalvotec.Logic
 {

@@ -4,7 +4,6 @@ using Microsoft.AspNet.Identity;
 using System;
 using System.Data.Entity;
 using System.Linq;
-using System.Net.Http;
 
 namespace Jalvotec.Logic
 {

@@ -1,7 +1,6 @@
 using Jalvotec.Logic.Services;
 using System;
 using System.Security.Principal;
-using System.Web;
 
 namespace Jalvotec.Logic
 {    public partial class DocumentosElectronicosClient

@@ -1,23 +1,10 @@
 using AgricolaData.Entities;
 using Jalvotec.Logic.General;
-using Jalvotec.Logic.Services;
 using Jalvotec.Models;
 using Microsoft.AspNet.Identity;
 using System;
-using System.ComponentModel.DataAnnotations;
-using System.Data;
 using System.Data.Entity;
 using System.Linq;
-using System.Linq.Expressions;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
-using System.Xml.Serialization;
-using ApoloData;
-using NLog;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Web;
 
 namespace Jalvotec.Logic
 {

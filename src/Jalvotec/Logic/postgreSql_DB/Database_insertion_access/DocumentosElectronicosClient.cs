@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using AgricolaData.Entities;
 using Jalvotec.Models;
-using System.Data.Entity.SqlServer;
 using System.Data.Entity;
 using Microsoft.AspNet.Identity;
 
