@@ -1,12 +1,9 @@
-using AgricolaData;
 using AgricolaData.Entities;
-using AgricolaData.Logic;
 using Jalvotec.Models;
 using Microsoft.AspNet.Identity;
 using System;
 using System.Data.Entity;
 using System.Linq;
-using System.Net.Http;
 
 namespace Jalvotec.Logic
 {
