@@ -956,10 +956,14 @@ INSERT INTO TipoArticulo (IdTipoArticulo, Activo, Nombre, CodigoArticulo) VALUES
 INSERT INTO TipoIdentificacion (IdTipoIdentificacion, Activo, Descripcion) VALUES
     (1, 1, 'Ruc'), (2, 1, 'Cedula'), (3, 1, 'Pasaporte'), (4, 1, 'Venta a consumidor final');
 INSERT INTO TipoDocumento (IdTipoDocumento, Activo, Codigo, DocumentoSri, FechaCreacion, IdEmpresa, Nombre, SecuenciaDocumento, UsuarioCreacion) VALUES
-    (7, 1, '06', 1, '2024-01-01 00:00:00', 0, 'Guía de remisión', 1, 'SYSTEM'),
+    (1, 1, '03', 1, '2024-01-01 00:00:00', 0, 'Liquidación de compra de bienes o servicios', 1, 'SYSTEM'),
+    (2, 1, '01', 1, '2024-01-01 00:00:00', 0, 'Factura', 1, 'SYSTEM'),
+    (3, 1, '05', 1, '2024-01-01 00:00:00', 0, 'Nota de débito', 1, 'SYSTEM'),
+    (4, 1, '04', 1, '2024-01-01 00:00:00', 0, 'Nota de crédito', 1, 'SYSTEM'),
+    (5, 1, '06', 1, '2024-01-01 00:00:00', 0, 'Guía de remisión', 1, 'SYSTEM'),
     (6, 1, '07', 1, '2024-01-01 00:00:00', 0, 'Comprobante de retención', 1, 'SYSTEM'),
-    (3, 1, '03', 1, '2024-01-01 00:00:00', 0, 'Liquidación de compra de bienes o servicios', 1, 'SYSTEM'),
-    (20, 1, 'PRO', 1, '2024-01-01 00:00:00', 0, 'Proforma', 1, 'SYSTEM');
+    (7, 1, '001', 1, '2024-01-01 00:00:00', 0, 'Proforma', 1, 'SYSTEM'),
+    (8, 1, '001', 0, '2024-01-01 00:00:00', 0, 'Orden de facturación', 1, 'SYSTEM');
 INSERT INTO TipoRetencion (IdTipoRetencion, Activo, Tipo) VALUES (1, 1, 'Impuesto a la Renta'), (2, 1, 'IVA');
 INSERT INTO CodigoRetencion (IdCodigoRetencion, Activo, DescripcionRetencion, FechaCreacion, IdTipoRetencion, Codigo) VALUES
     (1, 1, 'Honorarios profesionales y demás pagos por servicios relacionados con el título profesional', '2015-01-01 00:00:00', 1, '303'),
@@ -984,5 +988,3 @@ INSERT INTO PorcentajeCodigoRetencion (IdPorcentajeCodigoRetencion, Activo, IdCo
     (9, 1, 8, 0, 0.30, '2015-01-01 00:00:00', NULL),
     (10, 1, 9, 0, 0.70, '2015-01-01 00:00:00', NULL),
     (11, 1, 10, 0, 1, '2015-01-01 00:00:00', NULL);
-INSERT INTO TipoDocumento (IdTipoDocumento, Activo, Codigo, DocumentoSri, FechaCreacion, IdEmpresa, Nombre, SecuenciaDocumento) VALUES
-    (1, 1, '01', 1, '2024-01-01 00:00:00', 0, 'Factura', 1);

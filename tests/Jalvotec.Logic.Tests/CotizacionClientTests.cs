@@ -14,7 +14,7 @@ namespace Jalvotec.Logic.Tests
     // (IVA 12%, IVA 0%, NO OBJETO DE IVA) made with ProductosClient as the web application does.
     public class CotizacionClientTests : BaseDatosPrueba
     {
-        private const long TipoProforma = 20;
+        private const long TipoProforma = 7;
         private readonly long idEstablecimiento, idPuntoVenta, idPersona, iva12, iva0, noObjeto;
 
         public CotizacionClientTests()

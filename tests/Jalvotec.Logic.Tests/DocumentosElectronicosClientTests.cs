@@ -26,7 +26,7 @@ namespace Jalvotec.Logic.Tests
                 var puntoVenta = context.PuntoVentas.Add(new PuntoVenta { Activo = true, Codigo = "002", IdEmpresa = Empresa.IdEmpresa, IdEstablecimiento = establecimiento.IdEstablecimiento, IdUsuario = IdUsuario, Nombre = "Caja", FechaCreacion = DateTime.Now });
                 var persona = context.Personas.Add(new Persona { Activo = true, IdEmpresa = Empresa.IdEmpresa, IdUsuario = IdUsuario, IdTipoTipoPersona = 1, IdTipoIdentificacion = 2, Ruc = "1712345678", RazonSocial = "JUAN PEREZ", Direccion = "Av. Amazonas", Correo = "juan@correo.ec", EsCliente = true, FechaCreacion = DateTime.Now });
                 context.SaveChanges();
-                var secuencia = context.SecuenciaDocumentos.Add(new SecuenciaDocumentos { Activo = true, IdEmpresa = Empresa.IdEmpresa, IdEstablecimiento = establecimiento.IdEstablecimiento, IdPuntoVenta = puntoVenta.IdPuntoVenta, IdTipoDocumento = 1, SecuenciaDocumento = 15 });
+                var secuencia = context.SecuenciaDocumentos.Add(new SecuenciaDocumentos { Activo = true, IdEmpresa = Empresa.IdEmpresa, IdEstablecimiento = establecimiento.IdEstablecimiento, IdPuntoVenta = puntoVenta.IdPuntoVenta, IdTipoDocumento = 2, SecuenciaDocumento = 15 });
                 foreach (var (idImpuesto, precio) in new[] { (6L, 10m), (2L, 5m), (3L, 4m), (7L, 20m), (5L, 50m) })
                 {
                     var producto = context.Productos.Add(new Producto { Activo = true, Codigo = "P" + idImpuesto, CodigoAuxiliar = "A" + idImpuesto, Nombre = "Producto " + idImpuesto, Precio = precio, IdEmpresa = Empresa.IdEmpresa, IdImpuesto = idImpuesto, IdTipoArticulo = 1, FechaCreacion = DateTime.Now });
@@ -217,7 +217,7 @@ namespace Jalvotec.Logic.Tests
         {
             CuatroFacturas();
 
-            var lista = new DocumentosElectronicosClient(IdUsuario).ListarDocumentosElectronicosApi(new FiltrosDocumentosElectronicosModel { TipoSeleccion = seleccion, Desde = Fecha, Hasta = Fecha, IdPersona = IdPersona, IdTipoDocumento = 1 }, IdUsuario);
+            var lista = new DocumentosElectronicosClient(IdUsuario).ListarDocumentosElectronicosApi(new FiltrosDocumentosElectronicosModel { TipoSeleccion = seleccion, Desde = Fecha, Hasta = Fecha, IdPersona = IdPersona, IdTipoDocumento = 2 }, IdUsuario);
 
             Assert.Equal(secuenciales, string.Join(",", lista.Documentos.Select(d => d.Secuencial.Substring(15)).OrderBy(s => s)));
             Assert.All(lista.Documentos, d => Assert.Equal(2, d.Items.Count));

@@ -28,7 +28,7 @@ namespace Jalvotec.Logic.Tests
                 var iva0 = context.Productos.Add(Producto("Semilla", 5M, 2));
                 var noObjeto = context.Productos.Add(Producto("Flete", 4M, 3));
                 context.SaveChanges();
-                context.SecuenciaDocumentos.Add(new SecuenciaDocumentos { Activo = true, IdEmpresa = Empresa.IdEmpresa, IdEstablecimiento = establecimiento.IdEstablecimiento, IdPuntoVenta = punto.IdPuntoVenta, IdTipoDocumento = 3, SecuenciaDocumento = 1 });
+                context.SecuenciaDocumentos.Add(new SecuenciaDocumentos { Activo = true, IdEmpresa = Empresa.IdEmpresa, IdEstablecimiento = establecimiento.IdEstablecimiento, IdPuntoVenta = punto.IdPuntoVenta, IdTipoDocumento = 1, SecuenciaDocumento = 1 });
                 context.ImpuestoByDates.Add(new ImpuestoByDate { Activo = true, IdImpuesto = 6, IdProducto = iva15.IdProducto, FechaInicio = new DateTime(2024, 4, 1), FechaFin = new DateTime(2099, 12, 31) });
                 context.SaveChanges();
                 idEstablecimiento = establecimiento.IdEstablecimiento; idPuntoVenta = punto.IdPuntoVenta; idPuntoSinSecuencia = puntoSinSecuencia.IdPuntoVenta;
@@ -226,7 +226,7 @@ namespace Jalvotec.Logic.Tests
                 context.SaveChanges();
             }
 
-            var docs = new DocumentosLiquidacionesClient().ListarDocumentosElectronicos(Fecha, Fecha, null, tipoSeleccion, codigo, 3, idPersona).ToList();
+            var docs = new DocumentosLiquidacionesClient().ListarDocumentosElectronicos(Fecha, Fecha, null, tipoSeleccion, codigo, 1, idPersona).ToList();
 
             Assert.Equal(cuantos, docs.Count);
             Assert.All(docs, x => Assert.Equal(3, x.Items.Count));

@@ -11,7 +11,7 @@ namespace Jalvotec.Logic.Tests
 {
     public class GuiaRemisionClientTests : BaseDatosPrueba
     {
-        private const long IdTipoGuia = 7; // "Guía de remisión" en los catálogos
+        private const long IdTipoGuia = 5; // "Guía de remisión" en los catálogos
         private readonly long idEstablecimiento, idPuntoVenta, idPuntoSinSecuencia, idTransportista, idPersona, idCemento, idVarilla;
 
         // El establecimiento 001, su punto de emisión 002 con la secuencia de guías en 15, un transportista, un destinatario y dos productos.
