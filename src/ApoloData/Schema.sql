@@ -2,7 +2,9 @@
 
 CREATE TABLE ActividadEconomica (
     IdActividadEconomica INTEGER PRIMARY KEY AUTOINCREMENT,
-    Activo INTEGER
+    Activo INTEGER,
+    Codigo TEXT,
+    Nombre TEXT
 );
 
 CREATE TABLE CabeceraCamposInformacionAdicional (
@@ -452,7 +454,9 @@ CREATE TABLE Empresa (
     Telefono TEXT,
     UsuarioCreacion TEXT,
     leyendaestablecimientos TEXT,
-    leyendapuntoemision TEXT
+    leyendapuntoemision TEXT,
+    UsuarioModificacion TEXT,
+    FechaModificacion DATETIME
 );
 
 CREATE TABLE Establecimiento (
@@ -466,7 +470,11 @@ CREATE TABLE Establecimiento (
     Nombre TEXT,
     RutaLogo TEXT,
     RutaWebLogo TEXT,
-    UsuarioCreacion TEXT
+    UsuarioCreacion TEXT,
+    FechaModificacion DATETIME,
+    UsuarioModificacion TEXT,
+    FechaEliminacion DATETIME,
+    UsuarioEliminacion TEXT
 );
 
 CREATE TABLE FilasOrdenFacturacion (
@@ -691,7 +699,11 @@ CREATE TABLE PlanesxUsuarios (
     IdUsuario INTEGER,
     UsuarioCreacion TEXT,
     Valor DECIMAL,
-    VigenciaPlan INTEGER
+    VigenciaPlan INTEGER,
+    FechaEliminacion DATETIME,
+    UsuarioEliminacion TEXT,
+    FechaModificacion DATETIME,
+    UsuarioModificacion TEXT
 );
 
 CREATE TABLE PorcentajeCodigoRetencion (
@@ -793,7 +805,9 @@ CREATE TABLE PuntoVenta (
     IdEstablecimiento INTEGER,
     IdUsuario INTEGER,
     Nombre TEXT,
-    UsuarioCreacion TEXT
+    UsuarioCreacion TEXT,
+    FechaEliminacion DATETIME,
+    UsuarioEliminacion TEXT
 );
 
 CREATE TABLE Regimen (
@@ -832,7 +846,9 @@ CREATE TABLE TipoArticulo (
 
 CREATE TABLE TipoContribuyenteRimpe (
     IdTipoContribuyenteRimpe INTEGER PRIMARY KEY AUTOINCREMENT,
-    Activo INTEGER
+    Activo INTEGER,
+    Codigo TEXT,
+    Descripcion TEXT
 );
 
 CREATE TABLE TipoDocumento (
@@ -855,7 +871,9 @@ CREATE TABLE TipoEmision (
 
 CREATE TABLE TipoExportador (
     IdTipoExportador INTEGER PRIMARY KEY AUTOINCREMENT,
-    Activo INTEGER
+    Activo INTEGER,
+    Codigo TEXT,
+    Nombre TEXT
 );
 
 CREATE TABLE TipoIdentificacion (
@@ -867,11 +885,14 @@ CREATE TABLE TipoIdentificacion (
 CREATE TABLE TipoPersona (
     IdTipoPersona INTEGER PRIMARY KEY AUTOINCREMENT,
     Activo INTEGER,
-    Nombre TEXT
+    Nombre TEXT,
+    Codigo TEXT
 );
 
 CREATE TABLE TipoPlan (
-    IdTipoPlan INTEGER PRIMARY KEY AUTOINCREMENT
+    IdTipoPlan INTEGER PRIMARY KEY AUTOINCREMENT,
+    Valor DECIMAL,
+    DuracionMeses INTEGER
 );
 
 CREATE TABLE TipoRetencion (
@@ -930,3 +951,38 @@ INSERT INTO UnidadMedida (IdUnidadMedida, Activo, Nombre, Codigo) VALUES (1, 1, 
 INSERT INTO TipoArticulo (IdTipoArticulo, Activo, Nombre, CodigoArticulo) VALUES (1, 1, 'Bien', 'B'), (2, 1, 'Servicio', 'S');
 INSERT INTO TipoIdentificacion (IdTipoIdentificacion, Activo, Descripcion) VALUES
     (1, 1, 'Ruc'), (2, 1, 'Cedula'), (3, 1, 'Pasaporte'), (4, 1, 'Venta a consumidor final');
+INSERT INTO TipoDocumento (IdTipoDocumento, Activo, Codigo, DocumentoSri, FechaCreacion, IdEmpresa, Nombre, SecuenciaDocumento, UsuarioCreacion) VALUES
+    (1, 1, '03', 1, '2024-01-01 00:00:00', 0, 'Liquidación de compra de bienes o servicios', 1, 'SYSTEM'),
+    (2, 1, '01', 1, '2024-01-01 00:00:00', 0, 'Factura', 1, 'SYSTEM'),
+    (3, 1, '05', 1, '2024-01-01 00:00:00', 0, 'Nota de débito', 1, 'SYSTEM'),
+    (4, 1, '04', 1, '2024-01-01 00:00:00', 0, 'Nota de crédito', 1, 'SYSTEM'),
+    (5, 1, '06', 1, '2024-01-01 00:00:00', 0, 'Guía de remisión', 1, 'SYSTEM'),
+    (6, 1, '07', 1, '2024-01-01 00:00:00', 0, 'Comprobante de retención', 1, 'SYSTEM'),
+    (7, 1, '001', 1, '2024-01-01 00:00:00', 0, 'Proforma', 1, 'SYSTEM'),
+    (8, 1, '001', 0, '2024-01-01 00:00:00', 0, 'Orden de facturación', 1, 'SYSTEM');
+INSERT INTO FormaPago (IdFormaPago, Activo, Codigo, Nombre) VALUES
+    (1, 1, '01', 'SIN UTILIZACION DEL SISTEMA FINANCIERO'), (2, 1, '15', 'COMPENSACIÓN DE DEUDAS'),
+    (3, 1, '16', 'TARJETA DE DÉBITO'), (4, 1, '17', 'DINERO ELECTRÓNICO'), (5, 1, '18', 'TARJETA PREPAGO'),
+    (6, 1, '19', 'TARJETA DE CRÉDITO'), (7, 1, '20', 'OTROS CON UTILIZACION DEL SISTEMA FINANCIERO'), (8, 1, '21', 'ENDOSO DE TÍTULOS');
+INSERT INTO TipoEmision (IdTipoEmision, Activo, Tipo) VALUES (1, 1, 'Normal');
+INSERT INTO TipoRetencion (IdTipoRetencion, Activo, Tipo) VALUES (1, 1, 'Impuesto a la Renta'), (2, 1, 'IVA'), (3, 1, 'ISD');
+INSERT INTO CodigoRetencion (IdCodigoRetencion, Activo, DescripcionRetencion, FechaCreacion, IdTipoRetencion, Codigo) VALUES
+    (1, 1, 'Honorarios profesionales y demás pagos por servicios relacionados con el título profesional', '2024-01-01 00:00:00', 1, '303'),
+    (2, 1, 'Transferencia de bienes muebles de naturaleza corporal', '2024-01-01 00:00:00', 1, '312'),
+    (3, 1, 'Otras compras de bienes y servicios no sujetas a retención', '2024-01-01 00:00:00', 1, '332'),
+    (4, 1, 'Retención del 30% del IVA', '2024-01-01 00:00:00', 2, '1'),
+    (5, 1, 'Retención del 70% del IVA', '2024-01-01 00:00:00', 2, '2'),
+    (6, 1, 'Retención del 100% del IVA', '2024-01-01 00:00:00', 2, '3'),
+    (7, 1, 'Impuesto a la salida de divisas', '2024-01-01 00:00:00', 3, '4580');
+INSERT INTO PorcentajeCodigoRetencion (IdPorcentajeCodigoRetencion, Activo, IdCodigoRetencion, EsValorMaximo, Porcentaje) VALUES
+    (1, 1, 1, 0, 10), (2, 1, 2, 0, 1.75), (3, 1, 3, 0, 0), (4, 1, 4, 0, 30), (5, 1, 5, 0, 70), (6, 1, 6, 0, 100), (7, 1, 7, 0, 5);
+INSERT INTO Regimen (IdRegimen, Activo, Descripcion) VALUES
+    (1, 1, 'Régimen General'), (2, 1, 'Contribuyente Régimen RIMPE'), (3, 1, 'Contribuyente Especial'), (4, 1, 'Régimen Simplificado para Sociedades');
+INSERT INTO TipoContribuyenteRimpe (IdTipoContribuyenteRimpe, Activo, Codigo, Descripcion) VALUES (1, 1, '01', 'Emprendedor'), (2, 1, '02', 'Negocio Popular');
+INSERT INTO TipoPersona (IdTipoPersona, Activo, Nombre, Codigo) VALUES (1, 1, 'Natural', '01'), (2, 1, 'Jurídica', '02');
+INSERT INTO TipoExportador (IdTipoExportador, Activo, Codigo, Nombre) VALUES (1, 1, '01', 'Exportador de bienes'), (2, 1, '02', 'Exportador de servicios');
+INSERT INTO ActividadEconomica (IdActividadEconomica, Activo, Codigo, Nombre) VALUES
+    (1, 1, 'G4711.01', 'Venta al por menor de gran variedad de productos en tiendas'),
+    (2, 1, 'M6920.01', 'Actividades de contabilidad, teneduría de libros y auditoría'),
+    (3, 1, 'J6201.01', 'Actividades de diseño y programación informática');
+INSERT INTO TipoPlan (IdTipoPlan, Valor, DuracionMeses) VALUES (1, 10.00, 1), (2, 55.00, 6), (3, 100.00, 12);

@@ -13,13 +13,13 @@ namespace AgricolaData.Entities
         public string Direccion { get; set; }
         public bool EsAgenteRetencion { get; set; }
         public bool EsContribuyenteEspecial { get; set; }
-        public DateTime FechaCreacion { get; set; }
+        public DateTime? FechaCreacion { get; set; }
         public long? IdActividadEconomica { get; set; }
         public long? IdRegimen { get; set; }
         public long? IdTipoContribuyenteRimpe { get; set; }
         public long? IdTipoExportador { get; set; }
         public long IdUsuario { get; set; }
-        public bool ImpresionPos { get; set; }
+        public bool? ImpresionPos { get; set; }
         public string Movil { get; set; }
         public string NombreActividadEconomica { get; set; }
         public string NombreComercial { get; set; }
@@ -34,5 +34,7 @@ namespace AgricolaData.Entities
         public string UsuarioCreacion { get; set; }
         public string leyendaestablecimientos { get; set; }
         public string leyendapuntoemision { get; set; }
+        public string UsuarioModificacion { get; set; }
+        public DateTime? FechaModificacion { get; set; }
     }
 }

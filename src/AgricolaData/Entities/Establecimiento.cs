@@ -17,5 +17,10 @@ namespace AgricolaData.Entities
         public string RutaLogo { get; set; }
         public string RutaWebLogo { get; set; }
         public string UsuarioCreacion { get; set; }
+        public virtual Empresa Empresa { get; set; }
+        public DateTime? FechaModificacion { get; set; }
+        public string UsuarioModificacion { get; set; }
+        public DateTime? FechaEliminacion { get; set; }
+        public string UsuarioEliminacion { get; set; }
     }
 }

@@ -15,5 +15,9 @@ namespace AgricolaData.Entities
         public long IdUsuario { get; set; }
         public string Nombre { get; set; }
         public string UsuarioCreacion { get; set; }
+        public virtual Empresa Empresa { get; set; }
+        public virtual Establecimiento Establecimiento { get; set; }
+        public DateTime? FechaEliminacion { get; set; }
+        public string UsuarioEliminacion { get; set; }
     }
 }

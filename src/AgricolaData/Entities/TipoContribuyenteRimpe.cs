@@ -8,5 +8,7 @@ namespace AgricolaData.Entities
         [Key]
         public long IdTipoContribuyenteRimpe { get; set; }
         public bool Activo { get; set; }
+        public string Codigo { get; set; }
+        public string Descripcion { get; set; }
     }
 }

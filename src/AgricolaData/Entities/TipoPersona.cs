@@ -9,5 +9,6 @@ namespace AgricolaData.Entities
         public long IdTipoPersona { get; set; }
         public bool Activo { get; set; }
         public string Nombre { get; set; }
+        public string Codigo { get; set; }
     }
 }

@@ -7,5 +7,7 @@ namespace AgricolaData.Entities
     {
         [Key]
         public long IdTipoPlan { get; set; }
+        public decimal Valor { get; set; }
+        public int DuracionMeses { get; set; }
     }
 }

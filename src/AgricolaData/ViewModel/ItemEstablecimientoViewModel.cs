@@ -1,11 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Web;
 
 namespace AgricolaData.ViewModel
 {
     public class ItemEstablecimientoViewModel
     {
-        public string ArchivoLogo { get; set; }
+        public HttpPostedFileBase ArchivoLogo { get; set; }
         public string Codigo { get; set; }
         public string Direccion { get; set; }
         public long? IdEmpresa { get; set; }

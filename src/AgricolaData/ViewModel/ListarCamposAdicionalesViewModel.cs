@@ -5,6 +5,6 @@ namespace AgricolaData.ViewModel
 {
     public class ListarCamposAdicionalesViewModel
     {
-        public string lista { get; set; }
+        public List<ItemCamposAdicionalesViewModel> lista { get; set; }
     }
 }

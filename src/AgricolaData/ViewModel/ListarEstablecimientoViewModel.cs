@@ -5,6 +5,6 @@ namespace AgricolaData.ViewModel
 {
     public class ListarEstablecimientoViewModel
     {
-        public string Establecimiento { get; set; }
+        public List<ItemEstablecimientoViewModel> Establecimiento { get; set; }
     }
 }

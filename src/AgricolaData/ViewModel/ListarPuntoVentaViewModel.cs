@@ -5,6 +5,6 @@ namespace AgricolaData.ViewModel
 {
     public class ListarPuntoVentaViewModel
     {
-        public string PuntosVenta { get; set; }
+        public List<ItemPuntoVentaViewModel> PuntosVenta { get; set; }
     }
 }

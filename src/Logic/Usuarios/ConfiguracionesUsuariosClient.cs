@@ -2,7 +2,6 @@ using AgricolaData;
 using AgricolaData.Entities;
 using AgricolaData.ViewModel;
 using ApoloData;
-using ApoloData.Helpers;
 using Base.Infraestructure.Data.Security.ViewModels;
 using Jalvotec.Logic.General;
 using Jalvotec.Models;

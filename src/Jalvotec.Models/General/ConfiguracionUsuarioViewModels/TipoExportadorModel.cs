@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace AgricolaData.ViewModel
+namespace Jalvotec.Models.General.ConfiguracionUsuarioViewModels
 {
     public class TipoExportadorModel
     {
