@@ -807,7 +807,9 @@ CREATE TABLE PuntoVenta (
     Nombre TEXT,
     UsuarioCreacion TEXT,
     FechaEliminacion DATETIME,
-    UsuarioEliminacion TEXT
+    UsuarioEliminacion TEXT,
+    FechaModificacion DATETIME,
+    UsuarioModificacion TEXT
 );
 
 CREATE TABLE Regimen (

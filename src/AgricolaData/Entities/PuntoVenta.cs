@@ -19,5 +19,7 @@ namespace AgricolaData.Entities
         public virtual Establecimiento Establecimiento { get; set; }
         public DateTime? FechaEliminacion { get; set; }
         public string UsuarioEliminacion { get; set; }
+        public DateTime? FechaModificacion { get; set; }
+        public string UsuarioModificacion { get; set; }
     }
 }

@@ -1655,7 +1655,7 @@ namespace Jalvotec.Logic.Usuarios
             {
                 long IdUsuario = _currentUser.Identity.GetUserId<long>();
                 var empresa = _context.Empresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
-                var establecimiento = _context.Establecimientos.Where(c => c.IdEstablecimiento == modelo.IdEstablecimiento).FirstOrDefault();
+                var establecimiento = _context.PuntoVentas.Where(c => c.IdPuntoVenta == modelo.IdPuntoVenta).FirstOrDefault();
 
 
                 establecimiento.IdEmpresa = empresa.IdEmpresa;

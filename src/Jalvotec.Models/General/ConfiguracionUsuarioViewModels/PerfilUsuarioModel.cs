@@ -11,7 +11,7 @@ namespace Jalvotec.Models.General.ConfiguracionUsuarioViewModels
         public string DireccionDomiciaria { get; set; }
         public bool EsContribuyenteEspecial { get; set; }
         public bool EsContribuyenteRimpe { get; set; }
-        public bool Exitoso { get; set; }
+        public bool Exitoso { get; set; } = true;
         public long? IdActividadEconomica { get; set; }
         public long? IdTipoContribuyenteRimpe { get; set; }
         public long? IdTipoExportador { get; set; }
