@@ -7,45 +7,25 @@ namespace Jalvotec.Logic.Tests
 {
     public class CatalogosClientTests : BaseDatosPrueba
     {
-        private void Factura(string secuencial, DateTime fecha)
+        // An authorized invoice and an authorized purchase settlement with the same number.
+        private void Factura(string secuencial, DateTime fecha) => DatosEmpresa.Guardar(c =>
         {
-            using (var context = new ApoloData.Context())
-            {
-                context.DocumentoCabecera.Add(new DocumentoCabecera { Activo = true, DocAutorizado = true, IdEmpresa = Empresa.IdEmpresa, Secuencial = secuencial, FechaCreacion = fecha });
-                context.DocumentoCabeceraLiquidaciones.Add(new DocumentoCabeceraLiquidacion { Activo = true, DocAutorizado = true, IdEmpresa = Empresa.IdEmpresa, Secuencial = secuencial, FechaCreacion = fecha });
-                context.SaveChanges();
-            }
-        }
+            c.DocumentoCabecera.Add(new DocumentoCabecera { Activo = true, DocAutorizado = true, IdEmpresa = Empresa.IdEmpresa, Secuencial = secuencial, FechaCreacion = fecha });
+            c.DocumentoCabeceraLiquidaciones.Add(new DocumentoCabeceraLiquidacion { Activo = true, DocAutorizado = true, IdEmpresa = Empresa.IdEmpresa, Secuencial = secuencial, FechaCreacion = fecha });
+        });
 
-        private void NotaCredito(string numDocModificado, long idTipoDocumentoModificado)
-        {
-            using (var context = new ApoloData.Context())
-            {
-                context.NotaCreditoCabeceras.Add(new NotaCreditoCabecera { Activo = true, IdEmpresa = Empresa.IdEmpresa, NumDocModificado = numDocModificado, IdTipoDocumentoModificado = idTipoDocumentoModificado, FechaCreacion = DateTime.Now });
-                context.SaveChanges();
-            }
-        }
+        private void NotaCredito(string numDocModificado, long idTipoDocumentoModificado) => DatosEmpresa.Guardar(c => c.NotaCreditoCabeceras.Add(
+            new NotaCreditoCabecera { Activo = true, IdEmpresa = Empresa.IdEmpresa, NumDocModificado = numDocModificado, IdTipoDocumentoModificado = idTipoDocumentoModificado, FechaCreacion = DateTime.Now }));
 
         [Fact]
-        public void GetProductos_ListaLosProductosDeLaEmpresa()
-        {
-            DatosEmpresa.Producto(Empresa.IdEmpresa, "Cafe");
-            DatosEmpresa.Producto(Empresa.IdEmpresa + 1, "Ajeno");
-
-            var productos = new CatalogosClient().GetProductos(Empresa.IdEmpresa, IdUsuario);
-
-            Assert.Equal("Cafe", productos.Single().Nombre);
-        }
-
-        [Fact]
-        public void GetProductosBusqueda_FiltraPorNombreYCodigo()
+        public void GetProductosYBusqueda_ListanLosProductosDeLaEmpresa()
         {
             DatosEmpresa.Producto(Empresa.IdEmpresa, "Cafe");
             DatosEmpresa.Producto(Empresa.IdEmpresa, "Azucar");
+            DatosEmpresa.Producto(Empresa.IdEmpresa + 1, "Ajeno");
 
-            var productos = new CatalogosClient().GetProductosBusqueda(Empresa.IdEmpresa, "CAF", IdUsuario);
-
-            Assert.Equal("Cafe - P-Cafe", productos.Single().Nombre);
+            Assert.Equal(new[] { "Cafe", "Azucar" }, new CatalogosClient().GetProductos(Empresa.IdEmpresa, IdUsuario).Select(p => p.Nombre));
+            Assert.Equal("Cafe - P-Cafe", new CatalogosClient().GetProductosBusqueda(Empresa.IdEmpresa, "CAF", IdUsuario).Single().Nombre);
         }
 
         [Theory]
@@ -78,12 +58,13 @@ namespace Jalvotec.Logic.Tests
         }
 
         [Fact]
-        public void GetCatalogosRetencionApi_DevuelveLosCatalogosDeRetencion()
+        public void GetCatalogosRetencionApiYGetTiposRetencion_DevuelvenLosCatalogos()
         {
             var catalogos = new CatalogosClient().GetCatalogosRetencionApi(IdUsuario);
 
             Assert.Contains(catalogos.CodigosRetencion, c => c.Codigo == "303");
             Assert.Equal(new[] { "Impuesto a la Renta", "IVA", "ISD" }, catalogos.TiposRetencion.Select(t => t.Tipo));
+            Assert.Equal(3, new CatalogosClient().GetTiposRetencion().Count);
             Assert.Equal("Normal", catalogos.TiposEmision.Single().Tipo);
             Assert.Contains(catalogos.TiposDocumentoObjeto, t => t.Codigo == "01" && t.Nombre == "Factura");
         }
@@ -94,22 +75,12 @@ namespace Jalvotec.Logic.Tests
         [InlineData("IVA", "2024-03-15", "1 2 3")]
         public void GetCodigosRetencion_PorTipoYFechaDeAplicacion(string tipo, string aplicaDesde, string esperados)
         {
-            using (var context = new ApoloData.Context())
-            {
-                context.CodigosRetencion.Add(new CodigoRetencion { Activo = true, IdTipoRetencion = 1, Codigo = "3440", DescripcionRetencion = "Otras retenciones 2,75%", FechaCreacion = new DateTime(2024, 3, 10) });
-                context.SaveChanges();
-            }
+            DatosEmpresa.Guardar(c => c.CodigosRetencion.Add(new CodigoRetencion { Activo = true, IdTipoRetencion = 1, Codigo = "3440", DescripcionRetencion = "Otras retenciones 2,75%", FechaCreacion = new DateTime(2024, 3, 10) }));
 
             var codigos = new CatalogosClient().GetCodigosRetencion(tipo, aplicaDesde);
 
             Assert.Equal(esperados, string.Join(" ", codigos.Select(c => c.Codigo)));
             Assert.StartsWith(codigos[0].Codigo + " - ", codigos[0].DescripcionTotal);
-        }
-
-        [Fact]
-        public void GetTiposRetencion_ListaLosTipos()
-        {
-            Assert.Equal(3, new CatalogosClient().GetTiposRetencion().Count);
         }
 
         [Fact]

@@ -8,6 +8,16 @@ namespace Jalvotec.Logic.Tests
     // Rows a company sets up before issuing documents: establishments, points of sale, products.
     public static class DatosEmpresa
     {
+        public static T Leer<T>(Func<ApoloData.Context, T> consulta)
+        {
+            using (var context = new ApoloData.Context()) return consulta(context);
+        }
+
+        public static void Guardar(Action<ApoloData.Context> cambio)
+        {
+            using (var context = new ApoloData.Context()) { cambio(context); context.SaveChanges(); }
+        }
+
         public static Establecimiento Establecimiento(long idEmpresa, string codigo = "001")
         {
             using (var context = new ApoloData.Context())
