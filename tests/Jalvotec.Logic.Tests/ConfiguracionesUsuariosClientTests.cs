@@ -189,7 +189,8 @@ namespace Jalvotec.Logic.Tests
 
             Assert.True(Cliente.Eliminar(2).Exitoso);
             Assert.True(Cliente.EliminarUser(3).Exitoso);
-            Assert.False(Leer(c => c.Empresas.Find(otra.IdEmpresa).Activo || c.UsuariosxEmpresas.Single(u => u.IdUsuario == 3).Activo));
+            Assert.False(Leer(c => c.Empresas.Find(otra.IdEmpresa).Activo));
+            Assert.False(Leer(c => c.UsuariosxEmpresas.Single(u => u.IdUsuario == 3).Activo));
         }
 
         [Fact]
