@@ -2,7 +2,6 @@ using AgricolaData;
 using AgricolaData.Entities;
 using AgricolaData.ViewModel;
 using ApoloData;
-using ApoloData.Helpers;
 using Base.Infraestructure.Data.Security.ViewModels;
 using Jalvotec.Logic.General;
 using Jalvotec.Models;
@@ -1656,7 +1655,7 @@ namespace Jalvotec.Logic.Usuarios
             {
                 long IdUsuario = _currentUser.Identity.GetUserId<long>();
                 var empresa = _context.Empresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
-                var establecimiento = _context.Establecimientos.Where(c => c.IdEstablecimiento == modelo.IdEstablecimiento).FirstOrDefault();
+                var establecimiento = _context.PuntoVentas.Where(c => c.IdPuntoVenta == modelo.IdPuntoVenta).FirstOrDefault();
 
 
                 establecimiento.IdEmpresa = empresa.IdEmpresa;
