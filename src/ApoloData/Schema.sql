@@ -1015,17 +1015,6 @@ INSERT INTO FormaPago (IdFormaPago, Activo, Codigo, Nombre) VALUES
     (3, 1, '16', 'TARJETA DE DÉBITO'), (4, 1, '17', 'DINERO ELECTRÓNICO'), (5, 1, '18', 'TARJETA PREPAGO'),
     (6, 1, '19', 'TARJETA DE CRÉDITO'), (7, 1, '20', 'OTROS CON UTILIZACION DEL SISTEMA FINANCIERO'), (8, 1, '21', 'ENDOSO DE TÍTULOS');
 INSERT INTO TipoEmision (IdTipoEmision, Activo, Tipo) VALUES (1, 1, 'Normal');
-INSERT INTO TipoRetencion (IdTipoRetencion, Activo, Tipo) VALUES (1, 1, 'Impuesto a la Renta'), (2, 1, 'IVA'), (3, 1, 'ISD');
-INSERT INTO CodigoRetencion (IdCodigoRetencion, Activo, DescripcionRetencion, FechaCreacion, IdTipoRetencion, Codigo) VALUES
-    (1, 1, 'Honorarios profesionales y demás pagos por servicios relacionados con el título profesional', '2024-01-01 00:00:00', 1, '303'),
-    (2, 1, 'Transferencia de bienes muebles de naturaleza corporal', '2024-01-01 00:00:00', 1, '312'),
-    (3, 1, 'Otras compras de bienes y servicios no sujetas a retención', '2024-01-01 00:00:00', 1, '332'),
-    (4, 1, 'Retención del 30% del IVA', '2024-01-01 00:00:00', 2, '1'),
-    (5, 1, 'Retención del 70% del IVA', '2024-01-01 00:00:00', 2, '2'),
-    (6, 1, 'Retención del 100% del IVA', '2024-01-01 00:00:00', 2, '3'),
-    (7, 1, 'Impuesto a la salida de divisas', '2024-01-01 00:00:00', 3, '4580');
-INSERT INTO PorcentajeCodigoRetencion (IdPorcentajeCodigoRetencion, Activo, IdCodigoRetencion, EsValorMaximo, Porcentaje) VALUES
-    (1, 1, 1, 0, 10), (2, 1, 2, 0, 1.75), (3, 1, 3, 0, 0), (4, 1, 4, 0, 30), (5, 1, 5, 0, 70), (6, 1, 6, 0, 100), (7, 1, 7, 0, 5);
 INSERT INTO Regimen (IdRegimen, Activo, Descripcion) VALUES
     (1, 1, 'Régimen General'), (2, 1, 'Contribuyente Régimen RIMPE'), (3, 1, 'Contribuyente Especial'), (4, 1, 'Régimen Simplificado para Sociedades');
 INSERT INTO TipoContribuyenteRimpe (IdTipoContribuyenteRimpe, Activo, Codigo, Descripcion) VALUES (1, 1, '01', 'Emprendedor'), (2, 1, '02', 'Negocio Popular');

@@ -63,16 +63,16 @@ namespace Jalvotec.Logic.Tests
             var catalogos = new CatalogosClient().GetCatalogosRetencionApi(IdUsuario);
 
             Assert.Contains(catalogos.CodigosRetencion, c => c.Codigo == "303");
-            Assert.Equal(new[] { "Impuesto a la Renta", "IVA", "ISD" }, catalogos.TiposRetencion.Select(t => t.Tipo));
-            Assert.Equal(3, new CatalogosClient().GetTiposRetencion().Count);
+            Assert.Equal(new[] { "Impuesto a la Renta", "IVA" }, catalogos.TiposRetencion.Select(t => t.Tipo));
+            Assert.Equal(2, new CatalogosClient().GetTiposRetencion().Count);
             Assert.Equal("Normal", catalogos.TiposEmision.Single().Tipo);
             Assert.Contains(catalogos.TiposDocumentoObjeto, t => t.Codigo == "01" && t.Nombre == "Factura");
         }
 
         [Theory]
-        [InlineData("imp-renta", "2024-02-01", "303 312 332")]
-        [InlineData("imp-renta", "2024-03-15", "303 312 332 3440")]
-        [InlineData("IVA", "2024-03-15", "1 2 3")]
+        [InlineData("imp-renta", "2024-02-01", "303 304 312 327 332")]
+        [InlineData("imp-renta", "2024-03-15", "303 304 312 327 332 3440")]
+        [InlineData("IVA", "2024-03-15", "9 10 1 2 3")]
         public void GetCodigosRetencion_PorTipoYFechaDeAplicacion(string tipo, string aplicaDesde, string esperados)
         {
             DatosEmpresa.Guardar(c => c.CodigosRetencion.Add(new CodigoRetencion { Activo = true, IdTipoRetencion = 1, Codigo = "3440", DescripcionRetencion = "Otras retenciones 2,75%", FechaCreacion = new DateTime(2024, 3, 10) }));
@@ -88,7 +88,7 @@ namespace Jalvotec.Logic.Tests
         {
             var porcentaje = new CatalogosClient().GetPorcentajeCodigoRetencion(2).Single();
 
-            Assert.Equal(1.75m, porcentaje.Porcentaje);
+            Assert.Equal(0.08m, porcentaje.Porcentaje);
         }
 
         [Fact]

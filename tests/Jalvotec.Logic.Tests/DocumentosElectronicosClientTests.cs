@@ -97,7 +97,7 @@ namespace Jalvotec.Logic.Tests
             modelo.Items[0].Descuento = 0;
             modelo.Items.Add(Item(3, 1, 4));
 
-            var respuesta = new DocumentosElectronicosClient().CrearDocumentoApi(modelo, IdUsuario);
+            var respuesta = new DocumentosElectronicosClient(IdUsuario).CrearDocumentoApi(modelo, IdUsuario);
 
             Assert.True(respuesta.Exitoso, respuesta.Mensaje);
             var factura = Leer(c => c.DocumentoCabecera.Find(respuesta.IdDocumentoCabecera));

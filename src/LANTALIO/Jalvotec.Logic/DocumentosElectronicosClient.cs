@@ -39,7 +39,9 @@ namespace Jalvotec.Logic
             _logger = NLog.LogManager.GetLogger("AppDomainLog");
             _context = new ApoloData.Context();
             IdUsuario = idUsuario;
+            _currentUser = System.Web.HttpContext.Current.User;
             catalogosClient = new CatalogosClient();
+            listaImpuestos = new ImpuestosServices();
         }
 
     }
