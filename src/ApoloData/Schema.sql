@@ -641,11 +641,18 @@ CREATE TABLE NotaDebitoCabecera (
     MensajeErrorDocRide TEXT,
     MensajeErrorDocXmlGenerado TEXT,
     MensajeErrorocFirmado TEXT,
-    NumDocumento TEXT,
+    NumDocumento INTEGER,
     PorcentajeDescuento DECIMAL,
     Secuencial TEXT,
     UsuarioCreacion TEXT,
-    UsuarioModificacion TEXT
+    UsuarioModificacion TEXT,
+    FechaAutorizacion DATETIME,
+    IdTipoDocumentoModifica INTEGER,
+    pathDocXmlGenerado TEXT,
+    pathDocFirmado TEXT,
+    pathDocRecibido TEXT,
+    pathDocAutorizado TEXT,
+    pathDocRide TEXT
 );
 
 CREATE TABLE NotaDebitoDetalle (

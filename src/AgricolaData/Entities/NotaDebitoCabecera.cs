@@ -31,14 +31,14 @@ namespace AgricolaData.Entities
         public string DocumentoModificaClaveAccesoXML { get; set; }
         public string DocumentoModificaRazonModificacion { get; set; }
         public string DocumentoModificaSecuencial { get; set; }
-        public decimal DocumentoModificaValorModificacion { get; set; }
+        public decimal? DocumentoModificaValorModificacion { get; set; }
         public DateTime? FechaAnulacion { get; set; }
         public DateTime? FechaCobrado { get; set; }
         public DateTime FechaCreacion { get; set; }
         public DateTime? FechaEmision { get; set; }
         public DateTime? FechaModificacion { get; set; }
         public DateTime? FechaVencimiento { get; set; }
-        public long IdEmpresa { get; set; }
+        public long? IdEmpresa { get; set; }
         public long? IdEstablecimiento { get; set; }
         public long? IdImpuesto { get; set; }
         public long? IdPersona { get; set; }
@@ -52,11 +52,20 @@ namespace AgricolaData.Entities
         public string MensajeErrorDocRide { get; set; }
         public string MensajeErrorDocXmlGenerado { get; set; }
         public string MensajeErrorocFirmado { get; set; }
-        public string NumDocumento { get; set; }
-        public decimal PorcentajeDescuento { get; set; }
+        public int NumDocumento { get; set; }
+        public decimal? PorcentajeDescuento { get; set; }
         public string Secuencial { get; set; }
         public virtual TipoDocumento TipoDocumento { get; set; }
         public string UsuarioCreacion { get; set; }
         public string UsuarioModificacion { get; set; }
+        public DateTime? FechaAutorizacion { get; set; }
+        public virtual Persona Persona { get; set; }
+        public virtual Empresa Empresa { get; set; }
+        public long? IdTipoDocumentoModifica { get; set; }
+        public string pathDocXmlGenerado { get; set; }
+        public string pathDocFirmado { get; set; }
+        public string pathDocRecibido { get; set; }
+        public string pathDocAutorizado { get; set; }
+        public string pathDocRide { get; set; }
     }
 }

@@ -19,6 +19,6 @@ namespace AgricolaData.Entities
         public decimal SubTotal { get; set; }
         public decimal Total { get; set; }
         public string UsuarioCreacion { get; set; }
-        public decimal ValorDescuento { get; set; }
+        public decimal? ValorDescuento { get; set; }
     }
 }

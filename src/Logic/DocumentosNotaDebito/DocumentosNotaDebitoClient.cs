@@ -1,11 +1,8 @@
 using AgricolaData;
 using AgricolaData.Entities;
-using Jalvotec.Logic.Certificados;
 using Jalvotec.Logic.General;
 using Jalvotec.Models;
-using Jalvotec.Models.DocumentosElectronicosNotaCredito;
 using Jalvotec.Models.DocumentosElectronicosNotaDebito;
-using Jalvotec.Models.Facturas;
 using Jalvotec.Models.General;
 using Jalvotec.Models.NotaCredito;
 using Microsoft.AspNet.Identity;
@@ -488,7 +485,7 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
                     IdImpuesto = x.IdImpuesto,
                     FechaEmision = x.FechaEmision,
                     FechaAutorizacion = x.FechaAutorizacion,
-                    FechaAnulacion = x.FechaAutorizacion,
+                    FechaAnulacion = x.FechaAnulacion,
                     FechaCobrado = x.FechaCobrado,
                     FechaEntrega = DateTime.Now,
                     FechaRegistro = DateTime.Now,
@@ -565,7 +562,7 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
 
             foreach (var doc in ResultadoFinal)
             {
-                var items = _context.NotaCreditoDetalles.Where(x => x.IdNotaCreditoCabecera == doc.IdNotaDebitoCabecera).ToList();
+                var items = _context.NotaDebitoDetalles.Where(x => x.IdNotaDebitoCabecera == doc.IdNotaDebitoCabecera).ToList();
 
 
                 foreach (var item in items)
@@ -576,7 +573,7 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
                     if (producto == null)
                         continue;
 
-                    detalleModel.IdNotaDebitoCabecera = item.IdNotaCreditoCabecera;
+                    detalleModel.IdNotaDebitoCabecera = item.IdNotaDebitoCabecera;
                     detalleModel.IdProducto = item.IdProducto ?? 0;
                     detalleModel.Cantidad = Convert.ToInt32(item.Cantidad);
                     detalleModel.NombreProducto = producto.Nombre;
@@ -635,7 +632,7 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
                     IdImpuesto = x.IdImpuesto,
                     FechaEmision = x.FechaEmision,
                     FechaAutorizacion = x.FechaAutorizacion,
-                    FechaAnulacion = x.FechaAutorizacion,
+                    FechaAnulacion = x.FechaAnulacion,
                     FechaCobrado = x.FechaCobrado,
                     FechaEntrega = DateTime.Now,
                     FechaRegistro = DateTime.Now,
@@ -682,7 +679,7 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
 
             foreach (var doc in ResultadoFinal.Documentos)
             {
-                var items = _context.NotaCreditoDetalles.Where(x => x.IdNotaCreditoCabecera == doc.IdNotaDebitoCabecera).ToList();
+                var items = _context.NotaDebitoDetalles.Where(x => x.IdNotaDebitoCabecera == doc.IdNotaDebitoCabecera).ToList();
 
 
                 foreach (var item in items)
@@ -693,7 +690,7 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
                     if (producto == null)
                         continue;
 
-                    detalleModel.IdNotaDebitoCabecera = item.IdNotaCreditoCabecera;
+                    detalleModel.IdNotaDebitoCabecera = item.IdNotaDebitoCabecera;
                     detalleModel.IdProducto = item.IdProducto ?? 0;
                     detalleModel.Cantidad = Convert.ToInt32(item.Cantidad);
                     detalleModel.NombreProducto = producto.Nombre;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Jalvotec.Models
+namespace Jalvotec.Models.DocumentosElectronicosNotaDebito
 {
     public class NotaDebitoModel
     {
@@ -25,26 +25,26 @@ namespace Jalvotec.Models
         public bool? DocXmlGenerado { get; set; }
         public string DocumentoModificaRazonModificacion { get; set; }
         public decimal? DocumentoModificaValorModificacion { get; set; }
-        public string ErroresDocumentos { get; set; }
+        public List<ErroresDocumentosNotaCredito> ErroresDocumentos { get; set; } = new List<ErroresDocumentosNotaCredito>();
         public bool Exitoso { get; set; }
-        public DateTime FechaAnulacion { get; set; }
+        public DateTime? FechaAnulacion { get; set; }
         public DateTime? FechaAutorizacion { get; set; }
-        public DateTime FechaCobrado { get; set; }
+        public DateTime? FechaCobrado { get; set; }
         public DateTime? FechaEmision { get; set; }
         public DateTime? FechaEmisionComprobanteRelacionado { get; set; }
         public DateTime FechaEntrega { get; set; }
         public DateTime FechaRegistro { get; set; }
-        public long? IdEmpresa { get; set; }
-        public long? IdEstablecimiento { get; set; }
-        public long IdImpuesto { get; set; }
+        public long IdEmpresa { get; set; }
+        public long IdEstablecimiento { get; set; }
+        public long? IdImpuesto { get; set; }
         public long IdNotaDebitoCabecera { get; set; }
         public long? IdPersona { get; set; }
-        public long? IdPuntoVenta { get; set; }
+        public long IdPuntoVenta { get; set; }
         public long? IdTipoDocumento { get; set; }
-        public long IdTipoDocumentoRelacionado { get; set; }
+        public long? IdTipoDocumentoRelacionado { get; set; }
         public string Info1Direccion { get; set; }
         public string Info2Email { get; set; }
-        public string Items { get; set; }
+        public List<ItemNotaDebitoModel> Items { get; set; } = new List<ItemNotaDebitoModel>();
         public string Mensaje { get; set; }
         public string MensajeErrorCorreoEnviado { get; set; }
         public string MensajeErrorDocAutorizado { get; set; }
@@ -54,7 +54,7 @@ namespace Jalvotec.Models
         public string MensajeErrorocFirmado { get; set; }
         public string NombrePersona { get; set; }
         public string NombreTipoDocumento { get; set; }
-        public string NumDocumento { get; set; }
+        public int NumDocumento { get; set; }
         public int NumeroDecimales { get; set; }
         public decimal? PorcentajeDescuento { get; set; }
         public string Secuencial { get; set; }
