@@ -114,7 +114,10 @@ CREATE TABLE DocumentoCabecera (
     UsuarioModificacion TEXT,
     pathDocAutorizado TEXT,
     ComprobantevSubtotalExcento DECIMAL,
-    FechaAutorizacion DATETIME
+    FechaAutorizacion DATETIME,
+    pathDocFirmado TEXT,
+    pathDocXmlGenerado TEXT,
+    pathDocRide TEXT
 );
 
 CREATE TABLE DocumentoCabeceraLiquidacion (
@@ -819,12 +822,17 @@ CREATE TABLE SecuenciaDocumentos (
 CREATE TABLE Tbdatosfacturacionelectronica (
     IdTbdatosfacturacionelectronica INTEGER PRIMARY KEY AUTOINCREMENT,
     Activo INTEGER,
-    IdUsuario INTEGER
+    IdUsuario INTEGER,
+    RutaFirma TEXT,
+    ClaveFirma TEXT
 );
 
 CREATE TABLE TbrutasXml (
     IdTbrutasXml INTEGER PRIMARY KEY AUTOINCREMENT,
-    FkComprobanteVenta TEXT
+    FkComprobanteVenta INTEGER,
+    RutaXml TEXT,
+    RutaFirmado TEXT,
+    RutaAutorizado TEXT
 );
 
 CREATE TABLE TipoArticulo (

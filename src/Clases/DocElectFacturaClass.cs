@@ -1,8 +1,6 @@
 using AgricolaData;
 using AgricolaData.Entities;
 using AgricolaData.ViewModel;
-using Base.Infraestructure.Model;
-using BarcodeStandard;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
@@ -161,6 +159,8 @@ namespace Jalvotec.Logic.Clases
                             Task.Run(async () => await ConsultaAutoizacionLocal(contextConsulta, autorizacion)).GetAwaiter().GetResult();
                             ReporteGenerarFacturaOrdenFacturacion(contextConsulta, IdDocumentoCabecera, IdUsuario);
                             dbContextTransaction.Commit();
+                            respuesta.Add(status, mensaje);
+                            return respuesta;
                         }
                         else
                         {

@@ -70,5 +70,8 @@ namespace AgricolaData.Entities
         public virtual TipoDocumento TipoDocumento { get; set; }
         public virtual Establecimiento Establecimiento { get; set; }
         public virtual FormaPago FormaPago { get; set; }
+        public string pathDocFirmado { get; set; }
+        public string pathDocXmlGenerado { get; set; }
+        public string pathDocRide { get; set; }
     }
 }

@@ -9,5 +9,7 @@ namespace AgricolaData.Entities
         public long IdTbdatosfacturacionelectronica { get; set; }
         public bool Activo { get; set; }
         public long IdUsuario { get; set; }
+        public string RutaFirma { get; set; }
+        public string ClaveFirma { get; set; }
     }
 }

@@ -7,6 +7,9 @@ namespace AgricolaData.Entities
     {
         [Key]
         public long IdTbrutasXml { get; set; }
-        public string FkComprobanteVenta { get; set; }
+        public int FkComprobanteVenta { get; set; }
+        public string RutaXml { get; set; }
+        public string RutaFirmado { get; set; }
+        public string RutaAutorizado { get; set; }
     }
 }

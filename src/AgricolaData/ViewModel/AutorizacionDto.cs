@@ -5,6 +5,6 @@ namespace AgricolaData.ViewModel
 {
     public class AutorizacionDto
     {
-        public string Id { get; set; }
+        public int Id { get; set; }
     }
 }

@@ -7,7 +7,7 @@ namespace AgricolaData.ViewModel
     {
         public string Ambiente { get; set; }
         public string Digito8 { get; set; }
-        public DateTime Fecha { get; set; }
+        public string Fecha { get; set; }
         public string PtoEmision { get; set; }
         public string RucEmpresa { get; set; }
         public string Secuencial { get; set; }

@@ -5,7 +5,8 @@ namespace AgricolaData.ViewModel
 {
     public class PdfDTO
     {
-        public string Id { get; set; }
+        public int Id { get; set; }
         public string RucEmpresa { get; set; }
+        public string RutaPDF { get; set; }
     }
 }

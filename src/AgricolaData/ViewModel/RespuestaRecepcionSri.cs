@@ -6,5 +6,7 @@ namespace AgricolaData.ViewModel
     public class RespuestaRecepcionSri
     {
 
+        public string Estado { get; set; }
+        public string Mensaje { get; set; }
     }
 }

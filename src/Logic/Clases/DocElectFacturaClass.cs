@@ -140,7 +140,7 @@ namespace Jalvotec.Logic.Clases
             {
             
                 XmlDocument soapEnvelopeXml = new XmlDocument();
-                HttpWebRequest webRequest = (HttpWebRequest)HttpWebRequest.Create("https://cel.sri.gob.ec/comprobantes-electronicos-ws/AutorizacionComprobantesOffline?wsdl");
+                HttpWebRequest webRequest = (HttpWebRequest)HttpWebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["UrlAutorizacionSri"]);
 
                 webRequest.ContentType = "text/xml;charset=\"utf-8\"";
                 webRequest.Accept = "text/xml";
