@@ -33,7 +33,8 @@ namespace WebApiRest.Services.PassStoreKS
             keyInfo.AddClause(new KeyInfoX509Data(certificado));
             keyInfo.AddClause(new RSAKeyValue(certificado.GetRSAPublicKey()));
 
-            var propiedades = PropiedadesFirmadas(certificado, idFirma, idPropiedades);
+            string idReferencia = "Reference-ID-" + numero;
+            var propiedades = PropiedadesFirmadas(certificado, idFirma, idPropiedades, idReferencia);
             var firma = new FirmaXades(documento, propiedades.OwnerDocument, keyInfo.GetXml())
             {
                 SigningKey = certificado.GetRSAPrivateKey(),
@@ -45,7 +46,7 @@ namespace WebApiRest.Services.PassStoreKS
 
             var refPropiedades = new Reference("#" + idPropiedades) { DigestMethod = SignedXml.XmlDsigSHA1Url, Type = "http://uri.etsi.org/01903#SignedProperties" };
             var refCertificado = new Reference("#" + idCertificado) { DigestMethod = SignedXml.XmlDsigSHA1Url };
-            var refComprobante = new Reference("#comprobante") { DigestMethod = SignedXml.XmlDsigSHA1Url, Id = "Reference-ID-" + numero };
+            var refComprobante = new Reference("#comprobante") { DigestMethod = SignedXml.XmlDsigSHA1Url, Id = idReferencia };
             refComprobante.AddTransform(new XmlDsigEnvelopedSignatureTransform());
             firma.AddReference(refPropiedades);
             firma.AddReference(refCertificado);
@@ -61,7 +62,7 @@ namespace WebApiRest.Services.PassStoreKS
 
         // xades:QualifyingProperties con la hora de firma y el certificado firmante; declara los espacios de nombres que tendrá
         // dentro de la firma para que su forma canónica sea la misma al firmar y al verificar.
-        private static XmlElement PropiedadesFirmadas(X509Certificate2 certificado, string idFirma, string idPropiedades)
+        private static XmlElement PropiedadesFirmadas(X509Certificate2 certificado, string idFirma, string idPropiedades, string idReferencia)
         {
             var doc = new XmlDocument { PreserveWhitespace = true };
             var calificadas = doc.CreateElement("xades", "QualifyingProperties", XadesNs);
@@ -84,7 +85,7 @@ namespace WebApiRest.Services.PassStoreKS
             Elemento(emisor, "ds", "X509IssuerName", DsNs).InnerText = certificado.Issuer;
             Elemento(emisor, "ds", "X509SerialNumber", DsNs).InnerText = new System.Numerics.BigInteger(SinSigno(certificado.GetSerialNumber())).ToString();
             var formato = Elemento(Elemento(firmadas, "xades", "SignedDataObjectProperties", XadesNs), "xades", "DataObjectFormat", XadesNs);
-            formato.SetAttribute("ObjectReference", "#Reference-ID-" + idPropiedades.Substring(idPropiedades.Length - 6));
+            formato.SetAttribute("ObjectReference", "#" + idReferencia);
             Elemento(formato, "xades", "Description", XadesNs).InnerText = "contenido comprobante";
             Elemento(formato, "xades", "MimeType", XadesNs).InnerText = "text/xml";
             return calificadas;
