@@ -4,6 +4,7 @@ using ApoloData;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Data.Entity;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -33,6 +34,7 @@ namespace WebApiRest.Services
                 var cliente = documento.Persona;
                 var secuencial = documento.Secuencial.Split('-');
                 string ambiente = claveAcceso != null && claveAcceso.Length == 49 ? claveAcceso.Substring(23, 1) : ConfigurationManager.AppSettings["AmbienteSri"];
+                DateTime fechaEmision = documento.FechaEmision.Date;
                 var detalles = context.DocumentoDetalles.Where(c => c.Activo && c.IdDocumentoCabecera == IdDocumentoCabecera).ToList();
 
                 var factura = new XElement("factura", new XAttribute("id", "comprobante"), new XAttribute("version", "1.1.0"),
@@ -55,7 +57,9 @@ namespace WebApiRest.Services
                 decimal totalSinImpuestos = 0, totalDescuento = 0;
                 foreach (var item in detalles)
                 {
-                    var impuesto = item.Producto?.Impuesto ?? context.Impuestos.FirstOrDefault(c => c.IdImpuesto == 2);
+                    // El impuesto del producto a la fecha de emisión, como lo tomó la factura al calcular sus totales.
+                    var impuesto = context.ImpuestoByDates.Where(x => x.Activo && x.IdProducto == item.IdProducto && DbFunctions.TruncateTime(x.FechaInicio) <= fechaEmision && fechaEmision <= DbFunctions.TruncateTime(x.FechaFin))
+                        .Select(x => x.Impuesto).FirstOrDefault() ?? item.Producto.Impuesto;
                     decimal baseImponible = item.Total;
                     decimal tarifa = Convert.ToDecimal(impuesto.Tarifa);
                     decimal valor = Math.Round(baseImponible * tarifa / 100, 2);
