@@ -28,11 +28,6 @@ namespace Jalvotec.Example
                 var empresa = context.Empresas.Add(new Empresa { Activo = true, IdUsuario = idUsuario, Ruc = "1790000000001", RazonSocial = "COMERCIAL EJEMPLO S.A.", NombreComercial = "Ejemplo", Direccion = "Quito", NumDecimales = 2, FechaCreacion = DateTime.Now });
                 context.SaveChanges();
                 context.UsuariosxEmpresas.Add(new UsuariosxEmpresa { Activo = true, IdUsuario = idUsuario, IdEmpresa = empresa.IdEmpresa, TodosEstablecimientos = true, FechaCreacion = DateTime.Now });
-                var establecimiento = context.Establecimientos.Add(new Establecimiento { Activo = true, Codigo = "001", Nombre = "Matriz", Direccion = "Quito", IdEmpresa = empresa.IdEmpresa, IdUsuario = idUsuario, FechaCreacion = DateTime.Now });
-                context.SaveChanges();
-                var puntoVenta = context.PuntoVentas.Add(new PuntoVenta { Activo = true, Codigo = "001", Nombre = "Caja", IdEmpresa = empresa.IdEmpresa, IdEstablecimiento = establecimiento.IdEstablecimiento, IdUsuario = idUsuario, FechaCreacion = DateTime.Now });
-                context.SaveChanges();
-                context.SecuenciaDocumentos.Add(new SecuenciaDocumentos { Activo = true, IdEmpresa = empresa.IdEmpresa, IdEstablecimiento = establecimiento.IdEstablecimiento, IdPuntoVenta = puntoVenta.IdPuntoVenta, IdTipoDocumento = 2, SecuenciaDocumento = 1 });
                 context.SaveChanges();
             }
             AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
@@ -50,10 +45,6 @@ namespace Jalvotec.Example
             foreach (var item in new ProductosClient().ListarProductos(null).Productos)
                 Console.WriteLine($"Producto {item.IdProducto}: {item.Codigo} {item.Nombre} {item.Precio} {item.NombreImpuesto}");
 
-            var facturas = new DocumentosElectronicosClient();
-            var factura = facturas.CrearDocumento(new DocumentoElectronicoModel { FechaEmision = DateTime.Today, FechaVencimiento = DateTime.Today.AddDays(30), DiasCredito = 30, IdFormaPago = 1, IdEstablecimiento = 1, IdPuntoVenta = 1, IdPersona = 1, Descripcion = "Asesoría", Items = { new ItemDocumentCabeceraModel { IdProducto = 1, Cantidad = 2, Precio = 100m, Descuento = 10 } } });
-            var datos = facturas.GetDatosDocumentElectronico(factura.IdDocumentoCabecera);
-            Console.WriteLine(factura.Exitoso ? $"Factura {datos.Secuencial}: subtotal {datos.ComprobantevSubtotal12:N2} IVA {datos.ComprobantevIvatotal:N2} total {datos.ComprobantevTotal:N2}" : factura.Mensaje);
             // Factura del cliente por el producto, firmada con el certificado del usuario y enviada al SRI (el sustituto local).
             using (var context = new ApoloData.Context())
             {
@@ -63,7 +54,7 @@ namespace Jalvotec.Example
                 context.SaveChanges();
                 var puntoVenta = context.PuntoVentas.Add(new PuntoVenta { Activo = true, Codigo = "001", IdEmpresa = empresa.IdEmpresa, IdEstablecimiento = establecimiento.IdEstablecimiento, IdUsuario = idUsuario, Nombre = "Caja", FechaCreacion = DateTime.Now });
                 context.SaveChanges();
-                context.SecuenciaDocumentos.Add(new SecuenciaDocumentos { Activo = true, IdEmpresa = empresa.IdEmpresa, IdEstablecimiento = establecimiento.IdEstablecimiento, IdPuntoVenta = puntoVenta.IdPuntoVenta, IdTipoDocumento = 1, SecuenciaDocumento = 1 });
+                context.SecuenciaDocumentos.Add(new SecuenciaDocumentos { Activo = true, IdEmpresa = empresa.IdEmpresa, IdEstablecimiento = establecimiento.IdEstablecimiento, IdPuntoVenta = puntoVenta.IdPuntoVenta, IdTipoDocumento = 2, SecuenciaDocumento = 1 });
                 context.Tbdatosfacturacionelectronicas.Add(new Tbdatosfacturacionelectronica { Activo = true, IdUsuario = idUsuario, RutaFirma = CrearFirma("clave-firma"), ClaveFirma = "clave-firma" });
                 context.SaveChanges();
             }
