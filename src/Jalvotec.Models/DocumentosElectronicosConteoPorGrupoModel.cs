@@ -11,5 +11,6 @@ namespace Jalvotec.Models
         public int NumDocsErrores { get; set; }
         public int NumDocsNoEnviados { get; set; }
         public string NumOrdenesCaducadas { get; set; }
+        public int NumOrdenesCaducadas { get; set; }
     }
 }

@@ -20,5 +20,7 @@ namespace Jalvotec.Models
         public decimal TotalRetenido { get; set; }
         public string Descripcion { get; set; }
         public long IdDocumentoDetalleRetencion { get; set; }
+        public long? IdDocumentoDetalleRetencion { get; set; }
+        public string Comprobante { get; set; }
     }
 }
