@@ -492,7 +492,7 @@ CREATE TABLE Establecimiento (
 CREATE TABLE FilasOrdenFacturacion (
     IdFilasOrdenFacturacion INTEGER PRIMARY KEY AUTOINCREMENT,
     IdDocumentoGenerado INTEGER,
-    OrdenFacturacion TEXT
+    IdOrdenFacturacion INTEGER
 );
 
 CREATE TABLE FormaPago (
@@ -663,6 +663,11 @@ CREATE TABLE NotaDebitoDetalle (
     Total DECIMAL,
     UsuarioCreacion TEXT,
     ValorDescuento DECIMAL
+);
+
+CREATE TABLE OrdenFacturacion (
+    IdOrdenFacturacion INTEGER PRIMARY KEY AUTOINCREMENT,
+    FechaMaximaFacturacion DATETIME
 );
 
 CREATE TABLE Persona (

@@ -70,5 +70,6 @@ namespace AgricolaData.Entities
         public virtual TipoDocumento TipoDocumento { get; set; }
         public virtual Establecimiento Establecimiento { get; set; }
         public virtual FormaPago FormaPago { get; set; }
+        public virtual PuntoVenta PuntoVenta { get; set; }
     }
 }

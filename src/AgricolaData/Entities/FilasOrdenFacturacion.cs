@@ -7,7 +7,8 @@ namespace AgricolaData.Entities
     {
         [Key]
         public long IdFilasOrdenFacturacion { get; set; }
-        public long? IdDocumentoGenerado { get; set; }
-        public string OrdenFacturacion { get; set; }
+        public long IdDocumentoGenerado { get; set; }
+        public virtual OrdenFacturacion OrdenFacturacion { get; set; }
+        public long IdOrdenFacturacion { get; set; }
     }
 }

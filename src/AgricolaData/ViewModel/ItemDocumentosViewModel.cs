@@ -16,8 +16,8 @@ namespace AgricolaData.ViewModel
         public string DireccionMatriz { get; set; }
         public string DireccionSucursal { get; set; }
         public DateTime? FechaEmision { get; set; }
-        public DateTime FechaEmision2 { get; set; }
-        public DateTime FechaVencimiento { get; set; }
+        public string FechaEmision2 { get; set; }
+        public DateTime? FechaVencimiento { get; set; }
         public long IdDocumentoCabecera { get; set; }
         public long? IdEmpresa { get; set; }
         public long? IdEstablecimiento { get; set; }

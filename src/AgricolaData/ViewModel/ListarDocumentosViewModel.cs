@@ -5,6 +5,6 @@ namespace AgricolaData.ViewModel
 {
     public class ListarDocumentosViewModel
     {
-        public string Documentos { get; set; }
+        public List<ItemDocumentosViewModel> Documentos { get; set; }
     }
 }
