@@ -470,7 +470,7 @@ namespace Jalvotec.Logic.OrdenFacturacion
             var arrayIds = listaCad.Select(x=>x.IdDocumentoCabecera).ToArray();
 
             var filasOrden = _context.FilasOrdenFacturacions
-                                     .Where(x => arrayIds.Contains(x.IdDocumentoGenerado) && x.OrdenFacturacion.FechaMaximaFacturacion>DateTime.Now)
+                                     .Where(x => arrayIds.Contains(x.IdDocumentoGenerado) && x.OrdenFacturacion.FechaMaximaFacturacion<DateTime.Now)
                                      .Select(x => x.IdDocumentoGenerado).ToList();
             var aux = new List<DocumentoElectronicoModel>();
 
