@@ -102,7 +102,7 @@ namespace Jalvotec.Logic.Tests
             Assert.Equal(("Error firma documento", "Certificado caducado"), (orden.ErroresDocumentos.Single().TipoError, orden.ErroresDocumentos.Single().Error));
         }
 
-        // Dates and codes are days after 10 May 2024; persona 2 is the second customer.
+        // desde/hasta: days after 10 May 2024; persona 1 or 2: the first or second customer (0: none).
         [Theory]
         [InlineData(null, null, null, 0, 0, null, "001,002,003,004")]
         [InlineData(null, null, null, 0, 0, "Documentos Totales", "001,002,003,004")]
