@@ -73,5 +73,6 @@ namespace AgricolaData.Entities
         public string pathDocFirmado { get; set; }
         public string pathDocXmlGenerado { get; set; }
         public string pathDocRide { get; set; }
+        public virtual PuntoVenta PuntoVenta { get; set; }
     }
 }

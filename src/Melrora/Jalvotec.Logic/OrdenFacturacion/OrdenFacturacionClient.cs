@@ -1,19 +1,10 @@
 using AgricolaData;
 using AgricolaData.Entities;
-using AgricolaData.Migrations;
-using AgricolaData.Utils;
 using AgricolaData.ViewModel;
-using MelroraData;
+using ApoloData;
 using Jalvotec.Logic.General;
 using Jalvotec.Models;
 using Microsoft.AspNet.Identity;
-using MITyCLibAPI;
-using MITyCLibAPI.Auxiliar;
-using MITyCLibAPI.Clave_de_Acceso;
-using MITyCLibAPI.Files;
-using MITyCLibAPI.Request;
-using MITyCLibAPI.Response;
-using MITyCLibAPI.Utilidades;
 using Newtonsoft.Json;
 using NLog;
 using RestSharp;
@@ -479,7 +470,7 @@ namespace Jalvotec.Logic.OrdenFacturacion
             var arrayIds = listaCad.Select(x=>x.IdDocumentoCabecera).ToArray();
 
             var filasOrden = _context.FilasOrdenFacturacions
-                                     .Where(x => arrayIds.Contains(x.IdDocumentoGenerado) && x.OrdenFacturacion.FechaMaximaFacturacion>DateTime.Now)
+                                     .Where(x => arrayIds.Contains(x.IdDocumentoGenerado) && x.OrdenFacturacion.FechaMaximaFacturacion<DateTime.Now)
                                      .Select(x => x.IdDocumentoGenerado).ToList();
             var aux = new List<DocumentoElectronicoModel>();
 
