@@ -23,10 +23,6 @@ namespace Jalvotec.Logic.Tests
         {
             using (var context = new ApoloData.Context())
             {
-                // Document types at their ids (EF would number new rows itself).
-                context.Database.ExecuteSqlCommand("INSERT OR IGNORE INTO TipoDocumento (IdTipoDocumento, Activo, Codigo, DocumentoSri, FechaCreacion, IdEmpresa, Nombre, SecuenciaDocumento) VALUES " +
-                    "(2, 1, '01', 1, '2024-01-01 00:00:00', 0, 'Factura', 1), (8, 1, NULL, 0, '2024-01-01 00:00:00', 0, 'Orden de facturación', 1)");
-                context.FormaPagos.Add(new FormaPago { Activo = true, Codigo = "20", Nombre = "OTROS CON UTILIZACION DEL SISTEMA FINANCIERO" });
                 var emisora = context.Empresas.Add(new Empresa { Activo = true, IdUsuario = 2, Ruc = "0990000000001", RazonSocial = "EMISORA S.A.", NombreComercial = "Emisora", Direccion = "Guayaquil", FechaCreacion = Fecha });
                 var establecimiento = context.Establecimientos.Add(new Establecimiento { Activo = true, Codigo = "001", Nombre = "Matriz", IdEmpresa = Empresa.IdEmpresa, IdUsuario = IdUsuario, FechaCreacion = Fecha });
                 context.SaveChanges();
@@ -48,7 +44,7 @@ namespace Jalvotec.Logic.Tests
                 {
                     Activo = true, EsOrdenFacturacionCargada = true, IdEmpresa = IdEmisora, IdEmpresaReceptora = Empresa.IdEmpresa,
                     IdTipoDocumento = Orden, IdPersona = IdPersona, IdEstablecimiento = IdEstablecimiento, IdPuntoVenta = IdPuntoVenta,
-                    IdFormaPago = 1, Secuencial = secuencial, NumDocumento = "001-002-000000" + secuencial, Descripcion = "Orden " + secuencial,
+                    IdFormaPago = 7, Secuencial = secuencial, NumDocumento = "001-002-000000" + secuencial, Descripcion = "Orden " + secuencial,
                     FechaEmision = Fecha, FechaCreacion = Fecha, FechaVencimiento = Fecha.AddDays(30), ComprobantevSubtotal = 20, ComprobantevIvatotal = 3, ComprobantevTotal = 23
                 };
                 cambio?.Invoke(documento);
