@@ -112,7 +112,9 @@ CREATE TABLE DocumentoCabecera (
     Secuencial TEXT,
     UsuarioCreacion TEXT,
     UsuarioModificacion TEXT,
-    pathDocAutorizado TEXT
+    pathDocAutorizado TEXT,
+    ComprobantevSubtotalExcento DECIMAL,
+    FechaAutorizacion DATETIME
 );
 
 CREATE TABLE DocumentoCabeceraLiquidacion (
@@ -333,7 +335,7 @@ CREATE TABLE DocumentoFacturaReembolsoCabecera (
 );
 
 CREATE TABLE DocumentoFacturaReembolsoDetalle (
-    IdDocumentoFacturaReembolsoDetalle INTEGER PRIMARY KEY AUTOINCREMENT,
+    IdDocumentoFacturaReembolsoCabeceraDetalle INTEGER PRIMARY KEY AUTOINCREMENT,
     Activo INTEGER,
     Cantidad DECIMAL,
     Descuento DECIMAL,
@@ -341,7 +343,6 @@ CREATE TABLE DocumentoFacturaReembolsoDetalle (
     FechaCreacion DATETIME,
     FechaModificacion DATETIME,
     IdDocumentoFacturaReembolsoCabecera INTEGER,
-    IdDocumentoFacturaReembolsoCabeceraDetalle INTEGER,
     IdProducto INTEGER,
     IdUnidadMedida INTEGER,
     Precio DECIMAL,
@@ -364,7 +365,9 @@ CREATE TABLE DocumentoFacturaReembolsoDetalleComprobante (
     IdImpuesto INTEGER,
     TotalImpuestoReembolso DECIMAL,
     UsuarioCreacion TEXT,
-    UsuarioModificacion TEXT
+    UsuarioModificacion TEXT,
+    FechaEliminacion DATETIME,
+    UsuarioEliminacion TEXT
 );
 
 CREATE TABLE DocumentoGuiaRemisionCabecera (
@@ -853,7 +856,8 @@ CREATE TABLE TipoArticulo (
 
 CREATE TABLE TipoContribuyenteRimpe (
     IdTipoContribuyenteRimpe INTEGER PRIMARY KEY AUTOINCREMENT,
-    Activo INTEGER
+    Activo INTEGER,
+    Descripcion TEXT
 );
 
 CREATE TABLE TipoDocumento (
@@ -980,3 +984,5 @@ INSERT INTO PorcentajeCodigoRetencion (IdPorcentajeCodigoRetencion, Activo, IdCo
     (9, 1, 8, 0, 0.30, '2015-01-01 00:00:00', NULL),
     (10, 1, 9, 0, 0.70, '2015-01-01 00:00:00', NULL),
     (11, 1, 10, 0, 1, '2015-01-01 00:00:00', NULL);
+INSERT INTO TipoDocumento (IdTipoDocumento, Activo, Codigo, DocumentoSri, FechaCreacion, IdEmpresa, Nombre, SecuenciaDocumento) VALUES
+    (1, 1, '01', 1, '2024-01-01 00:00:00', 0, 'Factura', 1);
