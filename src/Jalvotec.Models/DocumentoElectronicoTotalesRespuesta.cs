@@ -14,9 +14,6 @@ namespace Jalvotec.Models
         public decimal SubtotalItemsMasIva { get; set; }
         public decimal SubtotalItemsIva5 { get; set; }
         public decimal SubtotalItemsIva8 { get; set; }
-        public decimal SubtotalItemsIva5 { get; set; }
-        public decimal SubtotalItemsIva8 { get; set; }
-        public decimal SubtotalItemsMasIva { get; set; }
         public decimal SubtotalItemsMasIva5 { get; set; }
         public decimal SubtotalItemsMasIva8 { get; set; }
         public decimal SubtotalItemsNoGrabaIva { get; set; }

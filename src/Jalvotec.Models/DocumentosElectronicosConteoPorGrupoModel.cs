@@ -10,7 +10,6 @@ namespace Jalvotec.Models
         public int NumDocsEmitidos { get; set; }
         public int NumDocsErrores { get; set; }
         public int NumDocsNoEnviados { get; set; }
-        public string NumOrdenesCaducadas { get; set; }
         public int NumOrdenesCaducadas { get; set; }
     }
 }

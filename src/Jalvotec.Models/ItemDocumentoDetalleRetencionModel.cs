@@ -19,7 +19,6 @@ namespace Jalvotec.Models
         public string TipoSeleccion { get; set; }
         public decimal TotalRetenido { get; set; }
         public string Descripcion { get; set; }
-        public long IdDocumentoDetalleRetencion { get; set; }
         public long? IdDocumentoDetalleRetencion { get; set; }
         public string Comprobante { get; set; }
     }
