@@ -236,7 +236,8 @@ CREATE TABLE DocumentoDetalle (
     UsuarioCreacion TEXT,
     UsuarioEliminacion TEXT,
     UsuarioModificacion TEXT,
-    ValorDescuento DECIMAL
+    ValorDescuento DECIMAL,
+    CantidadModificado DECIMAL
 );
 
 CREATE TABLE DocumentoDetalleLiquidacion (
@@ -572,7 +573,8 @@ CREATE TABLE NotaCreditoCabecera (
     RazonModificacion TEXT,
     Secuencial TEXT,
     UsuarioCreacion TEXT,
-    UsuarioModificacion TEXT
+    UsuarioModificacion TEXT,
+    FechaAnulacion DATETIME
 );
 
 CREATE TABLE NotaCreditoDetalle (
@@ -591,7 +593,9 @@ CREATE TABLE NotaCreditoDetalle (
     Total DECIMAL,
     UsuarioCreacion TEXT,
     UsuarioModificacion TEXT,
-    ValorDescuento DECIMAL
+    ValorDescuento DECIMAL,
+    FechaEliminacion DATETIME,
+    UsuarioEliminacion TEXT
 );
 
 CREATE TABLE NotaDebitoCabecera (

@@ -5,6 +5,6 @@ namespace Jalvotec.Models
 {
     public class ListarDocumentosNotaCreditoGeneradosViewModel
     {
-        public string Documentos { get; set; }
+        public List<NotaCreditoModel> Documentos { get; set; }
     }
 }

@@ -18,7 +18,7 @@ namespace Jalvotec.Models
         public decimal? ComprobantevSubtotalNoIva { get; set; }
         public decimal ComprobantevTotal { get; set; }
         public string Descripcion { get; set; }
-        public int DiasCredito { get; set; }
+        public long? DiasCredito { get; set; }
         public string DireccionMatriz { get; set; }
         public string DireccionSucursal { get; set; }
         public bool DocAnulado { get; set; }
@@ -29,11 +29,11 @@ namespace Jalvotec.Models
         public bool? DocRecibido { get; set; }
         public bool? DocRide { get; set; }
         public bool? DocXmlGenerado { get; set; }
-        public string ErroresDocumentos { get; set; }
+        public List<ErroresDocumentosNotaCredito> ErroresDocumentos { get; set; } = new List<ErroresDocumentosNotaCredito>();
         public bool Exitoso { get; set; }
-        public DateTime FechaAnulacion { get; set; }
-        public DateTime FechaCobro { get; set; }
-        public DateTime? FechaEmision { get; set; }
+        public DateTime? FechaAnulacion { get; set; }
+        public DateTime? FechaCobro { get; set; }
+        public DateTime FechaEmision { get; set; }
         public DateTime FechaEmisionDocumentoRelacionado { get; set; }
         public DateTime FechaRegistro { get; set; }
         public long IdDocumentoCabeceraRelacionado { get; set; }
@@ -47,7 +47,7 @@ namespace Jalvotec.Models
         public long? IdTipoDocumentoModificado { get; set; }
         public string Info1Direccion { get; set; }
         public string Info2Email { get; set; }
-        public string Items { get; set; }
+        public List<ItemDocumentNotaCreditoCabeceraModel> Items { get; set; } = new List<ItemDocumentNotaCreditoCabeceraModel>();
         public string Mensaje { get; set; }
         public string MensajeErrorCorreoEnviado { get; set; }
         public string MensajeErrorDocAutorizado { get; set; }
@@ -57,10 +57,10 @@ namespace Jalvotec.Models
         public string MensajeErrorocFirmado { get; set; }
         public string NombrePersona { get; set; }
         public string NombreTipoDocumento { get; set; }
-        public string NumDocumento { get; set; }
+        public int NumDocumento { get; set; }
         public int NumeroDecimales { get; set; }
         public decimal? PorcentajeDescuento { get; set; }
-        public decimal PorcentajeIVA { get; set; }
+        public string PorcentajeIVA { get; set; }
         public string RazonModificacion { get; set; }
         public string Secuencial { get; set; }
         public string SecuencialDocumentoCabeceraRelacionado { get; set; }

@@ -26,5 +26,6 @@ namespace AgricolaData.Entities
         public string UsuarioModificacion { get; set; }
         public decimal? ValorDescuento { get; set; }
         public virtual DocumentoCabecera DocumentoCabecera { get; set; }
+        public decimal? CantidadModificado { get; set; }
     }
 }

@@ -15,11 +15,11 @@ namespace AgricolaData.Entities
         public decimal ComprobantevSubSinImpuesto { get; set; }
         public decimal ComprobantevSubtotal { get; set; }
         public decimal ComprobantevSubtotal0 { get; set; }
-        public decimal ComprobantevSubtotal12 { get; set; }
+        public decimal? ComprobantevSubtotal12 { get; set; }
         public decimal ComprobantevSubtotalNoIva { get; set; }
         public decimal ComprobantevTotal { get; set; }
         public string Descripcion { get; set; }
-        public int DiasVencimiento { get; set; }
+        public long DiasVencimiento { get; set; }
         public string DireccionMatriz { get; set; }
         public string DireccionSucursal { get; set; }
         public bool DocAnulado { get; set; }
@@ -30,8 +30,8 @@ namespace AgricolaData.Entities
         public bool DocRide { get; set; }
         public bool DocXmlGenerado { get; set; }
         public DateTime? FechaCobrado { get; set; }
-        public DateTime FechaCreacion { get; set; }
-        public DateTime? FechaEmision { get; set; }
+        public DateTime? FechaCreacion { get; set; }
+        public DateTime FechaEmision { get; set; }
         public DateTime? FechaModificacion { get; set; }
         public DateTime? FechaVencimiento { get; set; }
         public long IdEmpresa { get; set; }
@@ -50,11 +50,14 @@ namespace AgricolaData.Entities
         public string MensajeErrorDocXmlGenerado { get; set; }
         public string MensajeErrorocFirmado { get; set; }
         public string NumDocModificado { get; set; }
-        public decimal PorcentajeDescuento { get; set; }
+        public decimal? PorcentajeDescuento { get; set; }
         public string RazonModificacion { get; set; }
         public string Secuencial { get; set; }
         public virtual TipoDocumento TipoDocumento { get; set; }
         public string UsuarioCreacion { get; set; }
         public string UsuarioModificacion { get; set; }
+        public DateTime? FechaAnulacion { get; set; }
+        public virtual Empresa Empresa { get; set; }
+        public virtual Persona Persona { get; set; }
     }
 }

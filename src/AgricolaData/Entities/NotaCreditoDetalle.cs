@@ -22,6 +22,8 @@ namespace AgricolaData.Entities
         public decimal Total { get; set; }
         public string UsuarioCreacion { get; set; }
         public string UsuarioModificacion { get; set; }
-        public decimal ValorDescuento { get; set; }
+        public decimal? ValorDescuento { get; set; }
+        public DateTime? FechaEliminacion { get; set; }
+        public string UsuarioEliminacion { get; set; }
     }
 }

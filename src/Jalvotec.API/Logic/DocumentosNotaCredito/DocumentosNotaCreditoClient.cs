@@ -11,13 +11,10 @@ using AgricolaData.Entities;
 using Microsoft.AspNet.Identity;
 using static AgricolaData.Helpers.ConstantHelpers.SRI;
 using Jalvotec.Logic.General;
-using AgricolaData.Repositories;
 using Jalvotec.Logic.Services;
 using Jalvotec.Models;
-using Base.Infraestructure.Data;
 using AgricolaData.Enum;
 using Jalvotec.Models.NotaCredito;
-using Jalvotec.Logic.DocumentosElectronicos;
 
 namespace Jalvotec.Logic.DocumentosNotaCredito
 {

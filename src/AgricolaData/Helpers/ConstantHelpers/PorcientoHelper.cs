@@ -1,0 +1,7 @@
+namespace AgricolaData.Helpers.ConstantHelpers
+{
+    public static class PorcientoHelper
+    {
+        public const decimal Porciento100 = 100M;
+    }
+}
