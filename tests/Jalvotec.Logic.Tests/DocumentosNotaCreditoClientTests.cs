@@ -15,7 +15,7 @@ namespace Jalvotec.Logic.Tests
     public class DocumentosNotaCreditoClientTests : BaseDatosPrueba
     {
         private static readonly DateTime Fecha = new DateTime(2025, 1, 15);
-        private readonly long idEstablecimiento, idPuntoVenta, idPuntoSinSecuencia, idPersona, idFactura, idLiquidacion;
+        private readonly long idPuntoSinSecuencia, idPersona, idFactura, idLiquidacion;
         private readonly Dictionary<long, long> producto = new Dictionary<long, long>();
 
         public DocumentosNotaCreditoClientTests()
@@ -23,29 +23,29 @@ namespace Jalvotec.Logic.Tests
             using (var context = new ApoloData.Context())
             {
                 context.Database.ExecuteSqlCommand("INSERT INTO TipoDocumento (IdTipoDocumento, Activo, Codigo, DocumentoSri, FechaCreacion, IdEmpresa, Nombre, SecuenciaDocumento) VALUES (4, 1, '04', 1, '2024-01-01 00:00:00', 0, 'Nota de crédito', 1)");
-                var establecimiento = context.Establecimientos.Add(new Establecimiento { Activo = true, Codigo = "001", Nombre = "Matriz", IdEmpresa = Empresa.IdEmpresa, IdUsuario = IdUsuario, FechaCreacion = DateTime.Now });
-                context.SaveChanges();
-                var punto = context.PuntoVentas.Add(new PuntoVenta { Activo = true, Codigo = "001", IdEmpresa = Empresa.IdEmpresa, IdEstablecimiento = establecimiento.IdEstablecimiento, IdUsuario = IdUsuario, FechaCreacion = DateTime.Now });
-                var puntoSinSecuencia = context.PuntoVentas.Add(new PuntoVenta { Activo = true, Codigo = "002", IdEmpresa = Empresa.IdEmpresa, IdEstablecimiento = establecimiento.IdEstablecimiento, IdUsuario = IdUsuario, FechaCreacion = DateTime.Now });
-                var persona = context.Personas.Add(new Persona { Activo = true, EsCliente = true, Ruc = "1712345678", RazonSocial = "JUAN PEREZ", IdEmpresa = Empresa.IdEmpresa, IdUsuario = IdUsuario, IdTipoTipoPersona = 1, FechaCreacion = DateTime.Now });
+                var idEmpresa = Empresa.IdEmpresa;
+                var establecimiento = context.Establecimientos.Add(new Establecimiento { Activo = true, Codigo = "001", IdEmpresa = idEmpresa });
+                var persona = context.Personas.Add(new Persona { Activo = true, Ruc = "1712345678", RazonSocial = "JUAN PEREZ", IdEmpresa = idEmpresa });
                 foreach (var (idImpuesto, precio) in new[] { (6L, 10m), (2L, 5m), (3L, 4m), (7L, 20m), (5L, 50m), (1L, 100m) })
-                    context.Productos.Add(new Producto { Activo = true, Nombre = "Producto " + idImpuesto, Codigo = "P" + idImpuesto, Precio = precio, IdImpuesto = idImpuesto, IdEmpresa = Empresa.IdEmpresa, IdTipoArticulo = 1, IdUnidadMedida = 1, PrecioManual = false, FechaCreacion = DateTime.Now });
+                    context.Productos.Add(new Producto { Activo = true, Nombre = "Producto " + idImpuesto, Precio = precio, IdImpuesto = idImpuesto, IdEmpresa = idEmpresa, PrecioManual = false });
                 context.SaveChanges();
+                var punto = context.PuntoVentas.Add(new PuntoVenta { Activo = true, Codigo = "001", IdEmpresa = idEmpresa, IdEstablecimiento = establecimiento.IdEstablecimiento });
+                var puntoSinSecuencia = context.PuntoVentas.Add(new PuntoVenta { Activo = true, Codigo = "002", IdEmpresa = idEmpresa, IdEstablecimiento = establecimiento.IdEstablecimiento });
                 foreach (var p in context.Productos.ToList()) producto[p.IdImpuesto] = p.IdProducto;
                 context.ImpuestoByDates.Add(new ImpuestoByDate { Activo = true, IdImpuesto = 6, IdProducto = producto[6], FechaInicio = new DateTime(2024, 4, 1), FechaFin = new DateTime(2099, 12, 31) });
                 context.ImpuestoByDates.Add(new ImpuestoByDate { Activo = true, IdImpuesto = 1, IdProducto = producto[1], FechaInicio = new DateTime(2000, 1, 1), FechaFin = new DateTime(2024, 3, 31) });
-                context.SecuenciaDocumentos.Add(new SecuenciaDocumentos { Activo = true, IdEmpresa = Empresa.IdEmpresa, IdEstablecimiento = establecimiento.IdEstablecimiento, IdPuntoVenta = punto.IdPuntoVenta, IdTipoDocumento = 4, SecuenciaDocumento = 1 });
-                var factura = context.DocumentoCabecera.Add(new DocumentoCabecera { Activo = true, IdTipoDocumento = 2, IdEmpresa = Empresa.IdEmpresa, IdEstablecimiento = establecimiento.IdEstablecimiento, IdPuntoVenta = punto.IdPuntoVenta, IdPersona = persona.IdPersona, IdFormaPago = 1, DiasCredito = 30, Secuencial = "001-001-000000007", FechaEmision = Fecha, ComprobantevSubtotal = 29, ComprobantevSubtotal12 = 20, ComprobantevIvatotal = 3, ComprobantevSubtotal0 = 5, ComprobantevTotal = 32, DocAutorizado = true });
-                var liquidacion = context.DocumentoCabeceraLiquidaciones.Add(new DocumentoCabeceraLiquidacion { Activo = true, IdTipoDocumento = 3, IdEmpresa = Empresa.IdEmpresa, IdEstablecimiento = establecimiento.IdEstablecimiento, IdPuntoVenta = punto.IdPuntoVenta, IdPersona = persona.IdPersona, IdFormaPago = 1, Secuencial = "001-001-000000003", FechaEmision = Fecha, Descripcion = "Compra" });
+                context.SaveChanges();
+                context.SecuenciaDocumentos.Add(new SecuenciaDocumentos { Activo = true, IdEmpresa = idEmpresa, IdEstablecimiento = establecimiento.IdEstablecimiento, IdPuntoVenta = punto.IdPuntoVenta, IdTipoDocumento = 4, SecuenciaDocumento = 1 });
+                var factura = context.DocumentoCabecera.Add(new DocumentoCabecera { Activo = true, IdTipoDocumento = 2, IdEmpresa = idEmpresa, IdEstablecimiento = establecimiento.IdEstablecimiento, IdPuntoVenta = punto.IdPuntoVenta, IdPersona = persona.IdPersona, IdFormaPago = 1, Secuencial = "001-001-000000007", FechaEmision = Fecha, ComprobantevSubtotal12 = 20, ComprobantevIvatotal = 3, ComprobantevTotal = 32 });
+                var liquidacion = context.DocumentoCabeceraLiquidaciones.Add(new DocumentoCabeceraLiquidacion { Activo = true, IdTipoDocumento = 3, IdEmpresa = idEmpresa, IdEstablecimiento = establecimiento.IdEstablecimiento, IdPuntoVenta = punto.IdPuntoVenta, IdPersona = persona.IdPersona, Secuencial = "001-001-000000003", FechaEmision = Fecha });
                 context.SaveChanges();
                 foreach (var (idImpuesto, cantidad, precio) in new[] { (6L, 2m, 10m), (2L, 1m, 5m), (3L, 1m, 4m) })
                 {
-                    context.DocumentoDetalles.Add(new DocumentoDetalle { Activo = true, IdDocumentoCabecera = factura.IdDocumentoCabecera, IdProducto = producto[idImpuesto], Cantidad = cantidad, Precio = precio, SubTotal = cantidad * precio, Total = cantidad * precio, DetalleDocumento = "linea", FechaCreacion = DateTime.Now });
-                    context.DocumentoDetalleLiquidaciones.Add(new DocumentoDetalleLiquidacion { Activo = true, IdDocumentoCabeceraLiquidacion = liquidacion.IdDocumentoCabeceraLiquidacion, IdProducto = producto[idImpuesto], Cantidad = cantidad, Precio = precio, SubTotal = cantidad * precio, Total = cantidad * precio, FechaCreacion = DateTime.Now });
+                    context.DocumentoDetalles.Add(new DocumentoDetalle { Activo = true, IdDocumentoCabecera = factura.IdDocumentoCabecera, IdProducto = producto[idImpuesto], Cantidad = cantidad, Precio = precio, SubTotal = cantidad * precio, Total = cantidad * precio });
+                    context.DocumentoDetalleLiquidaciones.Add(new DocumentoDetalleLiquidacion { Activo = true, IdDocumentoCabeceraLiquidacion = liquidacion.IdDocumentoCabeceraLiquidacion, IdProducto = producto[idImpuesto], Cantidad = cantidad, Precio = precio, SubTotal = cantidad * precio, Total = cantidad * precio });
                 }
                 context.SaveChanges();
-                idEstablecimiento = establecimiento.IdEstablecimiento; idPuntoVenta = punto.IdPuntoVenta; idPuntoSinSecuencia = puntoSinSecuencia.IdPuntoVenta;
-                idPersona = persona.IdPersona; idFactura = factura.IdDocumentoCabecera; idLiquidacion = liquidacion.IdDocumentoCabeceraLiquidacion;
+                idPuntoSinSecuencia = puntoSinSecuencia.IdPuntoVenta; idPersona = persona.IdPersona; idFactura = factura.IdDocumentoCabecera; idLiquidacion = liquidacion.IdDocumentoCabeceraLiquidacion;
             }
         }
 
@@ -55,14 +55,16 @@ namespace Jalvotec.Logic.Tests
                 return lectura(context);
         }
 
-        private static void Cambiar(long id, Action<NotaCreditoCabecera> cambio)
+        private static void Cambiar(Action<ApoloData.Context> cambio)
         {
             using (var context = new ApoloData.Context())
             {
-                cambio(context.NotaCreditoCabeceras.Find(id));
+                cambio(context);
                 context.SaveChanges();
             }
         }
+
+        private static void Cambiar(long id, Action<NotaCreditoCabecera> cambio) => Cambiar(c => cambio(c.NotaCreditoCabeceras.Find(id)));
 
         private NotaCreditoModel NotaDeLaFactura()
         {
@@ -94,11 +96,7 @@ namespace Jalvotec.Logic.Tests
         [Fact]
         public void GetDatosFacturaRelacionada_CopiaCabeceraYLineasDeLaFactura()
         {
-            using (var context = new ApoloData.Context())
-            {
-                context.DocumentoDetalles.First(x => x.IdDocumentoCabecera == idFactura).Cantidad = 0;
-                context.SaveChanges();
-            }
+            Cambiar(c => c.DocumentoDetalles.First().Cantidad = 0);
 
             var modelo = new DocumentosNotaCreditoClient().GetDatosFacturaRelacionada(idFactura, IdUsuario);
 
@@ -127,9 +125,7 @@ namespace Jalvotec.Logic.Tests
         [InlineData(4, null)]
         public void GetDatosDocumentoRelacionado_EligePorTipoDeDocumento(long tipoDocumento, string secuencial)
         {
-            var id = tipoDocumento == 1 ? idLiquidacion : idFactura;
-
-            var modelo = new DocumentosNotaCreditoClient().GetDatosDocumentoRelacionado(tipoDocumento, id, IdUsuario);
+            var modelo = new DocumentosNotaCreditoClient().GetDatosDocumentoRelacionado(tipoDocumento, tipoDocumento == 1 ? idLiquidacion : idFactura, IdUsuario);
 
             Assert.Equal(secuencial, modelo?.SecuencialDocumentoCabeceraRelacionado);
         }
@@ -227,14 +223,9 @@ namespace Jalvotec.Logic.Tests
         [InlineData("2024-01-10", 1.2)]
         public void CrearNotaCredito_CopiaLineasDeLaFacturaNumeraYCalculaTotales(string fecha, double iva)
         {
-            using (var context = new ApoloData.Context())
-            {
-                context.DocumentoDetalles.First(x => x.IdDocumentoCabecera == idFactura).CantidadModificado = 1;
-                context.SaveChanges();
-            }
+            Cambiar(c => c.DocumentoDetalles.First().CantidadModificado = 1);
             var modelo = NotaDeLaFactura();
             modelo.FechaEmision = DateTime.Parse(fecha);
-            modelo.ComprobantevTotal = 9;
 
             var respuesta = new DocumentosNotaCreditoClient().CrearNotaCredito(modelo);
 
@@ -332,9 +323,7 @@ namespace Jalvotec.Logic.Tests
             Assert.True(new DocumentosNotaCreditoClient().AnularDocumentosElectronico(id).Exitoso);
 
             var registro = Leer(c => c.NotaCreditoCabeceras.Find(id));
-            Assert.True(registro.DocAnulado);
-            Assert.False(registro.DocAutorizado);
-            Assert.NotNull(registro.FechaAnulacion);
+            Assert.Equal(new[] { true, false, true }, new[] { registro.DocAnulado, registro.DocAutorizado, registro.FechaAnulacion != null });
         }
 
         [Fact]
