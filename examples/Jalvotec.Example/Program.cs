@@ -49,7 +49,6 @@ namespace Jalvotec.Example
             using (var context = new ApoloData.Context())
             {
                 var empresa = context.Empresas.First();
-                context.FormaPagos.Add(new FormaPago { Activo = true, Codigo = "01", Nombre = "SIN UTILIZACION DEL SISTEMA FINANCIERO" });
                 var establecimiento = context.Establecimientos.Add(new Establecimiento { Activo = true, Codigo = "001", Direccion = "Quito", IdEmpresa = empresa.IdEmpresa, IdUsuario = idUsuario, Nombre = "Matriz", FechaCreacion = DateTime.Now });
                 context.SaveChanges();
                 var puntoVenta = context.PuntoVentas.Add(new PuntoVenta { Activo = true, Codigo = "001", IdEmpresa = empresa.IdEmpresa, IdEstablecimiento = establecimiento.IdEstablecimiento, IdUsuario = idUsuario, Nombre = "Caja", FechaCreacion = DateTime.Now });

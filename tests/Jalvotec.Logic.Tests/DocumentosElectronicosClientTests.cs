@@ -20,7 +20,6 @@ namespace Jalvotec.Logic.Tests
         {
             using (var context = new ApoloData.Context())
             {
-                context.FormaPagos.Add(new FormaPago { Activo = true, Codigo = "01", Nombre = "SIN UTILIZACION DEL SISTEMA FINANCIERO" });
                 var establecimiento = context.Establecimientos.Add(new Establecimiento { Activo = true, Codigo = "001", Direccion = "Quito Centro", IdEmpresa = Empresa.IdEmpresa, IdUsuario = IdUsuario, Nombre = "Matriz", FechaCreacion = DateTime.Now });
                 context.SaveChanges();
                 var puntoVenta = context.PuntoVentas.Add(new PuntoVenta { Activo = true, Codigo = "002", IdEmpresa = Empresa.IdEmpresa, IdEstablecimiento = establecimiento.IdEstablecimiento, IdUsuario = IdUsuario, Nombre = "Caja", FechaCreacion = DateTime.Now });

@@ -22,7 +22,6 @@ namespace Jalvotec.Logic.Tests
         {
             using (var context = new ApoloData.Context())
             {
-                context.Database.ExecuteSqlCommand("INSERT INTO TipoDocumento (IdTipoDocumento, Activo, Codigo, DocumentoSri, FechaCreacion, IdEmpresa, Nombre, SecuenciaDocumento) VALUES (4, 1, '04', 1, '2024-01-01 00:00:00', 0, 'Nota de crédito', 1)");
                 var idEmpresa = Empresa.IdEmpresa;
                 var establecimiento = context.Establecimientos.Add(new Establecimiento { Activo = true, Codigo = "001", IdEmpresa = idEmpresa });
                 var persona = context.Personas.Add(new Persona { Activo = true, Ruc = "1712345678", RazonSocial = "JUAN PEREZ", IdEmpresa = idEmpresa });

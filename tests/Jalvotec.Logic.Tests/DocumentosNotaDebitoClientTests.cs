@@ -21,9 +21,7 @@ namespace Jalvotec.Logic.Tests
         {
             using (var context = new ApoloData.Context())
             {
-                // The document type "Nota de débito" (05, id 3 in the catalogue): added here while the catalogue lacks it.
-                var tipo = context.TipoDocumentos.FirstOrDefault(x => x.Nombre == "Nota de débito")
-                    ?? context.TipoDocumentos.Add(new TipoDocumento { Activo = true, Codigo = "05", DocumentoSri = true, Nombre = "Nota de débito", SecuenciaDocumento = 1, FechaCreacion = DateTime.Now });
+                var tipo = context.TipoDocumentos.First(x => x.Nombre == "Nota de débito");
                 var establecimiento = context.Establecimientos.Add(new Establecimiento { Activo = true, Codigo = "001", Nombre = "Matriz", IdEmpresa = Empresa.IdEmpresa, IdUsuario = IdUsuario, FechaCreacion = DateTime.Now });
                 context.SaveChanges();
                 var punto = context.PuntoVentas.Add(new PuntoVenta { Activo = true, Codigo = "001", IdEmpresa = Empresa.IdEmpresa, IdEstablecimiento = establecimiento.IdEstablecimiento, IdUsuario = IdUsuario, FechaCreacion = DateTime.Now });
