@@ -1,10 +1,26 @@
 using AgricolaData.Entities;
 using Jalvotec.Models;
+using ApoloData;
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.Entity;
 using System.Linq;
+using System.Net.Mail;
+using System.Net.Mime;
+using System.Web;
 using Jalvotec.Logic.General;
+using NLog;
+using Jalvotec.Models.General;
+using Newtonsoft.Json;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Xml.Serialization;
+using RestSharp;
+using System.Security.Principal;
+using System.Xml.Schema;
+using System.Drawing.Imaging;
+using System.Web.Mvc;
 
 namespace Jalvotec.Logic
 {

@@ -1,5 +1,6 @@
 using AgricolaData.Entities;
 using Jalvotec.Models;
+using System;
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;

@@ -1,9 +1,18 @@
 using AgricolaData.Entities;
+using ApoloData;
 using Jalvotec.Logic.General;
+using Jalvotec.Logic.Services;
 using Jalvotec.Models;
+using Microsoft.SqlServer.Server;
+using Newtonsoft.Json;
+using NLog;
+using RestSharp;
 using System;
+using System.ComponentModel.Design;
 using System.Data.Entity;
 using System.Linq;
+using System.Security.Principal;
+using System.Web.Hosting;
 
 namespace Jalvotec.Logic
 {

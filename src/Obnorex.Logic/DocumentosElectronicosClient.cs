@@ -1,5 +1,7 @@
 using AgricolaData.Entities;
 using Jalvotec.Models;
+using System;
+using System.Data.Entity;
 using System.Linq;
 
 namespace Jalvotec.Logic

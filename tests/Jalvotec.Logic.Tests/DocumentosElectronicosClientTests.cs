@@ -1,4 +1,5 @@
 using AgricolaData.Entities;
+using AgricolaData.ViewModel;
 using Jalvotec.Models;
 using System;
 using System.Collections.Generic;

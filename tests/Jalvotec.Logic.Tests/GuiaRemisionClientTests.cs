@@ -1,4 +1,5 @@
 using AgricolaData.Entities;
+using AgricolaData.ViewModel;
 using Jalvotec.Logic.GuiaRemision;
 using Jalvotec.Models;
 using Jalvotec.Models.DocumentosElectronicosGuia;

@@ -1,11 +1,30 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Web;
+using Base.Infraestructure.Data;
 
 using AgricolaData.Entities;
 using System.Data.Entity;
 using Jalvotec.Models;
+using System.Net.Mime;
+using System.IO;
+using System.Web.UI.WebControls;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography;
+using System.Net.Http;
+using Newtonsoft.Json;
+using RestSharp;
+using System.Net.NetworkInformation;
+using System.Security;
+using AgricolaData.ViewModel;
 using Microsoft.AspNet.Identity;
+using System.Security.Principal;
+using NLog;
+using Newtonsoft.Json.Linq;
+using String = System.String;
+using System.Data.Common;
+using System.Data;
 
 namespace Jalvotec.Logic
 {

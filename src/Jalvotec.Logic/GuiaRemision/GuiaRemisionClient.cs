@@ -13,6 +13,7 @@ using System.Data.Entity;
 using System.Linq;
 using System.Security.Principal;
 using System.Web;
+using System.Web.Mvc;
 
 namespace Jalvotec.Logic.GuiaRemision
 {

@@ -1,5 +1,6 @@
 using AgricolaData.Entities;
 using AgricolaData.ViewModel;
+using Base.Infraestructure.Data;
 using Jalvotec.Logic.General;
 using Jalvotec.Models;
 using Microsoft.AspNet.Identity;

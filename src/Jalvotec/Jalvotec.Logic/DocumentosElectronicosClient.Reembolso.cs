@@ -1,9 +1,11 @@
+using AgricolaData;
 using AgricolaData.Entities;
 using Jalvotec.Models;
 using Microsoft.AspNet.Identity;
 using System;
 using System.Data.Entity;
 using System.Linq;
+using System.Net.Http;
 
 namespace Jalvotec.Logic
 {

@@ -1,9 +1,14 @@
 using AgricolaData.Entities;
+using Base.Infraestructure.Data;
+using Jalvotec.Logic.Services;
 using Jalvotec.Models;
 using Microsoft.AspNet.Identity;
+using NLog;
 using System;
+using System.Collections.Generic;
 using System.Data.Entity;
 using System.Linq;
+using System.Security.Principal;
 
 namespace Jalvotec.Logic
 {

@@ -1,6 +1,20 @@
+using Base.Infraestructure.Data;
 using Jalvotec.Logic.Services;
+using Jalvotec.Models;
 using System;
+using System.ComponentModel.DataAnnotations;
+using System.Data.Entity;
+using System.Data.SqlClient;
+using System.Drawing.Imaging;
+using System.Net.Http;
+using System.Net.Mail;
 using System.Security.Principal;
+using System.Web;
+using System.Xml.Serialization;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
+using MoreLinq;
+using Xunit;
 
 namespace Jalvotec.Logic
 {    public partial class DocumentosElectronicosClient

@@ -7,6 +7,7 @@ using System.Net.Mail;
 using System.Net.Mime;
 using System.Security.Principal;
 using System.Web;
+using System.Web.Mvc;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using AgricolaData.Entities;
@@ -1355,7 +1356,7 @@ namespace Jalvotec.Logic
             }
         }
 
-        public RegistroPersonaRespuestaModel CrearPersona(ItemPersonaViewModel modelo)
+        public RegistroPersonaRespuestaModel CrearPersona(AgricolaData.ViewModel.ItemPersonaViewModel modelo)
         {
             try
             {

@@ -13,6 +13,7 @@ using static AgricolaData.Helpers.ConstantHelpers.SRI;
 using Jalvotec.Logic.General;
 using Jalvotec.Logic.Services;
 using Jalvotec.Models;
+using Base.Infraestructure.Data;
 using AgricolaData.Enum;
 using Jalvotec.Models.NotaCredito;
 

@@ -1,10 +1,25 @@
 using AgricolaData.Entities;
 using Jalvotec.Logic.General;
+using Jalvotec.Logic.Services;
 using Jalvotec.Models;
 using Microsoft.AspNet.Identity;
+using RestSharp;
 using System;
+using System.ComponentModel.DataAnnotations;
+using System.Data;
 using System.Data.Entity;
 using System.Linq;
+using System.Linq.Expressions;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Principal;
+using System.Xml.Serialization;
+using ApoloData;
+using NLog;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Web.Mvc;
+using System.Web;
 
 namespace Jalvotec.Logic
 {

@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
+using AgricolaData;
 using AgricolaData.Entities;
 using Jalvotec.Models;
+using System.Data.Entity.SqlServer;
 using System.Data.Entity;
 using Microsoft.AspNet.Identity;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Jalvotec.Models
+namespace AgricolaData.ViewModel
 {
     public class ItemPersonaViewModel
     {
