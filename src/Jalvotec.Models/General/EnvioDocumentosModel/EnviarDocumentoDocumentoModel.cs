@@ -1,15 +1,12 @@
-using System;
-using System.Collections.Generic;
-
-namespace Jalvotec.Models
+namespace Jalvotec.Models.General.EnvioDocumentosModel
 {
     public class EnviarDocumentoDocumentoModel
     {
-        public string Archivo { get; set; }
-        public string Correo { get; set; }
         public long IdDocumento { get; set; }
+        public TiposDocumento Tipo { get; set; }
+        public byte[] Archivo { get; set; }
         public string NombreArchivo { get; set; }
         public string Secuencial { get; set; }
-        public string Tipo { get; set; }
+        public string Correo { get; set; }
     }
 }
