@@ -68,6 +68,8 @@ namespace Jalvotec.Example
                     Descripcion = "Asesoría", Items = { new ItemDocumentCabeceraModel { IdProducto = idProducto, IdImpuesto = 6, Cantidad = 2, Precio = 100m, Descripcion = "Servicio de asesoría", Fecha = DateTime.Today } }
                 });
                 Console.WriteLine("CrearDocumento: " + (factura.Exitoso ? "registrada" : factura.Mensaje));
+                var datos = new DocumentosElectronicosClient().GetDatosDocumentElectronico(factura.IdDocumentoCabecera);
+                Console.WriteLine($"Factura {datos.Secuencial}: subtotal {datos.ComprobantevSubtotal12:N2} IVA {datos.ComprobantevIvatotal:N2} total {datos.ComprobantevTotal:N2}");
 
                 ServicioSri.Iniciar(int.Parse(ConfigurationManager.AppSettings["PuertoSri"]));
                 var respuesta = new DocElectFacturaClass().RecepcionyAutorizacionSRI(idUsuario, factura.IdDocumentoCabecera).Result.Single();
