@@ -42,7 +42,7 @@ namespace Jalvotec.Logic
                 Secuencial = x.Secuencial,
                 DocAutorizado = x.DocAutorizado,
                 DocAnulado = x.DocAnulado,
-                DocCobrado = false
+                DocCobrado = x.FechaCobrado != null
             }
             ).OrderByDescending(x => x.Secuencial).ToList().Where(x => x.DocAutorizado != null && x.DocAutorizado == true && x.DocAnulado == false && !x.DocCobrado).ToList();
            

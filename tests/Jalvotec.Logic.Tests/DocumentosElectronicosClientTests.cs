@@ -252,9 +252,9 @@ namespace Jalvotec.Logic.Tests
         {
             using (var context = new ApoloData.Context())
             {
-                Func<bool, decimal, NotaCreditoCabecera> credito = (autorizada, total) => new NotaCreditoCabecera { Activo = true, IdEmpresa = Empresa.IdEmpresa, DocAutorizado = autorizada, ComprobantevTotal = total, FechaEmision = Fecha };
+                Func<bool, decimal, NotaCreditoCabecera> credito = (autorizada, total) => new NotaCreditoCabecera { Activo = true, IdEmpresa = Empresa.IdEmpresa, DocAutorizado = autorizada, ComprobantevTotal = total, FechaEmision = Fecha, FechaCobrado = total == 2 ? Fecha : (DateTime?)null };
                 Func<bool, decimal, NotaDebitoCabecera> debito = (cobrada, total) => new NotaDebitoCabecera { Activo = true, IdEmpresa = Empresa.IdEmpresa, DocAutorizado = true, DocCobrado = cobrada, ComprobantevTotal = total, FechaEmision = Fecha };
-                context.NotaCreditoCabeceras.AddRange(new[] { credito(true, 11.5m), credito(false, 1) });
+                context.NotaCreditoCabeceras.AddRange(new[] { credito(true, 11.5m), credito(false, 1), credito(true, 2) });
                 context.NotaDebitoCabeceras.AddRange(new[] { debito(false, 23m), debito(true, 1) });
                 context.SaveChanges();
             }

@@ -355,21 +355,23 @@ namespace Jalvotec.Logic.Tests
             }
         }
 
-        // Three notes: 1 authorized, 2 pending with an authorization error, 3 voided. Credit notes keep no collected flag.
+        // Four notes: 1 authorized, 2 pending with an authorization error, 3 voided, 4 authorized and collected.
         [Theory]
         [InlineData("Documentos Emitidos", null, null, "1")]
         [InlineData("Documentos Pendientes", null, null, "2")]
         [InlineData("Documentos Anulados", null, null, "3")]
-        [InlineData("Documentos Cobrados", null, null, "")]
-        [InlineData("Documentos Totales", null, null, "3,2,1")]
+        [InlineData("Documentos Cobrados", null, null, "4")]
+        [InlineData("Documentos Totales", null, null, "4,3,2,1")]
         [InlineData(null, "001-001-000000002", null, "2")]
         [InlineData(null, null, "2024-01-01", "")]
         public void ListarNotasCredito_FiltraPorSeleccionCodigoYFechas(string tipoSeleccion, string codigo, string hasta, string secuencias)
         {
-            var ids = new[] { Crear(), Crear(), Crear() };
+            var ids = new[] { Crear(), Crear(), Crear(), Crear() };
             Cambiar(ids[0], x => x.DocAutorizado = true);
             Cambiar(ids[1], x => x.MensajeErrorDocAutorizado = "CLAVE ACCESO REGISTRADA");
             Cambiar(ids[2], x => x.DocAnulado = true);
+            Cambiar(ids[3], x => x.DocAutorizado = true);
+            new DocumentosNotaCreditoClient().AplicarCobro(ids[3]);
             var desde = hasta == null ? (DateTime?)null : new DateTime(2023, 1, 1);
 
             var lista = new DocumentosNotaCreditoClient().ListarNotasCredito(desde, hasta == null ? (DateTime?)null : DateTime.Parse(hasta), null, tipoSeleccion, codigo, idPersona).ToList();
@@ -396,15 +398,17 @@ namespace Jalvotec.Logic.Tests
         [Fact]
         public void GetConteoDocumentos_CuentaPorEstado()
         {
-            var ids = new[] { Crear(), Crear(), Crear(), Crear() };
+            var ids = new[] { Crear(), Crear(), Crear(), Crear(), Crear() };
             Cambiar(ids[0], x => x.DocAutorizado = true);
             Cambiar(ids[1], x => x.MensajeErrorDocAutorizado = "DEVUELTA");
             Cambiar(ids[2], x => x.DocAnulado = true);
+            Cambiar(ids[4], x => x.DocAutorizado = true);
             var cliente = new DocumentosNotaCreditoClient();
+            cliente.AplicarCobro(ids[4]);
 
             var conteo = cliente.GetConteoDocumentos(cliente.ListarNotasCredito(null, null, null, null, null).ToList());
 
-            Assert.Equal(new[] { 1, 1, 1, 1, 0 }, new[] { conteo.NumDocsEmitidos, conteo.NumDocsNoEnviados, conteo.NumDocsAnulados, conteo.NumDocsErrores, conteo.NumDocsCobrados });
+            Assert.Equal(new[] { 1, 1, 1, 1, 1 }, new[] { conteo.NumDocsEmitidos, conteo.NumDocsNoEnviados, conteo.NumDocsAnulados, conteo.NumDocsErrores, conteo.NumDocsCobrados });
         }
 
         // The list keeps the first error of each document; the single document gets all, and only reception errors once authorized.

@@ -159,25 +159,30 @@ namespace Jalvotec.Logic.Tests
         [Fact]
         public void GetConteoDocumentos_CuentaPorGrupo()
         {
-            var ids = new[] { Crear(), Crear(), Crear(), Crear() };
+            var ids = new[] { Crear(), Crear(), Crear(), Crear(), Crear() };
             new DocumentosNotaDebitoClient().AnularDocumentoElectronicos(ids[0]);
             Marcar(ids[1], x => x.DocAutorizado = true);
             Marcar(ids[2], x => { x.DocAutorizado = true; x.DocCobrado = true; });
+            Marcar(ids[4], x => { x.DocRecibido = false; x.MensajeErrorDocRecibido = "DEVUELTA"; });
             var cliente = new DocumentosNotaDebitoClient();
 
             var conteo = cliente.GetConteoDocumentos(cliente.ListarNotasDebito(null, null, null, null, null).ToList());
 
-            Assert.Equal(new[] { 1, 1, 1, 1, 0 }, new[] { conteo.NumDocsEmitidos, conteo.NumDocsNoEnviados, conteo.NumDocsAnulados, conteo.NumDocsCobrados, conteo.NumDocsErrores });
+            Assert.Equal(new[] { 1, 1, 1, 1, 1 }, new[] { conteo.NumDocsEmitidos, conteo.NumDocsNoEnviados, conteo.NumDocsAnulados, conteo.NumDocsCobrados, conteo.NumDocsErrores });
         }
 
         [Fact]
-        public void ObtenerErroresDocumentos_NoAnotaErroresDeLasNotas()
+        public void ObtenerErroresDocumentos_AnotaElPrimerErrorDeCadaNota()
         {
-            var nota = new NotaDebitoModel { DocAutorizado = false, MensajeErrorDocAutorizado = "NO AUTORIZADO", MensajeErrorocFirmado = "Firma fallida" };
+            var id = Crear();
+            Marcar(id, x => { x.DocRecibido = false; x.MensajeErrorDocRecibido = "DEVUELTA"; });
+            var nota = new NotaDebitoModel { DocAutorizado = false, MensajeErrorDocAutorizado = "NO AUTORIZADO", DocFirmado = false, MensajeErrorocFirmado = "Firma fallida" };
 
+            var error = new DocumentosNotaDebitoClient().ListarNotasDebitoApi(new FiltrosDocumentosElectronicosModel(), IdUsuario).Documentos.Single().ErroresDocumentos.Single();
             new DocumentosNotaDebitoClient().ObtenerErroresDocumentos(new List<NotaDebitoModel> { nota });
 
-            Assert.Empty(nota.ErroresDocumentos);
+            Assert.Equal(new[] { "Recepción Documento", "DEVUELTA" }, new[] { error.TipoError, error.Error });
+            Assert.Equal("Autorización Documento", nota.ErroresDocumentos.Single().TipoError);
         }
 
         [Theory]

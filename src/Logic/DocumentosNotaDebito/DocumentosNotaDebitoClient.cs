@@ -722,7 +722,76 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
             foreach (var documento in documentos)
             {
                 var erroresModel = new ErroresDocumentosNotaCredito();
-
+                if (!string.IsNullOrEmpty(documento.MensajeErrorCorreoEnviado))
+                {
+                    //Errores de Envio por correo electronico
+                    if (documento.DocEnviar != null && documento.DocEnviar == false)
+                    {
+                        erroresModel.TipoError = "Envio Correo";
+                        erroresModel.Error = documento.MensajeErrorCorreoEnviado;
+                        documento.ErroresDocumentos.Add(erroresModel);
+                        continue;
+                    }
+                }
+                if (!string.IsNullOrEmpty(documento.MensajeErrorDocAutorizado))
+                {
+                    //Errores de Autorizacion del SRI
+                    if (documento.DocAutorizado != null && documento.DocAutorizado == false)
+                    {
+                        erroresModel = new ErroresDocumentosNotaCredito();
+                        erroresModel.TipoError = "Autorización Documento";
+                        erroresModel.Error = documento.MensajeErrorDocAutorizado;
+                        documento.ErroresDocumentos.Add(erroresModel);
+                        continue;
+                    }
+                }
+                if (!string.IsNullOrEmpty(documento.MensajeErrorDocRecibido))
+                {
+                    //Errores de Recepcion del SRI
+                    if (documento.DocRecibido != null && documento.DocRecibido == false)
+                    {
+                        erroresModel = new ErroresDocumentosNotaCredito();
+                        erroresModel.TipoError = "Recepción Documento";
+                        erroresModel.Error = documento.MensajeErrorDocRecibido;
+                        documento.ErroresDocumentos.Add(erroresModel);
+                        continue;
+                    }
+                }
+                if (!string.IsNullOrEmpty(documento.MensajeErrorDocRide))
+                {
+                    //Error de Ride
+                    if (documento.DocRide != null && documento.DocRide == false)
+                    {
+                        erroresModel = new ErroresDocumentosNotaCredito();
+                        erroresModel.TipoError = "Error Ride";
+                        erroresModel.Error = documento.MensajeErrorDocRide;
+                        documento.ErroresDocumentos.Add(erroresModel);
+                        continue;
+                    }
+                }
+                if (!string.IsNullOrEmpty(documento.MensajeErrorDocXmlGenerado))
+                {
+                    //Error de generacion de Xml
+                    if (documento.DocXmlGenerado != null && documento.DocXmlGenerado == false)
+                    {
+                        erroresModel = new ErroresDocumentosNotaCredito();
+                        erroresModel.TipoError = "Error generación XML";
+                        erroresModel.Error = documento.MensajeErrorDocXmlGenerado;
+                        documento.ErroresDocumentos.Add(erroresModel);
+                        continue;
+                    }
+                }
+                if (!string.IsNullOrEmpty(documento.MensajeErrorocFirmado))
+                {
+                    //Error firma de XML
+                    if (documento.DocFirmado != null && documento.DocFirmado == false)
+                    {
+                        erroresModel = new ErroresDocumentosNotaCredito();
+                        erroresModel.TipoError = "Error firma documento";
+                        erroresModel.Error = documento.MensajeErrorocFirmado;
+                        documento.ErroresDocumentos.Add(erroresModel);
+                    }
+                }
             }
         }
 

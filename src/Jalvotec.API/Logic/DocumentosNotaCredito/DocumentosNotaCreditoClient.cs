@@ -1469,6 +1469,7 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                 FechaAnulacion = x.FechaAnulacion,
                 DocAnulado = x.DocAnulado,
                 FechaCobro = x.FechaCobrado,
+                DocCobrado = x.FechaCobrado != null,
 
                 MensajeErrorCorreoEnviado = x.MensajeErrorCorreoEnviado,
                 MensajeErrorDocAutorizado = x.MensajeErrorDocAutorizado,
@@ -1598,6 +1599,7 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                 FechaAnulacion = x.FechaAnulacion,
                 DocAnulado = x.DocAnulado,
                 FechaCobro = x.FechaCobrado,
+                DocCobrado = x.FechaCobrado != null,
                 MensajeErrorCorreoEnviado = x.MensajeErrorCorreoEnviado,
                 MensajeErrorDocAutorizado = x.MensajeErrorDocAutorizado,
                 MensajeErrorDocRecibido = x.MensajeErrorDocRecibido,
