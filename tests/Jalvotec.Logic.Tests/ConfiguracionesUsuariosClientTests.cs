@@ -213,10 +213,9 @@ namespace Jalvotec.Logic.Tests
             var modelo = new ItemEstablecimientoViewModel { Codigo = "002", Nombre = "Sucursal", Direccion = "Cuenca", ArchivoLogo = new LogoSubido() };
 
             Assert.True(Cliente.RegistraEstablecimiento(modelo, carpetaLogos).Exitoso);
-            var carpeta = Path.Combine(carpetaLogos, Empresa.Ruc, "002");
-            Assert.True(File.Exists(carpeta + "\\logo.png"));
             var establecimiento = Leer(c => c.Establecimientos.Single());
-            Assert.Equal(Path.Combine(carpeta, "logo.png"), establecimiento.RutaLogo);
+            Assert.Equal(Path.Combine(carpetaLogos, Empresa.Ruc, "002", "logo.png"), establecimiento.RutaLogo);
+            Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, File.ReadAllBytes(establecimiento.RutaLogo));
             Assert.Equal("https://app.portal.example/LogosEstablecimientos/1790000000001/002/logo.png", establecimiento.RutaWebLogo);
         }
 
@@ -237,7 +236,7 @@ namespace Jalvotec.Logic.Tests
             var establecimiento = Cliente.RegistraEstablecimientoforImagen(new ItemEstablecimientoViewModel { IdEstablecimiento = existente.IdEstablecimiento, ArchivoLogo = new LogoSubido() }, carpetaLogos);
 
             Assert.Equal("logo.png", establecimiento.RutaLogo);
-            Assert.True(File.Exists(Path.Combine(carpetaLogos, Empresa.Ruc, "001") + "\\logo.png"));
+            Assert.True(File.Exists(Path.Combine(carpetaLogos, Empresa.Ruc, "001", "logo.png")));
             Assert.Equal("logo.png", Leer(c => c.Establecimientos.Find(existente.IdEstablecimiento).RutaLogo));
         }
 
@@ -248,13 +247,14 @@ namespace Jalvotec.Logic.Tests
             var cliente = Cliente;
 
             Assert.True(cliente.RegistraPruntoVenta(new ItemPuntoVentaViewModel { IdEstablecimiento = establecimiento.IdEstablecimiento, CodigoPv = "002", NombrePv = "Caja 2" }).Exitoso);
-            var punto = Cliente.ListarPuntoVenta().PuntosVenta.Single();
-            Assert.Equal("Matriz 001", punto.NombreEstablecimiento);
+            var listado = Cliente.ListarPuntoVenta().PuntosVenta.Single();
+            Assert.Equal("Matriz 001", listado.NombreEstablecimiento);
+            var punto = Cliente.CargarPuntoVenta(listado.IdPuntoVenta.Value);
             punto.NombrePv = "Caja 9";
             Assert.True(cliente.EditarPuntoVenta(punto).Exitoso);
-            Assert.Equal("Caja 9 002", $"{Cliente.CargarPuntoVenta(punto.IdPuntoVenta.Value).NombrePv} {punto.CodigoPv}");
+            Assert.Equal("Caja 9 002", $"{Cliente.CargarPuntoVenta(listado.IdPuntoVenta.Value).NombrePv} {punto.CodigoPv}");
             Assert.Equal("Matriz 001", Leer(c => c.Establecimientos.Single().Nombre));
-            Assert.True(cliente.EliminarPuntoVenta(punto.IdPuntoVenta.Value).Exitoso);
+            Assert.True(cliente.EliminarPuntoVenta(listado.IdPuntoVenta.Value).Exitoso);
             Assert.Empty(Cliente.ListarPuntoVenta().PuntosVenta);
         }
 

@@ -1322,7 +1322,7 @@ namespace Jalvotec.Logic.Usuarios
                             file.Delete();
                         }
                         //guarda el logo en la carpeta
-                        modelo.ArchivoLogo.SaveAs(path + "\\logo" + Path.GetExtension(modelo.ArchivoLogo.FileName));
+                        modelo.ArchivoLogo.SaveAs(Path.Combine(path, "logo" + Path.GetExtension(modelo.ArchivoLogo.FileName)));
                         GuardarRutaImagenEs(modelo);
                         modelo.NombreImagen = "logo" + Path.GetExtension(modelo.ArchivoLogo.FileName);
                         modelo.RutaLogo = System.IO.Path.Combine(path, modelo.NombreImagen);
@@ -1385,7 +1385,7 @@ namespace Jalvotec.Logic.Usuarios
                             file.Delete();
                         }
                         //guarda el logo en la carpeta
-                        modelo.ArchivoLogo.SaveAs(path + "\\logo" + Path.GetExtension(modelo.ArchivoLogo.FileName));
+                        modelo.ArchivoLogo.SaveAs(Path.Combine(path, "logo" + Path.GetExtension(modelo.ArchivoLogo.FileName)));
                         GuardarRutaImagenEs(modelo);
                         modelo.NombreImagen = "logo" + Path.GetExtension(modelo.ArchivoLogo.FileName);
                         modelo.RutaLogo = System.IO.Path.Combine(path, modelo.NombreImagen);
@@ -1436,7 +1436,7 @@ namespace Jalvotec.Logic.Usuarios
                     System.IO.DirectoryInfo dir = new System.IO.DirectoryInfo(path);
                     foreach (System.IO.FileInfo file in dir.GetFiles()) { file.Delete(); }
                     //guarda el logo en la carpeta
-                    modelo.ArchivoLogo.SaveAs(path + "\\logo" + Path.GetExtension(modelo.ArchivoLogo.FileName));
+                    modelo.ArchivoLogo.SaveAs(Path.Combine(path, "logo" + Path.GetExtension(modelo.ArchivoLogo.FileName)));
                     GuardarRutaImagenEs(modelo);
                     modelo.NombreImagen = "logo" + Path.GetExtension(modelo.ArchivoLogo.FileName);
                     modelo.RutaLogo = System.IO.Path.Combine(path, modelo.NombreImagen);
@@ -1502,7 +1502,7 @@ namespace Jalvotec.Logic.Usuarios
                         file.Delete();
                     }
                     //guarda el logo en la carpeta
-                    modelo.ArchivoLogo.SaveAs(path + "\\logo" + Path.GetExtension(modelo.ArchivoLogo.FileName));
+                    modelo.ArchivoLogo.SaveAs(Path.Combine(path, "logo" + Path.GetExtension(modelo.ArchivoLogo.FileName)));
                     GuardarRutaImagenEs(modelo);
                     modelo.NombreImagen = "logo" + Path.GetExtension(modelo.ArchivoLogo.FileName);
                     modelo.RutaLogo = System.IO.Path.Combine(path, modelo.NombreImagen);
@@ -1635,6 +1635,7 @@ namespace Jalvotec.Logic.Usuarios
 
             modeloPuntoVenta.Ruc = QueryPuntoVenta.Empresa.Ruc;
             modeloPuntoVenta.RazonSocial = QueryPuntoVenta.Empresa.RazonSocial;
+            modeloPuntoVenta.IdPuntoVenta = QueryPuntoVenta.IdPuntoVenta;
             modeloPuntoVenta.IdEstablecimiento = QueryPuntoVenta.IdEstablecimiento;
             modeloPuntoVenta.NombrePv = QueryPuntoVenta.Nombre;
             modeloPuntoVenta.CodigoPv = QueryPuntoVenta.Codigo;
