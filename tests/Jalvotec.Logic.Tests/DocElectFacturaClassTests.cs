@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Jalvotec.Logic.Tests
 {
-    // Una factura de 2 x 100 con IVA 15 % del cliente de la empresa de pruebas, y la firma electrónica del usuario:
+    // Una factura de 2 x 100 con IVA 15 %, pagada con tarjeta de crédito, del cliente de la empresa de pruebas, y la firma electrónica del usuario:
     // un PKCS#12 autofirmado hecho al correr. El SRI es el sustituto de stubs/SriWebServices en 127.0.0.1.
     public class DocElectFacturaClassTests : BaseDatosPrueba
     {
@@ -31,7 +31,7 @@ namespace Jalvotec.Logic.Tests
                 var cliente = context.Personas.Add(new Persona { Activo = true, IdEmpresa = Empresa.IdEmpresa, IdUsuario = IdUsuario, IdTipoTipoPersona = 1, IdTipoIdentificacion = 2, Ruc = "1712345678", RazonSocial = "JUAN PEREZ", Direccion = "Av. Amazonas 123", Correo = "juan@correo.ec", EsCliente = true, FechaCreacion = DateTime.Now });
                 var producto = context.Productos.Add(new Producto { Activo = true, IdEmpresa = Empresa.IdEmpresa, Codigo = "P001", Nombre = "Servicio de asesoría", Precio = 100m, IdImpuesto = 6, IdTipoArticulo = 2, FechaCreacion = DateTime.Now });
                 context.SaveChanges();
-                var documento = context.DocumentoCabecera.Add(new DocumentoCabecera { Activo = true, IdEmpresa = Empresa.IdEmpresa, IdPersona = cliente.IdPersona, Secuencial = "001-001-000000001", FechaEmision = DateTime.Today, ComprobantevSubtotal = 200m, ComprobantevIvatotal = 30m, ComprobantevTotal = 230m, FechaCreacion = DateTime.Now });
+                var documento = context.DocumentoCabecera.Add(new DocumentoCabecera { Activo = true, IdEmpresa = Empresa.IdEmpresa, IdPersona = cliente.IdPersona, Secuencial = "001-001-000000001", FechaEmision = DateTime.Today, IdFormaPago = 6, ComprobantevSubtotal = 200m, ComprobantevIvatotal = 30m, ComprobantevTotal = 230m, FechaCreacion = DateTime.Now });
                 context.SaveChanges();
                 context.DocumentoDetalles.Add(new DocumentoDetalle { Activo = true, IdDocumentoCabecera = documento.IdDocumentoCabecera, IdProducto = producto.IdProducto, Cantidad = 2, Precio = 100m, SubTotal = 200m, Total = 200m, FechaCreacion = DateTime.Now });
                 context.Tbdatosfacturacionelectronicas.Add(new Tbdatosfacturacionelectronica { Activo = true, IdUsuario = IdUsuario, RutaFirma = RutaFirma.Value, ClaveFirma = ClaveFirma });
@@ -100,7 +100,9 @@ namespace Jalvotec.Logic.Tests
             Assert.Equal(ambiente == "2", ServicioSri.Recibidos.ContainsKey(documento.ClaveAccesoXML));
             var cliente = new DocumentosElectronicosClient();
             var xml = cliente.DownloadFile(idDocumento, "xml");
-            Assert.Contains("<estado>AUTORIZADO</estado>", File.ReadAllText(CFuncionesComprobantesElectronicos.RutaArchivo(documento.pathDocAutorizado)));
+            var autorizado = File.ReadAllText(CFuncionesComprobantesElectronicos.RutaArchivo(documento.pathDocAutorizado));
+            Assert.Contains("<estado>AUTORIZADO</estado>", autorizado);
+            Assert.Contains("<formaPago>19</formaPago>", autorizado);
             Assert.Equal(documento.ClaveAccesoXML + ".xml", xml.Ruta);
             Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(cliente.DownloadFile(idDocumento, "pdf").Datos, 0, 4));
         }

@@ -110,7 +110,7 @@ namespace WebApiRest.Services
                     new XElement("importeTotal", Numero(documento.ComprobantevTotal)),
                     new XElement("moneda", "DOLAR"),
                     new XElement("pagos", new XElement("pago",
-                        new XElement("formaPago", "01"),
+                        new XElement("formaPago", documento.FormaPago?.Codigo ?? "01"),
                         new XElement("total", Numero(documento.ComprobantevTotal))))));
                 factura.Add(elementosDetalle);
                 factura.Add(new XElement("infoAdicional",
