@@ -722,6 +722,7 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
             foreach (var documento in documentos)
             {
                 var erroresModel = new ErroresDocumentosNotaCredito();
+
                 if (!string.IsNullOrEmpty(documento.MensajeErrorCorreoEnviado))
                 {
                     //Errores de Envio por correo electronico
