@@ -328,6 +328,10 @@ namespace Jalvotec.Logic.Cotizacion
                     _context.SaveChanges();
 
                     DocumentoElectronicoTotalesRespuesta totalesItem = CalcularTotalesItemsApi(modelo.Items, Empresa.IdUsuario);
+                    if (!totalesItem.Exitoso)
+                    {
+                        throw new Exception(totalesItem.Mensaje);
+                    }
 
                     registro.ComprobantevTotal = totalesItem.TotalDocumentoElectronico;
                     registro.ComprobantevDescuentoTotal = totalesItem.TotalDescuento;
@@ -348,7 +352,7 @@ namespace Jalvotec.Logic.Cotizacion
                                 totalImpuesto += (item.Total - item.ValorDescuento) * (item.Producto.Impuesto.Tarifa ?? 0) / 100;
                             }
 
-                            if ((producto?.Impuesto?.Tarifa ?? 0) == IVA_PORCENTAJE_INT)
+                            if ((producto?.Impuesto?.Tarifa ?? 0) == IVA_PORCENTAJE_INT || producto?.Impuesto?.Nombre == "IVA 15%")
                             {
                                 totalIvaDoce += item.Total - item.ValorDescuento;
                             }
@@ -366,7 +370,7 @@ namespace Jalvotec.Logic.Cotizacion
                                 totalImpuesto += item.Total * (item.Producto.Impuesto.Tarifa ?? 0) / 100;
                             }
 
-                            if ((producto?.Impuesto?.Tarifa ?? 0) == IVA_PORCENTAJE_INT)
+                            if ((producto?.Impuesto?.Tarifa ?? 0) == IVA_PORCENTAJE_INT || producto?.Impuesto?.Nombre == "IVA 15%")
                             {
                                 totalIvaDoce += item.Total;
                             }
@@ -447,7 +451,7 @@ namespace Jalvotec.Logic.Cotizacion
 
                 ComprobantevSubtotal = x.ComprobantevSubtotal,
 
-                ComprobantevSubtotal5 = x.ComprobantevSubtotal12 ?? 0,
+                ComprobantevSubtotal5 = x.ComprobantevSubtotal5 ?? 0,
                 ComprobantevSubtotal8 = x.ComprobantevSubtotal8 ?? 0,
                 ComprobantevIvatotal = x.ComprobantevIvatotal,
                 ComprobantevSubtotal0 = x.ComprobantevSubtotal0,
@@ -497,7 +501,7 @@ namespace Jalvotec.Logic.Cotizacion
 
             foreach (var documento in datos)
             {
-                foreach (var item in _context.ProformaDetalles.Where(x => x.IdProformaCabecera == documento.IdProformaCabecera).ToList())
+                foreach (var item in _context.ProformaDetalles.Where(x => x.IdProformaCabecera == documento.IdProformaCabecera && x.Activo == true).ToList())
                 {
 
                     ItemCotizacionCabeceraModel itemModel = new ItemCotizacionCabeceraModel();
@@ -655,6 +659,7 @@ namespace Jalvotec.Logic.Cotizacion
                     var subtotalItem = CalcularSubtotalProducto(peticionItem, Empresa.IdEmpresa);
                     switch (subtotalItem.TipoImpuesto)
                     {
+                        case "15%":
                         case "12%":
                             respuesta.SubtotalItemsMasIva += subtotalItem.SubtotalSinIva;
                             respuesta.SubtotalItemsIva += subtotalItem.SubtotalItemIva;
@@ -714,6 +719,7 @@ namespace Jalvotec.Logic.Cotizacion
                 string tipoImpuesto = "";
 
                 Impuesto impuestoIva12 = _context.Impuestos.FirstOrDefault(x => x.Nombre == "IVA 12%");
+                Impuesto impuestoIva15 = _context.Impuestos.FirstOrDefault(x => x.Nombre == "IVA 15%");
                 Impuesto impuestoIva0 = _context.Impuestos.FirstOrDefault(x => x.Nombre == "IVA 0%");
                 Impuesto impuestoIvaExento = _context.Impuestos.FirstOrDefault(x => x.Nombre == "NO OBJETO DE IVA");
 
@@ -721,8 +727,9 @@ namespace Jalvotec.Logic.Cotizacion
                 if (peticion.IdProducto > 0 && peticion.Cantidad > 0)
                 {
                     var IdImpuesto = producto.IdImpuesto;
-                    if (IdImpuesto == impuestoIva12.IdImpuesto)
+                    if (IdImpuesto == impuestoIva12.IdImpuesto || IdImpuesto == impuestoIva15.IdImpuesto)
                     {
+                        IVA_PORCENTAJE_DECIMAL = IdImpuesto == impuestoIva15.IdImpuesto ? (impuestoIva15.Tarifa ?? 0) / 100 : IVA_PORCENTAJE_DECIMAL;
                         if (producto.PrecioManual == true)
                         {
                             if (peticion.PrecioManual != null)
@@ -744,7 +751,7 @@ namespace Jalvotec.Logic.Cotizacion
                             decimal PrecioProducto = (producto.PrecioManual == true) ? peticion.PrecioManual ?? producto.Precio : producto.Precio;
                             decimal PrecioXCantidad = PrecioProducto * peticion.Cantidad;
                             decimal DescuentoXCantidad = PrecioXCantidad * ((peticion.PorcentajeDescuento ?? 0) / 100);
-                            subtotalItemSinIvaConDescuento = (subtotalItemSinIva) * IVA_PORCENTAJE_DECIMAL;
+                            subtotalItemSinIvaConDescuento = (subtotalItemSinIva - DescuentoXCantidad) * IVA_PORCENTAJE_DECIMAL;
                         }
                         else
                         {
@@ -754,7 +761,7 @@ namespace Jalvotec.Logic.Cotizacion
                         subtotalItemIva = subtotalItemSinIvaConDescuento;
                         subtotalItem = subtotalItemSinIva;
                         subtotalItemSinDescuento = subtotalItemSinIva + subtotalItemSinIvaConDescuento;
-                        tipoImpuesto = "12%";
+                        tipoImpuesto = IdImpuesto == impuestoIva15.IdImpuesto ? "15%" : "12%";
 
                     }else if (IdImpuesto == impuestoIva0.IdImpuesto)
                     {
@@ -812,11 +819,12 @@ namespace Jalvotec.Logic.Cotizacion
 
                     decimal DescuentoEntero = descuentoItem.Value / porcentajeIVA;
                     descuentoItemMonto = respuesta.SubtotalItem * DescuentoEntero;
-                    respuesta.SubtotalItem = respuesta.SubtotalItem;
+                    respuesta.SubtotalItem = respuesta.SubtotalItem - descuentoItemMonto;
+                    respuesta.TotalDescuentoItem = descuentoItemMonto;
                     if (subtotalItemSinIva > 0)
                     {
 
-                        respuesta.SubtotalSinIva = respuesta.SubtotalSinIva;
+                        respuesta.SubtotalSinIva = respuesta.SubtotalSinIva - descuentoItemMonto;
                         respuesta.TotalDescuentoItem = descuentoItemMonto;
                     }
                 }
@@ -980,6 +988,7 @@ namespace Jalvotec.Logic.Cotizacion
                             detalleProforma.Activo = true;
                             detalleProforma.FechaModificacion = DateTime.Now;
                             detalleProforma.UsuarioModificacion = _currentUser.Identity.Name;
+                            detalleProforma.Descuento = detalleProforma.ValorDescuento = 0;
                             if (item.Descuento > 0)
                             {
                                 decimal ValDescuento = 0;
@@ -1003,7 +1012,7 @@ namespace Jalvotec.Logic.Cotizacion
                                 TotalImpuesto += (item.Total - item.ValorDescuento) * (item.Producto.Impuesto.Tarifa ?? 0) / 100;
                             }
 
-                            if ((producto?.Impuesto?.Tarifa ?? 0) == IVA_PORCENTAJE_INT)
+                            if ((producto?.Impuesto?.Tarifa ?? 0) == IVA_PORCENTAJE_INT || producto?.Impuesto?.Nombre == "IVA 15%")
                             {
                                 totalIva15 += item.Total - item.ValorDescuento;
                             }
@@ -1023,7 +1032,7 @@ namespace Jalvotec.Logic.Cotizacion
                                 TotalImpuesto += (item.Total) * (item.Producto.Impuesto.Tarifa ?? 0) / 100;
                             }
 
-                            if ((producto?.Impuesto?.Tarifa ?? 0) == IVA_PORCENTAJE_INT)
+                            if ((producto?.Impuesto?.Tarifa ?? 0) == IVA_PORCENTAJE_INT || producto?.Impuesto?.Nombre == "IVA 15%")
                             {
                                 totalIva15 += item.Total;
                             }else if (item.Producto.Impuesto.Nombre == "NO OBJETO DE IVA")
@@ -1042,7 +1051,7 @@ namespace Jalvotec.Logic.Cotizacion
                     registro.ComprobantevSubtotalNoIva = TotalSubNoGravaIva;
                     registro.ComprobantevSubtotal12 = totalIva15;
                     registro.ComprobantevSubtotal = TotalSubCero + totalIva15 + TotalSubNoGravaIva;
-                    registro.ComprobantevSubSinImpuesto = TotalSubCero + totalIva15 - totalIvaCero;
+                    registro.ComprobantevSubSinImpuesto = TotalSubCero + totalIva15 + TotalSubNoGravaIva - totalIvaCero;
                     _context.SaveChanges();
 
                     modelo.IdProformaCabecera = registro.IdProformaCabecera;

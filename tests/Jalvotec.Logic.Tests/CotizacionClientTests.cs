@@ -94,13 +94,35 @@ namespace Jalvotec.Logic.Tests
 
             Assert.True(modelo.Exitoso, modelo.Mensaje);
             var cabecera = Cabecera(modelo.IdProformaCabecera);
-            Assert.Equal(41.4m, cabecera.ComprobantevTotal);
+            Assert.Equal(39.16m, cabecera.ComprobantevTotal);
             Assert.Equal(2m, cabecera.ComprobantevDescuentoTotal);
             Assert.Equal(2.16m, cabecera.ComprobantevIvatotal);
             Assert.Equal(18m, cabecera.ComprobantevSubtotal12);
             Assert.Equal(19m, cabecera.ComprobantevSubtotal0);
             Assert.Equal("usuario@empresa.ec", cabecera.UsuarioCreacion);
             Assert.Equal(3, Detalles(modelo.IdProformaCabecera).Count);
+        }
+
+        [Fact]
+        public void CrearCotizacionApi_ProductoAl15_CuentaEnSubtotalGravadoYTotal()
+        {
+            var modelo = new CotizacionClient().CrearCotizacionApi(Cotizacion(Item(Producto("P15", 10m, 6), 2, 10m)), IdUsuario);
+
+            Assert.True(modelo.Exitoso, modelo.Mensaje);
+            var cabecera = Cabecera(modelo.IdProformaCabecera);
+            Assert.Equal(new[] { 23m, 20m, 0m, 3m }, new[] { cabecera.ComprobantevTotal, cabecera.ComprobantevSubtotal12.Value, cabecera.ComprobantevSubtotal0, cabecera.ComprobantevIvatotal });
+        }
+
+        [Fact]
+        public void CrearCotizacionApi_ErrorAlCalcularTotales_NoGuarda()
+        {
+            DatosEmpresa.Guardar(c => c.Empresas.Find(Empresa.IdEmpresa).IdUsuario = IdUsuario + 1);
+
+            var modelo = new CotizacionClient().CrearCotizacionApi(TresItems(), IdUsuario);
+
+            Assert.False(modelo.Exitoso);
+            Assert.Equal("Error al calcular totales de items seleccionados", modelo.Mensaje);
+            Assert.Empty(DatosEmpresa.Leer(c => c.ProformaCabeceras.ToList()));
         }
 
         [Theory]
@@ -173,19 +195,21 @@ namespace Jalvotec.Logic.Tests
 
             var cotizacion = Assert.Single(respuesta.Cotizaciones);
             Assert.Equal(creada.IdProformaCabecera, cotizacion.IdProformaCabecera);
-            Assert.Equal(41.4m, cotizacion.ComprobantevTotal);
+            Assert.Equal(39.16m, cotizacion.ComprobantevTotal);
             Assert.Equal(2, cotizacion.Items.Count);
             Assert.Empty(new CotizacionClient().ListarDocumentosElectronicosApi(new FiltrosDocumentosElectronicosModel { IdPersona = idPersona + 1 }, IdUsuario).Cotizaciones);
         }
 
         [Theory]
-        [InlineData("P12", null, 10, "12%", 20, 2.4, 2)]
+        [InlineData("P12", null, 10, "12%", 18, 2.16, 2)]
+        [InlineData("P15", null, 10, "15%", 18, 2.7, 2)]
+        [InlineData("P0", null, 10, "0%", 13.5, 0, 1.5)]
         [InlineData("P0", null, 0, "0%", 15, 0, 0)]
         [InlineData("PNO", 6.5, 0, "NO", 13, 0, 0)]
         [InlineData("PNO", null, 0, "NO", 8, 0, 0)]
         public void CalcularSubtotalProducto_SegunImpuestoPrecioManualYDescuento(string codigo, double? precioManual, double descuento, string tipo, double subtotal, double iva, double totalDescuento)
         {
-            var idProducto = codigo == "P12" ? iva12 : codigo == "P0" ? iva0 : noObjeto;
+            var idProducto = codigo == "P12" ? iva12 : codigo == "P0" ? iva0 : codigo == "P15" ? Producto("P15", 10m, 6) : noObjeto;
             var cantidad = codigo == "P0" ? 3 : 2;
 
             var respuesta = new CotizacionClient().CalcularSubtotalProducto(new DocumentoElectronicoSubtotalesPeticion { IdProducto = idProducto, Cantidad = cantidad, PrecioManual = (decimal?)precioManual, PorcentajeDescuento = (decimal)descuento }, Empresa.IdEmpresa);
@@ -212,12 +236,12 @@ namespace Jalvotec.Logic.Tests
             var totales = new CotizacionClient().CalcularTotalesItemsApi(TresItems().Items, IdUsuario);
 
             Assert.True(totales.Exitoso);
-            Assert.Equal(20m, totales.SubtotalItemsMasIva);
-            Assert.Equal(2.4m, totales.SubtotalItemsIva);
+            Assert.Equal(18m, totales.SubtotalItemsMasIva);
+            Assert.Equal(2.16m, totales.SubtotalItemsIva);
             Assert.Equal(15m, totales.SubtotalItemsCeroIva);
             Assert.Equal(4m, totales.SubtotalItemsNoGrabaIva);
             Assert.Equal(2m, totales.TotalDescuento);
-            Assert.Equal(41.4m, totales.TotalDocumentoElectronico);
+            Assert.Equal(39.16m, totales.TotalDocumentoElectronico);
         }
 
         [Fact]
@@ -267,6 +291,24 @@ namespace Jalvotec.Logic.Tests
             Assert.Equal(2.16m, cabecera.ComprobantevIvatotal);
             Assert.Equal(18m, cabecera.ComprobantevSubtotal12);
             Assert.Equal(15m, cabecera.ComprobantevSubtotal0);
+        }
+
+        [Fact]
+        public void EditarDocumento_QuitaDescuentoCuentaIva15YLaListaSoloLlevaLineasActivas()
+        {
+            var iva15 = Producto("P15", 10m, 6);
+            var creada = new CotizacionClient().CrearCotizacion(Cotizacion(Item(iva12, 2, 10m, 10m), Item(iva15, 1, 10m), Item(noObjeto, 1, 4m), Item(iva0, 3, 5m)));
+            var d = Detalles(creada.IdProformaCabecera);
+            var edicion = Cotizacion(Item(iva12, 2, 10m, idDetalle: d[0].IdProformaDetalle), Item(iva15, 1, 10m, idDetalle: d[1].IdProformaDetalle), Item(noObjeto, 1, 4m, idDetalle: d[2].IdProformaDetalle));
+            edicion.IdProformaCabecera = creada.IdProformaCabecera;
+
+            Assert.True(new CotizacionClient().EditarDocumento(edicion).Exitoso);
+
+            var cabecera = Cabecera(creada.IdProformaCabecera);
+            Assert.Equal(new[] { 0m, 30m, 3.9m, 34m }, new[] { Detalles(creada.IdProformaCabecera)[0].ValorDescuento, cabecera.ComprobantevSubtotal12.Value, cabecera.ComprobantevIvatotal, cabecera.ComprobantevSubSinImpuesto });
+            var listada = new CotizacionClient().ListarDocumentosElectronicos(null, null, null, null, null).Single();
+            Assert.Equal(3, listada.Items.Count);
+            Assert.Equal(0m, listada.ComprobantevSubtotal5);
         }
 
         [Fact]
