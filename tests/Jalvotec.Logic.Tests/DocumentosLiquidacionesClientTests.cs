@@ -106,6 +106,31 @@ namespace Jalvotec.Logic.Tests
         }
 
         [Fact]
+        public void Api_ItemsAl15_CuentanEnElSubtotalGravado()
+        {
+            var modelo = new DocumentosLiquidacionesClient().CrearDocumentoApi(Liquidacion(), IdUsuario);
+            var totales = new DocumentosLiquidacionesClient().CalcularTotalesItemsApi(Liquidacion().Items, IdUsuario);
+
+            var registro = DatosEmpresa.Leer(c => c.DocumentoCabeceraLiquidaciones.Find(modelo.IdDocumentoCabeceraLiquidacion));
+            Assert.Equal(new[] { 20M, 9M }, new[] { registro.ComprobantevSubtotal12.Value, registro.ComprobantevSubtotal0 });
+            Assert.Equal(new[] { 20M, 3M, 32M }, new[] { totales.SubtotalItemsMasIva, totales.SubtotalItemsIva, totales.TotalDocumentoElectronico });
+        }
+
+        [Fact]
+        public void LineaSinProducto_SeCreaCargaYEdita()
+        {
+            var liquidacion = Liquidacion();
+            liquidacion.Items.Add(new ItemDocumentoCabeceraLiquidacionModel { Cantidad = 1, Precio = 3M, Descripcion = "Transporte", Fecha = Fecha });
+
+            var creada = new DocumentosLiquidacionesClient().CrearDocumento(liquidacion);
+            var cargada = new DocumentosLiquidacionesClient().GetDatosDocumentElectronico(creada.IdDocumentoCabeceraLiquidacion);
+            var editada = new DocumentosLiquidacionesClient().EditarDocumento(liquidacion);
+
+            Assert.True(creada.Exitoso && editada.Exitoso, editada.Mensaje);
+            Assert.Equal("Transporte", cargada.Items.Last().NombreProducto);
+        }
+
+        [Fact]
         public void GetDatosDocumentElectronico_DevuelveCabeceraYLineas()
         {
             var modelo = new DocumentosLiquidacionesClient().GetDatosDocumentElectronico(Crear());
@@ -127,6 +152,12 @@ namespace Jalvotec.Logic.Tests
         }
 
         [Fact]
+        public void GetDatosDocumentOrdenFacturacion_NumDocumentoEsElSiguiente()
+        {
+            Assert.Equal(2, new DocumentosLiquidacionesClient().GetDatosDocumentOrdenFacturacion(Crear()).NumDocumento);
+        }
+
+        [Fact]
         public void EditarDocumento_CambiaLineasYRecalcula()
         {
             var id = Crear();
@@ -142,6 +173,27 @@ namespace Jalvotec.Logic.Tests
             var editado = new DocumentosLiquidacionesClient().GetDatosDocumentElectronico(id);
             Assert.Equal(new[] { 30M, 10M }, editado.Items.Select(x => x.Total));
             Assert.Equal(new[] { 30M, 4.5M, 9M, 39M }, new[] { editado.ComprobantevSubtotal12, editado.ComprobantevIvatotal, editado.ComprobantevSubtotal0, editado.ComprobantevSubtotal });
+        }
+
+        [Fact]
+        public void EditarDocumento_DescuentoSeRestaUnaVezSeQuitaYLasLineasQuitadasNoSeListan()
+        {
+            DatosEmpresa.Guardar(c => c.Productos.Find(idIva15).IdImpuesto = 1); // kept at IVA 12%, taxed at 15% by date
+            var id = Crear();
+            var modelo = Liquidacion();
+            modelo.IdDocumentoCabeceraLiquidacion = id;
+            modelo.Items = new List<ItemDocumentoCabeceraLiquidacionModel> { Item(idIva15, 2, 10M, 10), Item(idNoObjeto, 1, 4M) };
+            modelo.Items[0].IdDocumentoDetalleLiquidacion = new DocumentosLiquidacionesClient().GetDatosDocumentElectronico(id).Items.First().IdDocumentoDetalleLiquidacion;
+            Func<decimal[]> totales = () => DatosEmpresa.Leer(c => c.DocumentoCabeceraLiquidaciones.Where(x => x.IdDocumentoCabeceraLiquidacion == id).AsEnumerable()
+                .Select(x => new[] { x.ComprobantevSubtotal12.Value, x.ComprobantevIvatotal, x.ComprobantevSubSinImpuesto.Value }).Single());
+
+            Assert.True(new DocumentosLiquidacionesClient().EditarDocumento(modelo).Exitoso);
+            Assert.Equal(new[] { 18M, 2.7M, 22M }, totales());
+            modelo.Items[0].Descuento = 0;
+            Assert.True(new DocumentosLiquidacionesClient().EditarDocumento(modelo).Exitoso);
+            Assert.Equal(new[] { 20M, 3M, 24M }, totales());
+            Assert.Equal(2, new DocumentosLiquidacionesClient().ListarDocumentosElectronicos(null, null, null, null, null).Single().Items.Count);
+            Assert.Equal(2, new DocumentosLiquidacionesClient().GetDatosDocumentOrdenFacturacion(id).Items.Count);
         }
 
         [Theory]

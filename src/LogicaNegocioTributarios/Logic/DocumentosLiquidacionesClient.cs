@@ -198,11 +198,11 @@ namespace Jalvotec.Logic
                         subtotalImpuestoCero = subtotalImpuestoCero + (item.SubTotal - item.ValorDescuento ?? 0M);
                         subtotalCeroImpuesto = subtotalCeroImpuesto + (item.SubTotal - item.ValorDescuento.GetValueOrDefault()) * impuestoItem.Tarifa.GetValueOrDefault() / 100;
                     }
-                    if (producto.IdImpuesto == impuestoCero.IdImpuesto)
+                    if (producto?.IdImpuesto == impuestoCero.IdImpuesto)
                     {
                         subtotalNoObjetoIva = subtotalNoObjetoIva + (item.SubTotal - item.ValorDescuento.GetValueOrDefault());
                     }
-                    if (producto.IdImpuesto == impuestoNoObjetoIva.IdImpuesto)
+                    if (producto?.IdImpuesto == impuestoNoObjetoIva.IdImpuesto)
                     {
                         subtotalNoIva = subtotalNoIva + (item.SubTotal - item.ValorDescuento.GetValueOrDefault());
                     }
@@ -376,7 +376,7 @@ namespace Jalvotec.Logic
                                 ivaTotal = ivaTotal + ((item.Total - item.ValorDescuento) * item.Producto.Impuesto.Tarifa).GetValueOrDefault() / 100;
                             }
                         }
-                        if (producto?.Impuesto?.Tarifa == TEMPORAL_COD_IVA)
+                        if (producto?.Impuesto?.Tarifa == TEMPORAL_COD_IVA || producto?.Impuesto?.Nombre == "IVA 15%")
                         {
                             subtotalCeroImpuesto += (item.Total - item.ValorDescuento) ?? 0M;
                         }
@@ -394,7 +394,7 @@ namespace Jalvotec.Logic
                                 ivaTotal = ivaTotal + (item.Total * item.Producto.Impuesto.Tarifa).GetValueOrDefault() / 100;
                             }
                         }
-                        if (producto?.Impuesto?.Tarifa == TEMPORAL_COD_IVA)
+                        if (producto?.Impuesto?.Tarifa == TEMPORAL_COD_IVA || producto?.Impuesto?.Nombre == "IVA 15%")
                         {
                             subtotalCeroImpuesto += item.Total;
                         }
@@ -500,7 +500,7 @@ namespace Jalvotec.Logic
                     detalle.Subtotal = item.SubTotal;
                     detalle.Total = item.Total;
                     detalle.NombreProducto = idProducto?.Nombre ?? item.DetalleDocumento;
-                    detalle.TienePrecioManual = idProducto.PrecioManual.HasValue ? idProducto.PrecioManual.Value : false;
+                    detalle.TienePrecioManual = idProducto?.PrecioManual ?? false;
                     modelo.Items.Add(detalle);
                 }
                 modelo.PorcentajeIVA = docCabecera.FechaEmision.Date >= FechaInicio15SRI ? "15%" : "12%";
@@ -530,7 +530,7 @@ namespace Jalvotec.Logic
 
 
                 int proximoSecuencial = _context.DocumentoCabeceraLiquidaciones.Count(x => x.Activo) + 1;
-                int.TryParse(docCabecera.Secuencial, out proximoSecuencial);
+                proximoSecuencial = int.TryParse(docCabecera.Secuencial, out int secuencialDocumento) ? secuencialDocumento : proximoSecuencial;
                 modelo.IdDocumentoCabeceraLiquidacion = idDocumentoCabecera;
                 modelo.IdTipoDocumento = docCabecera.IdTipoDocumento;
                 modelo.IdEmpresa = docCabecera.IdEmpresa;
@@ -573,7 +573,7 @@ namespace Jalvotec.Logic
                 modelo.DocRide = docCabecera.DocRide;
                 modelo.DocXmlGenerado = docCabecera.DocXmlGenerado;
 
-                foreach (var item in _context.DocumentoDetalleLiquidaciones.Where(x => x.IdDocumentoCabeceraLiquidacion == docCabecera.IdDocumentoCabeceraLiquidacion).ToList())
+                foreach (var item in _context.DocumentoDetalleLiquidaciones.Where(x => x.IdDocumentoCabeceraLiquidacion == docCabecera.IdDocumentoCabeceraLiquidacion && x.Activo).ToList())
                 {
                     ItemDocumentoCabeceraLiquidacionModel detalle = new ItemDocumentoCabeceraLiquidacionModel();
                     var idProducto = _context.Productos.Find(item.IdProducto);
@@ -759,7 +759,7 @@ namespace Jalvotec.Logic
             foreach (var documento in docs)
             {
                 var detalles = _context.DocumentoDetalleLiquidaciones.
-                        Where(x => x.IdDocumentoCabeceraLiquidacion == documento.IdDocumentoCabeceraLiquidacion).ToList();
+                        Where(x => x.IdDocumentoCabeceraLiquidacion == documento.IdDocumentoCabeceraLiquidacion && x.Activo).ToList();
                         
                 foreach (var detalle in detalles)
                 {
@@ -864,7 +864,7 @@ namespace Jalvotec.Logic
             foreach (var documento in respuesta.Documentos)
             {
                 var detalles = _context.DocumentoDetalleLiquidaciones.
-                        Where(x => x.IdDocumentoCabeceraLiquidacion == documento.IdDocumentoCabeceraLiquidacion).ToList();
+                        Where(x => x.IdDocumentoCabeceraLiquidacion == documento.IdDocumentoCabeceraLiquidacion && x.Activo).ToList();
 
                 foreach (var detalle in detalles)
                 {
@@ -1322,10 +1322,12 @@ namespace Jalvotec.Logic
                         IdProducto = item.IdProducto,
                         PrecioManual = item.PrecioManual,
                         PorcentajeDescuento = item.Descuento,
+                        Fecha = item.Fecha
                     };
                     var subtotalitemRespuesta = CalcularSubtotalProducto(subtotalItemPeticion, empresa.IdEmpresa);
                     switch (subtotalitemRespuesta.TipoImpuesto)
                     {
+                        case "15%":
                         case "12%":
                             responseValue.SubtotalItemsMasIva += subtotalitemRespuesta.SubtotalSinIva;
                             responseValue.SubtotalItemsIva += subtotalitemRespuesta.SubtotalItemIva;
@@ -1613,6 +1615,7 @@ namespace Jalvotec.Logic
                         detalle.Activo = true;
                         detalle.FechaModificacion = DateTime.Now;
                         detalle.UsuarioModificacion = _currentUser.Identity.Name;
+                        detalle.ValorDescuento = detalle.Descuento = 0;
                         if (item.Descuento > 0M)
                         {
                             decimal calcularDescuento = 0;
@@ -1644,14 +1647,14 @@ namespace Jalvotec.Logic
                         (impuestoItem?.IdImpuesto == impuestos.IdImpuestoIva15) )
                     {
                         subtotalImpuestoCero = subtotalImpuestoCero + (item.Total - item.ValorDescuento ?? 0M);
-                        subtotalCeroImpuesto = subtotalCeroImpuesto + ((item.SubTotal - item.ValorDescuento) * item.Producto.Impuesto.Tarifa).GetValueOrDefault() / 100;
+                        subtotalCeroImpuesto = subtotalCeroImpuesto + ((item.Total - item.ValorDescuento) * impuestoItem.Tarifa).GetValueOrDefault() / 100;
                         continue;
                     }
-                    if (item.Producto.Impuesto.IdImpuesto == impuestos.IdImpuestoNoIva)
+                    if (item.Producto?.Impuesto.IdImpuesto == impuestos.IdImpuestoNoIva)
                     {
                         subtotalNoObjetoIva = subtotalNoObjetoIva + (item.Total - item.ValorDescuento.GetValueOrDefault());
                     }
-                    else if (item.Producto.Impuesto.IdImpuesto == impuestos.IdImpuestoIva0)
+                    else if (item.Producto?.Impuesto.IdImpuesto == impuestos.IdImpuestoIva0)
                     {
                         subtotalIvaCero = subtotalIvaCero + (item.Total - item.ValorDescuento.GetValueOrDefault());
                     }
@@ -1662,7 +1665,7 @@ namespace Jalvotec.Logic
                 registro.ComprobantevSubtotalNoIva = subtotalNoObjetoIva;
                 registro.ComprobantevSubtotal12 = subtotalImpuestoCero;
                 registro.ComprobantevSubtotal = subtotalIvaCero + subtotalImpuestoCero + subtotalNoObjetoIva;
-                registro.ComprobantevSubSinImpuesto = subtotalIvaCero + subtotalImpuestoCero - descuentos;
+                registro.ComprobantevSubSinImpuesto = subtotalIvaCero + subtotalImpuestoCero + subtotalNoObjetoIva - descuentos;
                 _context.SaveChanges();
                 modelo.IdDocumentoCabeceraLiquidacion = registro.IdDocumentoCabeceraLiquidacion;
                 modelo.Exitoso = true;
