@@ -314,6 +314,53 @@ namespace Jalvotec.Logic.Tests
         }
 
         [Fact]
+        public void CrearNotaDebito_LineasQueNoSeGuardan_NoDejanNotaNiGastanSecuencia()
+        {
+            var nota = Nota();
+            nota.Items = null;
+
+            var modelo = new DocumentosNotaDebitoClient().CrearNotaDebito(nota);
+
+            Assert.False(modelo.Exitoso);
+            using (var context = new ApoloData.Context())
+            {
+                Assert.Empty(context.NotaDebitoCabeceras);
+                Assert.Equal(5, context.SecuenciaDocumentos.Single().SecuenciaDocumento);
+            }
+        }
+
+        // A note of another company (user 2): the caller can neither edit, void, collect, read nor download it.
+        [Fact]
+        public void NotaDeOtraEmpresa_NoSeEditaAnulaCobraLeeNiDescarga()
+        {
+            const string clave = "2002202405099000000000120010010000000051234567811";
+            var modelo = Nota(2);
+            modelo.IdNotaDebitoCabecera = Crear();
+            DatosEmpresa.Guardar(c =>
+            {
+                var otra = c.Empresas.Add(new Empresa { Activo = true, IdUsuario = 2, Ruc = "0990000000001", RazonSocial = "OTRA S.A.", FechaCreacion = DateTime.Now });
+                c.SaveChanges();
+                var nota = c.NotaDebitoCabeceras.Find(modelo.IdNotaDebitoCabecera);
+                nota.IdEmpresa = otra.IdEmpresa;
+                nota.ClaveAccesoXML = clave;
+            });
+            string ruta = @"C:\PruebasFacturacion\documentosautorizados\" + clave + ".xml";
+            File.WriteAllBytes(ruta, new byte[] { 60, 63 });
+            modelo.DocumentoModificaValorModificacion = 50M;
+            try
+            {
+                Assert.False(new DocumentosNotaDebitoClient().EditarDocumento(modelo).Exitoso);
+                Assert.False(new DocumentosNotaDebitoClient().AnularDocumentoElectronicos(modelo.IdNotaDebitoCabecera).Exitoso);
+                Assert.Equal("No existe nota de debito.", new DocumentosNotaDebitoClient().AplicarCobro(modelo.IdNotaDebitoCabecera).Mensaje);
+                Assert.Null(new DocumentosNotaDebitoClient().GetDatosDocumentElectronico(modelo.IdNotaDebitoCabecera).Secuencial);
+                Assert.Null(new DocumentosNotaDebitoClient().DownloadFile(modelo.IdNotaDebitoCabecera, "xml", IdUsuario));
+            }
+            finally { File.Delete(ruta); }
+            var guardada = DatosEmpresa.Leer(c => c.NotaDebitoCabeceras.Single());
+            Assert.Equal(new object[] { 100M, false, false, "0990000000001" }, new object[] { guardada.ComprobantevSubtotal12, guardada.DocAnulado, guardada.DocCobrado, DatosEmpresa.Leer(c => c.Empresas.Find(guardada.IdEmpresa).Ruc) });
+        }
+
+        [Fact]
         public void ConsultaUsuario_DevuelveElUsuario()
         {
             Assert.Equal(IdUsuario, new DocumentosNotaDebitoClient().ConsultaUsuario().IdUsuario);

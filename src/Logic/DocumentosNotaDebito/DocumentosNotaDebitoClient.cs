@@ -41,7 +41,7 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
 
         public NotaDebitoModel CrearNotaDebito(NotaDebitoModel modelo)
         {
-
+            using var transaccion = _context.Database.BeginTransaction();
             try
             {
                 if (modelo == null)
@@ -231,6 +231,7 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
                 }
 
                 _context.SaveChanges();
+                transaccion.Commit();
 
                 modelo.IdNotaDebitoCabecera = NotaDebitoCabecera.IdNotaDebitoCabecera;
                 modelo.Exitoso = true;
@@ -952,6 +953,9 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
                 var docCabecera = _context.NotaDebitoCabeceras.Find(IdNotaDebitoCabecera);
 
                 long IdUsuario = _currentUser.Identity.GetUserId<long>();
+                var usuarioEmpresa = _context.UsuariosxEmpresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
+                if (docCabecera.IdEmpresa != usuarioEmpresa.IdEmpresa)
+                    return new NotaDebitoModel();
 
                 var Persona = _context.Personas.Where(c => c.Activo && c.IdPersona == docCabecera.IdPersona).FirstOrDefault();
 
@@ -1082,7 +1086,7 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
 
                 var Impuesto = _context.Impuestos.Where(c => c.Activo && c.IdImpuesto == modelo.IdImpuesto).FirstOrDefault();
 
-                var notaCabecera = _context.NotaDebitoCabeceras.Find(modelo.IdNotaDebitoCabecera);
+                var notaCabecera = _context.NotaDebitoCabeceras.Where(c => c.IdNotaDebitoCabecera == modelo.IdNotaDebitoCabecera && c.IdEmpresa == Empresa.IdEmpresa).FirstOrDefault();
                 if (notaCabecera.DocAutorizado != null && notaCabecera.DocAutorizado == true)
                 {
                     return new NotaDebitoModel()
@@ -1207,7 +1211,9 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
             var transaccion = _context.Database.BeginTransaction();
             try
             {
-                var notaCabecera = _context.NotaDebitoCabeceras.Find(id);
+                long IdUsuario = _currentUser.Identity.GetUserId<long>();
+                var usuarioEmpresa = _context.UsuariosxEmpresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
+                var notaCabecera = _context.NotaDebitoCabeceras.Where(c => c.IdNotaDebitoCabecera == id && c.IdEmpresa == usuarioEmpresa.IdEmpresa).FirstOrDefault();
 
                 notaCabecera.DocAnulado = true;
                 notaCabecera.FechaAnulacion = DateTime.Now;
@@ -1241,7 +1247,9 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
             var transaccion = _context.Database.BeginTransaction();
             try
             {
-                var notaCabecera = _context.NotaDebitoCabeceras.Find(id);
+                long IdUsuario = _currentUser.Identity.GetUserId<long>();
+                var usuarioEmpresa = _context.UsuariosxEmpresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
+                var notaCabecera = _context.NotaDebitoCabeceras.Where(c => c.IdNotaDebitoCabecera == id && c.IdEmpresa == usuarioEmpresa.IdEmpresa).FirstOrDefault();
 
                 if (notaCabecera != null)
                 {
@@ -1286,7 +1294,7 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
             {
                 
                 var respuesta = new DescargarArchivoFacturaModel();
-                var fact = _context.NotaDebitoCabeceras.FirstOrDefault(c => c.IdNotaDebitoCabecera == IdDocumentoCabecera);
+                var fact = _context.NotaDebitoCabeceras.FirstOrDefault(c => c.IdNotaDebitoCabecera == IdDocumentoCabecera && c.Empresa.IdUsuario == idUsuario);
 
                 var ruc = _context.Empresas.Where(x => x.IdUsuario == idUsuario && x.Activo).Select(x => x.Ruc).FirstOrDefault();
                 string fileName = "";
