@@ -307,6 +307,67 @@ namespace Jalvotec.Logic.Tests
             using (var context = new ApoloData.Context()) Assert.Equal("Quito - Ambato", context.DocumentoGuiaRemisionCabeceras.Single().Ruta);
         }
 
+        // A guide of another company (user 2): the caller can neither read, edit nor void it, nor take its lines into a guide of its own.
+        [Fact]
+        public void GuiaDeOtraEmpresa_NoSeLeeEditaNiAnula()
+        {
+            var ajena = new GuiaRemisionClient().GetDatosDocumentElectronico(Crear(Guia()));
+            var propia = new GuiaRemisionClient().GetDatosDocumentElectronico(Crear(Guia()));
+            DatosEmpresa.Guardar(c =>
+            {
+                var otra = c.Empresas.Add(new Empresa { Activo = true, IdUsuario = 2, Ruc = "0990000000001", RazonSocial = "OTRA S.A.", FechaCreacion = DateTime.Now });
+                c.SaveChanges();
+                c.DocumentoGuiaRemisionCabeceras.Find(ajena.IdDocumentoaGuiRemisionCabecera).IdEmpresa = otra.IdEmpresa;
+            });
+            ajena.Ruta = "Otra ruta";
+            propia.Items = ajena.Items;
+
+            var editada = new GuiaRemisionClient().EditarDocumento(ajena);
+            new GuiaRemisionClient().AnularDocumentosElectronicos(new[] { ajena.IdDocumentoaGuiRemisionCabecera });
+            var leida = new GuiaRemisionClient().GetDatosDocumentElectronico(ajena.IdDocumentoaGuiRemisionCabecera);
+            new GuiaRemisionClient().EditarDocumento(propia);
+
+            Assert.False(editada.Exitoso);
+            Assert.Null(leida.Secuencial);
+            using (var context = new ApoloData.Context())
+            {
+                var registro = context.DocumentoGuiaRemisionCabeceras.Find(ajena.IdDocumentoaGuiRemisionCabecera);
+                Assert.Equal(new object[] { "Quito - Ambato", false, false }, new object[] { registro.Ruta, registro.DocAnulado, registro.IdEmpresa == Empresa.IdEmpresa });
+                Assert.Equal(ajena.IdDocumentoaGuiRemisionCabecera, context.DocumentoGuiaRemisionDetalles.Find(ajena.Items.Single().IdDetalleGuiRemision).IdDocumentoGuiaRemisionCabecera);
+            }
+        }
+
+        // A guide that fails its checks leaves the client free to save the next one.
+        [Fact]
+        public void CrearYEditar_TrasUnaGuiaRechazada_ElMismoClienteGuardaLaSiguiente()
+        {
+            var cliente = new GuiaRemisionClient();
+            var sinRuta = Guia();
+            sinRuta.Ruta = "";
+
+            Assert.False(cliente.CrearDocumento(sinRuta).Exitoso);
+            var guia = cliente.GetDatosDocumentElectronico(cliente.CrearDocumento(Guia()).IdDocumentoaGuiRemisionCabecera);
+            guia.IdPersona = 0;
+            Assert.False(cliente.EditarDocumento(guia).Exitoso);
+            guia.IdPersona = idPersona;
+            guia.Ruta = "Quito - Riobamba";
+            Assert.True(cliente.EditarDocumento(guia).Exitoso);
+
+            using (var context = new ApoloData.Context()) Assert.Equal("Quito - Riobamba", context.DocumentoGuiaRemisionCabeceras.Single().Ruta);
+        }
+
+        [Fact]
+        public void ListarDocumentosElectronicosApi_DevuelveLaCantidadFraccionaria()
+        {
+            var guia = Guia();
+            guia.Items[0].Cantidad = 2.5m;
+            Crear(guia);
+
+            var lista = new GuiaRemisionClient().ListarDocumentosElectronicosApi(new FiltrosDocumentosElectronicosModel(), IdUsuario);
+
+            Assert.Equal(2.5m, lista.Guias.Single().Items.Single().Cantidad);
+        }
+
         [Fact]
         public void GetDatosDocumentElectronico_GuiaInexistente_DevuelveUnModeloVacio()
         {

@@ -106,7 +106,7 @@ namespace Jalvotec.Logic.GuiaRemision
 
         public GuiaRemisionModel CrearDocumento(GuiaRemisionModel modelo, long? idUsuario = null)
         {
-            var transaction = _context.Database.BeginTransaction();
+            using var transaction = _context.Database.BeginTransaction();
             try
             {
                 long IdUsuario = idUsuario == null ? this._currentUser.Identity.GetUserId<long>() : idUsuario.Value;
@@ -317,7 +317,9 @@ namespace Jalvotec.Logic.GuiaRemision
             var transaction = _context.Database.BeginTransaction();
             try
             {
-                foreach (var doc in _context.DocumentoGuiaRemisionCabeceras.Where(x => ids.Contains(x.IdDocumentoaGuiRemisionCabecera)).ToList())
+                long IdUsuario = this._currentUser.Identity.GetUserId<long>();
+                var usuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+                foreach (var doc in _context.DocumentoGuiaRemisionCabeceras.Where(x => ids.Contains(x.IdDocumentoaGuiRemisionCabecera) && x.IdEmpresa == usuarioEmpresa.IdEmpresa).ToList())
                 {
                     doc.DocAnulado = true;
                     doc.FechaAnulacion = DateTime.Now;
@@ -339,7 +341,7 @@ namespace Jalvotec.Logic.GuiaRemision
 
         public GuiaRemisionModel EditarDocumento(GuiaRemisionModel modelo, long? idUsuario = null)
         {
-            var transaction = _context.Database.BeginTransaction();
+            using var transaction = _context.Database.BeginTransaction();
 
             try
             {
@@ -422,7 +424,7 @@ namespace Jalvotec.Logic.GuiaRemision
 
 
 
-                DocumentoGuiaRemisionCabecera registro = _context.DocumentoGuiaRemisionCabeceras.Find(modelo.IdDocumentoaGuiRemisionCabecera);
+                DocumentoGuiaRemisionCabecera registro = _context.DocumentoGuiaRemisionCabeceras.FirstOrDefault(c => c.IdDocumentoaGuiRemisionCabecera == modelo.IdDocumentoaGuiRemisionCabecera && c.IdEmpresa == Empresa.IdEmpresa);
 
                 registro.FechaEmision = modelo.FechaEmision;
                 registro.Descripcion = modelo.Descripcion;
@@ -477,7 +479,7 @@ namespace Jalvotec.Logic.GuiaRemision
 
                 foreach (var itemModel in modelo.Items)
                 {
-                    var itemGuiaRemision = _context.DocumentoGuiaRemisionDetalles.Find(itemModel.IdDetalleGuiRemision);
+                    var itemGuiaRemision = _context.DocumentoGuiaRemisionDetalles.FirstOrDefault(x => x.IdDocumentoGuiaRemisionDetalle == itemModel.IdDetalleGuiRemision && x.IdDocumentoGuiaRemisionCabecera == registro.IdDocumentoaGuiRemisionCabecera);
                     if (itemGuiaRemision == null)
                     {
                         itemGuiaRemision = new DocumentoGuiaRemisionDetalle
@@ -535,6 +537,8 @@ namespace Jalvotec.Logic.GuiaRemision
                 DocumentoGuiaRemisionCabecera docCabecera = _context.DocumentoGuiaRemisionCabeceras.Find(IdDocumentoaGuiRemisionCabecera);
 
                 long IdUsuario = this._currentUser.Identity.GetUserId<long>();
+                var usuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+                if (docCabecera.IdEmpresa != usuarioEmpresa.IdEmpresa) return new GuiaRemisionModel();
 
                 var persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdPersona == docCabecera.IdPersona);
                 var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdEmpresa == docCabecera.IdEmpresa);
@@ -897,7 +901,7 @@ namespace Jalvotec.Logic.GuiaRemision
                     {
                         itemGuiaRemision.IdDocumentoaGuiRemisionCabecera = item.IdDocumentoGuiaRemisionCabecera;
                         itemGuiaRemision.IdProducto = item.IdProducto.Value;
-                        itemGuiaRemision.Cantidad = (decimal)Convert.ToInt32(item.Cantidad);
+                        itemGuiaRemision.Cantidad = item.Cantidad;
                         itemGuiaRemision.NombreProducto = existeProducto.Nombre;
 
                         documento.Items.Add(itemGuiaRemision);
