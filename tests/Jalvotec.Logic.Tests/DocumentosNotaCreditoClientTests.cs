@@ -236,6 +236,74 @@ namespace Jalvotec.Logic.Tests
             Assert.Equal(2, Leer(c => c.SecuenciaDocumentos.Single().SecuenciaDocumento));
         }
 
+        // The invoice's first line has 10 % off (2 of 20, its Total already 18) and a line of 20 at 5 % is added.
+        private void FacturaConDescuentoYCincoPorCiento() => Cambiar(c =>
+        {
+            var linea = c.DocumentoDetalles.First();
+            linea.Descuento = 10; linea.ValorDescuento = 2; linea.Total = 18;
+            c.DocumentoDetalles.Add(new DocumentoDetalle { Activo = true, IdDocumentoCabecera = idFactura, IdProducto = producto[7], Cantidad = 1, Precio = 20, SubTotal = 20, Total = 20 });
+        });
+
+        [Fact]
+        public void CrearNotaCredito_LineaConDescuentoYAlCincoPorCiento_EntranUnaVezEnLosTotales()
+        {
+            FacturaConDescuentoYCincoPorCiento();
+
+            var registro = Leer(c => c.NotaCreditoCabeceras.Find(Crear()));
+
+            Assert.Equal(new[] { 18m, 3.7m, 5m, 4m, 47m, 43m }, new[] { registro.ComprobantevSubtotal12.Value, registro.ComprobantevIvatotal, registro.ComprobantevSubtotal0, registro.ComprobantevSubtotalNoIva, registro.ComprobantevSubtotal, registro.ComprobantevSubSinImpuesto });
+        }
+
+        // A note of January 2024 keeps 12 % when edited; a line whose discount is taken off counts in full; the 5 % line is in the subtotal.
+        [Fact]
+        public void EditarDocumento_ConLaTarifaDeSuFechaYSinElDescuentoQuitado()
+        {
+            FacturaConDescuentoYCincoPorCiento();
+            var nota = NotaDeLaFactura();
+            nota.FechaEmision = new DateTime(2024, 1, 10);
+            var id = new DocumentosNotaCreditoClient().CrearNotaCredito(nota).IdNotaCreditoCabecera;
+            var modelo = new DocumentosNotaCreditoClient().GetDatosNotaCredito(id);
+            modelo.DiasCredito = 30;
+            modelo.Items[0].Descuento = 0;
+
+            Assert.True(new DocumentosNotaCreditoClient().EditarDocumento(modelo).Exitoso);
+
+            var registro = Leer(c => c.NotaCreditoCabeceras.Find(id));
+            Assert.Equal(new[] { 20m, 3.4m, 49m }, new[] { registro.ComprobantevSubtotal12.Value, registro.ComprobantevIvatotal, registro.ComprobantevSubtotal });
+        }
+
+        // The settlement of January 2024 is taxed at 12 % with its line's 10 % off; both related documents show their customer.
+        [Fact]
+        public void DatosRelacionados_MuestranAlClienteYLaLiquidacionSeCalculaASuFecha()
+        {
+            Cambiar(c =>
+            {
+                c.DocumentoCabeceraLiquidaciones.Find(idLiquidacion).FechaEmision = new DateTime(2024, 1, 10);
+                var linea = c.DocumentoDetalleLiquidaciones.First();
+                linea.Descuento = 10; linea.ValorDescuento = 2; linea.Total = 18;
+            });
+            var cliente = new DocumentosNotaCreditoClient();
+
+            var factura = cliente.GetDatosFacturaRelacionada(idFactura);
+            var liquidacion = cliente.GetDatosLiquidacionRelacionada(idLiquidacion, IdUsuario);
+
+            Assert.Equal(new[] { "1712345678 JUAN PEREZ", "1712345678 JUAN PEREZ" }, new[] { factura.NombrePersona, liquidacion.NombrePersona });
+            Assert.Equal(new[] { 18m, 2.16m, 2m, 29.16m }, new[] { liquidacion.ComprobantevSubtotal12.Value, liquidacion.ComprobantevIvatotal, liquidacion.TotalDescuento, liquidacion.ComprobantevTotal });
+            Assert.Equal("Hubo un error al obtener los datos de la nota de crédito ", cliente.GetDatosLiquidacionRelacionada(999, IdUsuario).Mensaje);
+        }
+
+        [Fact]
+        public void ListarNotasCredito_DevuelvenLaCantidadFraccionaria()
+        {
+            Cambiar(c => c.DocumentoDetalles.First().CantidadModificado = 1.5m);
+            Crear();
+
+            var lista = new DocumentosNotaCreditoClient().ListarNotasCredito(null, null, null, null, null).Single();
+            var api = new DocumentosNotaCreditoClient().ListarNotasCreditoApi(new FiltrosDocumentosElectronicosModel(), IdUsuario).Documentos.Single();
+
+            Assert.Equal(new[] { 1.5m, 1.5m }, new[] { lista.Items[0].Cantidad, api.Items[0].Cantidad });
+        }
+
         [Theory]
         [InlineData(false, true, "Error, la secuencia seleccionada no es valida.")]
         [InlineData(true, false, "Object reference not set to an instance of an object")]

@@ -123,7 +123,6 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                 respuesta.DiasCredito = docCabecera.DiasCredito;
                 respuesta.NombrePersona = Persona.Ruc + " " + Persona.RazonSocial;
                 respuesta.NumeroDecimales = Empresa.NumDecimales.GetValueOrDefault(2);
-                respuesta.NombrePersona = Empresa.RazonSocial;
                 respuesta.CodVendedor = docCabecera.CodVendedor;
                 respuesta.MensajeErrorCorreoEnviado = docCabecera.MensajeErrorCorreoEnviado;
                 respuesta.MensajeErrorDocAutorizado = docCabecera.MensajeErrorDocAutorizado;
@@ -227,7 +226,6 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                 respuesta.DiasCredito = docCabecera.DiasCredito;
                 respuesta.NombrePersona = Persona.Ruc + " " + Persona.RazonSocial;
                 respuesta.NumeroDecimales = Empresa.NumDecimales.GetValueOrDefault(2);
-                respuesta.NombrePersona = Empresa.RazonSocial;
                 respuesta.CodVendedor = docCabecera.CodVendedor;
                 respuesta.MensajeErrorCorreoEnviado = docCabecera.MensajeErrorCorreoEnviado;
                 respuesta.MensajeErrorDocAutorizado = docCabecera.MensajeErrorDocAutorizado;
@@ -265,7 +263,7 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                     respuesta.Items.Add(itemF);
                 }
 
-                DocumentoElectronicoTotalesRespuesta totales = this.CalcularTotalesItems(respuesta.Items, Empresa.IdEmpresa);
+                DocumentoElectronicoTotalesRespuesta totales = this.CalcularTotalesItems(respuesta.Items, Empresa.IdEmpresa, docCabecera.FechaEmision);
 
                 respuesta.ComprobantevTotal = totales.TotalDocumentoElectronico;
                 respuesta.TotalDescuento = totales.TotalDescuento;
@@ -282,7 +280,7 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
             catch (Exception ex)
             {
                 _logger.Error(ex.Message);
-                return new NotaCreditoModel();
+                return new NotaCreditoModel { Exitoso = false, Mensaje = "Hubo un error al obtener los datos de la nota de crédito " };
             }
         }
 
@@ -641,7 +639,7 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
         }
 
         //Calcula los totales del +Documento Electronico es decir en Items a facturar
-        public DocumentoElectronicoTotalesRespuesta CalcularTotalesItems(List<ItemDocumentNotaCreditoCabeceraModel> items, long IdEmpresa)
+        public DocumentoElectronicoTotalesRespuesta CalcularTotalesItems(List<ItemDocumentNotaCreditoCabeceraModel> items, long IdEmpresa, DateTime? fecha = null)
         {
             try
             {
@@ -653,10 +651,10 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                         Cantidad = item.Cantidad,
                         IdProducto = item.IdProducto,
                         PrecioManual = item.PrecioManual,
-                        PorcentajeDescuento = item.ValorDescuento,
+                        PorcentajeDescuento = item.Descuento,
                         IdImpuesto = 5,
                         Precio = item.Precio,
-                        Fecha = FechaInicio15SRI
+                        Fecha = fecha ?? FechaInicio15SRI
                     };
                     DocumentoElectronicoSubtotalesRespuesta sRespuesta = CalcularSubtotalProducto(sPeticion, IdEmpresa);
                     respuesta.SubtotalIVA = "Subtotal " + sRespuesta.ImpuestoAplica;
@@ -1036,21 +1034,21 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                     {
                         decimal porcentajeIva = (registro.FechaEmision > this.FechaInicio15SRI ? ImpuestosServices.Iva15 : ImpuestosServices.Iva12);
 
-                        ComprobantevIvatotal += (item.Total - totalDescuento) * porcentajeIva;
-                        ComprobantevSubtotal12 += item.Total - totalDescuento;
+                        ComprobantevIvatotal += (item.SubTotal - totalDescuento) * porcentajeIva;
+                        ComprobantevSubtotal12 += item.SubTotal - totalDescuento;
                     }
                     else if (producto.IdImpuesto == impuestosId.IdImpuestoIva5)
                     {
-                        ComprobantevIvatotal += (item.Total - totalDescuento) * ImpuestosServices.Iva5;
-                        ComprobantevSubtotal5 += item.Total - totalDescuento;
+                        ComprobantevIvatotal += (item.SubTotal - totalDescuento) * ImpuestosServices.Iva5;
+                        ComprobantevSubtotal5 += item.SubTotal - totalDescuento;
                     }
                     else if (producto.Impuesto.IdImpuesto == impuestosId.IdImpuestoIva0)
                     {
-                        ComprobantevSubtotal0 += item.Total - totalDescuento;
+                        ComprobantevSubtotal0 += item.SubTotal - totalDescuento;
                     }
                     else
                     {
-                        ComprobantevSubtotalNoIva += item.Total - totalDescuento;
+                        ComprobantevSubtotalNoIva += item.SubTotal - totalDescuento;
                     }
                 }
 
@@ -1058,8 +1056,8 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                 registro.ComprobantevSubtotal0 = ComprobantevSubtotal0;
                 registro.ComprobantevSubtotalNoIva = ComprobantevSubtotalNoIva;
                 registro.ComprobantevSubtotal12 = ComprobantevSubtotal12;
-                registro.ComprobantevSubtotal = ComprobantevSubtotal0 + ComprobantevSubtotal12 + ComprobantevSubtotalNoIva;
-                registro.ComprobantevSubSinImpuesto = ComprobantevSubtotal0 + ComprobantevSubtotal12;
+                registro.ComprobantevSubtotal = ComprobantevSubtotal0 + ComprobantevSubtotal12 + ComprobantevSubtotal5 + ComprobantevSubtotalNoIva;
+                registro.ComprobantevSubSinImpuesto = ComprobantevSubtotal0 + ComprobantevSubtotal12 + ComprobantevSubtotal5;
 
                 _context.SaveChanges();
                 modelo.IdNotaCreditoCabecera = registro.IdNotaCreditoCabecera;
@@ -1341,6 +1339,8 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                         registroDetalle.FechaModificacion = DateTime.Now;
                         registroDetalle.UsuarioModificacion = _currentUser.Identity.Name;
                         registroDetalle.Activo = true;
+                        registroDetalle.Descuento = item.Descuento;
+                        registroDetalle.ValorDescuento = 0;
                         if (item.Descuento > 0)
                         {
                             decimal valorDescuento = 0;
@@ -1369,7 +1369,9 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
 
                     if (producto.IdImpuesto == impuestosId.IdImpuestoIva12 || producto.IdImpuesto == impuestosId.IdImpuestoIva15)
                     {
-                        ComprobantevIvatotal += (item.Total - totalDescuento) * ImpuestosServices.Iva15;
+                        decimal porcentajeIva = (registro.FechaEmision > this.FechaInicio15SRI ? ImpuestosServices.Iva15 : ImpuestosServices.Iva12);
+
+                        ComprobantevIvatotal += (item.Total - totalDescuento) * porcentajeIva;
                         ComprobantevSubtotal12 += item.Total - totalDescuento;
                     }
                     else if (producto.IdImpuesto == impuestosId.IdImpuestoIva5)
@@ -1391,8 +1393,8 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                 registro.ComprobantevSubtotal0 = ComprobantevSubtotal0;
                 registro.ComprobantevSubtotalNoIva = ComprobantevSubtotalNoIva;
                 registro.ComprobantevSubtotal12 = ComprobantevSubtotal12;
-                registro.ComprobantevSubtotal = ComprobantevSubtotal0 + ComprobantevSubtotal12 + ComprobantevSubtotalNoIva;
-                registro.ComprobantevSubSinImpuesto = ComprobantevSubtotal0 + ComprobantevSubtotal12;
+                registro.ComprobantevSubtotal = ComprobantevSubtotal0 + ComprobantevSubtotal12 + ComprobantevSubtotal5 + ComprobantevSubtotalNoIva;
+                registro.ComprobantevSubSinImpuesto = ComprobantevSubtotal0 + ComprobantevSubtotal12 + ComprobantevSubtotal5;
 
                 _context.SaveChanges();
                 modelo.IdNotaCreditoCabecera = registro.IdNotaCreditoCabecera;
@@ -1515,7 +1517,7 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                     {
                         itemF.IdNotaCreditoCabecera = item.IdNotaCreditoCabecera;
                         itemF.IdProducto = item.IdProducto.GetValueOrDefault();
-                        itemF.Cantidad = (decimal)Convert.ToInt32(item.Cantidad);
+                        itemF.Cantidad = item.Cantidad;
 
                         itemF.Precio = item.Precio;
                         itemF.Descuento = item.Descuento;
@@ -1619,7 +1621,7 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                     {
                         itemF.IdNotaCreditoCabecera = item.IdNotaCreditoCabecera;
                         itemF.IdProducto = item.IdProducto.GetValueOrDefault();
-                        itemF.Cantidad = (decimal)Convert.ToInt32(item.Cantidad);
+                        itemF.Cantidad = item.Cantidad;
 
                         itemF.Precio = item.Precio;
                         itemF.Descuento = item.Descuento;
