@@ -180,6 +180,17 @@ namespace Jalvotec.Logic.Tests
             Assert.Equal(mensaje, respuesta.Mensaje);
         }
 
+        [Fact]
+        public void ValidarObtenerPorcentajeCodigo_CodigoConVariosPorcentajes_AceptaCualquieraDeEllos()
+        {
+            DatosEmpresa.Guardar(c => c.PorcentajesCodigoRetencion.Add(new PorcentajeCodigoRetencion { Activo = true, IdCodigoRetencion = 1, Porcentaje = 0.08m, AplicaDesde = new DateTime(2015, 1, 1) }));
+
+            var respuesta = new DocumentosRetencionesClient().ValidarObtenerPorcentajeCodigo(1, "8", "100", "2024-05-10");
+
+            Assert.True(respuesta.Exitoso, respuesta.Mensaje);
+            Assert.Equal("8.00", respuesta.CalculoSiHayBase);
+        }
+
         [Theory]
         [InlineData(4, "20", "100", "20.00")]
         [InlineData(1, "10", "", "0.00")]
@@ -245,6 +256,22 @@ namespace Jalvotec.Logic.Tests
             Assert.Equal(28.6m, documento.TotalValorRetenido);
             Assert.Equal("Honorarios profesionales y demás pagos por servicios relacionados con el título profesional", documento.Items[0].DescripcionCodigo);
             Assert.Equal(5, documento.Items[0].Codigos.Count);
+        }
+
+        // After an edit that takes out a line, the lists show only the lines kept; the document shows its provider.
+        [Fact]
+        public void ListasYDocumento_TrasQuitarUnaLinea_MuestranLasLineasVigentesYAlProveedor()
+        {
+            var id = Crear();
+            var modelo = Retencion(Item(1, 10, 250, DatosEmpresa.Leer(c => c.DocumentoDetalleRetenciones.Min(x => x.IdDocumentoDetalleRetencion))));
+            modelo.IdDocumentoCabeceraRetencion = id;
+            Assert.True(new DocumentosRetencionesClient().EditarDocumento(modelo).Exitoso);
+
+            var lista = new DocumentosRetencionesClient().ListarDocumentosElectronicosRetencion(null, null, null, null, null).Single();
+            var api = new DocumentosRetencionesClient().ListarDocumentosElectronicosRetencionApi(new FiltrosDocumentosElectronicosModel(), IdUsuario).Retenciones.Single();
+
+            Assert.Equal(new[] { 1, 1 }, new[] { lista.Items.Count, api.Items.Count });
+            Assert.Equal("1790011223001 PROVEEDOR S.A.", new DocumentosRetencionesClient().GetDatosDocumentElectronico(id).NombrePersona);
         }
 
         [Fact]

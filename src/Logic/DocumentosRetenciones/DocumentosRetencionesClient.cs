@@ -647,7 +647,7 @@ namespace Jalvotec.Logic.DocumentosRetenciones
                                             CalculoSiHayBase = nuevoBaseImponible.ToString("F")
                                 };
                             }
-                            else
+                            else if (retencionCodigo == porcentajes.Last())
                             {
                                 var listaValidos = "";
                                 foreach (var valor in porcentajes)
@@ -779,7 +779,7 @@ namespace Jalvotec.Logic.DocumentosRetenciones
             }
             foreach (var documento in registros)
             {
-                foreach (var item in _context.DocumentoDetalleRetenciones.Where(x => x.IdDocumentoCabeceraRetencion == documento.IdDocumentoCabeceraRetencion).ToList())
+                foreach (var item in _context.DocumentoDetalleRetenciones.Where(x => x.IdDocumentoCabeceraRetencion == documento.IdDocumentoCabeceraRetencion && x.Activo).ToList())
                 {
                     var itemGuardar = new ItemDocumentoDetalleRetencionModel();
                     itemGuardar.IdDocumentoRetencion = item.IdDocumentoCabeceraRetencion;
@@ -890,7 +890,7 @@ namespace Jalvotec.Logic.DocumentosRetenciones
             }
             foreach (var documento in retorno.Retenciones)
             {
-                foreach (var item in _context.DocumentoDetalleRetenciones.Where(x => x.IdDocumentoCabeceraRetencion == documento.IdDocumentoCabeceraRetencion).ToList())
+                foreach (var item in _context.DocumentoDetalleRetenciones.Where(x => x.IdDocumentoCabeceraRetencion == documento.IdDocumentoCabeceraRetencion && x.Activo).ToList())
                 {
                     var itemGuardar = new ItemDocumentoDetalleRetencionModel();
                     itemGuardar.IdDocumentoRetencion = item.IdDocumentoCabeceraRetencion;
@@ -951,7 +951,6 @@ namespace Jalvotec.Logic.DocumentosRetenciones
                 documento.NumAnio = Convert.ToInt32(fiscal[1]);
 
                 documento.NombrePersona = Persona.Ruc + " " + Persona.RazonSocial;
-                documento.NombrePersona = Empresa.RazonSocial;
                 documento.CodVendedor = docCabecera.CodVendedor;
 
                 documento.MensajeErrorCorreoEnviado = docCabecera.MensajeErrorCorreoEnviado;
