@@ -52,7 +52,7 @@ namespace Jalvotec.Logic
         }
         public ModeloBaseRespuesta CrearPersona(ItemPersonaViewModel modelo)
         {
-            var con = _context.Database.BeginTransaction();
+            using var con = _context.Database.BeginTransaction();
             try
             {
                 var r = new ModeloBaseRespuesta();
@@ -132,7 +132,7 @@ namespace Jalvotec.Logic
         }
         public RegistrarPersonaModel CrearPersonaApi(RegistrarPersonaModel modelo)
         {
-            var con = _context.Database.BeginTransaction();
+            using var con = _context.Database.BeginTransaction();
             try
             {
                 var IdUsuario = modelo.IdUsuario.Value;
@@ -201,7 +201,7 @@ namespace Jalvotec.Logic
         }
         public ModeloBaseRespuesta EditarPersona(ItemPersonaViewModel modelo)
         {
-            var con = _context.Database.BeginTransaction();
+            using var con = _context.Database.BeginTransaction();
             try
             {
                 ModeloBaseRespuesta r = new ModeloBaseRespuesta();
@@ -263,7 +263,7 @@ namespace Jalvotec.Logic
                     return r;
                 }
 
-                var Persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdPersona == modelo.IdPersona);
+                var Persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdPersona == modelo.IdPersona && c.IdEmpresa == Empresa.IdEmpresa);
 
 
                 if (modelo.IdTipoTipoPersona > 0)
@@ -321,12 +321,12 @@ namespace Jalvotec.Logic
         }
         public RegistrarPersonaModel EditarPersonaApi(RegistrarPersonaModel modelo)
         {
-            var con = _context.Database.BeginTransaction();
+            using var con = _context.Database.BeginTransaction();
             try
             {
                 var IdUsuario = modelo.IdUsuario.Value;
                 var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
-                var Persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdPersona == modelo.IdPersona);
+                var Persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdPersona == modelo.IdPersona && c.IdEmpresa == Empresa.IdEmpresa);
 
                
                 if (Persona != null)
@@ -395,12 +395,12 @@ namespace Jalvotec.Logic
         }
         public RegistrarPersonaModel GetDatosPersonaApi(RegistrarPersonaModel modelo)
         {
-            var con = _context.Database.BeginTransaction();
+            using var con = _context.Database.BeginTransaction();
             try
             {
                 var IdUsuario = modelo.IdUsuario.Value;
                 var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
-                var Persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdPersona == modelo.IdPersona);
+                var Persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdPersona == modelo.IdPersona && c.IdEmpresa == Empresa.IdEmpresa);
 
                 if (Persona != null)
                 {
@@ -453,7 +453,7 @@ namespace Jalvotec.Logic
             {
                 var IdUsuario = _currentUser.Identity.GetUserId<long>();
                 var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
-                var Persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdPersona == IdPersona);
+                var Persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdPersona == IdPersona && c.IdEmpresa == Empresa.IdEmpresa);
 
                 Persona.Activo = false;
                 Persona.FechaEliminacion = DateTime.Now;
@@ -483,7 +483,7 @@ namespace Jalvotec.Logic
             {
                 var IdUsuario = idUsuario;
                 var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
-                var Persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdPersona == IdPersona);
+                var Persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdPersona == IdPersona && c.IdEmpresa == Empresa.IdEmpresa);
 
                 Persona.Activo = false;
                 Persona.FechaEliminacion = DateTime.Now;

@@ -1,5 +1,7 @@
+using AgricolaData.Entities;
 using AgricolaData.ViewModel;
 using Jalvotec.Models;
+using System;
 using System.Linq;
 using Xunit;
 
@@ -138,6 +140,43 @@ namespace Jalvotec.Logic.Tests
             Assert.Equal("Error al editar persona, no se encontro registro.", new PersonasClient().EditarPersonaApi(buscada).Mensaje);
             Assert.False(new PersonasClient().EliminarPersona(99).Exitoso);
             Assert.False(new PersonasClient().EliminarPersonaApi(99, IdUsuario).Exitoso);
+        }
+
+        [Fact]
+        public void PersonaDeOtraEmpresa_NoSeLeeEditaNiElimina()
+        {
+            var otra = new Empresa { Activo = true, IdUsuario = 2, Ruc = "0990000000001", RazonSocial = "OTRA S.A.", FechaCreacion = DateTime.Now };
+            DatosEmpresa.Guardar(c => c.Empresas.Add(otra));
+            var ajena = new Persona { Activo = true, IdEmpresa = otra.IdEmpresa, IdUsuario = 2, IdTipoTipoPersona = 1, Ruc = "1799999999", RazonSocial = "AJENA", FechaCreacion = DateTime.Now };
+            DatosEmpresa.Guardar(c => c.Personas.Add(ajena));
+            var cliente = Cliente();
+            cliente.IdPersona = ajena.IdPersona;
+
+            Assert.False(new PersonasClient().EditarPersona(cliente).Exitoso);
+            Assert.False(new PersonasClient().EditarPersonaApi(ClienteApi(ajena.IdPersona)).Exitoso);
+            Assert.False(new PersonasClient().GetDatosPersonaApi(ClienteApi(ajena.IdPersona)).Exitoso);
+            Assert.False(new PersonasClient().EliminarPersona(ajena.IdPersona).Exitoso);
+            Assert.False(new PersonasClient().EliminarPersonaApi(ajena.IdPersona, IdUsuario).Exitoso);
+            var guardada = DatosEmpresa.Leer(c => c.Personas.Find(ajena.IdPersona));
+            Assert.Equal(("AJENA", otra.IdEmpresa, true), (guardada.RazonSocial, guardada.IdEmpresa, guardada.Activo));
+        }
+
+        [Fact]
+        public void LlamadasQueNoGuardan_NoDejanAbiertaLaTransaccion()
+        {
+            var cliente = new PersonasClient();
+            var buscada = new RegistrarPersonaModel { IdUsuario = IdUsuario, IdPersona = 99 };
+
+            cliente.CrearPersona(Cliente());
+            cliente.CrearPersona(Cliente());
+            cliente.CrearPersonaApi(ClienteApi());
+            cliente.CrearPersonaApi(ClienteApi());
+            cliente.EditarPersona(new ItemPersonaViewModel());
+            cliente.EditarPersonaApi(buscada);
+            cliente.GetDatosPersonaApi(buscada);
+
+            Assert.True(cliente.EliminarPersona(cliente.GetPersonas(IdUsuario)[0].IdPersona.Value).Exitoso);
+            Assert.Single(new PersonasClient().GetPersonas(IdUsuario));
         }
     }
 }
