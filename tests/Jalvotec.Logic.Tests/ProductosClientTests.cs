@@ -1,3 +1,4 @@
+using AgricolaData.Entities;
 using AgricolaData.ViewModel;
 using Jalvotec.Logic.Productos;
 using System;
@@ -169,6 +170,24 @@ namespace Jalvotec.Logic.Tests
             Assert.Equal("P001", lista.Productos.Single().Codigo);
             Assert.Equal((esperados, esperados), (lista.NumDecimales, lista.Productos[0].NumDecimales));
             Assert.Equal(2, new ProductosClient().GetProductos(IdUsuario).Count);
+        }
+
+        [Fact]
+        public void ProductoDeOtraEmpresa_NoSeLeeEditaNiElimina()
+        {
+            var otra = new Empresa { Activo = true, IdUsuario = 2, Ruc = "0990000000001", RazonSocial = "OTRA S.A.", FechaCreacion = DateTime.Now };
+            DatosEmpresa.Guardar(c => c.Empresas.Add(otra));
+            var ajeno = DatosEmpresa.Producto(otra.IdEmpresa, "Ajeno").IdProducto;
+            var modelo = Producto();
+            modelo.IdProducto = ajeno;
+
+            Assert.False(new ProductosClient().EditarProducto(modelo).Exitoso);
+            Assert.False(new ProductosClient().EditarProductoApi(ProductoApi(ajeno)).Exitoso);
+            Assert.False(new ProductosClient().GetDatosProductoApi(ProductoApi(ajeno)).Exitoso);
+            Assert.False(new ProductosClient().EliminarProducto(ajeno).Exitoso);
+            Assert.False(new ProductosClient().EliminarProductoApi(ajeno, IdUsuario).Exitoso);
+            var guardado = DatosEmpresa.Leer(c => c.Productos.Find(ajeno));
+            Assert.Equal(("Ajeno", otra.IdEmpresa, true), (guardado.Nombre, guardado.IdEmpresa, guardado.Activo));
         }
     }
 }

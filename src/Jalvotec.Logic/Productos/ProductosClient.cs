@@ -293,7 +293,7 @@ namespace Jalvotec.Logic.Productos
             {
                 long IdUsuario = _currentUser.Identity.GetUserId<long>();
                 Empresa empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
-                Producto productos = _context.Productos.FirstOrDefault(c => c.Activo && c.IdProducto == modelo.IdProducto);
+                Producto productos = _context.Productos.FirstOrDefault(c => c.Activo && c.IdProducto == modelo.IdProducto && c.IdEmpresa == empresa.IdEmpresa);
                 var UsuarioxEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
                 if (empresa == null || empresa.NumDecimales <= 0 || empresa.NumDecimales > 2)
                 {
@@ -354,7 +354,7 @@ namespace Jalvotec.Logic.Productos
                 {
                     var IdUsuario = modelo.IdUsuario.Value;
                     var empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
-                    var productos = _context.Productos.FirstOrDefault(c => c.Activo && c.IdProducto == modelo.IdProducto);
+                    var productos = _context.Productos.FirstOrDefault(c => c.Activo && c.IdProducto == modelo.IdProducto && c.IdEmpresa == empresa.IdEmpresa);
 
                     if (empresa == null || empresa.NumDecimales <= 0 || empresa.NumDecimales > 2)
                     {
@@ -411,7 +411,7 @@ namespace Jalvotec.Logic.Productos
             {
                 var IdUsuario = modelo.IdUsuario.Value;
                 var empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
-                var productos = _context.Productos.FirstOrDefault(c => c.Activo && c.IdProducto == modelo.IdProducto);
+                var productos = _context.Productos.FirstOrDefault(c => c.Activo && c.IdProducto == modelo.IdProducto && c.IdEmpresa == empresa.IdEmpresa);
 
                 if (empresa == null || empresa.NumDecimales <= 0 || empresa.NumDecimales > 2)
                 {
@@ -476,7 +476,7 @@ namespace Jalvotec.Logic.Productos
             {
                 long IdUsuario = _currentUser.Identity.GetUserId<long>();
                 Empresa empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
-                var productos = _context.Productos.FirstOrDefault(c => c.Activo && c.IdProducto == IdProducto);
+                var productos = _context.Productos.FirstOrDefault(c => c.Activo && c.IdProducto == IdProducto && c.IdEmpresa == empresa.IdEmpresa);
                 productos.Activo = false;
                 productos.FechaEliminacion = DateTime.Now;
                 productos.UsuarioEliminacion = "SYSTEM";
@@ -501,7 +501,7 @@ namespace Jalvotec.Logic.Productos
                 {
                     long IdUsuario = idUsuario;
                     Empresa empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
-                    var productos = _context.Productos.FirstOrDefault(c => c.Activo && c.IdProducto == IdProducto);
+                    var productos = _context.Productos.FirstOrDefault(c => c.Activo && c.IdProducto == IdProducto && c.IdEmpresa == empresa.IdEmpresa);
                     productos.Activo = false;
                     productos.FechaEliminacion = DateTime.Now;
                     productos.UsuarioEliminacion = "SYSTEM";
