@@ -45,7 +45,7 @@ namespace Jalvotec.Logic
 
         public ModeloBaseRespuesta CrearTransportista(ItemTransportistaViewModel modelo)
         {
-            var transaction = _context.Database.BeginTransaction();
+            using var transaction = _context.Database.BeginTransaction();
             try
             {
                 var IdUsuario = _currentUser.Identity.GetUserId<long>();
@@ -92,7 +92,8 @@ namespace Jalvotec.Logic
             try
             {
                 var IdUsuario = _currentUser.Identity.GetUserId<long>();
-                Transportista item = _context.Transportistas.Where(c => c.Activo && c.IdTransportista == modelo.IdTransportista).FirstOrDefault();
+                Empresa Empresa = _context.Empresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
+                Transportista item = _context.Transportistas.Where(c => c.Activo && c.IdTransportista == modelo.IdTransportista && c.IdEmpresa == Empresa.IdEmpresa).FirstOrDefault();
                 item.RazonSocial = modelo.RazonSocial;
                 item.Identificacion = modelo.Identificacion;
                 item.Correo = modelo.Correo;
@@ -119,13 +120,13 @@ namespace Jalvotec.Logic
 
         public RegistrarPersonaModel EditarPersonaApi(RegistrarPersonaModel modelo)
         {
-            var transaction = _context.Database.BeginTransaction();
+            using var transaction = _context.Database.BeginTransaction();
             try
             {
                 var IdUsuario = modelo.IdUsuario.Value;
                 Empresa Empresa = _context.Empresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
 
-                var item = _context.Personas.Where(c => c.Activo && c.IdPersona == modelo.IdPersona).FirstOrDefault();
+                var item = _context.Personas.Where(c => c.Activo && c.IdPersona == modelo.IdPersona && c.IdEmpresa == Empresa.IdEmpresa).FirstOrDefault();
                 if (item != null)
                 {
                     if (modelo.IdTipoTipoPersona > 0)
@@ -176,13 +177,13 @@ namespace Jalvotec.Logic
 
         public RegistrarPersonaModel GetDatosPersonaApi(RegistrarPersonaModel modelo)
         {
-            var transaction = _context.Database.BeginTransaction();
+            using var transaction = _context.Database.BeginTransaction();
             try
             {
                 var IdUsuario = modelo.IdUsuario.Value;
                 Empresa Empresa = _context.Empresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
 
-                var item = _context.Personas.Where(c => c.Activo && c.IdPersona == modelo.IdPersona).FirstOrDefault();
+                var item = _context.Personas.Where(c => c.Activo && c.IdPersona == modelo.IdPersona && c.IdEmpresa == Empresa.IdEmpresa).FirstOrDefault();
                 if (item != null)
                 {
                     modelo.IdTipoTipoPersona = item.IdTipoTipoPersona;
@@ -222,8 +223,8 @@ namespace Jalvotec.Logic
             try
             {
                 var IdUsuario = _currentUser.Identity.GetUserId<long>();
-                Empresa Empresa = _context.Empresas.Where(c => c.Activo && c.IdEmpresa == IdUsuario).FirstOrDefault();
-                Transportista item = _context.Transportistas.Where(c => c.Activo && c.IdTransportista == IdTransportista).FirstOrDefault();
+                Empresa Empresa = _context.Empresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
+                Transportista item = _context.Transportistas.Where(c => c.Activo && c.IdTransportista == IdTransportista && c.IdEmpresa == Empresa.IdEmpresa).FirstOrDefault();
                 item.Activo = false;
                 item.FechaEliminacion = DateTime.Now;
                 item.UsuarioEliminacion = "SYSTEM";
@@ -247,7 +248,7 @@ namespace Jalvotec.Logic
                 var IdUsuario = idUsuario;
                 Empresa Empresa = _context.Empresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
 
-                Persona item = _context.Personas.Where(c => c.Activo && c.IdPersona == IdPersona).FirstOrDefault();
+                Persona item = _context.Personas.Where(c => c.Activo && c.IdPersona == IdPersona && c.IdEmpresa == Empresa.IdEmpresa).FirstOrDefault();
                 item.Activo = false;
                 item.FechaEliminacion = DateTime.Now;
                 item.UsuarioEliminacion = "SYSTEM";

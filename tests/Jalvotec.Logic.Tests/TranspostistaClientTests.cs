@@ -1,5 +1,7 @@
+using AgricolaData.Entities;
 using AgricolaData.ViewModel;
 using Jalvotec.Models;
+using System;
 using System.Linq;
 using Xunit;
 
@@ -110,6 +112,42 @@ namespace Jalvotec.Logic.Tests
             Assert.False(new TranspostistaClient().EliminarPersonaApi(99, IdUsuario).Exitoso);
             Assert.False(new TranspostistaClient().EditarTransportista(new ItemTransportistaViewModel { IdTransportista = 99 }).Exitoso);
             Assert.False(new TranspostistaClient().EliminarTransportista(99).Exitoso);
+        }
+
+        [Fact]
+        public void RegistrosDeOtraEmpresa_NoSeLeenEditanNiEliminan()
+        {
+            var otra = new Empresa { Activo = true, IdUsuario = 2, Ruc = "0990000000001", RazonSocial = "OTRA S.A.", FechaCreacion = DateTime.Now };
+            DatosEmpresa.Guardar(c => c.Empresas.Add(otra));
+            var ajeno = new Transportista { Activo = true, IdEmpresa = otra.IdEmpresa, Identificacion = "1799999999", RazonSocial = "AJENO", FechaCreacion = DateTime.Now };
+            var ajena = new Persona { Activo = true, IdEmpresa = otra.IdEmpresa, IdUsuario = 2, IdTipoTipoPersona = 1, Ruc = "1799999999", RazonSocial = "AJENA", FechaCreacion = DateTime.Now };
+            DatosEmpresa.Guardar(c => { c.Transportistas.Add(ajeno); c.Personas.Add(ajena); });
+            var modelo = Transportista();
+            modelo.IdTransportista = ajeno.IdTransportista;
+            var persona = new RegistrarPersonaModel { IdUsuario = IdUsuario, IdPersona = ajena.IdPersona, RazonSocial = "CAMBIADA" };
+
+            Assert.False(new TranspostistaClient().EditarTransportista(modelo).Exitoso);
+            Assert.False(new TranspostistaClient().EliminarTransportista(ajeno.IdTransportista).Exitoso);
+            Assert.False(new TranspostistaClient().EditarPersonaApi(persona).Exitoso);
+            Assert.False(new TranspostistaClient().GetDatosPersonaApi(persona).Exitoso);
+            Assert.False(new TranspostistaClient().EliminarPersonaApi(ajena.IdPersona, IdUsuario).Exitoso);
+            var transportista = DatosEmpresa.Leer(c => c.Transportistas.Find(ajeno.IdTransportista));
+            var guardada = DatosEmpresa.Leer(c => c.Personas.Find(ajena.IdPersona));
+            Assert.Equal(("AJENO", true, "AJENA", true), (transportista.RazonSocial, transportista.Activo, guardada.RazonSocial, guardada.Activo));
+        }
+
+        [Fact]
+        public void LlamadasQueNoGuardan_NoDejanAbiertaLaTransaccion()
+        {
+            var cliente = new TranspostistaClient();
+            var buscada = new RegistrarPersonaModel { IdUsuario = IdUsuario, IdPersona = 99 };
+
+            cliente.CrearTransportista(Transportista());
+            cliente.CrearTransportista(Transportista());
+            cliente.EditarPersonaApi(buscada);
+            cliente.GetDatosPersonaApi(buscada);
+
+            Assert.True(cliente.EliminarTransportista(cliente.GetPersonas(IdUsuario).Single().IdTransportista).Exitoso);
         }
     }
 }
