@@ -284,5 +284,63 @@ namespace Jalvotec.Logic.Tests
             Assert.False(cliente.EliminarPuntoVenta(99).Exitoso);
             Assert.Null(cliente.RegistraEstablecimientoforImagen(new ItemEstablecimientoViewModel { IdEstablecimiento = 99 }, carpetaLogos));
         }
+
+        [Fact]
+        public void ListadosDeEmpresas_CadaUnaConSusDatos()
+        {
+            var otra = OtraEmpresa(2, DateTime.Now.AddDays(-10));
+            Guardar(c =>
+            {
+                (c.Empresas.Find(Empresa.IdEmpresa).EsContribuyenteEspecial, c.Empresas.Find(Empresa.IdEmpresa).leyendapuntoemision) = (true, "PE-1");
+                (c.Empresas.Find(otra.IdEmpresa).IdTipoContribuyenteRimpe, c.Empresas.Find(otra.IdEmpresa).leyendapuntoemision) = (1, "PE-2");
+                c.UsuariosxEmpresas.Add(new UsuariosxEmpresa { Activo = true, IdUsuario = IdUsuario, IdEmpresa = otra.IdEmpresa, FechaCreacion = DateTime.Now });
+            });
+
+            Assert.Equal(new[] { "PE-1 False", "PE-2 True" }, Cliente.CargarDatosClientes(null, null).Empresas.Select(e => $"{e.NumeroPuntoEmision} {e.EsContribuyenteRimpe}"));
+            Assert.Equal(otra.IdEmpresa, Cliente.CargarDatosEmpresaMasUsuario(otra.IdEmpresa, IdUsuario).IdEmpresa);
+        }
+
+        [Fact]
+        public void EditarMiEmpresa_UsuarioSinEmpresa_LaCreaConSusDecimales()
+        {
+            Guardar(c => c.UsuariosxEmpresas.Single().Activo = false);
+            var modelo = Perfil();
+            modelo.NumDecimales = 4;
+
+            Assert.True(Cliente.EditarMiEmpresa(modelo).Exitoso);
+            Assert.Equal(4, Leer(c => c.Empresas.Single(e => e.Ruc == "0990000000001").NumDecimales));
+        }
+
+        [Fact]
+        public void EstablecimientoYPuntoDeOtraEmpresa_NoSeCarganEditanNiEliminan()
+        {
+            var otra = OtraEmpresa(2, DateTime.Now);
+            var establecimiento = Establecimiento(otra.IdEmpresa).IdEstablecimiento;
+            var punto = PuntoVenta(otra.IdEmpresa, establecimiento).IdPuntoVenta;
+
+            Assert.Throws<NullReferenceException>(() => Cliente.CargarEstablecimiento(establecimiento));
+            Assert.Throws<NullReferenceException>(() => Cliente.CargarPuntoVenta(punto));
+            Assert.False(Cliente.EditarEstablecimiento(new ItemEstablecimientoViewModel { IdEstablecimiento = establecimiento, Codigo = "009", Nombre = "Mia" }, carpetaLogos).Exitoso);
+            Assert.Null(Cliente.RegistraEstablecimientoforImagen(new ItemEstablecimientoViewModel { IdEstablecimiento = establecimiento, ArchivoLogo = new LogoSubido() }, carpetaLogos));
+            Assert.False(Cliente.EditarPuntoVenta(new ItemPuntoVentaViewModel { IdPuntoVenta = punto, CodigoPv = "009", NombrePv = "Mia" }).Exitoso);
+            Assert.False(Cliente.EliminarEstablecimiento(establecimiento).Exitoso);
+            Assert.False(Cliente.EliminarPuntoVenta(punto).Exitoso);
+            var guardados = Leer(c => (c.Establecimientos.Find(establecimiento), c.PuntoVentas.Find(punto)));
+            Assert.Equal($"Matriz 001 True {otra.IdEmpresa} Caja 001 True {otra.IdEmpresa}", $"{guardados.Item1.Nombre} {guardados.Item1.Activo} {guardados.Item1.IdEmpresa} {guardados.Item2.Nombre} {guardados.Item2.Activo} {guardados.Item2.IdEmpresa}");
+        }
+
+        [Fact]
+        public void CodigoConCarpetasSuperiores_NoSacaElLogoDeLaCarpetaDeLaEmpresa()
+        {
+            var fuera = carpetaLogos + "-fuera";
+            var modelo = new ItemEstablecimientoViewModel { IdEstablecimiento = Establecimiento(Empresa.IdEmpresa).IdEstablecimiento, Codigo = Path.Combine("..", "..", Path.GetFileName(fuera)), Nombre = "Sucursal", ArchivoLogo = new LogoSubido() };
+
+            Assert.False(Cliente.RegistraEstablecimiento(modelo, carpetaLogos).Exitoso);
+            Assert.Null(Cliente.RegistraEstablecimientov2(modelo, carpetaLogos));
+            Assert.False(Cliente.EditarEstablecimiento(modelo, carpetaLogos).Exitoso);
+            modelo.IdEstablecimiento = Establecimiento(Empresa.IdEmpresa, modelo.Codigo).IdEstablecimiento;
+            Assert.Null(Cliente.RegistraEstablecimientoforImagen(modelo, carpetaLogos));
+            Assert.False(Directory.Exists(fuera));
+        }
     }
 }

@@ -77,11 +77,11 @@ namespace Jalvotec.Logic.Usuarios
                         RazonSocial = c?.RazonSocial ?? "",
                         NombreComercial = c?.NombreComercial ?? "",
                         NumeroEstablecimientos = c.leyendaestablecimientos,
-                        NumeroPuntoEmision = empresa.leyendapuntoemision,
+                        NumeroPuntoEmision = c.leyendapuntoemision,
                         ObligadollevarContabilidad = c?.ObligadoLlevarContabilidad ?? false,
                         EsContribuyenteEspecial = c?.EsContribuyenteEspecial ?? false,
                         NumerodeResolucion = c?.NumeroResolucion ?? "",
-                        EsContribuyenteRimpe = c?.EsContribuyenteEspecial ?? false,
+                        EsContribuyenteRimpe = c?.IdTipoContribuyenteRimpe > 0,
                         AgenteRetencíon = c?.EsAgenteRetencion ?? false,
                         Ciudad = c?.Ciudad ?? "",
                         Movil = c?.Movil ?? "",
@@ -173,7 +173,7 @@ namespace Jalvotec.Logic.Usuarios
             var modeloActualizarUsuarioEmpresa = new PerfilUsuarioViewModel();
             try
             {
-                var QueryUsuarioEmpresa = _context.UsuariosxEmpresas.Where(c => c.Activo && c.Empresa.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
+                var QueryUsuarioEmpresa = _context.UsuariosxEmpresas.Where(c => c.Activo && c.Empresa.Activo && c.IdUsuario == IdUsuario && c.IdEmpresa == IdEmpresa).FirstOrDefault();
                 var empresaUsuario = _context.Empresas.Where(c => c.Activo && c.IdEmpresa == QueryUsuarioEmpresa.IdEmpresa).FirstOrDefault();
                 if (empresaUsuario != null)
                 {
@@ -521,7 +521,7 @@ namespace Jalvotec.Logic.Usuarios
             {
                 long IdUsuario = _currentUser.Identity.GetUserId<long>();
                 var UsuarioEmpresaLogeado = _context.UsuariosxEmpresas.Where(c => c.Activo && c.Empresa.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
-                var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdEmpresa == UsuarioEmpresaLogeado.IdEmpresa);
+                var Empresa = UsuarioEmpresaLogeado == null ? null : _context.Empresas.FirstOrDefault(c => c.Activo && c.IdEmpresa == UsuarioEmpresaLogeado.IdEmpresa);
                 if (Empresa != null)
                 {
                     Empresa.IdUsuario = IdUsuario;
@@ -643,7 +643,7 @@ namespace Jalvotec.Logic.Usuarios
                         registro.IdTipoExportador = modelo.IdTipoExportador;
                     }
 
-                    if (registro.NumDecimales == null || registro.NumDecimales == 0)
+                    if (modelo.NumDecimales == null || modelo.NumDecimales == 0)
                     {
                         registro.NumDecimales = 2;
                     }
@@ -1309,7 +1309,9 @@ namespace Jalvotec.Logic.Usuarios
                     var registroEstablecimiento = new Establecimiento();
                     if (modelo.ArchivoLogo != null)
                     {
+                        var carpetaEmpresa = System.IO.Path.GetFullPath(System.IO.Path.Combine(path, empresa.Ruc.Trim())) + System.IO.Path.DirectorySeparatorChar;
                         path = System.IO.Path.Combine(path, empresa.Ruc.Trim(), modelo.Codigo);
+                        if (!(System.IO.Path.GetFullPath(path) + System.IO.Path.DirectorySeparatorChar).StartsWith(carpetaEmpresa, StringComparison.Ordinal)) throw new ArgumentException("Código de establecimiento no válido: " + modelo.Codigo);
 
                         if (!System.IO.Directory.Exists(path))
                         {
@@ -1372,7 +1374,9 @@ namespace Jalvotec.Logic.Usuarios
 
                     if (modelo.ArchivoLogo != null)
                     {
+                        var carpetaEmpresa = System.IO.Path.GetFullPath(System.IO.Path.Combine(path, empresa.Ruc.Trim())) + System.IO.Path.DirectorySeparatorChar;
                         path = System.IO.Path.Combine(path, empresa.Ruc.Trim(), modelo.Codigo);
+                        if (!(System.IO.Path.GetFullPath(path) + System.IO.Path.DirectorySeparatorChar).StartsWith(carpetaEmpresa, StringComparison.Ordinal)) throw new ArgumentException("Código de establecimiento no válido: " + modelo.Codigo);
 
                         if (!System.IO.Directory.Exists(path))
                         {
@@ -1426,11 +1430,13 @@ namespace Jalvotec.Logic.Usuarios
                 var registroEstablecimiento = new Establecimiento();
                 long IdUsuario = _currentUser.Identity.GetUserId<long>();
                 var empresa = _context.Empresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
-                registroEstablecimiento = _context.Establecimientos.Find(modelo.IdEstablecimiento);
+                registroEstablecimiento = _context.Establecimientos.Where(c => c.IdEstablecimiento == modelo.IdEstablecimiento && c.IdEmpresa == empresa.IdEmpresa).FirstOrDefault();
                 modelo.Codigo = registroEstablecimiento.Codigo;
                 if (modelo.ArchivoLogo != null)
                 {
+                    var carpetaEmpresa = System.IO.Path.GetFullPath(System.IO.Path.Combine(path, empresa.Ruc.Trim())) + System.IO.Path.DirectorySeparatorChar;
                     path = System.IO.Path.Combine(path, empresa.Ruc.Trim(), modelo.Codigo??"");
+                    if (!(System.IO.Path.GetFullPath(path) + System.IO.Path.DirectorySeparatorChar).StartsWith(carpetaEmpresa, StringComparison.Ordinal)) throw new ArgumentException("Código de establecimiento no válido: " + modelo.Codigo);
                     if (!System.IO.Directory.Exists(path)) { System.IO.Directory.CreateDirectory(path); }
                     //eliminando cualquier otro archivo que contenga la carpeta
                     System.IO.DirectoryInfo dir = new System.IO.DirectoryInfo(path);
@@ -1458,7 +1464,7 @@ namespace Jalvotec.Logic.Usuarios
             long IdUsuario = _currentUser.Identity.GetUserId<long>();
             var empresaUsuario = _context.Empresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
 
-            var QueryEstablecimiento = _context.Establecimientos.Where(c => c.Activo == true && c.IdEstablecimiento == IdEstablecimiento).FirstOrDefault();
+            var QueryEstablecimiento = _context.Establecimientos.Where(c => c.Activo == true && c.IdEstablecimiento == IdEstablecimiento && c.IdEmpresa == empresaUsuario.IdEmpresa).FirstOrDefault();
             var modeloEstablecimiento = new ItemEstablecimientoViewModel();
             var RutaLogoCompleta = "";
             if (QueryEstablecimiento.RutaLogo != null)
@@ -1486,10 +1492,12 @@ namespace Jalvotec.Logic.Usuarios
             {
                 long IdUsuario = _currentUser.Identity.GetUserId<long>();
                 var empresa = _context.Empresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
-                var EstablecimientoEditar = _context.Establecimientos.Where(c => c.IdEstablecimiento == modelo.IdEstablecimiento).FirstOrDefault();
+                var EstablecimientoEditar = _context.Establecimientos.Where(c => c.IdEstablecimiento == modelo.IdEstablecimiento && c.IdEmpresa == empresa.IdEmpresa).FirstOrDefault();
                 if (modelo.ArchivoLogo != null)
                 {
+                    var carpetaEmpresa = System.IO.Path.GetFullPath(System.IO.Path.Combine(path, empresa.Ruc.Trim())) + System.IO.Path.DirectorySeparatorChar;
                     path = System.IO.Path.Combine(path, empresa.Ruc.Trim(), modelo.Codigo);
+                    if (!(System.IO.Path.GetFullPath(path) + System.IO.Path.DirectorySeparatorChar).StartsWith(carpetaEmpresa, StringComparison.Ordinal)) throw new ArgumentException("Código de establecimiento no válido: " + modelo.Codigo);
 
                     if (!System.IO.Directory.Exists(path))
                     {
@@ -1540,7 +1548,7 @@ namespace Jalvotec.Logic.Usuarios
                 long IdUsuario = _currentUser.Identity.GetUserId<long>();
 
                 var empresaUsuario = _context.Empresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
-                var Establecimiento = _context.Establecimientos.Where(c => c.Activo && c.IdEstablecimiento == IdEstablecimiento).FirstOrDefault();
+                var Establecimiento = _context.Establecimientos.Where(c => c.Activo && c.IdEstablecimiento == IdEstablecimiento && c.IdEmpresa == empresaUsuario.IdEmpresa).FirstOrDefault();
                 Establecimiento.Activo = false;
                 Establecimiento.FechaEliminacion = DateTime.Now;
                 Establecimiento.UsuarioEliminacion = "SYSTEM";
@@ -1630,7 +1638,7 @@ namespace Jalvotec.Logic.Usuarios
             long IdUsuario = _currentUser.Identity.GetUserId<long>();
             var empresaUsuario = _context.Empresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
 
-            var QueryPuntoVenta = _context.PuntoVentas.Where(c => c.Activo == true && c.IdPuntoVenta == IdPuntoVenta).FirstOrDefault();
+            var QueryPuntoVenta = _context.PuntoVentas.Where(c => c.Activo == true && c.IdPuntoVenta == IdPuntoVenta && c.IdEmpresa == empresaUsuario.IdEmpresa).FirstOrDefault();
             var modeloPuntoVenta = new ItemPuntoVentaViewModel();
 
             modeloPuntoVenta.Ruc = QueryPuntoVenta.Empresa.Ruc;
@@ -1656,7 +1664,7 @@ namespace Jalvotec.Logic.Usuarios
             {
                 long IdUsuario = _currentUser.Identity.GetUserId<long>();
                 var empresa = _context.Empresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
-                var establecimiento = _context.PuntoVentas.Where(c => c.IdPuntoVenta == modelo.IdPuntoVenta).FirstOrDefault();
+                var establecimiento = _context.PuntoVentas.Where(c => c.IdPuntoVenta == modelo.IdPuntoVenta && c.IdEmpresa == empresa.IdEmpresa).FirstOrDefault();
 
 
                 establecimiento.IdEmpresa = empresa.IdEmpresa;
@@ -1681,7 +1689,7 @@ namespace Jalvotec.Logic.Usuarios
             {
                 long IdUsuario = _currentUser.Identity.GetUserId<long>();
                 var empresaUsuario = _context.Empresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
-                var QueryPuntoVenta = _context.PuntoVentas.Where(c => c.Activo && c.IdPuntoVenta == IdPuntoVenta).FirstOrDefault();
+                var QueryPuntoVenta = _context.PuntoVentas.Where(c => c.Activo && c.IdPuntoVenta == IdPuntoVenta && c.IdEmpresa == empresaUsuario.IdEmpresa).FirstOrDefault();
 
                 QueryPuntoVenta.Activo = false;
                 QueryPuntoVenta.FechaEliminacion = DateTime.Now;
