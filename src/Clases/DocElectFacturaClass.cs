@@ -66,6 +66,7 @@ namespace Jalvotec.Logic.Clases
                         catch (Exception)
                         {
                             dbContextTransaction.Rollback();
+                            throw;
                         }
 
                         Task.Run(async () => await CrearXmlFact(contextConsulta, IdDocumentoCabecera, Ambiente, IdUsuario, xmlClaveAcceso)).GetAwaiter().GetResult();
@@ -79,14 +80,14 @@ namespace Jalvotec.Logic.Clases
                             respuesta.Add(status, mensaje);
                             return respuesta;
                         }
-                        if (documentoCabecera.Empresa == null && documentoCabecera.Empresa.Direccion != "" && documentoCabecera.Empresa.Direccion.Length > 0)
+                        if (documentoCabecera.Empresa == null || string.IsNullOrEmpty(documentoCabecera.Empresa.Direccion))
                         {
                             status = false;
                             mensaje = "Ocurrió un error. La direccion de la empresa no debe estar vacia.";
                             respuesta.Add(status, mensaje);
                             return respuesta;
                         }
-                        if (documentoCabecera.Persona == null && documentoCabecera.Persona.Direccion != "" && documentoCabecera.Persona.Direccion.Length > 0)
+                        if (documentoCabecera.Persona == null || string.IsNullOrEmpty(documentoCabecera.Persona.Direccion))
                         {
                             status = false;
                             mensaje = "Ocurrió un error. La direccion del cliente no debe estar vacia.";

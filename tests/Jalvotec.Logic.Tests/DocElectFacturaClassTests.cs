@@ -150,6 +150,53 @@ namespace Jalvotec.Logic.Tests
             Assert.Equal((autorizado, mensaje), (documento.DocAutorizado, documento.MensajeErrorDocAutorizado));
         }
 
+        // El reporte del RIDE falla (un usuario sin empresa) tras guardar la respuesta del SRI: autorizada, o no autorizada
+        // porque el SRI no la recibió.
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public async Task AutorizacionComprobanteoffline_FallaDelReporteTrasLaRespuesta(bool autorizada)
+        {
+            Ambiente("1");
+            await new DocElectFacturaClass().RecepcionyAutorizacionSRI(IdUsuario, idDocumento);
+            var clave = Documento().ClaveAccesoXML;
+            if (autorizada)
+                new CFuncionesComprobantesElectronicos().RecepcionComprobantePrueba("C:\\PruebasFacturacion\\\\documentosfirmados\\\\" + clave + ".xml");
+
+            using (var context = new ApoloData.Context())
+                Assert.Equal(autorizada, await new DocElectFacturaClass().AutorizacionComprobanteoffline(context, clave, idDocumento, clave, 999));
+
+            var documento = Documento();
+            Assert.Equal((autorizada, autorizada), (documento.DocAutorizado, documento.pathDocAutorizado != ""));
+        }
+
+        [Theory]
+        [InlineData("empresa", "Ocurrió un error. La direccion de la empresa no debe estar vacia.")]
+        [InlineData("cliente", "Ocurrió un error. La direccion del cliente no debe estar vacia.")]
+        [InlineData("sinCliente", "Ocurrió un error. La direccion del cliente no debe estar vacia.")]
+        [InlineData("secuencial", "Ocurrió un error inesperado. Error: ")]
+        public async Task RecepcionyAutorizacionSRI_DatosIncompletos_NoLaAutoriza(string falta, string mensaje)
+        {
+            Ambiente("1");
+            using (var context = new ApoloData.Context())
+            {
+                var documento = context.DocumentoCabecera.Find(idDocumento);
+                switch (falta)
+                {
+                    case "empresa": documento.Empresa.Direccion = ""; break;
+                    case "cliente": documento.Persona.Direccion = ""; break;
+                    case "sinCliente": documento.IdPersona = null; break;
+                    case "secuencial": documento.Secuencial = "001001000000001"; break;
+                }
+                context.SaveChanges();
+            }
+
+            var respuesta = await new DocElectFacturaClass().RecepcionyAutorizacionSRI(IdUsuario, idDocumento);
+
+            Assert.StartsWith(mensaje, respuesta[false]);
+            Assert.Equal((null, false), (Documento().ClaveAccesoXML, Documento().DocAutorizado));
+        }
+
         [Fact]
         public void Modulo11_DaElDigitoVerificadorDeUnaClaveConocida()
         {

@@ -136,6 +136,7 @@ namespace Jalvotec.Logic.Clases
         {
             CRespuestaAutorizacion comprobantes = new CRespuestaAutorizacion();
             DocumentoCabecera documentoCabecera;
+            bool autorizadoGuardado = false;
             try
             {
             
@@ -184,6 +185,7 @@ namespace Jalvotec.Logic.Clases
                                 documentoCabecera1.DocAutorizado = true;
                                 documentoCabecera1.FechaAutorizacion = comprobantes.Comprobantes.Autorizacion.FechaAutorizacion;
                                 await context.SaveChangesAsync();
+                                autorizadoGuardado = true;
                                               
 
                                 ReporteGenerarFacturaOrdenFacturacion(context, IdDocumentoabecera, IdUsuario);
@@ -216,7 +218,8 @@ namespace Jalvotec.Logic.Clases
                             }
                             catch (Exception ex)
                             {                       
-                                throw ex;
+                                if (!autorizadoGuardado)
+                                    throw ex;
                             }
                             return true;
                         }
@@ -264,6 +267,7 @@ namespace Jalvotec.Logic.Clases
                     documentoCabecera.pathDocAutorizado = "";
                     documentoCabecera.DocAutorizado = false;
                     await context.SaveChangesAsync();
+                    transaction.Commit();
                 }
                 return false;
             }
