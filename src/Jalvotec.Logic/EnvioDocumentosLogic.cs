@@ -4,6 +4,8 @@ using ApoloData;
 using Jalvotec.Logic.Cotizacion;
 using Jalvotec.Models.General;
 using Jalvotec.Models.General.EnvioDocumentosModel;
+using Microsoft.AspNet.Identity;
+using System.Web;
 
 namespace Jalvotec.Logic
 {
@@ -38,6 +40,7 @@ namespace Jalvotec.Logic
                     case TiposDocumento.Cotizacion:
                         return null;
                     case TiposDocumento.Liquidacion:
+                        archivoFactura = documentosLiquidacionesClient.DownloadFileLiquidacion(peticion.IdDocumento, "pdf", HttpContext.Current.User.Identity.GetUserId<long>());
                         DocumentoElectronicoLiquidacionModel datosLiquidacion = documentosLiquidacionesClient.GetDatosDocumentElectronico(peticion.IdDocumento);
                         peticion.Archivo = archivoFactura.Datos;
                         peticion.NombreArchivo = archivoFactura.Ruta;
