@@ -250,8 +250,9 @@ namespace Jalvotec.Logic
                 registro.ComprobantevIvatotal = ivaIdImpuestos12;//Iva Total de 15 + 12% 
                 registro.ComprobantevSubtotal0 = subtotaldocumentoImpuestoCero; //Total Impuesto 0
                 registro.ComprobantevSubtotal12 = subtotaldocumentoIva12; //Base imponble 12 + 15% va en la columna 
-                registro.ComprobantevSubtotal = subtotaldocumentoImpuestoCero + subtotaldocumentoIva12 + subtotaldocumentoIva5 + subtotaldocumentoIva8; //Sumatoria de subotal 12 + 15 + 8 + 5
-                registro.ComprobantevSubSinImpuesto = subtotaldocumentoImpuestoCero + subtotaldocumentoIva12 + subtotaldocumentoIva5 + subtotaldocumentoIva8; //Subtotal sin impuesto
+                registro.ComprobantevSubtotal = subtotaldocumentoImpuestoCero + subtotaldocumentoIva12 + subtotaldocumentoIva5 + subtotaldocumentoIva8 + subtotaldocumentoSinImpuestos; //Sumatoria de subotal 12 + 15 + 8 + 5 + NO IVA
+                registro.ComprobantevSubSinImpuesto = subtotaldocumentoImpuestoCero + subtotaldocumentoIva12 + subtotaldocumentoIva5 + subtotaldocumentoIva8 + subtotaldocumentoSinImpuestos; //Subtotal sin impuesto
+                registro.ComprobantevSubtotalNoIva = subtotaldocumentoSinImpuestos; //Subtotal NO IVA
                 registro.ComprobantevIvatotalIva5 = ivaImpuestos5; //Iva 5
                 registro.ComprobantevIvatotalIva8 = ivaImpuestos8;//Iva 8
                 registro.ComprobantevSubtotal0 = subtotaldocumentoImpuestoCero; //Subtotal al 0

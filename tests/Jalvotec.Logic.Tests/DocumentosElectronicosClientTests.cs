@@ -103,7 +103,7 @@ namespace Jalvotec.Logic.Tests
             var factura = Leer(c => c.DocumentoCabecera.Find(respuesta.IdDocumentoCabecera));
             Assert.Equal(32m, factura.ComprobantevTotal);
             Assert.Equal(3m, factura.ComprobantevIvatotal);
-            Assert.Equal(25m, factura.ComprobantevSubtotal);
+            Assert.Equal((29m, 4m), (factura.ComprobantevSubtotal, factura.ComprobantevSubtotalNoIva));
         }
 
         [Theory]
@@ -289,6 +289,7 @@ namespace Jalvotec.Logic.Tests
         [InlineData(5, "2024-05-10", 0, "8%", 100, 8, 0)]
         [InlineData(2, "2024-05-10", 10, "0%", 9, 0, 1)]
         [InlineData(3, "2024-05-10", 0, "NO", 8, 0, 0)]
+        [InlineData(6, "2100-01-05", 0, "15%", 20, 3, 0)]
         public void CalcularSubtotalProducto_PorImpuestoYDescuento(long idImpuesto, string fecha, decimal descuento, string tipo, decimal subtotal, decimal iva, decimal totalDescuento)
         {
             var peticion = new DocumentoElectronicoSubtotalesPeticion { IdProducto = ProductoPorImpuesto[idImpuesto], Cantidad = 2, PorcentajeDescuento = descuento, Fecha = DateTime.Parse(fecha) };
@@ -313,6 +314,21 @@ namespace Jalvotec.Logic.Tests
             Assert.Equal("IVA 15%", totales.SimboloIVA);
             Assert.Equal(new[] { 18m, 2.7m, 5m, 4m, 50m, 4m, 2m }, new[] { totales.SubtotalItemsMasIva, totales.SubtotalItemsIva, totales.SubtotalItemsCeroIva, totales.SubtotalItemsNoGrabaIva, totales.SubtotalItemsMasIva8, totales.SubtotalItemsIva8, totales.TotalDescuento });
             Assert.Equal(83.7m, totales.TotalDocumentoElectronico);
+        }
+
+        [Fact]
+        public void CalcularTotalesItems_SinIvaConDescuentoYProductoInexistente()
+        {
+            var sinIva = Item(3, 1, 4);
+            sinIva.ValorDescuento = 10;
+            var inexistente = Item(2, 1, 5);
+            inexistente.IdProducto = 99;
+
+            var totales = new DocumentosElectronicosClient().CalcularTotalesItems(new List<ItemDocumentCabeceraModel> { sinIva }, Empresa.IdEmpresa);
+
+            Assert.Equal((3.6m, 3.6m), (totales.SubtotalItemsNoGrabaIva, totales.TotalDocumentoElectronico));
+            Assert.False(new DocumentosElectronicosClient().CalcularTotalesItems(new List<ItemDocumentCabeceraModel> { Item(2, 1, 5), inexistente }, Empresa.IdEmpresa).Exitoso);
+            Assert.False(new DocumentosElectronicosClient(IdUsuario).CalcularTotalesItemsApi(new List<ItemDocumentCabeceraModel> { Item(2, 1, 5), inexistente }, IdUsuario).Exitoso);
         }
 
         [Fact]
@@ -449,6 +465,29 @@ namespace Jalvotec.Logic.Tests
             Assert.Equal(2, reporte.DetalleDocumentoElectronico.Count);
             Assert.Equal(new[] { "003-001-000000123", "IVA 15%", "15.00", "Hospedaje" }, reporte.Comprobantes.Select(c => new[] { c.Cantidad, c.Descuento, c.PorcentajeDescuento, c.ValorIva0 }).Single());
             Assert.Equal(25.7m.ToString("C2"), reporte.Par_Total);
+        }
+
+        // The invoice plus 1 x 20 at 5 % and 1 x 50 at 8 %: bases 18 + 5 + 20 + 50, VAT 2.7 + 1 + 4.
+        [Fact]
+        public void CrearEditarYReembolso_SubtotalesConLasBasesDel5YDel8()
+        {
+            var cliente = new DocumentosElectronicosClient();
+            var factura = Factura<DocumentoElectronicoModel>();
+            factura.Items.AddRange(new[] { Item(7, 1, 20), Item(5, 1, 50) });
+            var reembolso = Reembolso();
+            reembolso.Items.AddRange(new[] { Item(7, 1, 20), Item(5, 1, 50) });
+            var id = cliente.CrearDocumento(factura).IdDocumentoCabecera;
+            var idReembolso = cliente.CrearDocumentoReembolso(reembolso).IdDocumentoCabecera;
+            var editada = new DocumentosElectronicosClient().GetDatosDocumentElectronico(CrearFactura());
+            editada.Items.AddRange(new[] { Item(7, 1, 20), Item(5, 1, 50) });
+            new DocumentosElectronicosClient().EditarDocumento(editada);
+
+            var esperado = new decimal?[] { 93m, 93m, 100.7m };
+            Func<DocumentoCabecera, decimal?[]> totales = d => new decimal?[] { d.ComprobantevSubtotal, d.ComprobantevSubSinImpuesto, d.ComprobantevTotal };
+            Assert.Equal(esperado, Leer(c => totales(c.DocumentoCabecera.Find(id))));
+            Assert.Equal(esperado, Leer(c => totales(c.DocumentoCabecera.Find(editada.IdDocumentoCabecera))));
+            var r = Leer(c => c.DocumentoFacturaReembolsoCabeceras.Find(idReembolso));
+            Assert.Equal(esperado, new decimal?[] { r.ComprobantevSubtotal, r.ComprobantevSubSinImpuesto, r.ComprobantevTotal });
         }
 
         [Fact]

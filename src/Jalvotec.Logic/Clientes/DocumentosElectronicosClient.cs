@@ -53,6 +53,7 @@ namespace Jalvotec.Logic
                 else
                 {
                     peticion.IdImpuesto = peticion.IdProducto > 0 ? _context.Productos.FirstOrDefault(x => x.IdProducto == peticion.IdProducto).IdImpuesto : 0;
+                    porcentajeIVA = (_context.Impuestos.FirstOrDefault(x => x.IdImpuesto == peticion.IdImpuesto)?.Tarifa / porcentajeDesc) ?? porcentajeIVA;
                 }
 
                 if (peticion.Precio == decimal.Zero)
@@ -185,6 +186,8 @@ namespace Jalvotec.Logic
                     };
                     peticion.Fecha = item.Fecha.Year > 2020 ? item.Fecha : DateTime.Now;
                     DocumentoElectronicoSubtotalesRespuesta resp = CalcularSubtotalProducto(peticion, IdEmpresa);
+                    if (!resp.Exitoso)
+                        throw new Exception(resp.Mensaje);
                     tots.SubtotalIVA = "Subtotal " + resp.ImpuestoAplica;
                     tots.SimboloIVA = "IVA " + resp.ImpuestoAplica;
 
@@ -215,7 +218,7 @@ namespace Jalvotec.Logic
                             tots.TotalDescuento += resp.TotalDescuentoItem;
                             break;
                         case "NO":
-                            tots.SubtotalItemsNoGrabaIva += resp.SubtotalNoObjetoIva;
+                            tots.SubtotalItemsNoGrabaIva += resp.SubtotalItem;
                             tots.TotalDescuento += resp.TotalDescuentoItem;
                             break;
                     }
@@ -255,6 +258,8 @@ namespace Jalvotec.Logic
                         Fecha = item.Fecha
                     };
                     DocumentoElectronicoSubtotalesRespuesta resp = CalcularSubtotalProducto(peticion, empresa.IdEmpresa);
+                    if (!resp.Exitoso)
+                        throw new Exception(resp.Mensaje);
 
                     tots.SimboloIVA = "IVA " + resp.ImpuestoAplica;
 

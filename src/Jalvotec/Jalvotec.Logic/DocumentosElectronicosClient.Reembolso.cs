@@ -410,8 +410,8 @@ namespace Jalvotec.Logic
                 registro.ComprobantevSubtotalIva8 = comprobantevSubtotalIva8;
                 registro.ComprobantevSubtotalNoIva = comprobantevSubtotalNoIva;
 
-                registro.ComprobantevSubtotal = comprobantevSubtotal0 + comprobantevSubtotal12 + comprobantevSubtotalNoIva + comprobantevSubtotalIva8;
-                registro.ComprobantevSubSinImpuesto = comprobantevSubtotal0 + comprobantevSubtotal12 + comprobantevSubtotalNoIva;
+                registro.ComprobantevSubtotal = comprobantevSubtotal0 + comprobantevSubtotal12 + comprobantevSubtotalNoIva + comprobantevSubtotalIva8 + comprobantevSubtotal5;
+                registro.ComprobantevSubSinImpuesto = comprobantevSubtotal0 + comprobantevSubtotal12 + comprobantevSubtotalNoIva + comprobantevSubtotalIva8 + comprobantevSubtotal5;
 
                 decimal comprobantevTotal = 0;
 

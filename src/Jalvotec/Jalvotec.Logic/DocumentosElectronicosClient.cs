@@ -367,8 +367,8 @@ namespace Jalvotec.Logic
                 documentoCabecera.ComprobantevSubtotal5 = subtotal5;
                 documentoCabecera.ComprobantevSubtotalIva8 = subtotal8;
                 documentoCabecera.ComprobantevSubtotalNoIva = subtotalno;
-                documentoCabecera.ComprobantevSubtotal = subtotalExento + subtotal12 + subtotalno + subtotal8;
-                documentoCabecera.ComprobantevSubSinImpuesto = subtotalExento + subtotal12 + subtotalno;
+                documentoCabecera.ComprobantevSubtotal = subtotalExento + subtotal12 + subtotalno + subtotal8 + subtotal5;
+                documentoCabecera.ComprobantevSubSinImpuesto = subtotalExento + subtotal12 + subtotalno + subtotal8 + subtotal5;
 
 
                 decimal valorFinal = 0.00M;

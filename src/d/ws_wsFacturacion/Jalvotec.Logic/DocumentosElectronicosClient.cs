@@ -191,6 +191,7 @@ namespace Jalvotec.Logic
                     _context.SaveChanges();
 
                     decimal comprobantevIvatotal = 0, comprobantevIvatotali5 = 0, comprobantevSubtotal0 = 0, comprobantevSubtotalNoIva = 0, comprobantevSubtotaliv12 = 0, comprobantevSubtotaliv5 = 0;
+                    decimal comprobantevIvatotali8 = 0, comprobantevSubtotaliv8 = 0;
 
                     var impuestosIva = _context.Impuestos.FirstOrDefault(c => c.Activo && c.Nombre == "IVA 0%");
                     var impuestosIva12 = _context.Impuestos.FirstOrDefault(c => c.Activo && c.Nombre == "IVA 12%");
@@ -215,6 +216,11 @@ namespace Jalvotec.Logic
                             comprobantevSubtotaliv5 += item.SubTotal - item.ValorDescuento ?? 0;
                             comprobantevIvatotali5 += (((item.SubTotal - item.ValorDescuento) ?? 0) * ((impuestoByDate.Tarifa ?? 0))) / 100;
                         }
+                        if ((impuestoByDate?.IdImpuesto) == impuestosIva8.IdImpuesto)
+                        {
+                            comprobantevSubtotaliv8 += item.SubTotal - item.ValorDescuento ?? 0;
+                            comprobantevIvatotali8 += (((item.SubTotal - item.ValorDescuento) ?? 0) * ((impuestoByDate.Tarifa ?? 0))) / 100;
+                        }
                         if (BDProducto.IdImpuesto == impuestosIva.IdImpuesto)
                         {
                             comprobantevSubtotal0 += item.SubTotal - item.ValorDescuento ?? 0;
@@ -230,8 +236,11 @@ namespace Jalvotec.Logic
                     registro.ComprobantevSubtotalNoIva = comprobantevSubtotalNoIva;
                     registro.ComprobantevSubtotal12 = comprobantevSubtotaliv12;
                     registro.ComprobantevSubtotal5 = comprobantevSubtotaliv5;
-                    registro.ComprobantevSubtotal = comprobantevSubtotal0 + comprobantevSubtotaliv12 + comprobantevSubtotalNoIva + comprobantevSubtotaliv5;
-                    registro.ComprobantevSubSinImpuesto = (comprobantevSubtotal0 + comprobantevSubtotaliv12 + comprobantevSubtotalNoIva + comprobantevSubtotaliv5);
+                    registro.ComprobantevIvatotalIva8 = comprobantevIvatotali8;
+                    registro.ComprobantevSubtotalIva8 = comprobantevSubtotaliv8;
+                    registro.ComprobantevSubtotal = comprobantevSubtotal0 + comprobantevSubtotaliv12 + comprobantevSubtotalNoIva + comprobantevSubtotaliv5 + comprobantevSubtotaliv8;
+                    registro.ComprobantevSubSinImpuesto = (comprobantevSubtotal0 + comprobantevSubtotaliv12 + comprobantevSubtotalNoIva + comprobantevSubtotaliv5 + comprobantevSubtotaliv8);
+                    registro.ComprobantevTotal = registro.ComprobantevSubtotal + comprobantevIvatotal + comprobantevIvatotali5 + comprobantevIvatotali8;
                     _context.SaveChanges();
                     modelo.IdDocumentoCabecera = registro.IdDocumentoCabecera;
                     modelo.Exitoso = true;
