@@ -104,6 +104,7 @@ namespace Jalvotec.Logic
                 MensajeErrorocFirmado = x.MensajeErrorocFirmado
             }).OrderByDescending(x => DbFunctions.TruncateTime(x.FechaRegistro)).ToList();
             
+            ObtenerErroresDocumentos(model.Documentos);
             if (!string.IsNullOrEmpty(filtros.TipoSeleccion))
             {
                  switch (filtros.TipoSeleccion)
@@ -149,7 +150,6 @@ namespace Jalvotec.Logic
 
 
             }
-            ObtenerErroresDocumentos(model.Documentos);
             return model;
         }
 

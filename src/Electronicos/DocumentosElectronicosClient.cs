@@ -87,10 +87,10 @@ namespace Jalvotec.Logic
                 }
                 else
                 {
-                    RepDet.Cantidad = "$ " + (item.Cantidad).ToString("N" + (Empresa.NumDecimales).ToString());
+                    RepDet.Cantidad = (item.Cantidad).ToString("N" + (Empresa.NumDecimales).ToString());
                     RepDet.PrecioUnitario = "$ " + (item.Precio).ToString("N" + (Empresa.NumDecimales).ToString());
                     RepDet.Descuento = item.ValorDescuento == null ? (0).ToString("D" + (Empresa.NumDecimales).ToString()) : "$ " + (item.ValorDescuento.Value).ToString("N" + (Empresa.NumDecimales).ToString());
-                    RepDet.PorcentajeDescuento = "$ " + (item.Descuento).ToString("N" + (Empresa.NumDecimales).ToString());
+                    RepDet.PorcentajeDescuento = (item.Descuento).ToString("N" + (Empresa.NumDecimales).ToString());
                     RepDet.ValorIva0 = "$ " + (0).ToString("N" + (Empresa.NumDecimales).ToString());
                     RepDet.ValorIva12 = "$ " + (0).ToString("N" + (Empresa.NumDecimales).ToString());
                     RepDet.Total = "$ " + (item.Total).ToString("N" + (Empresa.NumDecimales).ToString());

@@ -196,8 +196,8 @@ namespace Jalvotec.Logic.Tests
             Assert.Equal("No existe documento electronico.", new DocumentosElectronicosClient().AplicarCobro(99).Mensaje);
         }
 
-        // Four invoices: emitted (authorized), pending, voided, collected; the pending one also has a signing error (the listing
-        // reads errors after the selection, so it stays among the pending).
+        // Four invoices: emitted (authorized), pending, voided, collected; the pending one also has a signing error, so it is
+        // no longer among the pending.
         private void CuatroFacturas()
         {
             var ids = Enumerable.Range(0, 4).Select(_ => CrearFactura()).ToArray();
@@ -209,7 +209,7 @@ namespace Jalvotec.Logic.Tests
 
         [Theory]
         [InlineData("Documentos Emitidos", "15")]
-        [InlineData("Documentos Pendientes", "16")]
+        [InlineData("Documentos Pendientes", "")]
         [InlineData("Documentos Anulados", "17")]
         [InlineData("Documentos Cobrados", "18")]
         [InlineData("Todos", "15,16,17,18")]
@@ -465,6 +465,18 @@ namespace Jalvotec.Logic.Tests
             Assert.Equal(2, reporte.DetalleDocumentoElectronico.Count);
             Assert.Equal(new[] { "003-001-000000123", "IVA 15%", "15.00", "Hospedaje" }, reporte.Comprobantes.Select(c => new[] { c.Cantidad, c.Descuento, c.PorcentajeDescuento, c.ValorIva0 }).Single());
             Assert.Equal(25.7m.ToString("C2"), reporte.Par_Total);
+        }
+
+        [Fact]
+        public void GetDatosReporteDocumentosReembolsoElectronicos_TresDecimales_SoloLosImportesConSimbolo()
+        {
+            var id = new DocumentosElectronicosClient().CrearDocumentoReembolso(Reembolso()).IdDocumentoCabecera;
+            using (var context = new ApoloData.Context()) { context.Empresas.Find(Empresa.IdEmpresa).NumDecimales = 3; context.SaveChanges(); }
+
+            new DocumentosElectronicosClient().GetDatosReporteDocumentosReembolsoElectronicos(out ReporteFacturadorDocumentoElectronico reporte, id, IdUsuario);
+
+            var detalle = reporte.DetalleDocumentoElectronico[0];
+            Assert.Equal((2m.ToString("N3"), 10m.ToString("N3"), "$ " + 10m.ToString("N3")), (detalle.Cantidad, detalle.PorcentajeDescuento, detalle.PrecioUnitario));
         }
 
         // The invoice plus 1 x 20 at 5 % and 1 x 50 at 8 %: bases 18 + 5 + 20 + 50, VAT 2.7 + 1 + 4.
