@@ -304,20 +304,24 @@ namespace Jalvotec.Logic.Tests
             Assert.Equal(new[] { 1.5m, 1.5m }, new[] { lista.Items[0].Cantidad, api.Items[0].Cantidad });
         }
 
+        // Without the related invoice the lines fail after the header is built: neither the note nor its number is kept.
         [Theory]
-        [InlineData(false, true, "Error, la secuencia seleccionada no es valida.")]
-        [InlineData(true, false, "Object reference not set to an instance of an object")]
-        public void CrearNotaCredito_SinSecuenciaOEstablecimiento_NoLaGuarda(bool otroEstablecimiento, bool puntoSinSecuencia, string mensaje)
+        [InlineData(false, true, false, "Error, la secuencia seleccionada no es valida.")]
+        [InlineData(true, false, false, "Object reference not set to an instance of an object")]
+        [InlineData(false, false, true, "Object reference not set to an instance of an object")]
+        public void CrearNotaCredito_SinSecuenciaEstablecimientoOFactura_NoLaGuarda(bool otroEstablecimiento, bool puntoSinSecuencia, bool sinFactura, string mensaje)
         {
             var modelo = NotaDeLaFactura();
             if (otroEstablecimiento) modelo.IdEstablecimiento = 999;
             if (puntoSinSecuencia) modelo.IdPuntoVenta = idPuntoSinSecuencia;
+            if (sinFactura) modelo.IdDocumentoCabeceraRelacionado = 999;
 
             var respuesta = new DocumentosNotaCreditoClient().CrearNotaCredito(modelo);
 
             Assert.False(respuesta.Exitoso);
             Assert.StartsWith(mensaje, respuesta.Mensaje);
             Assert.Empty(Leer(c => c.NotaCreditoCabeceras.ToList()));
+            Assert.Equal(1, Leer(c => c.SecuenciaDocumentos.Single().SecuenciaDocumento));
             Assert.Null(new DocumentosNotaCreditoClient().CrearNotaCredito(null));
         }
 
@@ -372,13 +376,16 @@ namespace Jalvotec.Logic.Tests
 
             var cultura = CultureInfo.CurrentCulture;
             CultureInfo.CurrentCulture = new CultureInfo("en-US");
+            var cliente = new DocumentosNotaCreditoClient();
             NotaCreditoModel respuesta;
-            try { respuesta = new DocumentosNotaCreditoClient().EditarDocumento(modelo); }
+            try { respuesta = cliente.EditarDocumento(modelo); }
             finally { CultureInfo.CurrentCulture = cultura; }
 
             Assert.False(respuesta.Exitoso);
             Assert.Equal(mensaje, respuesta.Mensaje);
             Assert.Null(Leer(c => c.NotaCreditoCabeceras.Find(id)).Descripcion);
+            // the rejected edit ends its transaction: the same client collects the note
+            Assert.True(cliente.AplicarCobro(id).Exitoso);
         }
 
         [Fact]
@@ -414,13 +421,50 @@ namespace Jalvotec.Logic.Tests
         }
 
         [Fact]
-        public void AnularYCobrar_DocumentoInexistente_DevuelveError()
+        public void AnularYCobrar_DocumentoInexistente_DevuelveErrorYElClienteSigue()
         {
-            foreach (var respuesta in new[] { new DocumentosNotaCreditoClient().AnularDocumentosElectronico(999), new DocumentosNotaCreditoClient().AplicarCobro(999) })
+            var cliente = new DocumentosNotaCreditoClient();
+            foreach (var respuesta in new[] { cliente.AnularDocumentosElectronico(999), cliente.AplicarCobro(999) })
             {
                 Assert.False(respuesta.Exitoso);
                 Assert.Equal("No existe documento electronico.", respuesta.Mensaje);
             }
+            Assert.True(cliente.AplicarCobro(Crear()).Exitoso);
+        }
+
+        // A note, invoice and settlement of another company (user 2): the caller can neither read, edit, void nor collect them,
+        // nor make a note of that invoice, nor take the foreign note's lines into a note of its own.
+        [Fact]
+        public void NotaDeOtraEmpresa_NoSeLeeEditaAnulaNiCobra()
+        {
+            var ajena = new DocumentosNotaCreditoClient().GetDatosNotaCredito(Crear());
+            var propia = new DocumentosNotaCreditoClient().GetDatosNotaCredito(Crear());
+            var nota = NotaDeLaFactura();
+            Cambiar(c =>
+            {
+                var otra = c.Empresas.Add(new Empresa { Activo = true, IdUsuario = 2, Ruc = "0990000000001", RazonSocial = "OTRA S.A.", FechaCreacion = DateTime.Now });
+                c.SaveChanges();
+                c.NotaCreditoCabeceras.Find(ajena.IdNotaCreditoCabecera).IdEmpresa = otra.IdEmpresa;
+                c.DocumentoCabecera.Find(idFactura).IdEmpresa = otra.IdEmpresa;
+                c.DocumentoCabeceraLiquidaciones.Find(idLiquidacion).IdEmpresa = otra.IdEmpresa;
+            });
+            long id = ajena.IdNotaCreditoCabecera;
+            ajena.DiasCredito = propia.DiasCredito = 30;
+            ajena.Descripcion = "cambiada";
+            propia.Items = ajena.Items;
+            propia.Items[0].Cantidad = 9;
+            var cliente = new DocumentosNotaCreditoClient();
+
+            Assert.Throws<NullReferenceException>(() => new DocumentosNotaCreditoClient().EditarDocumento(ajena));
+            Assert.True(cliente.EditarDocumento(propia).Exitoso);
+            Assert.Equal(new[] { false, false }, new[] { cliente.AnularDocumentosElectronico(id).Exitoso, cliente.AplicarCobro(id).Exitoso });
+            cliente.AnularDocumentosElectronicos(new[] { id });
+            Assert.Null(cliente.GetDatosNotaCredito(id).Secuencial);
+            Assert.Equal(new[] { false, false, false }, new[] { cliente.GetDatosFacturaRelacionada(idFactura).Exitoso, cliente.GetDatosLiquidacionRelacionada(idLiquidacion, IdUsuario).Exitoso, cliente.CrearNotaCredito(nota).Exitoso });
+
+            var registro = Leer(c => c.NotaCreditoCabeceras.Find(id));
+            Assert.Equal(new object[] { null, false, null, 2 }, new object[] { registro.Descripcion, registro.DocAnulado, registro.FechaCobrado, Leer(c => c.NotaCreditoCabeceras.Count()) });
+            Assert.Equal(new[] { 2m, 1m, 1m }, Leer(c => c.NotaCreditoDetalles.Where(x => x.IdNotaCreditoCabecera == id && x.Activo).Select(x => x.Cantidad).ToList()));
         }
 
         // Four notes: 1 authorized, 2 pending with an authorization error, 3 voided, 4 authorized and collected.

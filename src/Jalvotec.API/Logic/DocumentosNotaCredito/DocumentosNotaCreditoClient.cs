@@ -78,6 +78,9 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                 var docCabecera = _context.DocumentoCabecera.Find(idDocumentoCabecera);
 
                 long IdUsuario = idUsuario ?? _currentUser.Identity.GetUserId<long>();
+                var usuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+                if (docCabecera.IdEmpresa != usuarioEmpresa.IdEmpresa)
+                    return new NotaCreditoModel { Exitoso = false, Mensaje = "Hubo un error al obtener los datos de la nota de crédito " };
 
                 var Persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdPersona == docCabecera.IdPersona);
                 var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo
@@ -183,6 +186,9 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                 var docCabecera = _context.DocumentoCabeceraLiquidaciones.Find(idDocumentoCabecera);
 
                 long IdUsuario = idUsuario ?? _currentUser.Identity.GetUserId<long>();
+                var usuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+                if (docCabecera.IdEmpresa != usuarioEmpresa.IdEmpresa)
+                    return new NotaCreditoModel { Exitoso = false, Mensaje = "Hubo un error al obtener los datos de la nota de crédito " };
 
                 var Persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdPersona == docCabecera.IdPersona);
                 var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo
@@ -766,7 +772,9 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
             var transaction = _context.Database.BeginTransaction();
             try
             {
-                foreach (var registro in _context.NotaCreditoCabeceras.Where(x => ids.Contains(x.IdNotaCreditoCabecera)).ToList())
+                var IdUsuario = _currentUser.Identity.GetUserId<long>();
+                var usuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+                foreach (var registro in _context.NotaCreditoCabeceras.Where(x => ids.Contains(x.IdNotaCreditoCabecera) && x.IdEmpresa == usuarioEmpresa.IdEmpresa).ToList())
                 {
                     registro.DocAnulado = true;
                     registro.FechaAnulacion = DateTime.Now;
@@ -791,10 +799,12 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
 
         public ModeloBaseRespuesta AnularDocumentosElectronico(long id)
         {
-            var transaction = _context.Database.BeginTransaction();
+            using var transaction = _context.Database.BeginTransaction();
             try
             {
-                var registro = _context.NotaCreditoCabeceras.FirstOrDefault(x => x.IdNotaCreditoCabecera == id && x.Activo);
+                var IdUsuario = _currentUser.Identity.GetUserId<long>();
+                var usuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+                var registro = _context.NotaCreditoCabeceras.FirstOrDefault(x => x.IdNotaCreditoCabecera == id && x.Activo && x.IdEmpresa == usuarioEmpresa.IdEmpresa);
                 if (registro != null)
                 {
                     registro.DocAutorizado = false;
@@ -829,10 +839,12 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
 
         public ModeloBaseRespuesta AplicarCobro(long id)
         {
-            var transaction = _context.Database.BeginTransaction();
+            using var transaction = _context.Database.BeginTransaction();
             try
             {
-                var registro = _context.NotaCreditoCabeceras.Find(id);
+                var IdUsuario = _currentUser.Identity.GetUserId<long>();
+                var usuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+                var registro = _context.NotaCreditoCabeceras.FirstOrDefault(x => x.IdNotaCreditoCabecera == id && x.IdEmpresa == usuarioEmpresa.IdEmpresa);
                 if (registro != null)
                 {
                     registro.FechaCobrado = DateTime.Now;
@@ -865,6 +877,7 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
 
         public NotaCreditoModel CrearNotaCredito(NotaCreditoModel modelo, long? idUsuario = null)
         {
+            using var transaction = _context.Database.BeginTransaction();
             try
             {
                 var IdUsuario = idUsuario.HasValue ? idUsuario.Value : _currentUser.Identity.GetUserId<long>();
@@ -876,7 +889,7 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                 }
 
                 var DocumentoRelacionado = _context.DocumentoCabecera.FirstOrDefault(c => c.Activo &&
-                                c.IdDocumentoCabecera == modelo.IdDocumentoCabeceraRelacionado);
+                                c.IdDocumentoCabecera == modelo.IdDocumentoCabeceraRelacionado && c.IdEmpresa == usuarioEmpresa.IdEmpresa);
 
                 var Persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdPersona == modelo.IdPersona);
                 var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo
@@ -1060,6 +1073,7 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                 registro.ComprobantevSubSinImpuesto = ComprobantevSubtotal0 + ComprobantevSubtotal12 + ComprobantevSubtotal5;
 
                 _context.SaveChanges();
+                transaction.Commit();
                 modelo.IdNotaCreditoCabecera = registro.IdNotaCreditoCabecera;
                 modelo.Exitoso = true;
                 return modelo;
@@ -1080,6 +1094,10 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
             try
             {
                 var docCabecera = _context.NotaCreditoCabeceras.Find(IdNotaCreditoCabecera);
+                var IdUsuario = _currentUser.Identity.GetUserId<long>();
+                var usuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+                if (docCabecera.IdEmpresa != usuarioEmpresa.IdEmpresa)
+                    return new NotaCreditoModel();
 
                 var Persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdPersona == docCabecera.IdPersona);
                 var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo
@@ -1169,7 +1187,7 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
         }
         public NotaCreditoModel EditarDocumento(NotaCreditoModel modelo, long? idUsuario = null)
         {
-            var transaction = _context.Database.BeginTransaction();
+            using var transaction = _context.Database.BeginTransaction();
             try
             {
                 var IdUsuario = idUsuario.HasValue ? idUsuario.Value : _currentUser.Identity.GetUserId<long>();
@@ -1234,7 +1252,7 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                 var tipoDocumento = _context.TipoDocumentos.FirstOrDefault(c => c.Activo && c.Nombre == NombreTipoDocumento && c.DocumentoSri == true);
                 var unidadMedida = _context.UnidadMedidas.FirstOrDefault(c => c.Activo && c.Nombre == "Unidad");
 
-                var registro = _context.NotaCreditoCabeceras.Find(modelo.IdNotaCreditoCabecera);
+                var registro = _context.NotaCreditoCabeceras.FirstOrDefault(c => c.IdNotaCreditoCabecera == modelo.IdNotaCreditoCabecera && c.IdEmpresa == Empresa.IdEmpresa);
 
                 if (registro.DocAutorizado == true)
                     return new NotaCreditoModel() { Exitoso = false, Mensaje = "Documento no apto para editar. Ya está autorizado opr el SRI" };
@@ -1299,7 +1317,7 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
 
                 foreach (var item in modelo.Items)
                 {
-                    var registroDetalle = _context.NotaCreditoDetalles.Find(item.IdNotaCreditodDetalle);
+                    var registroDetalle = _context.NotaCreditoDetalles.FirstOrDefault(x => x.IdNotaCreditoDetalle == item.IdNotaCreditodDetalle && x.IdNotaCreditoCabecera == registro.IdNotaCreditoCabecera);
                     if (registroDetalle == null)
                     {
                         registroDetalle = new NotaCreditoDetalle();
