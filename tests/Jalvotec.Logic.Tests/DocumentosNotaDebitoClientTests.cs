@@ -269,21 +269,25 @@ namespace Jalvotec.Logic.Tests
             Marcar(modelo.IdNotaDebitoCabecera, x => x.DocAutorizado = true);
             modelo.DocumentoModificaValorModificacion = 50M;
 
-            var respuesta = new DocumentosNotaDebitoClient().EditarDocumento(modelo, IdUsuario);
+            var cliente = new DocumentosNotaDebitoClient();
+            var respuesta = cliente.EditarDocumento(modelo, IdUsuario);
 
             Assert.Equal("Documento no apto para editar.", respuesta.Mensaje);
             Assert.Equal(100M, new DocumentosNotaDebitoClient().GetDatosDocumentElectronico(modelo.IdNotaDebitoCabecera).ComprobantevSubtotal);
+            // the refused edit ends its transaction: the same client collects the note
+            Assert.True(cliente.AplicarCobro(modelo.IdNotaDebitoCabecera).Exitoso);
         }
 
         [Fact]
         public void AnularYCobrar_MarcanLaNota_YFallanSinNota()
         {
             var id = Crear();
+            var cliente = new DocumentosNotaDebitoClient();
+            var cobrarOtra = cliente.AplicarCobro(999);
 
-            Assert.True(new DocumentosNotaDebitoClient().AnularDocumentoElectronicos(id).Exitoso);
-            Assert.True(new DocumentosNotaDebitoClient().AplicarCobro(id).Exitoso);
+            Assert.True(cliente.AnularDocumentoElectronicos(id).Exitoso);
+            Assert.True(cliente.AplicarCobro(id).Exitoso);
             var anularOtra = new DocumentosNotaDebitoClient().AnularDocumentoElectronicos(999);
-            var cobrarOtra = new DocumentosNotaDebitoClient().AplicarCobro(999);
 
             using (var context = new ApoloData.Context())
             {

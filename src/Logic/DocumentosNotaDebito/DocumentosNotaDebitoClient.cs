@@ -1065,7 +1065,7 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
 
         public NotaDebitoModel EditarDocumento(NotaDebitoModel modelo, long? idUsuario = null)
         {
-            var transaccion = _context.Database.BeginTransaction();
+            using var transaccion = _context.Database.BeginTransaction();
             try
             {
 
@@ -1244,7 +1244,7 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
 
         public ModeloBaseRespuesta AplicarCobro(long id)
         {
-            var transaccion = _context.Database.BeginTransaction();
+            using var transaccion = _context.Database.BeginTransaction();
             try
             {
                 long IdUsuario = _currentUser.Identity.GetUserId<long>();
