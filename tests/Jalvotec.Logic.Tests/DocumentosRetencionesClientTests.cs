@@ -77,11 +77,14 @@ namespace Jalvotec.Logic.Tests
             if (caso == "sinSecuencia")
                 using (var context = new ApoloData.Context()) { context.SecuenciaDocumentos.Single().Activo = false; context.SaveChanges(); }
 
-            var respuesta = new DocumentosRetencionesClient().CrearDocumento(modelo);
+            var cliente = new DocumentosRetencionesClient();
+            var respuesta = cliente.CrearDocumento(modelo);
 
             Assert.False(respuesta.Exitoso);
             Assert.Equal(mensaje, respuesta.Mensaje);
             using (var context = new ApoloData.Context()) Assert.Empty(context.DocumentoCabeceraRetenciones);
+            // the rejected withholding ends its transaction: the same client can go on
+            Assert.True(cliente.AnularDocumentosElectronicos(new long[0]).Exitoso);
         }
 
         [Fact]
@@ -132,8 +135,10 @@ namespace Jalvotec.Logic.Tests
             var modelo = Retencion(Item(1, 10, 1));
             modelo.IdDocumentoCabeceraRetencion = id;
 
-            Assert.Null(new DocumentosRetencionesClient().EditarDocumento(modelo));
+            var cliente = new DocumentosRetencionesClient();
+            Assert.Null(cliente.EditarDocumento(modelo));
             using (var context = new ApoloData.Context()) Assert.Equal("Retención factura 123", context.DocumentoCabeceraRetenciones.Find(id).Descripcion);
+            Assert.True(cliente.AnularDocumentoElectronicos(id).Exitoso);
         }
 
         [Fact]
@@ -328,6 +333,34 @@ namespace Jalvotec.Logic.Tests
                 Assert.True(cabecera.DocAnulado);
                 Assert.Equal("usuario@empresa.ec", cabecera.UsuarioModificacion);
             }
+        }
+
+        // A withholding of another company (user 2): the caller can neither edit, void nor read it, nor take its lines into one of its own.
+        [Fact]
+        public void RetencionDeOtraEmpresa_NoSeEditaAnulaNiLee()
+        {
+            long id = Crear();
+            var ajena = Retencion(Item(1, 10, 1, DatosEmpresa.Leer(c => c.DocumentoDetalleRetenciones.Min(x => x.IdDocumentoDetalleRetencion))));
+            ajena.IdDocumentoCabeceraRetencion = id;
+            ajena.Descripcion = "cambiada";
+            var propia = Retencion(ajena.Items.ToArray());
+            propia.IdDocumentoCabeceraRetencion = Crear();
+            DatosEmpresa.Guardar(c =>
+            {
+                var otra = c.Empresas.Add(new Empresa { Activo = true, IdUsuario = 2, Ruc = "0990000000001", RazonSocial = "OTRA S.A.", FechaCreacion = DateTime.Now });
+                c.SaveChanges();
+                c.DocumentoCabeceraRetenciones.Find(id).IdEmpresa = otra.IdEmpresa;
+            });
+            var cliente = new DocumentosRetencionesClient();
+
+            Assert.False(cliente.EditarDocumento(ajena).Exitoso);
+            Assert.True(cliente.EditarDocumento(propia).Exitoso);
+            Assert.False(cliente.AnularDocumentoElectronicos(id).Exitoso);
+            cliente.AnularDocumentosElectronicos(new[] { id });
+            Assert.Null(cliente.GetDatosDocumentElectronico(id).Secuencial);
+
+            var registro = DatosEmpresa.Leer(c => c.DocumentoCabeceraRetenciones.Find(id));
+            Assert.Equal(new object[] { "Retención factura 123", false, 2 }, new object[] { registro.Descripcion, registro.DocAnulado, DatosEmpresa.Leer(c => c.DocumentoDetalleRetenciones.Count(x => x.IdDocumentoCabeceraRetencion == id && x.Activo)) });
         }
 
         [Fact]

@@ -29,7 +29,7 @@ namespace Jalvotec.Logic.DocumentosRetenciones
 
         public DocumentoRetencionModel CrearDocumento(DocumentoRetencionModel modelo)
         {
-            var registrationTransaction = _context.Database.BeginTransaction();
+            using var registrationTransaction = _context.Database.BeginTransaction();
             try
             {
                 var IdUsuario = _currentUser.Identity.GetUserId<long>();
@@ -194,7 +194,7 @@ namespace Jalvotec.Logic.DocumentosRetenciones
 
         public DocumentoRetencionModel CrearDocumentoApi(DocumentoRetencionModel modelo, long idUsuario)
         {
-            var registrationTransaction = _context.Database.BeginTransaction();
+            using var registrationTransaction = _context.Database.BeginTransaction();
             try
             {
                 var IdUsuario = idUsuario;
@@ -330,12 +330,12 @@ namespace Jalvotec.Logic.DocumentosRetenciones
 
         public DocumentoRetencionModel EditarDocumento(DocumentoRetencionModel modelo)
         {
-            var registrationTransaction = _context.Database.BeginTransaction();
+            using var registrationTransaction = _context.Database.BeginTransaction();
             try
             {
                 var IdUsuario = _currentUser.Identity.GetUserId<long>();
                 var usuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
-                var registro = this._context.DocumentoCabeceraRetenciones.Find(modelo.IdDocumentoCabeceraRetencion);
+                var registro = this._context.DocumentoCabeceraRetenciones.FirstOrDefault(c => c.IdDocumentoCabeceraRetencion == modelo.IdDocumentoCabeceraRetencion && c.IdEmpresa == usuarioEmpresa.IdEmpresa);
                 if (registro != null)
                 {
                     if (registro.DocAutorizado != null && (bool)registro.DocAutorizado)
@@ -445,7 +445,7 @@ namespace Jalvotec.Logic.DocumentosRetenciones
 
                 foreach (var item in modelo.Items)
                 {
-                    var itemGuardar = _context.DocumentoDetalleRetenciones.Find(item.IdDocumentoDetalleRetencion);
+                    var itemGuardar = _context.DocumentoDetalleRetenciones.FirstOrDefault(x => x.IdDocumentoDetalleRetencion == item.IdDocumentoDetalleRetencion && x.IdDocumentoCabeceraRetencion == registro.IdDocumentoCabeceraRetencion);
                     if (itemGuardar != null)
                     {
                         itemGuardar.IdDocumentoCabeceraRetencion = registro.IdDocumentoCabeceraRetencion;
@@ -916,6 +916,9 @@ namespace Jalvotec.Logic.DocumentosRetenciones
                 DocumentoRetencionModel documento = new DocumentoRetencionModel();
                 var docCabecera = _context.DocumentoCabeceraRetenciones.Find(idDocumentoRetencionCabecera);
                 var IdUsuario = _currentUser.Identity.GetUserId<long>();
+                var usuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+                if (docCabecera.IdEmpresa != usuarioEmpresa.IdEmpresa)
+                    return new DocumentoRetencionModel();
                 var Persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdPersona == docCabecera.IdPersona);
                 var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdEmpresa == docCabecera.IdEmpresa);
                 var TipoDocumento = _context.TipoDocumentos.FirstOrDefault(c => c.Activo && c.IdTipoDocumento == docCabecera.IdTipoDocumento);
@@ -1132,7 +1135,9 @@ namespace Jalvotec.Logic.DocumentosRetenciones
             var registrationTransaction = _context.Database.BeginTransaction();
             try
             {
-                var registro = _context.DocumentoCabeceraRetenciones.Find(id);
+                var IdUsuario = _currentUser.Identity.GetUserId<long>();
+                var usuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+                var registro = _context.DocumentoCabeceraRetenciones.FirstOrDefault(x => x.IdDocumentoCabeceraRetencion == id && x.IdEmpresa == usuarioEmpresa.IdEmpresa);
                 registro.DocAnulado = true;
                 registro.FechaAnulacion = DateTime.Now;
                 registro.UsuarioModificacion = this._currentUser.Identity.Name;
@@ -1154,7 +1159,9 @@ namespace Jalvotec.Logic.DocumentosRetenciones
             var registrationTransaction = _context.Database.BeginTransaction();
             try
             {
-                foreach (var registro in _context.DocumentoCabeceraRetenciones.Where(x=> ids.Contains(x.IdDocumentoCabeceraRetencion)).ToList())
+                var IdUsuario = _currentUser.Identity.GetUserId<long>();
+                var usuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+                foreach (var registro in _context.DocumentoCabeceraRetenciones.Where(x=> ids.Contains(x.IdDocumentoCabeceraRetencion) && x.IdEmpresa == usuarioEmpresa.IdEmpresa).ToList())
                 {
                     registro.DocAnulado = true;
                     registro.FechaAnulacion = DateTime.Now;
