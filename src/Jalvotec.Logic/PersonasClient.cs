@@ -27,10 +27,9 @@ namespace Jalvotec.Logic
         }
         public List<RegistrarPersonaModel> GetPersonas(long idUsuario)
         {
-            var IdUsuario = idUsuario;
-            var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+            var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdUsuario == idUsuario);
 
-            var Personas = _context.Personas.Where(x => x.Activo && x.IdEmpresa == Empresa.IdEmpresa && x.IdUsuario == IdUsuario).Select(c => new RegistrarPersonaModel
+            var Personas = _context.Personas.Where(x => x.Activo && x.IdEmpresa == Empresa.IdEmpresa && x.IdUsuario == idUsuario).Select(c => new RegistrarPersonaModel
             {
                 IdPersona = c.IdPersona,
                 IdTipoTipoPersona = c.IdTipoTipoPersona,
@@ -140,7 +139,7 @@ namespace Jalvotec.Logic
                 var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdEmpresa == UsuarioxEmpresa.IdEmpresa);
 
                 var persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdEmpresa == Empresa.IdEmpresa && c.Ruc == modelo.Ruc);
-                var Identidicacion = _context.TipoIdentificacions.FirstOrDefault(c => c.IdTipoIdentificacion == modelo.IdTipoIdentificacion);
+                var TipoIdentificacion = _context.TipoIdentificacions.FirstOrDefault(c => c.IdTipoIdentificacion == modelo.IdTipoIdentificacion);
                 
                 if (persona == null)
                 {
@@ -165,7 +164,7 @@ namespace Jalvotec.Logic
                     personanew.IdRegimen = modelo.IdRegimen;
                     personanew.NumIdentificacion = modelo.Ruc;
                     personanew.IdEmpresa = Empresa.IdEmpresa;
-                    personanew.IdTipoIdentificacion = Identidicacion.IdTipoIdentificacion;
+                    personanew.IdTipoIdentificacion = TipoIdentificacion.IdTipoIdentificacion;
                     personanew.Activo = true;
                     personanew.FechaCreacion = DateTime.Now;
                     personanew.UsuarioCreacion = "SYSTEM";
@@ -216,7 +215,7 @@ namespace Jalvotec.Logic
                     return r;
                 }
 
-                var IdentificacionActiva = _context.TipoIdentificacions.FirstOrDefault(c => c.Activo && c.Descripcion == "Ruc");
+                var Ruc = _context.TipoIdentificacions.FirstOrDefault(c => c.Activo && c.Descripcion == "Ruc");
                 var Cedula = _context.TipoIdentificacions.FirstOrDefault(c => c.Activo && c.Descripcion == "Cedula");
                 var FinalConsumidor = _context.TipoIdentificacions.FirstOrDefault(c => c.Activo && c.Descripcion == "Venta a consumidor final");
 
@@ -228,7 +227,7 @@ namespace Jalvotec.Logic
                     return r;
                 }
 
-                if (modelo.IdTipoIdentificacion == IdentificacionActiva.IdTipoIdentificacion && modelo.Ruc.Trim().Length != 13)
+                if (modelo.IdTipoIdentificacion == Ruc.IdTipoIdentificacion && modelo.Ruc.Trim().Length != 13)
                 {
                     r.Mensaje = "Error. La identificación debe ser de 13 carácteres.";
                     r.Exitoso = false;
@@ -481,8 +480,7 @@ namespace Jalvotec.Logic
             var con = _context.Database.BeginTransaction();
             try
             {
-                var IdUsuario = idUsuario;
-                var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+                var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdUsuario == idUsuario);
                 var Persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdPersona == IdPersona && c.IdEmpresa == Empresa.IdEmpresa);
 
                 Persona.Activo = false;
