@@ -28,9 +28,8 @@ namespace Jalvotec.Logic
             _currentUser = HttpContext.Current.User;
         }
 
-        public List<RegistrarTransportistaModel> GetPersonas(long IdTransportista)
+        public List<RegistrarTransportistaModel> GetPersonas(long IdUsuario)
         {
-            var IdUsuario = IdTransportista;
             var Empresa = _context.Empresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
             return _context.Transportistas.Where(x => x.Activo && x.IdEmpresa == Empresa.IdEmpresa).Select(c => new RegistrarTransportistaModel
             {
@@ -245,8 +244,7 @@ namespace Jalvotec.Logic
             var transaction = _context.Database.BeginTransaction();
             try
             {
-                var IdUsuario = idUsuario;
-                Empresa Empresa = _context.Empresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
+                Empresa Empresa = _context.Empresas.Where(c => c.Activo && c.IdUsuario == idUsuario).FirstOrDefault();
 
                 Persona item = _context.Personas.Where(c => c.Activo && c.IdPersona == IdPersona && c.IdEmpresa == Empresa.IdEmpresa).FirstOrDefault();
                 item.Activo = false;
