@@ -94,9 +94,7 @@ namespace Jalvotec.Logic.Productos
 
         public List<RegistrarProductoModel> GetProductos(long idUsuario)
         {
-            long IdUsuario = idUsuario;
-
-            var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+            var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdUsuario == idUsuario);
             var result = _context.Productos
                 .Where(x => x.Activo && x.IdEmpresa == Empresa.IdEmpresa)
                 .Select(x => new RegistrarProductoModel
@@ -499,8 +497,7 @@ namespace Jalvotec.Logic.Productos
             {
                 try
                 {
-                    long IdUsuario = idUsuario;
-                    Empresa empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+                    Empresa empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdUsuario == idUsuario);
                     var productos = _context.Productos.FirstOrDefault(c => c.Activo && c.IdProducto == IdProducto && c.IdEmpresa == empresa.IdEmpresa);
                     productos.Activo = false;
                     productos.FechaEliminacion = DateTime.Now;
