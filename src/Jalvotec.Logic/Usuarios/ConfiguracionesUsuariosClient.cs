@@ -765,7 +765,7 @@ namespace Jalvotec.Logic.Usuarios
 
                 long IdUsuario = _currentUser.Identity.GetUserId<long>();
                 var empresaUsuario = _context.Empresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
-                var respositorioEstablecimiento = _context.Establecimientos.Where(c => c.Activo && c.IdEmpresa == empresaUsuario.IdEmpresa).FirstOrDefault();
+                var repositorioEstablecimiento = _context.Establecimientos.Where(c => c.Activo && c.IdEmpresa == empresaUsuario.IdEmpresa).FirstOrDefault();
                 if (empresaUsuario != null)
                 {
                     _context.SaveChanges();
@@ -1427,10 +1427,9 @@ namespace Jalvotec.Logic.Usuarios
         {
             try
             {
-                var registroEstablecimiento = new Establecimiento();
                 long IdUsuario = _currentUser.Identity.GetUserId<long>();
                 var empresa = _context.Empresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
-                registroEstablecimiento = _context.Establecimientos.Where(c => c.IdEstablecimiento == modelo.IdEstablecimiento && c.IdEmpresa == empresa.IdEmpresa).FirstOrDefault();
+                var registroEstablecimiento = _context.Establecimientos.Where(c => c.IdEstablecimiento == modelo.IdEstablecimiento && c.IdEmpresa == empresa.IdEmpresa).FirstOrDefault();
                 modelo.Codigo = registroEstablecimiento.Codigo;
                 if (modelo.ArchivoLogo != null)
                 {
@@ -1664,15 +1663,15 @@ namespace Jalvotec.Logic.Usuarios
             {
                 long IdUsuario = _currentUser.Identity.GetUserId<long>();
                 var empresa = _context.Empresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
-                var establecimiento = _context.PuntoVentas.Where(c => c.IdPuntoVenta == modelo.IdPuntoVenta && c.IdEmpresa == empresa.IdEmpresa).FirstOrDefault();
+                var puntoVenta = _context.PuntoVentas.Where(c => c.IdPuntoVenta == modelo.IdPuntoVenta && c.IdEmpresa == empresa.IdEmpresa).FirstOrDefault();
 
 
-                establecimiento.IdEmpresa = empresa.IdEmpresa;
-                establecimiento.Nombre = modelo.NombrePv;
-                establecimiento.Codigo = modelo.CodigoPv;
-                establecimiento.Activo = true;
-                establecimiento.FechaModificacion = DateTime.Now;
-                establecimiento.UsuarioModificacion = "SYSTEM";
+                puntoVenta.IdEmpresa = empresa.IdEmpresa;
+                puntoVenta.Nombre = modelo.NombrePv;
+                puntoVenta.Codigo = modelo.CodigoPv;
+                puntoVenta.Activo = true;
+                puntoVenta.FechaModificacion = DateTime.Now;
+                puntoVenta.UsuarioModificacion = "SYSTEM";
                 _context.SaveChanges();
                 return new ModeloBaseRespuesta();
             }
