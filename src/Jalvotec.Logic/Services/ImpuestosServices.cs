@@ -1,4 +1,5 @@
 using AgricolaData.Entities;
+using AgricolaData.Helpers.ConstantHelpers;
 using ApoloData;
 using NLog;
 using System;
@@ -18,7 +19,6 @@ namespace Jalvotec.Logic.Services
 
         public ImpuestosId getIdImpuestos()
         {
-            int p = 100;
             var impuestosId = new ImpuestosId();
 
             try {
@@ -27,19 +27,19 @@ namespace Jalvotec.Logic.Services
                 if(impuesto != null)
                 {
                     impuestosId.IdImpuestoIva12 = impuesto.IdImpuesto;
-                    iva12 = (decimal)(impuesto?.Tarifa / p);
+                    iva12 = (decimal)(impuesto?.Tarifa / PorcientoHelper.Porciento100);
                 }
                 Impuesto impuestoIva15 = impuestos.FirstOrDefault(x => x.Nombre == "IVA 15%");
                 if (impuestoIva15 != null)
                 {
                     impuestosId.IdImpuestoIva15 = impuestoIva15.IdImpuesto;
-                    iva15 = (decimal)(impuestoIva15?.Tarifa / p);
+                    iva15 = (decimal)(impuestoIva15?.Tarifa / PorcientoHelper.Porciento100);
                 }
                 Impuesto impuestoIva5 = impuestos.FirstOrDefault(x => x.Nombre == "IVA 5%");
                 if (impuestoIva5 != null)
                 {
                     impuestosId.IdImpuestoIva5 = impuestoIva5.IdImpuesto;
-                    iva5 = (decimal)(impuestoIva5.Tarifa / p);
+                    iva5 = (decimal)(impuestoIva5.Tarifa / PorcientoHelper.Porciento100);
                 }
                 impuestosId.IdImpuestoIva0 = impuestos.FirstOrDefault(x => x.Nombre == "IVA 0%") != null ? impuestos.FirstOrDefault(x => x.Nombre == "IVA 0%").IdImpuesto : impuestosId.IdImpuestoIva0;
                 impuestosId.IdImpuestoNoIva = impuestos.FirstOrDefault(x => x.Nombre == "NO OBJETO DE IVA") != null ? impuestos.FirstOrDefault(x => x.Nombre == "NO OBJETO DE IVA").IdImpuesto : impuestosId.IdImpuestoNoIva;
