@@ -43,13 +43,13 @@ namespace Jalvotec.Logic.Cotizacion
                 var usuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
                 if (modelo != null)
                 {
-                    var r = _context.Personas.FirstOrDefault(c => c.Activo && c.IdPersona == modelo.IdPersona);
+                    var persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdPersona == modelo.IdPersona);
                     var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdEmpresa == usuarioEmpresa.IdEmpresa);
                     var TipoDocumento = _context.TipoDocumentos.FirstOrDefault(c => c.Activo && c.Nombre == "Proforma");
 
-                    var t = _context.UnidadMedidas.FirstOrDefault(c => c.Activo && c.Nombre == "Unidad");
-                    var bes = _context.SecuenciaDocumentos.FirstOrDefault(c => c.Activo && c.IdEmpresa == Empresa.IdEmpresa && c.IdTipoDocumento == TipoDocumento.IdTipoDocumento);
-                    if (bes == null)
+                    var unidadMedida = _context.UnidadMedidas.FirstOrDefault(c => c.Activo && c.Nombre == "Unidad");
+                    var secuencia = _context.SecuenciaDocumentos.FirstOrDefault(c => c.Activo && c.IdEmpresa == Empresa.IdEmpresa && c.IdTipoDocumento == TipoDocumento.IdTipoDocumento);
+                    if (secuencia == null)
                     {
                         modelo.Exitoso = false;
                         modelo.Mensaje = "Error, la secuencia no se encuentra registrada.";
@@ -78,7 +78,7 @@ namespace Jalvotec.Logic.Cotizacion
 
                     if (modelo.IdPersona > 0)
                     {
-                        registro.IdPersona = r.IdPersona;
+                        registro.IdPersona = persona.IdPersona;
                     }
 
                     registro.IdTipoDocumento = TipoDocumento.IdTipoDocumento;
@@ -90,7 +90,7 @@ namespace Jalvotec.Logic.Cotizacion
 
                     registro.Info2Email = modelo.Info2Email;
 
-                    registro.Secuencial = bes.SecuenciaDocumento.ToString("D9");
+                    registro.Secuencial = secuencia.SecuenciaDocumento.ToString("D9");
 
                     registro.ComprobantevSubtotal = modelo.ComprobantevSubtotal;
 
@@ -111,7 +111,7 @@ namespace Jalvotec.Logic.Cotizacion
 
                     if (registro.IdProformaCabecera > 0)
                     {
-                        bes.SecuenciaDocumento = bes.SecuenciaDocumento + 1;
+                        secuencia.SecuenciaDocumento = secuencia.SecuenciaDocumento + 1;
                         _context.SaveChanges();
                     }
 
@@ -124,7 +124,7 @@ namespace Jalvotec.Logic.Cotizacion
                         detalleDocumento.IdProformaCabecera = registro.IdProformaCabecera; ;
                         detalleDocumento.IdProducto = item.IdProducto;
                         detalleDocumento.Cantidad = item.Cantidad;
-                        detalleDocumento.IdUnidadMedida = t.IdUnidadMedida;
+                        detalleDocumento.IdUnidadMedida = unidadMedida.IdUnidadMedida;
                         detalleDocumento.Precio = item.Precio;
                         detalleDocumento.SubTotal = item.Cantidad * item.Precio;
                         detalleDocumento.Total = item.Cantidad * item.Precio;
@@ -168,28 +168,28 @@ namespace Jalvotec.Logic.Cotizacion
                     foreach (var item in _context.ProformaDetalles.Where(c => c.IdProformaCabecera == registro.IdProformaCabecera).ToList())
                     {
                         Producto producto = _context.Productos.FirstOrDefault(c => c.IdProducto == item.IdProducto);
-                        var IdImpuestoxFecha = _context.ImpuestoByDates.Where(x => x.Activo && x.IdProducto == item.IdProducto && DbFunctions.TruncateTime(x.FechaInicio) <= DbFunctions.TruncateTime(registro.FechaEmision) && DbFunctions.TruncateTime(registro.FechaEmision) <= DbFunctions.TruncateTime(x.FechaFin))
+                        var impuestoxFecha = _context.ImpuestoByDates.Where(x => x.Activo && x.IdProducto == item.IdProducto && DbFunctions.TruncateTime(x.FechaInicio) <= DbFunctions.TruncateTime(registro.FechaEmision) && DbFunctions.TruncateTime(registro.FechaEmision) <= DbFunctions.TruncateTime(x.FechaFin))
                                                                   .FirstOrDefault()?.Impuesto;
 
                         item.SubTotal = item.Precio * item.Cantidad;
 
-                        if (IdImpuestoxFecha?.IdImpuesto == impuestoIva12.IdImpuesto || IdImpuestoxFecha?.IdImpuesto == impuestoIva15.IdImpuesto)
+                        if (impuestoxFecha?.IdImpuesto == impuestoIva12.IdImpuesto || impuestoxFecha?.IdImpuesto == impuestoIva15.IdImpuesto)
                         {
                             totalSubtotal12 += item.SubTotal - item.ValorDescuento;
-                            decimal valor = (item.SubTotal - item.ValorDescuento) * IdImpuestoxFecha.Tarifa ?? 0;
+                            decimal valor = (item.SubTotal - item.ValorDescuento) * impuestoxFecha.Tarifa ?? 0;
                             TotalImpuesto += valor / 100;
                         }
 
-                        if (IdImpuestoxFecha?.IdImpuesto == impuestoIva5.IdImpuesto)
+                        if (impuestoxFecha?.IdImpuesto == impuestoIva5.IdImpuesto)
                         {
                             totalSubtotal5 += item.SubTotal - item.ValorDescuento;
-                            decimal valor = (item.SubTotal - item.ValorDescuento) * IdImpuestoxFecha.Tarifa ?? 0;
+                            decimal valor = (item.SubTotal - item.ValorDescuento) * impuestoxFecha.Tarifa ?? 0;
                             totalIva5 += valor / 100;
                         }
-                        if (IdImpuestoxFecha?.IdImpuesto == impuestoIva8.IdImpuesto)
+                        if (impuestoxFecha?.IdImpuesto == impuestoIva8.IdImpuesto)
                         {
                             totalSubtotal8 += item.SubTotal - item.ValorDescuento;
-                            decimal valor = (item.SubTotal - item.ValorDescuento) * IdImpuestoxFecha.Tarifa ?? 0;
+                            decimal valor = (item.SubTotal - item.ValorDescuento) * impuestoxFecha.Tarifa ?? 0;
                             totalIva8 += valor / 100;
                         }
 
@@ -236,13 +236,13 @@ namespace Jalvotec.Logic.Cotizacion
                 var usuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
                 if (modelo != null)
                 {
-                    var r = _context.Personas.FirstOrDefault(c => c.Activo && c.IdPersona == modelo.IdPersona);
+                    var persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdPersona == modelo.IdPersona);
                     var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdEmpresa == usuarioEmpresa.IdEmpresa);
                     var TipoDocumento = _context.TipoDocumentos.FirstOrDefault(c => c.Activo && c.Nombre == "Proforma");
 
-                    var t = _context.UnidadMedidas.FirstOrDefault(c => c.Activo && c.Nombre == "Unidad");
-                    var bes = _context.SecuenciaDocumentos.FirstOrDefault(c => c.Activo && c.IdEmpresa == Empresa.IdEmpresa && c.IdTipoDocumento == TipoDocumento.IdTipoDocumento);
-                    if (bes == null)
+                    var unidadMedida = _context.UnidadMedidas.FirstOrDefault(c => c.Activo && c.Nombre == "Unidad");
+                    var secuencia = _context.SecuenciaDocumentos.FirstOrDefault(c => c.Activo && c.IdEmpresa == Empresa.IdEmpresa && c.IdTipoDocumento == TipoDocumento.IdTipoDocumento);
+                    if (secuencia == null)
                     {
                         modelo.Exitoso = false;
                         modelo.Mensaje = "Error, la secuencia no se encuentra registrada.";
@@ -271,7 +271,7 @@ namespace Jalvotec.Logic.Cotizacion
 
                     if (modelo.IdPersona > 0)
                     {
-                        registro.IdPersona = r.IdPersona;
+                        registro.IdPersona = persona.IdPersona;
                     }
 
                     registro.IdTipoDocumento = TipoDocumento.IdTipoDocumento;
@@ -283,7 +283,7 @@ namespace Jalvotec.Logic.Cotizacion
 
                     registro.Info2Email = modelo.Info2Email;
 
-                    registro.Secuencial = bes.SecuenciaDocumento.ToString("D9");
+                    registro.Secuencial = secuencia.SecuenciaDocumento.ToString("D9");
 
                     registro.ComprobantevSubtotal = modelo.ComprobantevSubtotal;
                     registro.ComprobantevIvatotal = modelo.ComprobantevIvatotal;
@@ -297,7 +297,7 @@ namespace Jalvotec.Logic.Cotizacion
 
                     if (registro.IdProformaCabecera > 0)
                     {
-                        bes.SecuenciaDocumento = bes.SecuenciaDocumento + 1;
+                        secuencia.SecuenciaDocumento = secuencia.SecuenciaDocumento + 1;
                         _context.SaveChanges();
                     }
 
@@ -307,7 +307,7 @@ namespace Jalvotec.Logic.Cotizacion
                         detalleDocumento.IdProformaCabecera = registro.IdProformaCabecera; ;
                         detalleDocumento.IdProducto = item.IdProducto;
                         detalleDocumento.Cantidad = item.Cantidad;
-                        detalleDocumento.IdUnidadMedida = t.IdUnidadMedida;
+                        detalleDocumento.IdUnidadMedida = unidadMedida.IdUnidadMedida;
                         detalleDocumento.Precio = item.Precio;
                         detalleDocumento.SubTotal = item.Cantidad * item.Precio;
                         detalleDocumento.Total = item.Cantidad * item.Precio;
@@ -701,7 +701,7 @@ namespace Jalvotec.Logic.Cotizacion
         public DocumentoElectronicoSubtotalesRespuesta CalcularSubtotalProducto(DocumentoElectronicoSubtotalesPeticion peticion, long IdEmpresa)
         {
 
-            int porcentajeIVA = 100;
+            int porcentajeDesc = 100;
             try
             {
                 ProductoModel producto = catalogosClient.GetProductos(IdEmpresa).FirstOrDefault(x => x.IdProducto == peticion.IdProducto);
@@ -817,7 +817,7 @@ namespace Jalvotec.Logic.Cotizacion
                 if (descuentoItem != null)
                 {
 
-                    decimal DescuentoEntero = descuentoItem.Value / porcentajeIVA;
+                    decimal DescuentoEntero = descuentoItem.Value / porcentajeDesc;
                     descuentoItemMonto = respuesta.SubtotalItem * DescuentoEntero;
                     respuesta.SubtotalItem = respuesta.SubtotalItem - descuentoItemMonto;
                     respuesta.TotalDescuentoItem = descuentoItemMonto;
@@ -861,12 +861,12 @@ namespace Jalvotec.Logic.Cotizacion
                 var usuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
                 if (modelo != null)
                 {
-                    var r = _context.Personas.FirstOrDefault(c => c.Activo && c.IdPersona == modelo.IdPersona);
+                    var persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdPersona == modelo.IdPersona);
                     var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdEmpresa == usuarioEmpresa.IdEmpresa);
 
                     var TipoDocumento = _context.TipoDocumentos.FirstOrDefault(c => c.Activo && c.Nombre == "Proforma" && c.DocumentoSri == true);
 
-                    var t = _context.UnidadMedidas.FirstOrDefault(c => c.Activo && c.Nombre == "Unidad");
+                    var unidadMedida = _context.UnidadMedidas.FirstOrDefault(c => c.Activo && c.Nombre == "Unidad");
 
                     if (modelo.Items.Count == 0)
                     {
@@ -899,7 +899,7 @@ namespace Jalvotec.Logic.Cotizacion
 
                     if (modelo.IdPersona > 0)
                     {
-                        registro.IdPersona = r.IdPersona;
+                        registro.IdPersona = persona.IdPersona;
                     }
 
                     if (modelo.IdFormaPago > 0)
@@ -947,7 +947,7 @@ namespace Jalvotec.Logic.Cotizacion
                             detalleProforma.IdProformaCabecera = registro.IdProformaCabecera; ;
                             detalleProforma.IdProducto = item.IdProducto;
                             detalleProforma.Cantidad = item.Cantidad;
-                            detalleProforma.IdUnidadMedida = t.IdUnidadMedida;
+                            detalleProforma.IdUnidadMedida = unidadMedida.IdUnidadMedida;
                             if (item.IdProducto > 0)
                             {
                                 var producto = _context.Productos.Find(item.IdProducto);
@@ -975,7 +975,7 @@ namespace Jalvotec.Logic.Cotizacion
                         {
                             detalleProforma.IdProducto = item.IdProducto;
                             detalleProforma.Cantidad = item.Cantidad;
-                            detalleProforma.IdUnidadMedida = t.IdUnidadMedida;
+                            detalleProforma.IdUnidadMedida = unidadMedida.IdUnidadMedida;
                             if (item.IdProducto > 0)
                             {
                                 var producto = _context.Productos.Find(item.IdProducto);
