@@ -134,8 +134,7 @@ namespace Jalvotec.Logic.Cotizacion
                         detalleDocumento.UsuarioCreacion = _currentUser.Identity.Name;
                         if (item.Descuento > 0)
                         {
-                            decimal ValDescuento = 0;
-                            ValDescuento = item.Cantidad * item.Precio * (item.Descuento) / 100;
+                            decimal ValDescuento = item.Cantidad * item.Precio * (item.Descuento) / 100;
                             detalleDocumento.ValorDescuento = ValDescuento;
                             detalleDocumento.Descuento = item.Descuento;
                             detalleDocumento.Total = detalleDocumento.SubTotal - ValDescuento;
@@ -232,8 +231,7 @@ namespace Jalvotec.Logic.Cotizacion
             var transaction = _context.Database.BeginTransaction();
             try
             {
-                long IdUsuario = idUsuario;
-                var usuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+                var usuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == idUsuario);
                 if (modelo != null)
                 {
                     var persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdPersona == modelo.IdPersona);
@@ -317,8 +315,7 @@ namespace Jalvotec.Logic.Cotizacion
                         detalleDocumento.UsuarioCreacion = _currentUser.Identity.Name;
                         if (item.Descuento > 0)
                         {
-                            decimal ValDescuento = 0;
-                            ValDescuento = item.Cantidad * item.Precio * (item.Descuento) / 100;
+                            decimal ValDescuento = item.Cantidad * item.Precio * (item.Descuento) / 100;
                             detalleDocumento.ValorDescuento = ValDescuento;
                             detalleDocumento.Descuento = item.Descuento;
                             detalleDocumento.SubTotal = detalleDocumento.SubTotal - ValDescuento;
@@ -528,8 +525,7 @@ namespace Jalvotec.Logic.Cotizacion
         public ListarCotizacionesGeneradasViewModel ListarDocumentosElectronicosApi(FiltrosDocumentosElectronicosModel filtros, long idUsuario)
         {
             ListarCotizacionesGeneradasViewModel respuesta = new ListarCotizacionesGeneradasViewModel();
-            long IdUsuario = idUsuario;
-            var empresaxusuario = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+            var empresaxusuario = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == idUsuario);
             var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdEmpresa == empresaxusuario.IdEmpresa);
 
             var query = _context.ProformaCabeceras.Where(x => x.Activo && x.IdEmpresa == Empresa.IdEmpresa);
@@ -962,8 +958,7 @@ namespace Jalvotec.Logic.Cotizacion
                             detalleProforma.UsuarioCreacion = _currentUser.Identity.Name;
                             if (item.Descuento > 0)
                             {
-                                decimal ValDescuento = 0;
-                                ValDescuento = item.Cantidad * item.Precio * (item.Descuento) / 100;
+                                decimal ValDescuento = item.Cantidad * item.Precio * (item.Descuento) / 100;
                                 detalleProforma.ValorDescuento = ValDescuento;
                                 detalleProforma.Descuento = item.Descuento;
                                 detalleProforma.SubTotal = detalleProforma.SubTotal - ValDescuento;
@@ -991,8 +986,7 @@ namespace Jalvotec.Logic.Cotizacion
                             detalleProforma.Descuento = detalleProforma.ValorDescuento = 0;
                             if (item.Descuento > 0)
                             {
-                                decimal ValDescuento = 0;
-                                ValDescuento = item.Cantidad * item.Precio * (item.Descuento) / 100;
+                                decimal ValDescuento = item.Cantidad * item.Precio * (item.Descuento) / 100;
                                 detalleProforma.ValorDescuento = ValDescuento;
                                 detalleProforma.Descuento = item.Descuento;
                                 detalleProforma.SubTotal = detalleProforma.SubTotal - ValDescuento;
