@@ -170,9 +170,9 @@ namespace Jalvotec.Logic
                     _context.DocumentoDetalleLiquidaciones.Add(detalle);
                 }
                 _context.SaveChanges();
-                decimal subtotalImpuestoCero = 0;
-                decimal subtotalCeroImpuesto = 0;
-                decimal subtotalNoObjetoIva = 0;
+                decimal subtotalIva12 = 0;
+                decimal ivaTotal = 0;
+                decimal subtotalIvaCero = 0;
                 decimal subtotalNoIva = 0;
 
 
@@ -195,12 +195,12 @@ namespace Jalvotec.Logic
                     if ((impuestoItem?.IdImpuesto == impuestoIva12.IdImpuesto) ||
                         (impuestoItem?.IdImpuesto == impuestoIva15.IdImpuesto))
                     {
-                        subtotalImpuestoCero = subtotalImpuestoCero + (item.SubTotal - item.ValorDescuento ?? 0M);
-                        subtotalCeroImpuesto = subtotalCeroImpuesto + (item.SubTotal - item.ValorDescuento.GetValueOrDefault()) * impuestoItem.Tarifa.GetValueOrDefault() / 100;
+                        subtotalIva12 = subtotalIva12 + (item.SubTotal - item.ValorDescuento ?? 0M);
+                        ivaTotal = ivaTotal + (item.SubTotal - item.ValorDescuento.GetValueOrDefault()) * impuestoItem.Tarifa.GetValueOrDefault() / 100;
                     }
                     if (producto?.IdImpuesto == impuestoCero.IdImpuesto)
                     {
-                        subtotalNoObjetoIva = subtotalNoObjetoIva + (item.SubTotal - item.ValorDescuento.GetValueOrDefault());
+                        subtotalIvaCero = subtotalIvaCero + (item.SubTotal - item.ValorDescuento.GetValueOrDefault());
                     }
                     if (producto?.IdImpuesto == impuestoNoObjetoIva.IdImpuesto)
                     {
@@ -208,14 +208,14 @@ namespace Jalvotec.Logic
                     }
                 }
 
-                registro.ComprobantevIvatotal = subtotalCeroImpuesto;
-                registro.ComprobantevSubtotal0 = subtotalNoObjetoIva;
+                registro.ComprobantevIvatotal = ivaTotal;
+                registro.ComprobantevSubtotal0 = subtotalIvaCero;
                 registro.ComprobantevSubtotalNoIva = subtotalNoIva;
-                registro.ComprobantevSubtotal12 = subtotalImpuestoCero;
-                registro.ComprobantevSubtotal = subtotalNoObjetoIva + subtotalImpuestoCero + subtotalNoIva;
-                registro.ComprobantevSubSinImpuesto = subtotalNoObjetoIva + subtotalImpuestoCero + subtotalNoIva;
+                registro.ComprobantevSubtotal12 = subtotalIva12;
+                registro.ComprobantevSubtotal = subtotalIvaCero + subtotalIva12 + subtotalNoIva;
+                registro.ComprobantevSubSinImpuesto = subtotalIvaCero + subtotalIva12 + subtotalNoIva;
                 var totalSubtotal = 0M;
-                totalSubtotal = subtotalNoObjetoIva + subtotalImpuestoCero + subtotalNoIva + registro.ComprobantevIvatotal;
+                totalSubtotal = subtotalIvaCero + subtotalIva12 + subtotalNoIva + registro.ComprobantevIvatotal;
                 if (modelo.ComprobantevTotal != totalSubtotal)
                 {
                     registro.ComprobantevTotal = totalSubtotal;
@@ -362,7 +362,7 @@ namespace Jalvotec.Logic
                 registro.ComprobantevDescuentoTotal = calcularTotales.TotalDescuento;
                 decimal ivaTotal = 0;
                 decimal subtotalImpuestoCero = 0;
-                decimal subtotalCeroImpuesto = 0;
+                decimal subtotalIva12 = 0;
 
                 foreach (var item in _context.DocumentoDetalleLiquidaciones.Where(c => c.IdDocumentoCabeceraLiquidacion == registro.IdDocumentoCabeceraLiquidacion).ToList())
                 {
@@ -378,7 +378,7 @@ namespace Jalvotec.Logic
                         }
                         if (producto?.Impuesto?.Tarifa == TEMPORAL_COD_IVA || producto?.Impuesto?.Nombre == "IVA 15%")
                         {
-                            subtotalCeroImpuesto += (item.Total - item.ValorDescuento) ?? 0M;
+                            subtotalIva12 += (item.Total - item.ValorDescuento) ?? 0M;
                         }
                         else
                         {
@@ -396,7 +396,7 @@ namespace Jalvotec.Logic
                         }
                         if (producto?.Impuesto?.Tarifa == TEMPORAL_COD_IVA || producto?.Impuesto?.Nombre == "IVA 15%")
                         {
-                            subtotalCeroImpuesto += item.Total;
+                            subtotalIva12 += item.Total;
                         }
                         else
                         {
@@ -407,9 +407,9 @@ namespace Jalvotec.Logic
 
                 registro.ComprobantevIvatotal = ivaTotal;
                 registro.ComprobantevSubtotal0 = subtotalImpuestoCero;
-                registro.ComprobantevSubtotal12 = subtotalCeroImpuesto;
-                registro.ComprobantevSubtotal = subtotalImpuestoCero + subtotalCeroImpuesto;
-                registro.ComprobantevSubSinImpuesto = subtotalImpuestoCero + subtotalCeroImpuesto;
+                registro.ComprobantevSubtotal12 = subtotalIva12;
+                registro.ComprobantevSubtotal = subtotalImpuestoCero + subtotalIva12;
+                registro.ComprobantevSubSinImpuesto = subtotalImpuestoCero + subtotalIva12;
                 _context.SaveChanges();
                 modelo.IdDocumentoCabeceraLiquidacion = registro.IdDocumentoCabeceraLiquidacion;
                 modelo.Exitoso = true;
@@ -490,7 +490,7 @@ namespace Jalvotec.Logic
                 foreach (var item in _context.DocumentoDetalleLiquidaciones.Where(x => x.IdDocumentoCabeceraLiquidacion == docCabecera.IdDocumentoCabeceraLiquidacion && x.Activo).ToList())
                 {
                     ItemDocumentoCabeceraLiquidacionModel detalle = new ItemDocumentoCabeceraLiquidacionModel();
-                    var idProducto = _context.Productos.Find(item.IdProducto);
+                    var producto = _context.Productos.Find(item.IdProducto);
                     detalle.IdDocumentoCabeceraLiquidacion = item.IdDocumentoCabeceraLiquidacion;
                     detalle.IdDocumentoDetalleLiquidacion = item.IdDocumentoDetalleLiquidacion;
                     detalle.IdProducto = item.IdProducto.GetValueOrDefault();
@@ -499,8 +499,8 @@ namespace Jalvotec.Logic
                     detalle.Descuento = item.Descuento;
                     detalle.Subtotal = item.SubTotal;
                     detalle.Total = item.Total;
-                    detalle.NombreProducto = idProducto?.Nombre ?? item.DetalleDocumento;
-                    detalle.TienePrecioManual = idProducto?.PrecioManual ?? false;
+                    detalle.NombreProducto = producto?.Nombre ?? item.DetalleDocumento;
+                    detalle.TienePrecioManual = producto?.PrecioManual ?? false;
                     modelo.Items.Add(detalle);
                 }
                 modelo.PorcentajeIVA = docCabecera.FechaEmision.Date >= FechaInicio15SRI ? "15%" : "12%";
@@ -576,7 +576,7 @@ namespace Jalvotec.Logic
                 foreach (var item in _context.DocumentoDetalleLiquidaciones.Where(x => x.IdDocumentoCabeceraLiquidacion == docCabecera.IdDocumentoCabeceraLiquidacion && x.Activo).ToList())
                 {
                     ItemDocumentoCabeceraLiquidacionModel detalle = new ItemDocumentoCabeceraLiquidacionModel();
-                    var idProducto = _context.Productos.Find(item.IdProducto);
+                    var producto = _context.Productos.Find(item.IdProducto);
                     detalle.IdDocumentoCabeceraLiquidacion = item.IdDocumentoCabeceraLiquidacion;
                     detalle.Cantidad = Convert.ToInt32(item.Cantidad);
                     detalle.Precio = item.Precio;
@@ -785,11 +785,11 @@ namespace Jalvotec.Logic
             return docs;
         }
 
-        public ListarDocumentosGeneradosLiquidacionesViewModel ListarDocumentosElectronicosApi(FiltrosDocumentosElectronicosModel filtros,long idUsuatio)
+        public ListarDocumentosGeneradosLiquidacionesViewModel ListarDocumentosElectronicosApi(FiltrosDocumentosElectronicosModel filtros,long idUsuario)
         {
             var respuesta = new ListarDocumentosGeneradosLiquidacionesViewModel();
 
-            long IdUsuario = idUsuatio;
+            long IdUsuario = idUsuario;
             var empresaxusuario = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
             var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdEmpresa == empresaxusuario.IdEmpresa);
             IQueryable<DocumentoCabeceraLiquidacion> listaDocumentos = _context.DocumentoCabeceraLiquidaciones.Where(x => x.Activo && x.IdEmpresa == Empresa.IdEmpresa);
@@ -1095,7 +1095,7 @@ namespace Jalvotec.Logic
 
         public DocumentoElectronicoSubtotalesRespuesta CalcularSubtotalProducto(DocumentoElectronicoSubtotalesPeticion peticion, long IdEmpresa)
         {
-            int TEMPORAL_COD_IVA = 100;
+            int DIVISOR_PORCENTAJE = 100;
             try
             {
                 impuestos = listaImpuestos.getIdImpuestos();
@@ -1111,7 +1111,7 @@ namespace Jalvotec.Logic
                 if (impuestoItem != null)
                 {
                     peticion.IdImpuesto = impuestoItem.IdImpuesto;
-                    calcularIva = impuestoItem.Tarifa.GetValueOrDefault() / TEMPORAL_COD_IVA;
+                    calcularIva = impuestoItem.Tarifa.GetValueOrDefault() / DIVISOR_PORCENTAJE;
                 }
                 else
                 {
@@ -1225,7 +1225,7 @@ namespace Jalvotec.Logic
                 responseValue.ImpuestoAplica = peticion.Fecha.Date >= FechaInicio15SRI ? ImpuestosServices.SimboloPorcentaje15 : ImpuestosServices.SimboloPorcentaje12;
                 if (descuento.HasValue)
                 {
-                    calcularDescuento = descuento.Value / TEMPORAL_COD_IVA;
+                    calcularDescuento = descuento.Value / DIVISOR_PORCENTAJE;
                     decimal descuentoTotal = responseValue.SubtotalItem * calcularDescuento;
                     responseValue.SubtotalItem = responseValue.SubtotalItem - descuentoTotal;
                     responseValue.TotalDescuentoItem = descuentoTotal;
@@ -1628,8 +1628,8 @@ namespace Jalvotec.Logic
                 }
                 _context.SaveChanges();
                 decimal subtotalIvaCero = 0;
-                decimal subtotalImpuestoCero = 0;
-                decimal subtotalCeroImpuesto = 0;
+                decimal subtotalIva12 = 0;
+                decimal ivaTotal = 0;
                 decimal subtotalNoObjetoIva = 0;
 
                 foreach (var item in _context.DocumentoDetalleLiquidaciones.Where(c => c.IdDocumentoCabeceraLiquidacion == registro.IdDocumentoCabeceraLiquidacion && c.Activo).ToList())
@@ -1646,8 +1646,8 @@ namespace Jalvotec.Logic
                     if ((impuestoItem?.IdImpuesto == impuestos.IdImpuestoIva12) || 
                         (impuestoItem?.IdImpuesto == impuestos.IdImpuestoIva15) )
                     {
-                        subtotalImpuestoCero = subtotalImpuestoCero + (item.Total - item.ValorDescuento ?? 0M);
-                        subtotalCeroImpuesto = subtotalCeroImpuesto + ((item.Total - item.ValorDescuento) * impuestoItem.Tarifa).GetValueOrDefault() / 100;
+                        subtotalIva12 = subtotalIva12 + (item.Total - item.ValorDescuento ?? 0M);
+                        ivaTotal = ivaTotal + ((item.Total - item.ValorDescuento) * impuestoItem.Tarifa).GetValueOrDefault() / 100;
                         continue;
                     }
                     if (item.Producto?.Impuesto.IdImpuesto == impuestos.IdImpuestoNoIva)
@@ -1660,12 +1660,12 @@ namespace Jalvotec.Logic
                     }
                 }
 
-                registro.ComprobantevIvatotal = subtotalCeroImpuesto;
+                registro.ComprobantevIvatotal = ivaTotal;
                 registro.ComprobantevSubtotal0 = subtotalIvaCero;
                 registro.ComprobantevSubtotalNoIva = subtotalNoObjetoIva;
-                registro.ComprobantevSubtotal12 = subtotalImpuestoCero;
-                registro.ComprobantevSubtotal = subtotalIvaCero + subtotalImpuestoCero + subtotalNoObjetoIva;
-                registro.ComprobantevSubSinImpuesto = subtotalIvaCero + subtotalImpuestoCero + subtotalNoObjetoIva - descuentos;
+                registro.ComprobantevSubtotal12 = subtotalIva12;
+                registro.ComprobantevSubtotal = subtotalIvaCero + subtotalIva12 + subtotalNoObjetoIva;
+                registro.ComprobantevSubSinImpuesto = subtotalIvaCero + subtotalIva12 + subtotalNoObjetoIva - descuentos;
                 _context.SaveChanges();
                 modelo.IdDocumentoCabeceraLiquidacion = registro.IdDocumentoCabeceraLiquidacion;
                 modelo.Exitoso = true;
