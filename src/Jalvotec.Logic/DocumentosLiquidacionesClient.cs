@@ -161,8 +161,7 @@ namespace Jalvotec.Logic
                     detalle.UsuarioCreacion = _currentUser.Identity.Name;
                     if (registro.PorcentajeDescuento > 0M)
                     {
-                        decimal calcularDescuento = 0;
-                        calcularDescuento = item.Cantidad * item.Precio;
+                        decimal calcularDescuento = item.Cantidad * item.Precio;
 
                         detalle.ValorDescuento = calcularDescuento * registro.PorcentajeDescuento / 100;
                         detalle.Descuento = registro.PorcentajeDescuento.GetValueOrDefault();
@@ -214,8 +213,7 @@ namespace Jalvotec.Logic
                 registro.ComprobantevSubtotal12 = subtotalIva12;
                 registro.ComprobantevSubtotal = subtotalIvaCero + subtotalIva12 + subtotalNoIva;
                 registro.ComprobantevSubSinImpuesto = subtotalIvaCero + subtotalIva12 + subtotalNoIva;
-                var totalSubtotal = 0M;
-                totalSubtotal = subtotalIvaCero + subtotalIva12 + subtotalNoIva + registro.ComprobantevIvatotal;
+                var totalSubtotal = subtotalIvaCero + subtotalIva12 + subtotalNoIva + registro.ComprobantevIvatotal;
                 if (modelo.ComprobantevTotal != totalSubtotal)
                 {
                     registro.ComprobantevTotal = totalSubtotal;
@@ -239,8 +237,7 @@ namespace Jalvotec.Logic
             int TEMPORAL_COD_IVA = 12;
             try
             {
-                long IdUsuario = idUsuario;
-                var usuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+                var usuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == idUsuario);
                 if (modelo == null)
                 {
                     return null;
@@ -343,9 +340,7 @@ namespace Jalvotec.Logic
 
                     if (registro.PorcentajeDescuento > 0M)
                     {
-                        decimal calcularDescuento = 0;
-
-                        calcularDescuento = item.Cantidad * item.Precio;
+                        decimal calcularDescuento = item.Cantidad * item.Precio;
 
                         detalle.ValorDescuento = calcularDescuento * registro.PorcentajeDescuento / 100;
                         detalle.Descuento = registro.PorcentajeDescuento.GetValueOrDefault();
@@ -789,8 +784,7 @@ namespace Jalvotec.Logic
         {
             var respuesta = new ListarDocumentosGeneradosLiquidacionesViewModel();
 
-            long IdUsuario = idUsuario;
-            var empresaxusuario = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+            var empresaxusuario = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == idUsuario);
             var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdEmpresa == empresaxusuario.IdEmpresa);
             IQueryable<DocumentoCabeceraLiquidacion> listaDocumentos = _context.DocumentoCabeceraLiquidaciones.Where(x => x.Activo && x.IdEmpresa == Empresa.IdEmpresa);
             if (filtros.Desde != null && filtros.Hasta != null)
@@ -1590,8 +1584,7 @@ namespace Jalvotec.Logic
                         detalle.UsuarioCreacion = _currentUser.Identity.Name;
                         if (item.Descuento > 0M)
                         {
-                            decimal calcularDescuento = 0;
-                            calcularDescuento = item.Cantidad * item.Precio * item.Descuento / 100;
+                            decimal calcularDescuento = item.Cantidad * item.Precio * item.Descuento / 100;
                             detalle.ValorDescuento = calcularDescuento;
                             detalle.Descuento = item.Descuento;
                             detalle.SubTotal = detalle.SubTotal - calcularDescuento;
@@ -1618,8 +1611,7 @@ namespace Jalvotec.Logic
                         detalle.ValorDescuento = detalle.Descuento = 0;
                         if (item.Descuento > 0M)
                         {
-                            decimal calcularDescuento = 0;
-                            calcularDescuento = item.Cantidad * item.Precio * item.Descuento / 100;
+                            decimal calcularDescuento = item.Cantidad * item.Precio * item.Descuento / 100;
                             detalle.ValorDescuento = calcularDescuento;
                             detalle.Descuento = item.Descuento;
                             detalle.SubTotal = detalle.SubTotal - calcularDescuento;
