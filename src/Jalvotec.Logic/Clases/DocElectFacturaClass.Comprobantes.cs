@@ -84,7 +84,7 @@ namespace Jalvotec.Logic.Clases
                 @"C:\PruebasFacturacion\documentosautorizados\" + xmlClaveAcceso + ".xml", "AUTORIZADO", xmlClaveAcceso, DateTime.Now.ToString());
         }
 
-        private async Task ConsultaAutoizacionLocal(Context context, AutorizacionDto autorizacion)
+        private async Task ConsultaAutorizacionLocal(Context context, AutorizacionDto autorizacion)
         {
             var documento = context.DocumentoCabecera.FirstOrDefault(c => c.IdDocumentoCabecera == autorizacion.Id);
             var rutas = context.TbrutasXmls.FirstOrDefault(r => r.FkComprobanteVenta == autorizacion.Id);
@@ -114,7 +114,7 @@ namespace Jalvotec.Logic.Clases
             await context.SaveChangesAsync();
         }
 
-        private async Task<RespuestaRecepcionSri> RecepcionComprobanteooffline(Context context, string xmlBase64, long IdDocumentoCabecera)
+        private async Task<RespuestaRecepcionSri> RecepcionComprobanteoffline(Context context, string xmlBase64, long IdDocumentoCabecera)
         {
             var documento = context.DocumentoCabecera.FirstOrDefault(c => c.IdDocumentoCabecera == IdDocumentoCabecera);
             RespuestaRecepcionSri recepcion;

@@ -39,24 +39,24 @@ namespace Jalvotec.Logic.Clases
                         var CadenaDocumento = documentoCabecera.Secuencial.Split('-');
                         try
                         {
-                            var parsteVariabledetect = contextConsulta.DocumentoCabecera.FirstOrDefault(c => c.Activo && c.IdDocumentoCabecera == IdDocumentoCabecera);
-                            if (parsteVariabledetect.ClaveAccesoXML != null && parsteVariabledetect.ClaveAccesoXML != "")
+                            var documentoClave = contextConsulta.DocumentoCabecera.FirstOrDefault(c => c.Activo && c.IdDocumentoCabecera == IdDocumentoCabecera);
+                            if (documentoClave.ClaveAccesoXML != null && documentoClave.ClaveAccesoXML != "")
                             {
-                                xmlClaveAcceso = parsteVariabledetect.ClaveAccesoXML;
+                                xmlClaveAcceso = documentoClave.ClaveAccesoXML;
                             }
                             else
                             {
                                 if (Ambiente == "1")
                                 {
-                                    xmlClaveAcceso = ClaveAcceso(parsteVariabledetect.FechaEmision.ToString("ddMMyyyy"), "01", documentoCabecera.Empresa.Ruc, Ambiente, CadenaDocumento[0].ToString(), CadenaDocumento[1].ToString(), CadenaDocumento[2].ToString().Trim(), cadenaCeros);
+                                    xmlClaveAcceso = ClaveAcceso(documentoClave.FechaEmision.ToString("ddMMyyyy"), "01", documentoCabecera.Empresa.Ruc, Ambiente, CadenaDocumento[0].ToString(), CadenaDocumento[1].ToString(), CadenaDocumento[2].ToString().Trim(), cadenaCeros);
 
-                                    parsteVariabledetect.ClaveAccesoXML = xmlClaveAcceso;
+                                    documentoClave.ClaveAccesoXML = xmlClaveAcceso;
                                     await contextConsulta.SaveChangesAsync();
                                 }
                                 else
                                 {
-                                    xmlClaveAcceso = ClaveAcceso(parsteVariabledetect.FechaEmision.ToString("ddMMyyyy"), "01", parsteVariabledetect.Empresa.Ruc, Ambiente, CadenaDocumento[0].ToString(), CadenaDocumento[1].ToString(), CadenaDocumento[2].ToString().Trim(), cadenaCeros);
-                                    parsteVariabledetect.ClaveAccesoXML = xmlClaveAcceso;
+                                    xmlClaveAcceso = ClaveAcceso(documentoClave.FechaEmision.ToString("ddMMyyyy"), "01", documentoClave.Empresa.Ruc, Ambiente, CadenaDocumento[0].ToString(), CadenaDocumento[1].ToString(), CadenaDocumento[2].ToString().Trim(), cadenaCeros);
+                                    documentoClave.ClaveAccesoXML = xmlClaveAcceso;
                                     await contextConsulta.SaveChangesAsync();
                                 }
 
@@ -148,7 +148,7 @@ namespace Jalvotec.Logic.Clases
                             var comprobanteFirmarByte = contextConsulta.TbrutasXmls.FirstOrDefault(c => c.FkComprobanteVenta == documentoCabecera.IdDocumentoCabecera);
                             byte[] comprobanteFirmarbytes = System.IO.File.ReadAllBytes(comprobanteFirmarByte.RutaFirmado);
                             var textoxmlencriptado = System.Convert.ToBase64String(comprobanteFirmarbytes);
-                            await RecepcionComprobanteooffline(contextConsulta, textoxmlencriptado, IdDocumentoCabecera);
+                            await RecepcionComprobanteoffline(contextConsulta, textoxmlencriptado, IdDocumentoCabecera);
                         }
 
                         if (Ambiente == "1")
@@ -157,7 +157,7 @@ namespace Jalvotec.Logic.Clases
                             int IdDocumentoCabeceraAutori = 0;
                             Int32.TryParse(IdDocumentoCabecera.ToString(), out IdDocumentoCabeceraAutori);
                             autorizacion.Id = IdDocumentoCabeceraAutori;
-                            Task.Run(async () => await ConsultaAutoizacionLocal(contextConsulta, autorizacion)).GetAwaiter().GetResult();
+                            Task.Run(async () => await ConsultaAutorizacionLocal(contextConsulta, autorizacion)).GetAwaiter().GetResult();
                             ReporteGenerarFacturaOrdenFacturacion(contextConsulta, IdDocumentoCabecera, IdUsuario);
                             dbContextTransaction.Commit();
                             respuesta.Add(status, mensaje);

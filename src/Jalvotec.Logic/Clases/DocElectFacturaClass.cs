@@ -132,7 +132,7 @@ namespace Jalvotec.Logic.Clases
                 }
             }
         }
-        public async Task<bool> AutorizacionComprobanteoffline(Context context, string claveAcceso, long IdDocumentoabecera, string xmlClaveAcceso, long IdUsuario)
+        public async Task<bool> AutorizacionComprobanteoffline(Context context, string claveAcceso, long IdDocumentoCabecera, string xmlClaveAcceso, long IdUsuario)
         {
             CRespuestaAutorizacion comprobantes = new CRespuestaAutorizacion();
             DocumentoCabecera documentoCabecera;
@@ -160,12 +160,12 @@ namespace Jalvotec.Logic.Clases
                 {
                     using (StreamReader rd = new StreamReader(response.GetResponseStream()))
                     {
-                        var ax1 = XDocument.Parse(rd.ReadToEnd());
+                        var respuestaXml = XDocument.Parse(rd.ReadToEnd());
 
 
-                        foreach (var ax in ax1.Descendants("RespuestaAutorizacionComprobante").ToList())
+                        foreach (var respuestaAutorizacion in respuestaXml.Descendants("RespuestaAutorizacionComprobante").ToList())
                         {
-                            comprobantes = (CRespuestaAutorizacion)this.DeserializeFromXElement(ax, typeof(CRespuestaAutorizacion));
+                            comprobantes = (CRespuestaAutorizacion)this.DeserializeFromXElement(respuestaAutorizacion, typeof(CRespuestaAutorizacion));
                         }
 
                         if (comprobantes.Comprobantes != null && comprobantes.Comprobantes.Autorizacion.Estado.Equals("AUTORIZADO"))
@@ -175,7 +175,7 @@ namespace Jalvotec.Logic.Clases
 
                                 #region 2 OPCIONS GUARDAR ARCHIVOS PDFS XML
 
-                                var documentoCabecera1 = context.DocumentoCabecera.FirstOrDefault(c => c.IdDocumentoCabecera == IdDocumentoabecera);
+                                var documentoCabecera1 = context.DocumentoCabecera.FirstOrDefault(c => c.IdDocumentoCabecera == IdDocumentoCabecera);
 
                                 var tbRutaxmls = context.TbrutasXmls.FirstOrDefault(c => c.FkComprobanteVenta == documentoCabecera1.IdDocumentoCabecera);
 
@@ -188,12 +188,12 @@ namespace Jalvotec.Logic.Clases
                                 autorizadoGuardado = true;
                                               
 
-                                ReporteGenerarFacturaOrdenFacturacion(context, IdDocumentoabecera, IdUsuario);
+                                ReporteGenerarFacturaOrdenFacturacion(context, IdDocumentoCabecera, IdUsuario);
 
                                 PdfDTO pdfDTO = new PdfDTO();
 
                                 int idComprobanteConvert;
-                                int.TryParse(IdDocumentoabecera.ToString(), out idComprobanteConvert);
+                                int.TryParse(IdDocumentoCabecera.ToString(), out idComprobanteConvert);
 
                                 pdfDTO.Id = idComprobanteConvert;
                                 pdfDTO.RucEmpresa = documentoCabecera1.Persona.Ruc;
@@ -227,7 +227,7 @@ namespace Jalvotec.Logic.Clases
                         {
                             try
                             {
-                                var doc2 = context.DocumentoCabecera.FirstOrDefault(c => c.IdDocumentoCabecera == IdDocumentoabecera);
+                                var doc2 = context.DocumentoCabecera.FirstOrDefault(c => c.IdDocumentoCabecera == IdDocumentoCabecera);
                                 doc2.DocAutorizado = false;
 
                                 if (comprobantes.Comprobantes != null)
@@ -242,7 +242,7 @@ namespace Jalvotec.Logic.Clases
                                 }
 
 
-                                ReporteGenerarFacturaOrdenFacturacion(context, IdDocumentoabecera, IdUsuario);
+                                ReporteGenerarFacturaOrdenFacturacion(context, IdDocumentoCabecera, IdUsuario);
 
                                 await context.SaveChangesAsync();
                             }
@@ -263,7 +263,7 @@ namespace Jalvotec.Logic.Clases
 
                 using (var transaction = context.Database.BeginTransaction())
                 {
-                    documentoCabecera = context.DocumentoCabecera.FirstOrDefault(c => c.IdDocumentoCabecera == IdDocumentoabecera);
+                    documentoCabecera = context.DocumentoCabecera.FirstOrDefault(c => c.IdDocumentoCabecera == IdDocumentoCabecera);
                     documentoCabecera.pathDocAutorizado = "";
                     documentoCabecera.DocAutorizado = false;
                     await context.SaveChangesAsync();
