@@ -39,9 +39,7 @@ namespace Jalvotec.Logic.Clases
             //comprobante electronico con informacion temporal
             string xmlComprobanteFactura = cFuncionesComprobantes.FacturaXml(IdDocumentoCabecera, Convert.ToInt32(IdUsuario), "");
 
-            Dictionary<bool, string> respuestaMensaje = new Dictionary<bool, string>();
-
-            respuestaMensaje = await cFuncionesComprobantes.enviarDocumentosElectronicosPrueba(context, IdDocumentoCabecera, IdUsuario, "V", "FACTURA");
+            Dictionary<bool, string> respuestaMensaje = await cFuncionesComprobantes.enviarDocumentosElectronicosPrueba(context, IdDocumentoCabecera, IdUsuario, "V", "FACTURA");
 
             return respuestaMensaje;
         }
