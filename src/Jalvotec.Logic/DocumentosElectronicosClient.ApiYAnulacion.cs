@@ -26,8 +26,7 @@ namespace Jalvotec.Logic
             {
                 _impuestos =listaImpuestos.getIdImpuestos();
 
-                long IdUsuario = idUsuario;
-                var usuarioEmpresa = this._context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+                var usuarioEmpresa = this._context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == idUsuario);
 
                 if (modelo == null)
                     return null;

@@ -144,8 +144,7 @@ namespace Jalvotec.Logic
                 //DESCUENTO
                 if (PorcentajeDescuento != null && PorcentajeDescuento > 0)
                 {
-                    decimal TotalDescuento = 0;
-                    TotalDescuento = response.SubtotalItem * (decimal)(PorcentajeDescuento / porcentajeDesc);
+                    decimal TotalDescuento = response.SubtotalItem * (decimal)(PorcentajeDescuento / porcentajeDesc);
                     response.SubtotalItem = response.SubtotalItem - TotalDescuento;
                     response.TotalDescuentoItem = TotalDescuento;
                     if (SubtotalSinIva > 0)

@@ -269,8 +269,7 @@ namespace Jalvotec.Logic
 
                     if (item.Descuento > 0)
                     {
-                        decimal descuentoValor = 0.00M;
-                        descuentoValor = (item.Cantidad * item.Precio) * item.Descuento / 100;
+                        decimal descuentoValor = (item.Cantidad * item.Precio) * item.Descuento / 100;
                         documentoDetalle.ValorDescuento = descuentoValor;
                         documentoDetalle.Descuento = item.Descuento;
                         documentoDetalle.Total = documentoDetalle.SubTotal - descuentoValor;
@@ -371,8 +370,7 @@ namespace Jalvotec.Logic
                 documentoCabecera.ComprobantevSubSinImpuesto = subtotalExento + subtotal12 + subtotalno + subtotal8 + subtotal5;
 
 
-                decimal valorFinal = 0.00M;
-                valorFinal = subtotalExento + subtotal12 + subtotalno + subtotal8 + subtotal5 + (documentoCabecera.ComprobantevIvatotal + total5 + total8);
+                decimal valorFinal = subtotalExento + subtotal12 + subtotalno + subtotal8 + subtotal5 + (documentoCabecera.ComprobantevIvatotal + total5 + total8);
 
                 if (modelo.ComprobantevTotal != valorFinal)
                 {

@@ -157,8 +157,7 @@ namespace Jalvotec.Logic
                             itemBd.UsuarioCreacion = _currentUser.Identity.Name;
                             if (item.Descuento > 0)
                             {
-                                decimal valorDescuento = 0;
-                                valorDescuento = ((item.Cantidad * item.Precio) * item.Descuento) / 100;
+                                decimal valorDescuento = ((item.Cantidad * item.Precio) * item.Descuento) / 100;
                                 itemBd.ValorDescuento = valorDescuento;
                                 itemBd.Descuento = item.Descuento;
                                 itemBd.Total = itemBd.SubTotal - valorDescuento;
@@ -179,8 +178,7 @@ namespace Jalvotec.Logic
                             itemBd.UsuarioModificacion = _currentUser.Identity.Name;
                             if (item.Descuento > 0)
                             {
-                                decimal valorDescuento = 0;
-                                valorDescuento = ((item.Cantidad * item.Precio) * item.Descuento) / 100;
+                                decimal valorDescuento = ((item.Cantidad * item.Precio) * item.Descuento) / 100;
                                 itemBd.ValorDescuento = valorDescuento;
                                 itemBd.Descuento = item.Descuento;
                                 itemBd.Total = itemBd.SubTotal - valorDescuento;

@@ -24,8 +24,7 @@ namespace Jalvotec.Logic
 					modelo.PorcentajeDescuento = 0;
 				}
 
-				var fecVal = modelo.FechaEmision;
-				if (fecVal.ToString() == "1/1/0001 12:00:00 AM")
+				if (modelo.FechaEmision.ToString() == "1/1/0001 12:00:00 AM")
 				{
 					modelo.Exitoso = false;
 					modelo.Mensaje = "Verifique que la fecha de emisión sea correcta. ";
@@ -353,8 +352,7 @@ namespace Jalvotec.Logic
 					
 					if (item.Descuento > 0m)
 					{
-						var valorDescuento = 0m;
-						valorDescuento = ((item.Cantidad * item.Precio) *item.Descuento) / 100;
+						var valorDescuento = ((item.Cantidad * item.Precio) *item.Descuento) / 100;
 						
 						detalle.ValorDescuento = valorDescuento;
 						detalle.Descuento = item.Descuento;
@@ -491,8 +489,7 @@ namespace Jalvotec.Logic
                 registro.ComprobantevSubtotal = ivaCeroValorTotal + subTotal12New + NoIvavalorTotal + subTotal8;
                 registro.ComprobantevSubSinImpuesto = (ivaCeroValorTotal + subTotal12New + NoIvavalorTotal);
 
-                    var total = 0m;
-                    total = ivaCeroValorTotal + subTotal12New + NoIvavalorTotal + subTotal8 + subTotal5 +
+                    var total = ivaCeroValorTotal + subTotal12New + NoIvavalorTotal + subTotal8 + subTotal5 +
                             (registro.ComprobantevIvatotal + valorTotal3 + valorTotal2);
 
                    

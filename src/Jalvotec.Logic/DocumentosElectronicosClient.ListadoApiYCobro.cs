@@ -35,8 +35,7 @@ namespace Jalvotec.Logic
         {
             var model = new ListarDocumentosGeneradosModel();
             // Obtengo info de la empresa para validar los documentos vigentes.
-            var IdUsuario = idUsuario;
-            UsuariosxEmpresa empresaxusuario = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo == true && c.IdUsuario == IdUsuario);
+            UsuariosxEmpresa empresaxusuario = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo == true && c.IdUsuario == idUsuario);
             Empresa Empresa = _context.Empresas.FirstOrDefault(c => c.Activo == true && c.IdEmpresa == empresaxusuario.IdEmpresa);
             var Documentos = _context.DocumentoCabecera.Where(x => x.Activo == true && x.IdEmpresa == Empresa.IdEmpresa);
             if (filtros.Desde != null && filtros.Hasta != null)

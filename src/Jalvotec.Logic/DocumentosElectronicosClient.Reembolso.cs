@@ -413,9 +413,7 @@ namespace Jalvotec.Logic
                 registro.ComprobantevSubtotal = comprobantevSubtotal0 + comprobantevSubtotal12 + comprobantevSubtotalNoIva + comprobantevSubtotalIva8 + comprobantevSubtotal5;
                 registro.ComprobantevSubSinImpuesto = comprobantevSubtotal0 + comprobantevSubtotal12 + comprobantevSubtotalNoIva + comprobantevSubtotalIva8 + comprobantevSubtotal5;
 
-                decimal comprobantevTotal = 0;
-
-                comprobantevTotal = comprobantevSubtotal0 + comprobantevSubtotal12 + comprobantevSubtotalNoIva + comprobantevSubtotalIva8 + comprobantevSubtotal5 + (registro.ComprobantevIvatotal + comprobantevIvatotalIva5 + comprobantevIvatotalIva8);
+                decimal comprobantevTotal = comprobantevSubtotal0 + comprobantevSubtotal12 + comprobantevSubtotalNoIva + comprobantevSubtotalIva8 + comprobantevSubtotal5 + (registro.ComprobantevIvatotal + comprobantevIvatotalIva5 + comprobantevIvatotalIva8);
 
                 if (modelo.ComprobantevTotal != comprobantevTotal)
                 {
