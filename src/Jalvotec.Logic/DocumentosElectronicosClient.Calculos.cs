@@ -84,8 +84,8 @@ namespace Jalvotec.Logic
                     {
                         case 7: //ICE                            
                             #region ICE 5%
-                            SubtotalSinIva = (peticion.PrecioManual > 0 && peticion.PrecioManual != null) ? ((decimal)peticion.PrecioManual * peticion.Cantidad) : ((decimal)peticion.Precio * peticion.Cantidad);
-                            decimal ice = peticion.PorcentajeDescuento > 0 ? (SubtotalSinIva - (((decimal)(peticion.PrecioManual > 0 && peticion.PrecioManual != null ? peticion.PrecioManual : (decimal?)peticion.Precio) * peticion.Cantidad) * ((decimal)peticion.PorcentajeDescuento / 100))) * ImpuestoIVA5 : SubtotalSinIva * ImpuestoIVA5;
+                            SubtotalSinIva = (peticion.PrecioManual > 0 && peticion.PrecioManual != null) ? ((decimal)peticion.PrecioManual * peticion.Cantidad) : (peticion.Precio * peticion.Cantidad);
+                            decimal ice = peticion.PorcentajeDescuento > 0 ? (SubtotalSinIva - (((decimal)(peticion.PrecioManual > 0 && peticion.PrecioManual != null ? peticion.PrecioManual : peticion.Precio) * peticion.Cantidad) * ((decimal)peticion.PorcentajeDescuento / 100))) * ImpuestoIVA5 : SubtotalSinIva * ImpuestoIVA5;
                             SubtotalItemIva5 = ice;
                             SubtotalItem = SubtotalSinIva;
                             TipoImpuesto = "5%";
@@ -93,8 +93,8 @@ namespace Jalvotec.Logic
                             break;
                         case 5: //IVA 8%
                             #region IVA 8%
-                            SubtotalSinIva = (peticion.PrecioManual > 0 && peticion.PrecioManual != null) ? ((decimal)peticion.PrecioManual * peticion.Cantidad) : ((decimal)peticion.Precio * peticion.Cantidad);
-                            decimal total8 = peticion.PorcentajeDescuento > 0 ? (SubtotalSinIva - (((decimal)(peticion.PrecioManual > 0 && peticion.PrecioManual != null ? peticion.PrecioManual : (decimal?)peticion.Precio) * peticion.Cantidad) * ((decimal)peticion.PorcentajeDescuento / 100))) * ImpuestoIVA8 : SubtotalSinIva * ImpuestoIVA8;
+                            SubtotalSinIva = (peticion.PrecioManual > 0 && peticion.PrecioManual != null) ? ((decimal)peticion.PrecioManual * peticion.Cantidad) : (peticion.Precio * peticion.Cantidad);
+                            decimal total8 = peticion.PorcentajeDescuento > 0 ? (SubtotalSinIva - (((decimal)(peticion.PrecioManual > 0 && peticion.PrecioManual != null ? peticion.PrecioManual : peticion.Precio) * peticion.Cantidad) * ((decimal)peticion.PorcentajeDescuento / 100))) * ImpuestoIVA8 : SubtotalSinIva * ImpuestoIVA8;
                             SubtotalItemIva8 = total8;
                             SubtotalItem = SubtotalSinIva;
                             TipoImpuesto = "8%";
@@ -103,8 +103,8 @@ namespace Jalvotec.Logic
                         case 1://IVA 12%
                         case 6://IVA 15%
                             #region IVA 12%
-                            SubtotalSinIva = (peticion.PrecioManual > 0 && peticion.PrecioManual != null) ? ((decimal)peticion.PrecioManual * peticion.Cantidad) : ((decimal)peticion.Precio * peticion.Cantidad);
-                            decimal total12 = peticion.PorcentajeDescuento > 0 ? (SubtotalSinIva - (((decimal)(peticion.PrecioManual > 0 && peticion.PrecioManual != null ? peticion.PrecioManual : (decimal?)peticion.Precio) * peticion.Cantidad) * ((decimal)peticion.PorcentajeDescuento / 100))) * porcentajeIVA : SubtotalSinIva * porcentajeIVA;
+                            SubtotalSinIva = (peticion.PrecioManual > 0 && peticion.PrecioManual != null) ? ((decimal)peticion.PrecioManual * peticion.Cantidad) : (peticion.Precio * peticion.Cantidad);
+                            decimal total12 = peticion.PorcentajeDescuento > 0 ? (SubtotalSinIva - (((decimal)(peticion.PrecioManual > 0 && peticion.PrecioManual != null ? peticion.PrecioManual : peticion.Precio) * peticion.Cantidad) * ((decimal)peticion.PorcentajeDescuento / 100))) * porcentajeIVA : SubtotalSinIva * porcentajeIVA;
                             SubtotalItemIva12 = total12;
                             SubtotalItem = SubtotalSinIva;
                             TipoImpuesto = peticion.IdImpuesto == 1 ? "12%" : "15%";
@@ -112,13 +112,13 @@ namespace Jalvotec.Logic
                             break;
                         case 2://IVA 0%
                             #region IVA 0%
-                            SubtotalItem = (peticion.PrecioManual > 0 && peticion.PrecioManual != null) ? ((decimal)peticion.PrecioManual * peticion.Cantidad) : ((decimal)peticion.Precio * peticion.Cantidad);
+                            SubtotalItem = (peticion.PrecioManual > 0 && peticion.PrecioManual != null) ? ((decimal)peticion.PrecioManual * peticion.Cantidad) : (peticion.Precio * peticion.Cantidad);
                             TipoImpuesto = "0%";
                             #endregion
                             break;
                         case 3://No posee IVA
                             #region Sin impuesto
-                            SubtotalNoObjetoIva += (peticion.PrecioManual > 0 && peticion.PrecioManual != null) ? ((decimal)peticion.PrecioManual * peticion.Cantidad) : ((decimal)peticion.Precio * peticion.Cantidad);
+                            SubtotalNoObjetoIva += (peticion.PrecioManual > 0 && peticion.PrecioManual != null) ? ((decimal)peticion.PrecioManual * peticion.Cantidad) : (peticion.Precio * peticion.Cantidad);
                             SubtotalItem = SubtotalNoObjetoIva;
                             TipoImpuesto = "NO";
                             #endregion

@@ -118,7 +118,7 @@ namespace Jalvotec.Logic
                 System.Data.Entity.DbFunctions.TruncateTime(DocumentoCabecera.FechaEmision) <=
                 System.Data.Entity.DbFunctions.TruncateTime(x.FechaFin));
 
-            var IVA = impuesto != null ? impuesto.Impuesto.Tarifa : (decimal?)null;
+            var IVA = impuesto != null ? impuesto.Impuesto.Tarifa : null;
 
 
             reporte.Par_PorcentajeIVA = IVA == null ? "12" : IVA.Value.ToString("N0");

@@ -117,7 +117,7 @@ namespace Jalvotec.Logic
 
             var ipvMov = _context.ImpuestoByDates.FirstOrDefault(x => x.Activo && DbFunctions.TruncateTime(x.FechaInicio) <= DbFunctions.TruncateTime(DocumentoCabecera.FechaEmision) && DbFunctions.TruncateTime(DocumentoCabecera.FechaEmision) <= DbFunctions.TruncateTime(x.FechaFin))?.Impuesto.Tarifa;
 
-            reporte.Par_PorcentajeIVA = ipvMov == null ? (string)null : ipvMov.Value.ToString("N0");
+            reporte.Par_PorcentajeIVA = ipvMov == null ? null : ipvMov.Value.ToString("N0");
 
             reporte.Par_EmpresaRuc = Empresa.Ruc.ToString();
             reporte.Par_Secuencial = DocumentoCabecera.Secuencial.ToString();
