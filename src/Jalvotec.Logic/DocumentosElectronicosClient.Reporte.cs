@@ -1,4 +1,5 @@
 using AgricolaData.Entities;
+using AgricolaData.Enum;
 using Jalvotec.Models;
 using System;
 using System.Data.Entity;
@@ -288,7 +289,7 @@ namespace Jalvotec.Logic
 
             if (CamposInformacionAdicional != null)
             {
-                CabeceraCamposInformacionAdicional = _context.CabeceraCamposInformacionAdicionals.FirstOrDefault(c => c.Activo && c.IdTipoDocumento == 2
+                CabeceraCamposInformacionAdicional = _context.CabeceraCamposInformacionAdicionals.FirstOrDefault(c => c.Activo && c.IdTipoDocumento == (long)ETipoDocumento.Factura
                 && c.IdCabecera == DocumentoCabecera.IdDocumentoCabecera);
 
                 if (CabeceraCamposInformacionAdicional != null)

@@ -1,4 +1,5 @@
 using AgricolaData.Entities;
+using AgricolaData.Enum;
 using Jalvotec.Models;
 using System;
 using System.Collections.Generic;
@@ -278,7 +279,7 @@ namespace Jalvotec.Logic
 
             if (Campo != null)
             {
-                campografica = _context.CabeceraCamposInformacionAdicionals.FirstOrDefault(c => c.Activo == true && c.IdTipoDocumento == 2 && c.IdCabecera == DocumentoCabecera.IdDocumentoFacturaReembolsoCabecera);
+                campografica = _context.CabeceraCamposInformacionAdicionals.FirstOrDefault(c => c.Activo == true && c.IdTipoDocumento == (long)ETipoDocumento.Factura && c.IdCabecera == DocumentoCabecera.IdDocumentoFacturaReembolsoCabecera);
 
                 if (campografica != null)
                 {
