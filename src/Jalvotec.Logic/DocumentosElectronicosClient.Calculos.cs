@@ -383,7 +383,7 @@ namespace Jalvotec.Logic
                 }
 
                 byte[] fileBytes = System.IO.File.ReadAllBytes(filePath + fileName);
-                var test1 = System.Web.MimeMapping.GetMimeMapping(filePath);
+                var tipoMime = System.Web.MimeMapping.GetMimeMapping(filePath);
 
                 var cd = new System.Net.Mime.ContentDisposition
                 {

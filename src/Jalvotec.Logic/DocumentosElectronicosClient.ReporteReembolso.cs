@@ -13,7 +13,7 @@ namespace Jalvotec.Logic
         public void GetDatosReporteDocumentosReembolsoElectronicos(out ReporteFacturadorDocumentoElectronico reporte, long IdDocumentoCabecera, long IdUser)
         {
             reporte = new ReporteFacturadorDocumentoElectronico();
-            var campografica = new CabeceraCamposInformacionAdicional();
+            var cabeceraCampos = new CabeceraCamposInformacionAdicional();
             Regimen Regimen = new Regimen();
             Empresa Empresa = new Empresa();
             CamposInformacionAdicional Campo = new CamposInformacionAdicional();
@@ -116,9 +116,9 @@ namespace Jalvotec.Logic
             }
 
 
-            var ipvMov = _context.ImpuestoByDates.FirstOrDefault(x => x.Activo && DbFunctions.TruncateTime(x.FechaInicio) <= DbFunctions.TruncateTime(DocumentoCabecera.FechaEmision) && DbFunctions.TruncateTime(DocumentoCabecera.FechaEmision) <= DbFunctions.TruncateTime(x.FechaFin))?.Impuesto.Tarifa;
+            var tarifaIva = _context.ImpuestoByDates.FirstOrDefault(x => x.Activo && DbFunctions.TruncateTime(x.FechaInicio) <= DbFunctions.TruncateTime(DocumentoCabecera.FechaEmision) && DbFunctions.TruncateTime(DocumentoCabecera.FechaEmision) <= DbFunctions.TruncateTime(x.FechaFin))?.Impuesto.Tarifa;
 
-            reporte.Par_PorcentajeIVA = ipvMov == null ? null : ipvMov.Value.ToString("N0");
+            reporte.Par_PorcentajeIVA = tarifaIva == null ? null : tarifaIva.Value.ToString("N0");
 
             reporte.Par_EmpresaRuc = Empresa.Ruc.ToString();
             reporte.Par_Secuencial = DocumentoCabecera.Secuencial.ToString();
@@ -279,34 +279,34 @@ namespace Jalvotec.Logic
 
             if (Campo != null)
             {
-                campografica = _context.CabeceraCamposInformacionAdicionals.FirstOrDefault(c => c.Activo == true && c.IdTipoDocumento == (long)ETipoDocumento.Factura && c.IdCabecera == DocumentoCabecera.IdDocumentoFacturaReembolsoCabecera);
+                cabeceraCampos = _context.CabeceraCamposInformacionAdicionals.FirstOrDefault(c => c.Activo == true && c.IdTipoDocumento == (long)ETipoDocumento.Factura && c.IdCabecera == DocumentoCabecera.IdDocumentoFacturaReembolsoCabecera);
 
-                if (campografica != null)
+                if (cabeceraCampos != null)
                 {
                     if (Campo.NombreInformacionAdicional_1 != null && Campo.NombreInformacionAdicional_1 != "")
                     {
                         reporte.Par_NombreInfo1 = Campo.NombreInformacionAdicional_1;
-                        reporte.Par_ContenidoInfo1 = campografica.ContenidoInformacionAdicional_1;
+                        reporte.Par_ContenidoInfo1 = cabeceraCampos.ContenidoInformacionAdicional_1;
                     }
                     if (Campo.NombreInformacionAdicional_2 != null && Campo.NombreInformacionAdicional_2 != "")
                     {
                         reporte.Par_NombreInfo2 = Campo.NombreInformacionAdicional_2;
-                        reporte.Par_ContenidoInfo2 = campografica.ContenidoInformacionAdicional_2;
+                        reporte.Par_ContenidoInfo2 = cabeceraCampos.ContenidoInformacionAdicional_2;
                     }
                     if (Campo.NombreInformacionAdicional_3 != null && Campo.NombreInformacionAdicional_3 != "")
                     {
                         reporte.Par_NombreInfo3 = Campo.NombreInformacionAdicional_3;
-                        reporte.Par_ContenidoInfo3 = campografica.ContenidoInformacionAdicional_3;
+                        reporte.Par_ContenidoInfo3 = cabeceraCampos.ContenidoInformacionAdicional_3;
                     }
                     if (Campo.NombreInformacionAdicional_4 != null && Campo.NombreInformacionAdicional_4 != "")
                     {
                         reporte.Par_NombreInfo4 = Campo.NombreInformacionAdicional_4;
-                        reporte.Par_ContenidoInfo4 = campografica.ContenidoInformacionAdicional_4;
+                        reporte.Par_ContenidoInfo4 = cabeceraCampos.ContenidoInformacionAdicional_4;
                     }
                     if (Campo.NombreInformacionAdicional_5 != null && Campo.NombreInformacionAdicional_5 != "")
                     {
                         reporte.Par_NombreInfo5 = Campo.NombreInformacionAdicional_5;
-                        reporte.Par_ContenidoInfo5 = campografica.ContenidoInformacionAdicional_5;
+                        reporte.Par_ContenidoInfo5 = cabeceraCampos.ContenidoInformacionAdicional_5;
                     }
                 }
             }
