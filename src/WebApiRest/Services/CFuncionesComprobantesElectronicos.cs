@@ -196,14 +196,14 @@ namespace WebApiRest.Services
         }
 
         // Comprobante autorizado: el comprobante firmado dentro del elemento "autorizacion", como lo entrega el SRI.
-        public void xmlAutorizado(string patchCData, string patchOUT, string estadoAutorizado, string numeroAutorizado, string fechaAutorizado)
+        public void xmlAutorizado(string pathCData, string pathOut, string estadoAutorizado, string numeroAutorizado, string fechaAutorizado)
         {
             var autorizacion = new XElement("autorizacion",
                 new XElement("estado", estadoAutorizado),
                 new XElement("numeroAutorizacion", numeroAutorizado),
                 new XElement("fechaAutorizacion", fechaAutorizado),
-                new XElement("comprobante", new XCData(File.ReadAllText(patchCData))));
-            string ruta = RutaArchivo(patchOUT);
+                new XElement("comprobante", new XCData(File.ReadAllText(pathCData))));
+            string ruta = RutaArchivo(pathOut);
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ruta)));
             new XDocument(new XDeclaration("1.0", "UTF-8", null), autorizacion).Save(ruta);
         }
