@@ -42,7 +42,7 @@ namespace WebApiRest.Services.PassStoreKS
             };
             firma.Signature.Id = idFirma;
             firma.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigC14NTransformUrl;
-            firma.SignedInfo.SignatureMethod = "http://www.w3.org/2000/09/xmldsig#rsa-sha1";
+            firma.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA1Url;
 
             var refPropiedades = new Reference("#" + idPropiedades) { DigestMethod = SignedXml.XmlDsigSHA1Url, Type = "http://uri.etsi.org/01903#SignedProperties" };
             var refCertificado = new Reference("#" + idCertificado) { DigestMethod = SignedXml.XmlDsigSHA1Url };
