@@ -60,7 +60,7 @@ namespace SriWebServices
             catch (Exception ex)
             {
                 respuesta = "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><soap:Fault><faultcode>soap:Client</faultcode><faultstring>"
-                    + SecurityElement(ex.Message) + "</faultstring></soap:Fault></soap:Body></soap:Envelope>";
+                    + Escapar(ex.Message) + "</faultstring></soap:Fault></soap:Body></soap:Envelope>";
                 contexto.Response.StatusCode = 500;
             }
             byte[] bytes = Encoding.UTF8.GetBytes(respuesta);
@@ -161,7 +161,7 @@ namespace SriWebServices
         private static string Devuelta(string clave, string identificador, string mensaje, string informacion)
         {
             return "<RespuestaRecepcionComprobante><estado>DEVUELTA</estado><comprobantes><comprobante><claveAcceso>" + clave + "</claveAcceso><mensajes><mensaje>"
-                + "<identificador>" + identificador + "</identificador><mensaje>" + mensaje + "</mensaje><informacionAdicional>" + SecurityElement(informacion)
+                + "<identificador>" + identificador + "</identificador><mensaje>" + mensaje + "</mensaje><informacionAdicional>" + Escapar(informacion)
                 + "</informacionAdicional><tipo>ERROR</tipo></mensaje></mensajes></comprobante></comprobantes></RespuestaRecepcionComprobante>";
         }
 
@@ -171,7 +171,7 @@ namespace SriWebServices
                 + "</" + operacion + "></soap:Body></soap:Envelope>";
         }
 
-        private static string SecurityElement(string texto)
+        private static string Escapar(string texto)
         {
             return System.Security.SecurityElement.Escape(texto);
         }
