@@ -85,10 +85,10 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                 var Persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdPersona == docCabecera.IdPersona);
                 var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo
                 && c.IdEmpresa == docCabecera.IdEmpresa);
-                var Estableclmiento = _context.Establecimientos.FirstOrDefault(c => c.Activo && c.IdEstablecimiento == docCabecera.IdEstablecimiento);
+                var Establecimiento = _context.Establecimientos.FirstOrDefault(c => c.Activo && c.IdEstablecimiento == docCabecera.IdEstablecimiento);
                 var PuntoVenta = _context.PuntoVentas.FirstOrDefault(c => c.Activo && c.IdPuntoVenta == docCabecera.IdPuntoVenta);
                 var unidadMedida = _context.UnidadMedidas.FirstOrDefault(c => c.Activo && c.Nombre == "Unidad");
-                var tipoDocumento = _context.SecuenciaDocumentos.FirstOrDefault(c => c.Activo && c.IdEmpresa == Empresa.IdEmpresa && c.IdTipoDocumento == IdTipoDocumento && c.IdEstablecimiento == Estableclmiento.IdEstablecimiento && c.IdPuntoVenta == PuntoVenta.IdPuntoVenta);
+                var tipoDocumento = _context.SecuenciaDocumentos.FirstOrDefault(c => c.Activo && c.IdEmpresa == Empresa.IdEmpresa && c.IdTipoDocumento == IdTipoDocumento && c.IdEstablecimiento == Establecimiento.IdEstablecimiento && c.IdPuntoVenta == PuntoVenta.IdPuntoVenta);
 
                 int siguienteSecuencia = _context.DocumentoCabecera.Where(x => x.Activo).Count() + 1;
                 int.TryParse(docCabecera.Secuencial, out siguienteSecuencia);
@@ -108,7 +108,7 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                 respuesta.IdPersona = Persona.IdPersona;
                 respuesta.DireccionMatriz = Empresa.Direccion;
                 respuesta.DireccionSucursal = Empresa.Direccion;
-                respuesta.CodigoEstablecimiento = Estableclmiento.Codigo;
+                respuesta.CodigoEstablecimiento = Establecimiento.Codigo;
                 respuesta.CodigoPuntoVenta = PuntoVenta.Codigo;
                 respuesta.Info1Direccion = docCabecera.Info1Direccion;
                 respuesta.Info2Email = docCabecera.Info2Email;
@@ -193,13 +193,13 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                 var Persona = _context.Personas.FirstOrDefault(c => c.Activo && c.IdPersona == docCabecera.IdPersona);
                 var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo
                 && c.IdEmpresa == docCabecera.IdEmpresa);
-                var Estableclmiento = _context.Establecimientos.FirstOrDefault(c => c.Activo && c.IdEstablecimiento == docCabecera.IdEstablecimiento);
+                var Establecimiento = _context.Establecimientos.FirstOrDefault(c => c.Activo && c.IdEstablecimiento == docCabecera.IdEstablecimiento);
                 var PuntoVenta = _context.PuntoVentas.FirstOrDefault(c => c.Activo && c.IdPuntoVenta == docCabecera.IdPuntoVenta);
                 var unidadMedida = _context.UnidadMedidas.FirstOrDefault(c => c.Activo && c.Nombre == "Unidad");
                 var tipoDocumento = _context.TipoDocumentos.FirstOrDefault(c => c.Activo && c.Nombre == NombreTipoDocumento);
                 var tipoDocumentoLiquidacion = _context.TipoDocumentos.FirstOrDefault(c => c.Activo && c.Nombre == "Liquidación de compra de bienes o servicios");
                 var secuenciaDocumento = _context.SecuenciaDocumentos.FirstOrDefault(c => c.Activo && c.IdEmpresa == Empresa.IdEmpresa
-                && c.IdTipoDocumento == tipoDocumento.IdTipoDocumento && c.IdEstablecimiento == Estableclmiento.IdEstablecimiento && c.IdPuntoVenta == PuntoVenta.IdPuntoVenta);
+                && c.IdTipoDocumento == tipoDocumento.IdTipoDocumento && c.IdEstablecimiento == Establecimiento.IdEstablecimiento && c.IdPuntoVenta == PuntoVenta.IdPuntoVenta);
 
                 NotaCreditoModel respuesta = new NotaCreditoModel();
                 respuesta.SecuencialDocumentoCabeceraRelacionado = docCabecera.Secuencial;
@@ -216,7 +216,7 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                 respuesta.FechaEmision = docCabecera.FechaEmision;
                 respuesta.DireccionMatriz = Empresa.Direccion;
                 respuesta.DireccionSucursal = Empresa.Direccion;
-                respuesta.CodigoEstablecimiento = Estableclmiento.Codigo;
+                respuesta.CodigoEstablecimiento = Establecimiento.Codigo;
                 respuesta.CodigoPuntoVenta = PuntoVenta.Codigo;
                 respuesta.Info1Direccion = docCabecera.Info1Direccion;
                 respuesta.Info2Email = docCabecera.Info2Email;
@@ -333,8 +333,8 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                 {
                     peticion.IdImpuesto = peticion.IdProducto > 0 ? _context.Productos.FirstOrDefault(x => x.IdProducto == peticion.IdProducto).IdImpuesto : 0;
                 }
-                decimal Iva0 = 0.08M; //8%
-                decimal NoOBjetoIva = 0.05M; //5%
+                decimal Iva8 = 0.08M; //8%
+                decimal Iva5 = 0.05M; //5%
                 decimal SubtotalItem = 0;
                 decimal importeIvaCalculado = 0;
                 decimal importeIva8Calculado = 0;
@@ -371,11 +371,11 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                             if (peticion.PorcentajeDescuento > 0)
                             {
                                 decimal valorDescuento2 = (peticion.PrecioManual > 0 && peticion.PrecioManual != null ? (decimal)peticion.PrecioManual : peticion.Precio) * peticion.Cantidad * (decimal)(peticion.PorcentajeDescuento / PorcientoHelper.Porciento100);
-                                importeIva5Calculado = (SubtotalItem - valorDescuento2) * NoOBjetoIva;
+                                importeIva5Calculado = (SubtotalItem - valorDescuento2) * Iva5;
                             }
                             else
                             {
-                                importeIva5Calculado = SubtotalItem * NoOBjetoIva;
+                                importeIva5Calculado = SubtotalItem * Iva5;
                             }
 
                             subtotalSinIva = SubtotalItem;
@@ -403,11 +403,11 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                             if (peticion.PorcentajeDescuento > 0)
                             {
                                 decimal valorDescuento2 = (peticion.PrecioManual > 0 && peticion.PrecioManual != null ? (decimal)peticion.PrecioManual : peticion.Precio) * peticion.Cantidad * (decimal)(peticion.PorcentajeDescuento / PorcientoHelper.Porciento100);
-                                importeIva8Calculado = (SubtotalItem - valorDescuento2) * Iva0;
+                                importeIva8Calculado = (SubtotalItem - valorDescuento2) * Iva8;
                             }
                             else
                             {
-                                importeIva8Calculado = SubtotalItem * Iva0;
+                                importeIva8Calculado = SubtotalItem * Iva8;
                             }
 
                             subtotalSinIva = SubtotalItem;
@@ -1103,7 +1103,7 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                 var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo
                 && c.IdEmpresa == docCabecera.IdEmpresa);
                 var tipoDocumento = _context.TipoDocumentos.FirstOrDefault(c => c.Activo && c.IdTipoDocumento == docCabecera.IdTipoDocumento);
-                var Estableclmiento = _context.Establecimientos.FirstOrDefault(c => c.Activo && c.IdEstablecimiento == docCabecera.IdEstablecimiento);
+                var Establecimiento = _context.Establecimientos.FirstOrDefault(c => c.Activo && c.IdEstablecimiento == docCabecera.IdEstablecimiento);
                 var PuntoVenta = _context.PuntoVentas.FirstOrDefault(c => c.Activo && c.IdPuntoVenta == docCabecera.IdPuntoVenta);
                 var unidadMedida = _context.UnidadMedidas.FirstOrDefault(c => c.Activo && c.Nombre == "Unidad");
 
