@@ -122,7 +122,7 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                 respuesta.ComprobantevTotal = docCabecera.ComprobantevTotal;
                 respuesta.TotalDescuento = docCabecera.ComprobantevDescuentoTotal;                
                 respuesta.Secuencial = docCabecera.Secuencial;
-                respuesta.NumDocumento = (int)siguienteSecuencia;
+                respuesta.NumDocumento = siguienteSecuencia;
                 respuesta.DiasCredito = docCabecera.DiasCredito;
                 respuesta.NombrePersona = Persona.Ruc + " " + Persona.RazonSocial;
                 respuesta.NumeroDecimales = Empresa.NumDecimales.GetValueOrDefault(2);
@@ -161,7 +161,7 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                     itemF.Subtotal = item.SubTotal;
                     itemF.Total = item.Total;
                     itemF.NombreProducto = producto?.Nombre ?? item.DetalleDocumento;
-                    itemF.TienePrecioManual = (bool)producto.PrecioManual.GetValueOrDefault();
+                    itemF.TienePrecioManual = producto.PrecioManual.GetValueOrDefault();
 
 
                     respuesta.Items.Add(itemF);
@@ -263,7 +263,7 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                     itemF.Subtotal = item.SubTotal;
                     itemF.Total = item.Total;
                     itemF.NombreProducto = producto?.Nombre ?? item.DetalleDocumento;
-                    itemF.TienePrecioManual = (bool)producto.PrecioManual.GetValueOrDefault();
+                    itemF.TienePrecioManual = producto.PrecioManual.GetValueOrDefault();
 
 
                     respuesta.Items.Add(itemF);
@@ -1041,7 +1041,7 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                 foreach (var item in _context.NotaCreditoDetalles.Where(c => c.IdNotaCreditoCabecera == registro.IdNotaCreditoCabecera).ToList())
                 {
                     Producto producto = _context.Productos.FirstOrDefault(c => c.IdProducto == item.IdProducto);
-                    decimal totalDescuento = (decimal)item.ValorDescuento.GetValueOrDefault();
+                    decimal totalDescuento = item.ValorDescuento.GetValueOrDefault();
 
                     if (producto.Impuesto.IdImpuesto == impuestosId.IdImpuestoIva12 || producto.Impuesto.IdImpuesto == impuestosId.IdImpuestoIva15)
                     {
@@ -1336,7 +1336,7 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                         if (item.Descuento > 0)
                         {
                             decimal valorDescuento = 0;
-                            valorDescuento = item.Cantidad * item.Precio * (decimal)item.Descuento / PorcientoHelper.Porciento100;
+                            valorDescuento = item.Cantidad * item.Precio * item.Descuento / PorcientoHelper.Porciento100;
                             registroDetalle.ValorDescuento = valorDescuento;
                             registroDetalle.Descuento = item.Descuento;
                             registroDetalle.SubTotal = registroDetalle.SubTotal - valorDescuento;
@@ -1362,7 +1362,7 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                         if (item.Descuento > 0)
                         {
                             decimal valorDescuento = 0;
-                            valorDescuento = item.Cantidad * item.Precio * (decimal)item.Descuento / PorcientoHelper.Porciento100;
+                            valorDescuento = item.Cantidad * item.Precio * item.Descuento / PorcientoHelper.Porciento100;
                             registroDetalle.ValorDescuento = valorDescuento;
                             registroDetalle.Descuento = item.Descuento;
                             registroDetalle.SubTotal = registroDetalle.SubTotal - valorDescuento;
@@ -1383,7 +1383,7 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                 foreach (var item in _context.NotaCreditoDetalles.Where(c => c.IdNotaCreditoCabecera == registro.IdNotaCreditoCabecera && c.Activo).ToList())
                 {
                     Producto producto = _context.Productos.FirstOrDefault(c => c.IdProducto == item.IdProducto);
-                    decimal totalDescuento = (decimal)item.ValorDescuento.GetValueOrDefault();
+                    decimal totalDescuento = item.ValorDescuento.GetValueOrDefault();
 
                     if (producto.IdImpuesto == impuestosId.IdImpuestoIva12 || producto.IdImpuesto == impuestosId.IdImpuestoIva15)
                     {
