@@ -435,7 +435,7 @@ namespace Jalvotec.Logic.DocumentosNotaCredito
                             }
                             if (peticion.PorcentajeDescuento > 0)
                             {
-                                decimal valorDescuento2 = (peticion.PrecioManual > 0 && peticion.PrecioManual != null ? (decimal)peticion.PrecioManual : peticion.Precio) * peticion.Cantidad * (decimal)(peticion.PorcentajeDescuento / 100);
+                                decimal valorDescuento2 = (peticion.PrecioManual > 0 && peticion.PrecioManual != null ? (decimal)peticion.PrecioManual : peticion.Precio) * peticion.Cantidad * (decimal)(peticion.PorcentajeDescuento / PorcientoHelper.Porciento100);
                                 importeIvaCalculado = (SubtotalItem - valorDescuento2) * Iva12;
                             }
                             else
