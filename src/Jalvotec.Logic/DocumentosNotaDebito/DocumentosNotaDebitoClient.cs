@@ -256,9 +256,8 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
                 if (modelo == null)
                     return null;
 
-                long IdUsuario = idUsuario;
                 var usuarioEmpresa = _context.UsuariosxEmpresas
-                                              .FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);     //obtiene un usuario registrado
+                                              .FirstOrDefault(c => c.Activo && c.IdUsuario == idUsuario);     //obtiene un usuario registrado
 
                 if (usuarioEmpresa == null)
                     return null;
@@ -590,8 +589,7 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
         public ListarNotasDebitoModel ListarNotasDebitoApi(FiltrosDocumentosElectronicosModel filtros, long idUsuario)
         {
             var ResultadoFinal = new ListarNotasDebitoModel();
-            long IdUsuario = idUsuario;
-            var empresaxusuario = _context.UsuariosxEmpresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
+            var empresaxusuario = _context.UsuariosxEmpresas.Where(c => c.Activo && c.IdUsuario == idUsuario).FirstOrDefault();
             var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdEmpresa == empresaxusuario.IdEmpresa);
 
             var Resultado = _context.NotaDebitoCabeceras.Where(x => x.Activo && x.IdEmpresa == Empresa.IdEmpresa);
@@ -839,7 +837,6 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
 
                         subtotalItemIva = valorIVA;
                         subtotalItem = subtotalSinIva;
-                        var total = subtotalSinIva + valorIVA;
                         tipoImpuesto = "12%";
                     }
                     else if (idImpuesto == impuesto0.IdImpuesto)
