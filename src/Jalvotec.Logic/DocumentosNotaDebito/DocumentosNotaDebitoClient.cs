@@ -199,7 +199,7 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
                 else if (Impuesto.Tarifa == 12)
                 {
                     subtotal12total = modelo.DocumentoModificaValorModificacion ?? 0;
-                    ivatotal = (subtotal12total * 12 / (decimal)100);
+                    ivatotal = (subtotal12total * 12 / 100);
 
                 }
 
@@ -410,7 +410,7 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
                 else if (Impuesto.Tarifa == 12)
                 {
                     subtotal12total = modelo.DocumentoModificaValorModificacion ?? 0;
-                    ivatotal = (subtotal12total * 12 / (decimal)100);
+                    ivatotal = (subtotal12total * 12 / 100);
 
                 }
 
@@ -862,7 +862,7 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
 
                 if (porcentajeDescuento != null)
                 {
-                    var result = resultado.SubtotalItem * (porcentajeDescuento / (decimal)DivisionNumero).Value;
+                    var result = resultado.SubtotalItem * (porcentajeDescuento / DivisionNumero).Value;
                     resultado.SubtotalItem = resultado.SubtotalItem - result;
                     if (subtotalSinIva > 0)
                     {
@@ -1157,7 +1157,7 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
                 else if (Impuesto.Tarifa == 12)
                 {
                     subtotal12total = modelo.DocumentoModificaValorModificacion ?? 0;
-                    ivatotal = (subtotal12total * 12 / (decimal)100);
+                    ivatotal = (subtotal12total * 12 / 100);
 
                 }
 
