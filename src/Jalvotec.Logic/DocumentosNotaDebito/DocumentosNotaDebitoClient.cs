@@ -826,7 +826,7 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
 
                         if (peticion.PorcentajeDescuento > 0)
                         {
-                            var valorDescuento = (productoDB.PrecioManual == true && peticion.PrecioManual != null ? peticion.PrecioManual : productoDB.Precio).Value * peticion.Cantidad * (peticion.PorcentajeDescuento.Value / 100);
+                            var valorDescuento = (productoDB.PrecioManual == true && peticion.PrecioManual != null ? peticion.PrecioManual : productoDB.Precio).Value * peticion.Cantidad * (peticion.PorcentajeDescuento.Value / DivisionNumero);
                             valorIVA = ((subtotalSinIva - valorDescuento) * porcentaje);
 
                         }
