@@ -1295,23 +1295,23 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
 
                 var ruc = _context.Empresas.Where(x => x.IdUsuario == idUsuario && x.Activo).Select(x => x.Ruc).FirstOrDefault();
                 string fileName = "";
-                string name2 = "";
+                string carpetaRuta = "";
 
 
 
                 if (extension == "pdf")
                 {
                     fileName = fact.ClaveAccesoXML + ".pdf";
-                    name2 = @"C:\\PruebasFacturacion\\" + ruc + @"\ND\pdf\";
+                    carpetaRuta = @"C:\\PruebasFacturacion\\" + ruc + @"\ND\pdf\";
                 }
                 else
                 {
                     fileName = fact.ClaveAccesoXML + ".xml";
-                    name2 = @"C:\PruebasFacturacion\documentosautorizados\";
+                    carpetaRuta = @"C:\PruebasFacturacion\documentosautorizados\";
                 }
 
-                var archivo = File.ReadAllBytes(name2 + fileName);
-                string name = MimeMapping.GetMimeMapping(name2);
+                var archivo = File.ReadAllBytes(carpetaRuta + fileName);
+                string name = MimeMapping.GetMimeMapping(carpetaRuta);
 
                 var cd = new System.Net.Mime.ContentDisposition
                 {
