@@ -197,8 +197,7 @@ namespace Jalvotec.Logic.DocumentosRetenciones
             using var registrationTransaction = _context.Database.BeginTransaction();
             try
             {
-                var IdUsuario = idUsuario;
-                var usuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+                var usuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == idUsuario);
                 if (modelo == null)
                 {
                     return null;
@@ -618,21 +617,19 @@ namespace Jalvotec.Logic.DocumentosRetenciones
                         {
                             if (nuevoValorPorcentaje <= valorPorcentajeBD)
                             {
-                                decimal nuevoValorPorcentajeCalculo = valorPorcentajeBD;
                                 if (ingresoBaseImponible)
                                 {
                                     nuevoBaseImponible = nuevoValorPorcentaje * nuevoBaseImponible;
                                 }
                                 return new PeticionPorcentajeCodigoModel()
                                 {
-                                    Porcentaje = nuevoValorPorcentajeCalculo,
+                                    Porcentaje = valorPorcentajeBD,
                                         CalculoSiHayBase = nuevoBaseImponible.ToString("F")
                                 };
                             }
                             else
                             {
-                                var robot = valorPorcentajeBD;
-                                return new PeticionPorcentajeCodigoModel() { Exitoso = false, Mensaje = "Porcentaje debe ser menor a " + robot.ToString() + "%"};
+                                return new PeticionPorcentajeCodigoModel() { Exitoso = false, Mensaje = "Porcentaje debe ser menor a " + valorPorcentajeBD.ToString() + "%"};
                             }
                         }
                         else
@@ -802,9 +799,8 @@ namespace Jalvotec.Logic.DocumentosRetenciones
 
         public ListarDocumentosRetenciones ListarDocumentosElectronicosRetencionApi(FiltrosDocumentosElectronicosModel filtros, long idUsuario)
         {
-            var IdUsuario = idUsuario;
             ListarDocumentosRetenciones retorno = new ListarDocumentosRetenciones();
-            var empresaxusuario = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+            var empresaxusuario = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == idUsuario);
             var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdEmpresa == empresaxusuario.IdEmpresa);
             var data = _context.DocumentoCabeceraRetenciones.Where(x => x.Activo && x.IdEmpresa == Empresa.IdEmpresa);
 
