@@ -969,10 +969,10 @@ namespace Jalvotec.Logic.DocumentosRetenciones
                 documento.DocXmlGenerado = docCabecera.DocXmlGenerado;
 
                 if (docCabecera.IdTipoDocumentoObjetoRetencion != null)
-                    documento.IdTipoDocumentoObjetoRetencion = (long)docCabecera.IdTipoDocumentoObjetoRetencion;
+                    documento.IdTipoDocumentoObjetoRetencion = docCabecera.IdTipoDocumentoObjetoRetencion;
 
                 if (docCabecera.IdTipoDocumentoModificado != null)
-                    documento.IdTipoDocumentoModificado = (long)docCabecera.IdTipoDocumentoModificado;
+                    documento.IdTipoDocumentoModificado = docCabecera.IdTipoDocumentoModificado;
 
 
                 List<DocumentoDetalleRetencion> items = _context.DocumentoDetalleRetenciones.Where(x => x.IdDocumentoCabeceraRetencion == docCabecera.IdDocumentoCabeceraRetencion
@@ -994,14 +994,14 @@ namespace Jalvotec.Logic.DocumentosRetenciones
                     itemModelo.NombreTipoRetencion = item.CodigoRetencion.TipoRetencion.Tipo;
                     itemModelo.CodigoRetencion = item.CodigoRetencion.Codigo;
                     itemModelo.Codigos = catalogosClient.GetCodigosRetencion(item.CodigoRetencion.TipoRetencion.Tipo,"2024-03-01");
-                    valored += (decimal)item.TotalRetencion;
+                    valored += item.TotalRetencion;
 
                     documento.Items.Add(itemModelo);
                 }
                 if (docCabecera.TotalValorRetenido == null)
                     docCabecera.TotalValorRetenido = valored;
                 _context.SaveChanges();
-                documento.TotalValorRetenido = (decimal)docCabecera.TotalValorRetenido;
+                documento.TotalValorRetenido = docCabecera.TotalValorRetenido;
                 return documento;
             }
             catch (Exception ex)
