@@ -434,11 +434,11 @@ namespace Jalvotec.Logic.DocumentosRetenciones
                 var idsDetalle = modelo.Items.Where(x => x.IdDocumentoDetalleRetencion > 0).Select(c => c.IdDocumentoDetalleRetencion).ToList();
                 var itemsEliminar = _context.DocumentoDetalleRetenciones.Where(x => !idsDetalle.Contains(x.IdDocumentoDetalleRetencion) && x.IdDocumentoCabeceraRetencion == registro.IdDocumentoCabeceraRetencion).ToList();
 
-                foreach (var itemElminar in itemsEliminar)
+                foreach (var itemEliminar in itemsEliminar)
                 {
-                    itemElminar.Activo = false;
-                    itemElminar.FechaEliminacion = DateTime.Now;
-                    itemElminar.UsuarioEliminacion = this._currentUser.Identity.Name;
+                    itemEliminar.Activo = false;
+                    itemEliminar.FechaEliminacion = DateTime.Now;
+                    itemEliminar.UsuarioEliminacion = this._currentUser.Identity.Name;
                 }
                 _context.SaveChanges();
 
@@ -978,7 +978,7 @@ namespace Jalvotec.Logic.DocumentosRetenciones
                 List<DocumentoDetalleRetencion> items = _context.DocumentoDetalleRetenciones.Where(x => x.IdDocumentoCabeceraRetencion == docCabecera.IdDocumentoCabeceraRetencion
                                                                                                  && x.Activo == true).ToList();
 
-                decimal valored = 0;
+                decimal valorRetenido = 0;
 
                 foreach (DocumentoDetalleRetencion item in items)
                 {
@@ -994,12 +994,12 @@ namespace Jalvotec.Logic.DocumentosRetenciones
                     itemModelo.NombreTipoRetencion = item.CodigoRetencion.TipoRetencion.Tipo;
                     itemModelo.CodigoRetencion = item.CodigoRetencion.Codigo;
                     itemModelo.Codigos = catalogosClient.GetCodigosRetencion(item.CodigoRetencion.TipoRetencion.Tipo,"2024-03-01");
-                    valored += item.TotalRetencion;
+                    valorRetenido += item.TotalRetencion;
 
                     documento.Items.Add(itemModelo);
                 }
                 if (docCabecera.TotalValorRetenido == null)
-                    docCabecera.TotalValorRetenido = valored;
+                    docCabecera.TotalValorRetenido = valorRetenido;
                 _context.SaveChanges();
                 documento.TotalValorRetenido = docCabecera.TotalValorRetenido;
                 return documento;
