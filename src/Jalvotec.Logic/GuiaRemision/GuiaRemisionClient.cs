@@ -34,8 +34,8 @@ namespace Jalvotec.Logic.GuiaRemision
             try
             {
                 ModeloBaseRespuesta respuesta = new ModeloBaseRespuesta();
-                long IdusuarioLogiado = this._currentUser.Identity.GetUserId<long>();
-                respuesta.IdUsuario = IdusuarioLogiado;
+                long IdUsuarioLogueado = this._currentUser.Identity.GetUserId<long>();
+                respuesta.IdUsuario = IdUsuarioLogueado;
 
                 return respuesta;
             }
@@ -469,11 +469,11 @@ namespace Jalvotec.Logic.GuiaRemision
 
                 // eliminar detalle
                 var idsDetalle = modelo.Items.Where(x => x.IdDetalleGuiRemision > 0).Select(c => c.IdDetalleGuiRemision).ToList();
-                foreach (var detalleExixtente in _context.DocumentoGuiaRemisionDetalles.Where(x => !idsDetalle.Contains(x.IdDocumentoGuiaRemisionDetalle) && x.IdDocumentoGuiaRemisionCabecera == registro.IdDocumentoaGuiRemisionCabecera).ToList())
+                foreach (var detalleExistente in _context.DocumentoGuiaRemisionDetalles.Where(x => !idsDetalle.Contains(x.IdDocumentoGuiaRemisionDetalle) && x.IdDocumentoGuiaRemisionCabecera == registro.IdDocumentoaGuiRemisionCabecera).ToList())
                 {
-                    detalleExixtente.Activo = false;
-                    detalleExixtente.FechaEliminacion = DateTime.Now;
-                    detalleExixtente.UsuarioEliminacion = _currentUser.Identity.Name;
+                    detalleExistente.Activo = false;
+                    detalleExistente.FechaEliminacion = DateTime.Now;
+                    detalleExistente.UsuarioEliminacion = _currentUser.Identity.Name;
                 }
                 _context.SaveChanges();
 
@@ -621,14 +621,14 @@ namespace Jalvotec.Logic.GuiaRemision
             }
         }
 
-        public string ClaveAcceso(string fecha, string tipoComprobante, string rucEmpresa, string producionPrueba, string estab, string ptoEmi, string secuencial, string idcod)
+        public string ClaveAcceso(string fecha, string tipoComprobante, string rucEmpresa, string produccionPrueba, string estab, string ptoEmi, string secuencial, string idcod)
         {
             try
             {
                 int factor = 0;
                 int x = 7;
                 string csClaveAcceso;
-                csClaveAcceso = "" + fecha + tipoComprobante + rucEmpresa + producionPrueba +
+                csClaveAcceso = "" + fecha + tipoComprobante + rucEmpresa + produccionPrueba +
                         estab + ptoEmi + secuencial + idcod + "1";
                 foreach (char a in csClaveAcceso.ToCharArray())
                 {
@@ -667,9 +667,9 @@ namespace Jalvotec.Logic.GuiaRemision
         }
 
 
-        public IEnumerable<GuiaRemisionModel> ListarDocumentosElectronicos(long idusuario, DateTime? fechaDesde, DateTime? fechaHasta, string estado, string tipoSeleccion, string codigo, long? idTipoDocumento = null, long? idPersona = null)
+        public IEnumerable<GuiaRemisionModel> ListarDocumentosElectronicos(long idUsuario, DateTime? fechaDesde, DateTime? fechaHasta, string estado, string tipoSeleccion, string codigo, long? idTipoDocumento = null, long? idPersona = null)
         {
-            long IdUsuario = idusuario;
+            long IdUsuario = idUsuario;
             var empresaxusuario = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
 
             var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdEmpresa == empresaxusuario.IdEmpresa);
