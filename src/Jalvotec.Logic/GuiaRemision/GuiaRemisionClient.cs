@@ -669,8 +669,7 @@ namespace Jalvotec.Logic.GuiaRemision
 
         public IEnumerable<GuiaRemisionModel> ListarDocumentosElectronicos(long idUsuario, DateTime? fechaDesde, DateTime? fechaHasta, string estado, string tipoSeleccion, string codigo, long? idTipoDocumento = null, long? idPersona = null)
         {
-            long IdUsuario = idUsuario;
-            var empresaxusuario = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+            var empresaxusuario = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == idUsuario);
 
             var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdEmpresa == empresaxusuario.IdEmpresa);
 
@@ -817,8 +816,7 @@ namespace Jalvotec.Logic.GuiaRemision
         public ListarGuiasRemisionModel ListarDocumentosElectronicosApi(FiltrosDocumentosElectronicosModel filtros, long idUsuario)
         {
             ListarGuiasRemisionModel response = new ListarGuiasRemisionModel();
-            long IdUsuario = idUsuario;
-            var empresaxusuario = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+            var empresaxusuario = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == idUsuario);
 
             var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdEmpresa == empresaxusuario.IdEmpresa);
 
