@@ -199,7 +199,7 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
                 else if (Impuesto.Tarifa == 12)
                 {
                     subtotal12total = modelo.DocumentoModificaValorModificacion ?? 0;
-                    ivatotal = (subtotal12total * 12 / (decimal)100);
+                    ivatotal = (subtotal12total * 12 / 100);
 
                 }
 
@@ -256,9 +256,8 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
                 if (modelo == null)
                     return null;
 
-                long IdUsuario = idUsuario;
                 var usuarioEmpresa = _context.UsuariosxEmpresas
-                                              .FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);     //obtiene un usuario registrado
+                                              .FirstOrDefault(c => c.Activo && c.IdUsuario == idUsuario);     //obtiene un usuario registrado
 
                 if (usuarioEmpresa == null)
                     return null;
@@ -411,7 +410,7 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
                 else if (Impuesto.Tarifa == 12)
                 {
                     subtotal12total = modelo.DocumentoModificaValorModificacion ?? 0;
-                    ivatotal = (subtotal12total * 12 / (decimal)100);
+                    ivatotal = (subtotal12total * 12 / 100);
 
                 }
 
@@ -590,8 +589,7 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
         public ListarNotasDebitoModel ListarNotasDebitoApi(FiltrosDocumentosElectronicosModel filtros, long idUsuario)
         {
             var ResultadoFinal = new ListarNotasDebitoModel();
-            long IdUsuario = idUsuario;
-            var empresaxusuario = _context.UsuariosxEmpresas.Where(c => c.Activo && c.IdUsuario == IdUsuario).FirstOrDefault();
+            var empresaxusuario = _context.UsuariosxEmpresas.Where(c => c.Activo && c.IdUsuario == idUsuario).FirstOrDefault();
             var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdEmpresa == empresaxusuario.IdEmpresa);
 
             var Resultado = _context.NotaDebitoCabeceras.Where(x => x.Activo && x.IdEmpresa == Empresa.IdEmpresa);
@@ -828,7 +826,7 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
 
                         if (peticion.PorcentajeDescuento > 0)
                         {
-                            var valorDescuento = (productoDB.PrecioManual == true && peticion.PrecioManual != null ? peticion.PrecioManual : productoDB.Precio).Value * peticion.Cantidad * (peticion.PorcentajeDescuento.Value / 100);
+                            var valorDescuento = (productoDB.PrecioManual == true && peticion.PrecioManual != null ? peticion.PrecioManual : productoDB.Precio).Value * peticion.Cantidad * (peticion.PorcentajeDescuento.Value / DivisionNumero);
                             valorIVA = ((subtotalSinIva - valorDescuento) * porcentaje);
 
                         }
@@ -839,7 +837,6 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
 
                         subtotalItemIva = valorIVA;
                         subtotalItem = subtotalSinIva;
-                        var total = subtotalSinIva + valorIVA;
                         tipoImpuesto = "12%";
                     }
                     else if (idImpuesto == impuesto0.IdImpuesto)
@@ -865,7 +862,7 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
 
                 if (porcentajeDescuento != null)
                 {
-                    var result = resultado.SubtotalItem * (porcentajeDescuento / (decimal)DivisionNumero).Value;
+                    var result = resultado.SubtotalItem * (porcentajeDescuento / DivisionNumero).Value;
                     resultado.SubtotalItem = resultado.SubtotalItem - result;
                     if (subtotalSinIva > 0)
                     {
@@ -1160,7 +1157,7 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
                 else if (Impuesto.Tarifa == 12)
                 {
                     subtotal12total = modelo.DocumentoModificaValorModificacion ?? 0;
-                    ivatotal = (subtotal12total * 12 / (decimal)100);
+                    ivatotal = (subtotal12total * 12 / 100);
 
                 }
 
@@ -1298,23 +1295,23 @@ namespace Jalvotec.Logic.DocumentosNotaDebito
 
                 var ruc = _context.Empresas.Where(x => x.IdUsuario == idUsuario && x.Activo).Select(x => x.Ruc).FirstOrDefault();
                 string fileName = "";
-                string name2 = "";
+                string carpetaRuta = "";
 
 
 
                 if (extension == "pdf")
                 {
                     fileName = fact.ClaveAccesoXML + ".pdf";
-                    name2 = @"C:\\PruebasFacturacion\\" + ruc + @"\ND\pdf\";
+                    carpetaRuta = @"C:\\PruebasFacturacion\\" + ruc + @"\ND\pdf\";
                 }
                 else
                 {
                     fileName = fact.ClaveAccesoXML + ".xml";
-                    name2 = @"C:\PruebasFacturacion\documentosautorizados\";
+                    carpetaRuta = @"C:\PruebasFacturacion\documentosautorizados\";
                 }
 
-                var archivo = File.ReadAllBytes(name2 + fileName);
-                string name = MimeMapping.GetMimeMapping(name2);
+                var archivo = File.ReadAllBytes(carpetaRuta + fileName);
+                string name = MimeMapping.GetMimeMapping(carpetaRuta);
 
                 var cd = new System.Net.Mime.ContentDisposition
                 {

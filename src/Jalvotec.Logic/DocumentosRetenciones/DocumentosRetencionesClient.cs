@@ -197,8 +197,7 @@ namespace Jalvotec.Logic.DocumentosRetenciones
             using var registrationTransaction = _context.Database.BeginTransaction();
             try
             {
-                var IdUsuario = idUsuario;
-                var usuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+                var usuarioEmpresa = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == idUsuario);
                 if (modelo == null)
                 {
                     return null;
@@ -435,11 +434,11 @@ namespace Jalvotec.Logic.DocumentosRetenciones
                 var idsDetalle = modelo.Items.Where(x => x.IdDocumentoDetalleRetencion > 0).Select(c => c.IdDocumentoDetalleRetencion).ToList();
                 var itemsEliminar = _context.DocumentoDetalleRetenciones.Where(x => !idsDetalle.Contains(x.IdDocumentoDetalleRetencion) && x.IdDocumentoCabeceraRetencion == registro.IdDocumentoCabeceraRetencion).ToList();
 
-                foreach (var itemElminar in itemsEliminar)
+                foreach (var itemEliminar in itemsEliminar)
                 {
-                    itemElminar.Activo = false;
-                    itemElminar.FechaEliminacion = DateTime.Now;
-                    itemElminar.UsuarioEliminacion = this._currentUser.Identity.Name;
+                    itemEliminar.Activo = false;
+                    itemEliminar.FechaEliminacion = DateTime.Now;
+                    itemEliminar.UsuarioEliminacion = this._currentUser.Identity.Name;
                 }
                 _context.SaveChanges();
 
@@ -618,21 +617,19 @@ namespace Jalvotec.Logic.DocumentosRetenciones
                         {
                             if (nuevoValorPorcentaje <= valorPorcentajeBD)
                             {
-                                decimal nuevoValorPorcentajeCalculo = valorPorcentajeBD;
                                 if (ingresoBaseImponible)
                                 {
                                     nuevoBaseImponible = nuevoValorPorcentaje * nuevoBaseImponible;
                                 }
                                 return new PeticionPorcentajeCodigoModel()
                                 {
-                                    Porcentaje = nuevoValorPorcentajeCalculo,
+                                    Porcentaje = valorPorcentajeBD,
                                         CalculoSiHayBase = nuevoBaseImponible.ToString("F")
                                 };
                             }
                             else
                             {
-                                var robot = valorPorcentajeBD;
-                                return new PeticionPorcentajeCodigoModel() { Exitoso = false, Mensaje = "Porcentaje debe ser menor a " + robot.ToString() + "%"};
+                                return new PeticionPorcentajeCodigoModel() { Exitoso = false, Mensaje = "Porcentaje debe ser menor a " + valorPorcentajeBD.ToString() + "%"};
                             }
                         }
                         else
@@ -802,9 +799,8 @@ namespace Jalvotec.Logic.DocumentosRetenciones
 
         public ListarDocumentosRetenciones ListarDocumentosElectronicosRetencionApi(FiltrosDocumentosElectronicosModel filtros, long idUsuario)
         {
-            var IdUsuario = idUsuario;
             ListarDocumentosRetenciones retorno = new ListarDocumentosRetenciones();
-            var empresaxusuario = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
+            var empresaxusuario = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == idUsuario);
             var Empresa = _context.Empresas.FirstOrDefault(c => c.Activo && c.IdEmpresa == empresaxusuario.IdEmpresa);
             var data = _context.DocumentoCabeceraRetenciones.Where(x => x.Activo && x.IdEmpresa == Empresa.IdEmpresa);
 
@@ -973,16 +969,16 @@ namespace Jalvotec.Logic.DocumentosRetenciones
                 documento.DocXmlGenerado = docCabecera.DocXmlGenerado;
 
                 if (docCabecera.IdTipoDocumentoObjetoRetencion != null)
-                    documento.IdTipoDocumentoObjetoRetencion = (long)docCabecera.IdTipoDocumentoObjetoRetencion;
+                    documento.IdTipoDocumentoObjetoRetencion = docCabecera.IdTipoDocumentoObjetoRetencion;
 
                 if (docCabecera.IdTipoDocumentoModificado != null)
-                    documento.IdTipoDocumentoModificado = (long)docCabecera.IdTipoDocumentoModificado;
+                    documento.IdTipoDocumentoModificado = docCabecera.IdTipoDocumentoModificado;
 
 
                 List<DocumentoDetalleRetencion> items = _context.DocumentoDetalleRetenciones.Where(x => x.IdDocumentoCabeceraRetencion == docCabecera.IdDocumentoCabeceraRetencion
                                                                                                  && x.Activo == true).ToList();
 
-                decimal valored = 0;
+                decimal valorRetenido = 0;
 
                 foreach (DocumentoDetalleRetencion item in items)
                 {
@@ -998,14 +994,14 @@ namespace Jalvotec.Logic.DocumentosRetenciones
                     itemModelo.NombreTipoRetencion = item.CodigoRetencion.TipoRetencion.Tipo;
                     itemModelo.CodigoRetencion = item.CodigoRetencion.Codigo;
                     itemModelo.Codigos = catalogosClient.GetCodigosRetencion(item.CodigoRetencion.TipoRetencion.Tipo,"2024-03-01");
-                    valored += (decimal)item.TotalRetencion;
+                    valorRetenido += item.TotalRetencion;
 
                     documento.Items.Add(itemModelo);
                 }
                 if (docCabecera.TotalValorRetenido == null)
-                    docCabecera.TotalValorRetenido = valored;
+                    docCabecera.TotalValorRetenido = valorRetenido;
                 _context.SaveChanges();
-                documento.TotalValorRetenido = (decimal)docCabecera.TotalValorRetenido;
+                documento.TotalValorRetenido = docCabecera.TotalValorRetenido;
                 return documento;
             }
             catch (Exception ex)
