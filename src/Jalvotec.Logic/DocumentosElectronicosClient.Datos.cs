@@ -33,8 +33,8 @@ namespace Jalvotec.Logic
                 }
 
                 modelo.Descripcion = docCabecera.Descripcion;
-                modelo.DireccionMatriz = Empresa.Direccion;
-                modelo.DireccionSucursal = Empresa.Direccion;
+                modelo.DireccionMatriz = Empresa?.Direccion;
+                modelo.DireccionSucursal = Empresa?.Direccion;
                 modelo.Info1Direccion = docCabecera.Info1Direccion;
                 modelo.Info2Email = docCabecera.Info2Email;
                 modelo.IdFormaPago = docCabecera.IdFormaPago;

@@ -404,6 +404,9 @@ namespace Jalvotec.Logic.Tests
             Assert.Equal("1712345678 JUAN PEREZ", factura.NombrePersona);
             Assert.Equal(25.7m, factura.ComprobantevTotal);
             Assert.Equal(new[] { 18m, 5m }, factura.Items.Select(i => i.Total));
+            // Once the company is marked inactive the invoice still loads, with no company address.
+            DatosEmpresa.Guardar(c => c.Empresas.Find(Empresa.IdEmpresa).Activo = false);
+            Assert.Null(new DocumentosElectronicosClient().GetDatosDocumentElectronico(id).DireccionMatriz);
         }
 
         private DocumentoElectronicoFacturadorModel Reembolso()
