@@ -85,11 +85,19 @@ namespace Jalvotec.Logic.Tests
         }
 
         [Theory]
-        [InlineData("1")]
-        [InlineData("2")]
-        public async Task RecepcionyAutorizacionSRI_AutorizaLaFacturaYDejaSusArchivos(string ambiente)
+        [InlineData("1", 1, 1)]
+        [InlineData("2", 60, 2)]
+        public async Task RecepcionyAutorizacionSRI_AutorizaLaFacturaYDejaSusArchivos(string ambiente, int lineas, int paginas)
         {
             Ambiente(ambiente);
+            using (var context = new ApoloData.Context())
+            {
+                var detalle = context.DocumentoDetalles.Single(d => d.IdDocumentoCabecera == idDocumento);
+                for (int i = 1; i < lineas; i++)
+                    context.DocumentoDetalles.Add(new DocumentoDetalle { Activo = true, IdDocumentoCabecera = idDocumento, IdProducto = detalle.IdProducto, Cantidad = 2, Precio = 100m, SubTotal = 200m, Total = 200m, FechaCreacion = DateTime.Now });
+                context.SaveChanges();
+            }
+            CambiarTotal(230m * lineas);
             var respuesta = await new DocElectFacturaClass().RecepcionyAutorizacionSRI(IdUsuario, idDocumento);
 
             Assert.True(respuesta.Keys.Single(), respuesta.Values.Single());
@@ -104,7 +112,8 @@ namespace Jalvotec.Logic.Tests
             Assert.Contains("<estado>AUTORIZADO</estado>", autorizado);
             Assert.Contains("<formaPago>19</formaPago>", autorizado);
             Assert.Equal(documento.ClaveAccesoXML + ".xml", xml.Ruta);
-            Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(cliente.DownloadFile(idDocumento, "pdf").Datos, 0, 4));
+            using (var ride = PdfSharpCore.Pdf.IO.PdfReader.Open(new MemoryStream(cliente.DownloadFile(idDocumento, "pdf").Datos), PdfSharpCore.Pdf.IO.PdfDocumentOpenMode.InformationOnly))
+                Assert.Equal(paginas, ride.PageCount);
         }
 
         [Fact]

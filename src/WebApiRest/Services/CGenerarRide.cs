@@ -23,7 +23,8 @@ namespace WebApiRest.Services
             using (var documento = new PdfDocument())
             {
                 var pagina = documento.AddPage();
-                using (var g = XGraphics.FromPdfPage(pagina))
+                var g = XGraphics.FromPdfPage(pagina);
+                try
                 {
                     double y = 40;
                     Linea(g, titulo, (string)tributaria.Element("razonSocial"), 40, ref y);
@@ -47,10 +48,14 @@ namespace WebApiRest.Services
                     y += 10;
                     Fila(g, negrita, ref y, "Cód. Principal", "Cant.", "Descripción", "Precio Unitario", "Descuento", "Precio Total");
                     foreach (var detalle in factura.Element("detalles").Elements("detalle"))
+                    {
+                        g = Espacio(documento, g, ref y, 13);
                         Fila(g, normal, ref y, (string)detalle.Element("codigoPrincipal"), (string)detalle.Element("cantidad"), (string)detalle.Element("descripcion"),
                             (string)detalle.Element("precioUnitario"), (string)detalle.Element("descuento"), (string)detalle.Element("precioTotalSinImpuesto"));
+                    }
 
                     y += 10;
+                    g = Espacio(documento, g, ref y, 13 * (3 + 2 * info.Element("totalConImpuestos").Elements("totalImpuesto").Count()));
                     foreach (var impuesto in info.Element("totalConImpuestos").Elements("totalImpuesto"))
                     {
                         string codigo = (string)impuesto.Element("codigoPorcentaje");
@@ -63,12 +68,29 @@ namespace WebApiRest.Services
 
                     y += 10;
                     foreach (var campo in factura.Element("infoAdicional")?.Elements("campoAdicional") ?? Enumerable.Empty<XElement>())
+                    {
+                        g = Espacio(documento, g, ref y, 13);
                         Linea(g, normal, (string)campo.Attribute("nombre") + ": " + campo.Value, 40, ref y);
+                    }
+                }
+                finally
+                {
+                    g.Dispose();
                 }
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(rutaPdf)));
                 documento.Save(rutaPdf);
             }
             return rutaPdf;
+        }
+
+        // Lo que ya no cabe sobre el margen inferior sigue en una página nueva.
+        private static XGraphics Espacio(PdfDocument documento, XGraphics g, ref double y, double alto)
+        {
+            if (y + alto <= g.PageSize.Height - 40)
+                return g;
+            g.Dispose();
+            y = 40;
+            return XGraphics.FromPdfPage(documento.AddPage());
         }
 
         private static void Linea(XGraphics g, XFont fuente, string texto, double x, ref double y)
