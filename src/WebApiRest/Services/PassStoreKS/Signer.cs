@@ -15,11 +15,13 @@ namespace WebApiRest.Services.PassStoreKS
 
         public void FirmarXml(string rutaXml, string rutaCertificado, string claveCertificado, string rutaFirmado)
         {
-            var certificado = new X509Certificate2(rutaCertificado, claveCertificado, X509KeyStorageFlags.Exportable);
-            var documento = new XmlDocument { PreserveWhitespace = true };
-            documento.Load(rutaXml);
-            Firmar(documento, certificado);
-            File.WriteAllText(rutaFirmado, documento.OuterXml);
+            using (var certificado = new X509Certificate2(rutaCertificado, claveCertificado, X509KeyStorageFlags.Exportable))
+            {
+                var documento = new XmlDocument { PreserveWhitespace = true };
+                documento.Load(rutaXml);
+                Firmar(documento, certificado);
+                File.WriteAllText(rutaFirmado, documento.OuterXml);
+            }
         }
 
         public void Firmar(XmlDocument documento, X509Certificate2 certificado)
