@@ -38,7 +38,7 @@ namespace Jalvotec.Logic
             {
                 var usuario = _context.UsuariosxEmpresas.FirstOrDefault(c => c.Activo && c.IdUsuario == IdUsuario);
 
-                if (usuario.TodosEstablecimientos == true)
+                if (usuario?.TodosEstablecimientos == true)
                 {
                     productos = _context.Productos.Where(x => x.Activo == true && x.IdEmpresa == IdEmpresa)
                     .Select(x => new ProductoModel()
@@ -58,7 +58,7 @@ namespace Jalvotec.Logic
                     })
                     .ToList();
                 }
-                else if (usuario.IdEstablecimiento != null && usuario.IdEstablecimiento > 0)
+                else if (usuario?.IdEstablecimiento != null && usuario.IdEstablecimiento > 0)
                 {
                     productos = _context.Productos.Where(x => x.Activo == true && x.IdEmpresa == IdEmpresa && x.IdEstablecimiento == usuario.IdEstablecimiento)
                     .Select(x => new ProductoModel()

@@ -25,6 +25,8 @@ namespace Jalvotec.Logic.Tests
             DatosEmpresa.Producto(Empresa.IdEmpresa + 1, "Ajeno");
 
             Assert.Equal(new[] { "Cafe", "Azucar" }, new CatalogosClient().GetProductos(Empresa.IdEmpresa, IdUsuario).Select(p => p.Nombre));
+            // A user with no active company link sees them as a caller with no user does.
+            Assert.Equal(new[] { "Cafe", "Azucar" }, new CatalogosClient().GetProductos(Empresa.IdEmpresa, IdUsuario + 1).Select(p => p.Nombre));
             Assert.Equal("Cafe - P-Cafe", new CatalogosClient().GetProductosBusqueda(Empresa.IdEmpresa, "CAF", IdUsuario).Single().Nombre);
         }
 
