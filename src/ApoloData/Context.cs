@@ -33,13 +33,21 @@ namespace ApoloData
             var conexion = new SQLiteConnection("Data Source=" + archivo + ";BinaryGUID=False;Journal Mode=Wal;Default IsolationLevel=ReadCommitted");
             if (nueva)
             {
-                using (var schema = new StreamReader(typeof(Context).Assembly.GetManifestResourceStream("ApoloData.Schema.sql")))
-                using (var comando = conexion.CreateCommand())
+                try
                 {
-                    conexion.Open();
-                    comando.CommandText = schema.ReadToEnd();
-                    comando.ExecuteNonQuery();
-                    conexion.Close();
+                    using (var schema = new StreamReader(typeof(Context).Assembly.GetManifestResourceStream("ApoloData.Schema.sql")))
+                    using (var comando = conexion.CreateCommand())
+                    {
+                        conexion.Open();
+                        comando.CommandText = schema.ReadToEnd();
+                        comando.ExecuteNonQuery();
+                        conexion.Close();
+                    }
+                }
+                catch
+                {
+                    conexion.Dispose();
+                    throw;
                 }
             }
             return conexion;
